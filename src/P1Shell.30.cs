@@ -1,0 +1,267 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Media.Animation;
+using System.Windows.Media;
+using System.Windows.Media.Effects;
+using Microsoft.Win32;
+using System.Windows.Interop;
+using System.Windows.Threading;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.IO.Compression;
+using System.Drawing.Imaging;
+using Microsoft.Toolkit.Uwp.Notifications;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
+namespace Misavex
+{
+    public sealed partial class P1Shell
+    {
+        sealed partial class cy
+        {
+            public void cmp(object s, RoutedEventArgs e)
+            {
+                // Clicks that arrive during a refresh are ignored.
+                if (cmn.refreshing) return;
+                if (completed) cmn.view.SearchCompleted = false;
+                else cmn.view.SearchCancelled = false;
+                cmn.ResetSearch();
+            }
+        }
+        sealed class dd
+        {
+            public Form f;
+            public CheckBox enabled;
+            public P1Shell cmz;
+            public long expectedVersion;
+            /// <summary>
+            /// A null IsChecked yields an empty string rather than "True" or "False".
+            /// </summary>
+            public string cna() { return ((ToggleButton)enabled).IsChecked.ToString(); }
+            public async Task cnb()
+            {
+                await cmz.commands.SetReminderPopups((enabled.IsChecked == true), expectedVersion);
+                // Only local workspaces release the claims held by this reminder owner.
+                if (!cmz.commands.IsCloud) cmz.store.ReleaseReminderClaims(cmz.reminderOwner);
+                cmz.displayed.Clear();
+                cmz.ClearReminderBanner();
+                cmz.recoveryCheck = true;
+                f.Accept();
+                cmz.Note(cmz.commands.IsCloud ? UiText.T("提醒设置已保存到当前账号。") : UiText.T("提醒设置已保存到当前工作空间。"));
+            }
+        }
+        sealed class dh
+        {
+            public P1Shell cnk;
+            public DateTime now;
+            /// <summary>
+            /// A reminder counts only when its snooze time, or its due time if not snoozed, is more
+            /// than 30 seconds past. Due 10:00:00 with now 10:00:20 is not counted.
+            /// </summary>
+            public bool cnl(Reminder r) { return WorkTime.Local(r.Snoozed ?? r.Due) < now.AddSeconds(-30); }
+        }
+        sealed class di
+        {
+            public dh cnm;
+            public List<string> ids;
+            public async Task cnn() { await cnm.cnk.commands.MarkReminders(ids, "seen", 0); cnm.cnk.ClearReminderBanner(); cnm.cnk.Refresh(); }
+        }
+        sealed class dj
+        {
+            public dh cno;
+            public Reminder r;
+            /// <summary>
+            /// The reminder is marked seen before the task opens, so the refresh does not raise it
+            /// again.
+            /// </summary>
+            public async Task cnp() { await cno.cnk.commands.MarkReminders(new[] { r.Id }, "seen", 0); cno.cnk.ClearReminderBanner(); cno.cnk.Open("task", r.TaskId); cno.cnk.Refresh(); }
+            public void cnq() { cno.cnk.Snooze(r); }
+            public async Task cnr() { await cno.cnk.commands.MarkReminders(new[] { r.Id }, "seen", 0); cno.cnk.ClearReminderBanner(); cno.cnk.Refresh(); cno.cnk.Note(UiText.T("提醒已查看，待办状态保持原值。")); }
+        }
+        sealed class ds
+        {
+            public Form f;
+            public ComboBox choice;
+            public P1Shell coz;
+            public async Task cpa()
+            {
+                // This only makes the method awaitable. The ArgumentException below reaches the
+                // caller before the form is accepted.
+                await System.Threading.Tasks.Task.FromResult(true);
+                if (P1Shell.Value(choice) == null) throw new ArgumentException(UiText.T("请选择事项。"));
+                coz.view.Kind = "finance";
+                coz.view.Id = P1Shell.Value(choice);
+                f.Accept();
+            }
+        }
+        sealed class du
+        {
+            public P1Shell cpg;
+            public string kind;
+            public string record;
+            public void cph() { cpg.AddAsset(kind, record, null); }
+            public void cpi() { cpg.LinkExistingAsset(kind, record); }
+        }
+        sealed class dv
+        {
+            public AssetLink link;
+            public du cpj;
+            public async Task cpk()
+            {
+                if (!cpj.cpg.Confirm(UiText.T("仅解除当前关联，保留资料实体及其他记录的引用。"), "请确认")) return;
+                await cpj.cpg.commands.UnlinkAsset(link);
+                cpj.cpg.Refresh();
+                // The undo button is added after Refresh, and it re-links using the asset, kind,
+                // record and purpose captured in link.
+                var undo = cpj.cpg.Btn(UiText.T("撤销解除资料关联"), cpl, false);
+                cpj.cpg.detail.Children.Add(undo);
+                cpj.cpg.Note(UiText.T("关联已解除，可在当前详情撤销。"));
+            }
+            public async Task cpl()
+            {
+                await cpj.cpg.commands.LinkAsset(link.AssetId,link.Kind,link.RecordId,link.Purpose);
+                cpj.cpg.Refresh();cpj.cpg.Note(UiText.T("资料关联已恢复。"));
+            }
+        }
+        sealed class dw
+        {
+            public Asset a;
+            public dv cpm;
+            public du cpn;
+            public void cpo() { cpn.cpg.Open("asset", a.Id); }
+        }
+        sealed class dz
+        {
+            public Form f;
+            public ComboBox choice;
+            public TextBox purpose;
+            public P1Shell cqa;
+            public string kind;
+            public string record;
+            public async Task cqb() { await cqa.commands.LinkAsset(Value(choice), kind, record, purpose.Text); f.Accept(); cqa.Note(UiText.T("已关联同一份资料。")); }
+        }
+        sealed partial class eb
+        {
+            public Form f;
+            public TextBlock dropText;
+            public TextBlock dropHint;
+            public Border dropCard;
+            public ComboBox source;
+            public TextBox title;
+            public TextBox location;
+            public string suggestedTitle;
+            public Action<string, bool> selectFile;
+            public Action updateCard;
+            public TextBox notes;
+            public TextBox purpose;
+            public CheckBox separate;
+            public CancellationTokenSource uploadCancel;
+            public Button pause;
+            public P1Shell cqh;
+            public string kind;
+            public string record;
+            public void cqi(string path, bool fromDrop)
+            {
+                // A file pick or drop moves the source off "url", so a local path is not saved as
+                // a link.
+                if (fromDrop || Value(source) == "url") source.SelectedIndex = 0;
+                string name = Path.GetFileName(path);
+                // The title is replaced only when empty or still equal to the last suggestion.
+                // After a.pdf then b.pdf the title follows to b.pdf, but a typed title is kept.
+                if (string.IsNullOrWhiteSpace(title.Text) || title.Text == suggestedTitle) title.Text = name;
+                suggestedTitle = name;
+                location.Text = path;
+                f.SetError(null);
+            }
+            public void cqj()
+            {
+                string path = location.Text.Trim();
+                location.ToolTip = path;
+                // The card names the file only for a non-url source whose path exists on disk.
+                bool chosen = Value(source) != "url" && File.Exists(path);
+                dropText.Text = chosen ? Path.GetFileName(path) : UiText.T("拖入一个文件或图片");
+                dropText.ToolTip = chosen ? path : null;
+                dropHint.Text = chosen ? UiText.T("已选择 · 可拖入其他文件替换，已填写的信息保留。") : UiText.T("也可选择文件，填写信息后保存。");
+            }
+            public void cqk(object s, TextChangedEventArgs e) { updateCard(); }
+            public void cql(object s, SelectionChangedEventArgs e) { updateCard(); }
+            public void cqm(object s, RoutedEventArgs e)
+            {
+                var dialog = new OpenFileDialog { Title = UiText.T("选择资料文件"), CheckFileExists = true, Multiselect = false };
+                if (dialog.ShowDialog(f.Window) == true) selectFile(dialog.FileName, false);
+            }
+            /// <summary>
+            /// Drops are accepted only while input is unlocked and Save is enabled, that is, not
+            /// during an upload.
+            /// </summary>
+            public bool cqn() { return !f.InputLocked && f.Save.IsEnabled; }
+            public void cqo(string path) { selectFile(path, true); }
+            public void cqp(bool active, string error)
+            {
+                dropCard.BorderBrush = active ? P1Shell.Blue : UiTheme.Brush("#DCE4F1");
+                dropCard.Background = UiTheme.Brush(active ? "#E8EFFF" : "#F7F9FD");
+                // While hovering, an error text takes precedence over the release prompt.
+                if (active) { dropText.Text = error ?? UiText.T("松开以选用此文件"); dropHint.Text = UiText.T("拖入后作为托管副本；保存前不会写入资料库。"); }
+                else updateCard();
+            }
+            /// <summary>
+            /// The separate option applies only to the managed source.
+            /// </summary>
+            public void cqq(object s, SelectionChangedEventArgs e) { separate.IsEnabled = Value(source) == "managed"; }
+            public void cqr() { if (uploadCancel != null) uploadCancel.Cancel(); }
+            public async Task cqs()
+            {
+                bool url = Value(source) == "url";
+                if (!url && !File.Exists((location.Text ?? "").Trim())) throw new UiInputException("location", UiText.T("文件不存在"));
+                // Each save gets its own token source, which cqr cancels.
+                uploadCancel = new CancellationTokenSource();
+                f.InputLocked = true;
+                pause.Visibility = url ? Visibility.Collapsed : Visibility.Visible;
+                pause.IsEnabled = true;
+                f.SetError(null);
+                // Footer buttons stay disabled while uploading, so a second save cannot start.
+                foreach (var button in f.Foot.Children.OfType<Button>()) button.IsEnabled = false;
+                f.Save.Visibility = Visibility.Collapsed;
+                try {
+                    string file = url ? "" : (location.Text ?? "").Trim();
+                    // A file already inside this workspace's assets folder is sent as "managed"
+                    // even when "linked" is picked. The paths are compared case-insensitively with
+                    // trailing backslashes trimmed, so C:\A\ and c:\a are equal.
+                    bool assetFile = !url && Path.GetFullPath(Paths.Assets(cqh.commands.Store.Path)).TrimEnd('\\').Equals(Path.GetFullPath(Path.GetDirectoryName(file)).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+                    int progress = -1;
+                    // Progress arrives off the UI thread and is marshalled back. It is capped at
+                    // 99 so 100% never shows before the save finishes, and an unknown total shows
+                    // 5. A lower value arriving late is dropped. For example, 512 of 2048 bytes
+                    // shows 25%.
+                    var assetTask = cqh.commands.AddAsset(
+                        url ? "url" : (Value(source) == "linked" && assetFile ? "managed" : Value(source)),
+                        title.Text, file, notes.Text, kind, record, url ? (location.Text ?? "").Trim() : null, purpose.Text, uploadCancel.Token,
+                        url || Value(source) == "linked" || separate.IsChecked != true,
+                        url ? null : new Action<long,long>((sent,total) => f.Window.Dispatcher.InvokeAsync(() => { int pct = total>0 ? Math.Min(99,(int)(sent*100/total)) : 5; if(pct<progress) return; progress=pct; ProgressBar(f.Progress,pct/100.0); f.Status.Text=UiText.T("保存中")+" "+pct+"%";})));
+                    // This runs before any queued progress callback can, because those are queued
+                    // to this same dispatcher. So the 0% text never overwrites a later percentage.
+                    f.Status.Visibility = url ? Visibility.Collapsed : Visibility.Visible;
+                    f.Status.Text = UiText.T("保存中 0%");
+                    var created = await assetTask;
+                    if (url) { cqh.view.Kind = "asset"; cqh.view.Id = created.Id; cqh.Note(UiText.T("链接已保存。")); }
+                    else cqh.Note(Value(source) == "linked" ? UiText.T("资料地址已关联。") : UiText.T("资料已保存；记录关联不会被覆盖。"));
+                    f.Accept();
+                } catch (OperationCanceledException) {
+                    foreach (var button in f.Foot.Children.OfType<Button>()) button.IsEnabled = true;
+                    f.Save.Visibility = Visibility.Visible;
+                    pause.Visibility = Visibility.Collapsed;
+                } catch (Exception ex) { foreach (var button in f.Foot.Children.OfType<Button>()) button.IsEnabled=true; f.Save.Visibility=Visibility.Visible; f.Status.Visibility=Visibility.Collapsed; pause.Visibility=Visibility.Collapsed; f.SetError(P1Core.Chinese(ex)); }
+                finally { f.InputLocked = false; uploadCancel = null; }
+            }
+        }
+    }
+}
