@@ -84,6 +84,7 @@ internal sealed class WorkCommand {
     return action == "reschedule" && kind == "task" && record != null && record.TryGetValue("linked_meeting_versions", out value) && value != null ? Json.Read<Dictionary<string,long>>(Json.Write(value)) : new Dictionary<string,long>();
   }
 }
+internal sealed class NotificationHistory { }
 internal sealed class WorkHistory { public string kind, id, recorded_at, reason; public long version; public Dictionary<string,object> snapshot; }
 internal sealed class Snapshot {
   public string account_id, server_time; public long revision, reminder_settings_version = 1; public int schema_version, reminder_schema, notification_schema;

@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace Misavex.Cloud {
+/// <summary>
+/// What a running request does; CloudActivity.Items lists higher values first.
+/// </summary>
+internal enum CloudActivityKind { Save, Connection, Upload, Download, Generation }
 internal sealed class CloudActivityItem {
   internal long Id;
   internal CloudActivityKind Kind;

@@ -1,0 +1,15 @@
+// Test-only type shell of WPF's PresentationCore, for running the program's non-UI code under Mono,
+// which has no WPF. It holds only the types that loading UiText needs, with no behaviour: nothing
+// is rendered, and the program never ships with it.
+using System.Reflection;
+[assembly: AssemblyVersion("4.0.0.0")]
+namespace System.Windows {
+    public sealed class RoutedEvent { }
+    public class RoutedEventArgs : EventArgs { }
+    public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
+    public static class EventManager {
+        public static void RegisterClassHandler(Type classType, RoutedEvent routedEvent, Delegate handler, bool handledEventsToo) { }
+    }
+    public class Visual : DependencyObject { }
+    public class UIElement : Visual { }
+}
