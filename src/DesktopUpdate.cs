@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using System.Windows;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Misavex.Cloud;
-using UiText = Misavex.LanguageExtensions;
 
 namespace Misavex {
     internal sealed class DesktopUpdate : IDisposable {
