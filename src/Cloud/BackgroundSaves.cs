@@ -179,7 +179,7 @@ internal sealed class BackgroundSaves
                     }
                     // The receipt is persisted before read-back, so a retry re-reads the snapshot
                     // instead of executing the save a second time.
-                    if (job.receipt == null) { job.receipt = await client.ExecuteBackground(job.request); Persist(); }
+                    if (job.receipt == null) { job.receipt = await client.CompleteExactSave(job.request); Persist(); }
                     var snapshot = await client.ReadSnapshot(CancellationToken.None);
                     // A receipt alone does not complete the job: it stays in the file until a
                     // snapshot read back has reached the receipt's revision, so a save that is not

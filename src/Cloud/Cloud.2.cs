@@ -57,6 +57,8 @@ namespace Misavex.Cloud {
         public bool enabled;
         public int lease_seconds;
         public ReminderClaim[] claimed = new ReminderClaim[0];
+        public string ServerTime, NextDueAt;
+        public DateTimeOffset? WakeAtUtc;
     }
 
     internal sealed class ReminderCommand {

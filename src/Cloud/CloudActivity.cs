@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 
 namespace Misavex.Cloud {
 /// <summary>
@@ -38,6 +39,14 @@ internal sealed class CloudActivity {
     lock (gate) { id = ++sequence; active[id] = new CloudActivityItem { Id = id, Kind = kind, Title = title, StartedUtc = DateTime.UtcNow }; }
     return new Operation(this, id);
   }
+  /// <summary>
+  /// Begins an upload or download whose Cancellation follows cancel.
+  /// </summary>
+  internal Operation Start(string title, bool upload, CancellationToken cancel) {
+    Operation operation = Begin(upload ? CloudActivityKind.Upload : CloudActivityKind.Download, title);
+    operation.Cancellation = cancel;
+    return operation;
+  }
   internal Operation BeginRequest(string route) {
     // The first matching title wins, so a route containing both "snapshot" and "command" shows the
     // snapshot title but counts as a Save.
@@ -50,6 +59,20 @@ internal sealed class CloudActivity {
     private readonly long id;
     private bool disposed;
     internal Operation(CloudActivity owner, long id) { this.owner = owner; this.id = id; }
+    internal CancellationToken Cancellation { get; set; }
+    internal void State(string detail) { Report(detail); }
+    /// <summary>
+    /// Keeps the current detail and shows bytes of total.
+    /// </summary>
+    internal void Completed(long bytes, long total) {
+      string detail;
+      lock (owner.gate) { CloudActivityItem item; detail = owner.active.TryGetValue(id, out item) ? item.Detail : null; }
+      Report(detail, bytes, total);
+    }
+    /// <summary>
+    /// Records the outcome and removes the item.
+    /// </summary>
+    internal void Complete(bool success) { if (success) Success(); Dispose(); }
     internal void Report(string detail, long? bytes = null, long? total = null) {
       lock (owner.gate) {
         CloudActivityItem item;

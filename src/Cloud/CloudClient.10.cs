@@ -115,7 +115,7 @@ namespace Misavex.Cloud
             string account = Current.account;
             using (CloudActivity.Operation operation = Activity.Begin(CloudActivityKind.Save, title))
             {
-                using (HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Post, "https://assistant-api.example/functions/v1/doto-assistant"))
+                using (HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Post, BaseUrl + "/functions/v1/doto-assistant"))
                 {
                     message.Headers.Add("apikey", publishable);
                     message.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Current.access_token);

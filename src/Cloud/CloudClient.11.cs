@@ -38,7 +38,7 @@ namespace Misavex.Cloud {
             // The account is read before EnsureSession, so a refresh that lands on a different
             // account is caught by the check below.
             string account = Current == null ? null : Current.account;
-            await EnsureSession(false);
+            await EnsureSession(false, null);
             var saved = Current;
             if (saved == null || saved.account != account) throw new CloudFailure(UiText.T("账号已切换，请重新打开助手。"));
             CloudActivity.Operation operation = Activity.Begin(CloudActivityKind.Save, UiText.T("助手回复"));
@@ -218,7 +218,7 @@ namespace Misavex.Cloud {
                     {
                         request.Headers.Add("apikey", publishable); request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Current.access_token);
                         request.Headers.Add("x-doto-artifact-token", tokenPayload.token); request.Headers.Add("x-doto-artifact-id", tokenPayload.artifact_id);
-                        using (HttpResponseMessage response = await HttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
+                        using (HttpResponseMessage response = await assistantHttp.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
                         {
                             if (Current == null || Current.account != account || Current.status != status || !response.IsSuccessStatusCode) throw new CloudFailure(UiText.T("下载暂时无法完成。"), true);
                             long limit = 12L * 1024 * 1024;

@@ -97,7 +97,7 @@ sealed partial class CloudClient : IDisposable {
             throw new CloudFailure(UiText.T("暂时无法加载技能"), false);
         return skills;
     }
-    public async Task<ProjectFollowReply> ProjectFollow(string action, object data) {
+    public async Task<ProjectFollowReply> ProjectFollow(string action, object data = null) {
         var account = Current == null ? null : Current.account;
         var body = await Authorized("rest/v1/rpc/doto_project_follow",
             new { p_action = action, p_data = data ?? new object() });

@@ -114,7 +114,8 @@ namespace Misavex.Cloud
         /// A thread read without this key starts at version 1, not 0.
         /// </summary>
         public long organization_version = 1;
-        public bool is_pinned, title_generated;
+        public bool is_pinned, title_generated, command_running;
+        public string thread_type;
     }
     internal sealed class AssistantMemory
     {

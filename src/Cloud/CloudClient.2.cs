@@ -51,6 +51,8 @@ namespace Misavex.Cloud
                 return BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "").ToLowerInvariant();
         }
 
+        // Built copies: Transfer and Storage in CloudClient.7.cs.
+#if FIRST_COMMIT_COPY
         private async Task<FileTransfer> Transfer(string action, object transfer)
         {
             return await Invoke<FileTransfer>(new { action = action, transfer_id = transfer });
@@ -72,6 +74,7 @@ namespace Misavex.Cloud
                 return await CloudHttp.Send(request, CloudHttp.Write, cancel);
             }
         }
+#endif
 
         // Translate storage-specific statuses without echoing temporary URLs or token details.
         private static void StorageOK(HttpResponseMessage r)
@@ -90,7 +93,7 @@ namespace Misavex.Cloud
         {
             // Each segment is escaped separately so '/' separators survive: "a b/c#d" becomes
             // "a%20b/c%23d".
-            return "https://storage-project.example/storage/v1/object/doto-files/" + string.Join("/", path.Split('/').Select(Uri.EscapeDataString));
+            return BaseUrl + "/storage/v1/object/doto-files/" + string.Join("/", path.Split('/').Select(Uri.EscapeDataString));
         }
 
         private async Task<byte[]> Download(string path, long expected, CancellationToken cancel, bool missingAllowed = false, CloudActivity.Operation operation = null)
@@ -145,6 +148,8 @@ namespace Misavex.Cloud
             }
         }
 
+        // Built copies: UploadAsset in CloudClient.7.cs; its core is AddFile in CloudClient.8.cs.
+#if FIRST_COMMIT_COPY
         // Exact 50 MiB cap and full-file checksum before any asset is persisted or returned.
         public async Task<Asset> UploadAsset(string path, string title, string notes, bool separate, IProgress<string> progress, CancellationToken cancel)
         {
@@ -209,6 +214,7 @@ namespace Misavex.Cloud
             CachePath(result, absolute);
             return result;
         }
+#endif
 
         // Apply resumable-upload headers consistently.
         private static Dictionary<string, string> TusHeaders()
@@ -221,6 +227,8 @@ namespace Misavex.Cloud
             return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(s));
         }
 
+        // Built copy: Tus in CloudClient.8.cs.
+#if FIRST_COMMIT_COPY
         // Resume only an unchanged local file; each chunk carries an offset precondition.
         private async Task Tus(UploadTicket ticket, FileTransfer transfer, byte[] bytes, IProgress<string> progress, CancellationToken cancel, CloudActivity.Operation operation)
         {
@@ -271,22 +279,23 @@ namespace Misavex.Cloud
                 }
             }
         }
+#endif
 
         // Return a file only when its byte length and SHA-256 still match metadata.
         public async Task<string> EnsureAsset(Asset asset, string cachePath, bool online, CancellationToken cancel = default)
         {
-            if (asset == null || string.IsNullOrWhiteSpace(asset.Path)) throw new CloudFailure(UiText.T("此资产没有云端文件。"), false, false, false, 0);
-            EnsureSession();
+            if (asset == null || string.IsNullOrWhiteSpace(asset.Location)) throw new CloudFailure(UiText.T("此资产没有云端文件。"), false, false, false, 0);
+            await EnsureSession(false, null);
             // A cached copy that still verifies is returned without network, even offline.
             if (VerifiedAssetCache(asset, cachePath)) return cachePath;
             if (!online) throw new CloudFailure(UiText.T("当前离线 — 此文件尚未缓存。"), false, false, true, 0);
             // The default name is the content hash plus extension, the form ClearFileCache
             // recognises.
-            string path = cachePath ?? Path.Combine(FilesDirectory, asset.Hash + Path.GetExtension(asset.Path));
-            CloudActivity.Operation operation = CloudActivity.Start(UiText.T("打开云端文件"), false, cancel);
+            string path = cachePath ?? Path.Combine(FilesDirectory, asset.Hash + Path.GetExtension(asset.Location));
+            CloudActivity.Operation operation = Activity.Start(UiText.T("打开云端文件"), false, cancel);
             try
             {
-                byte[] bytes = await Download(asset.Path, asset.Size, operation.Cancellation, false, operation);
+                byte[] bytes = await Download(asset.Location, asset.Size, operation.Cancellation, false, operation);
                 // Download verifies only the length here, so the content hash is checked before
                 // anything is written.
                 if (Hash(bytes) != asset.Hash) throw new CloudFailure(UiText.T("打开文件时发现内容与记录不一致，请重新连接后重试。"), false, false, true, 0);
@@ -424,6 +433,8 @@ namespace Misavex.Cloud
             return value != null && value.account_id == account && value.version >= 0 && (value.language == "system" || value.language == "zh-CN" || value.language == "en-US");
         }
 
+        // Built copies: ReadUiLanguage and SaveUiLanguage in CloudClient.9.cs.
+#if FIRST_COMMIT_COPY
         // Online-only: callers should retain local preferences when this boundary fails.
         internal async Task<UiPreferences> ReadUiLanguage(CancellationToken cancellation)
         {
@@ -442,6 +453,7 @@ namespace Misavex.Cloud
                 return result;
             }
         }
+#endif
 
         // Refresh the previous account snapshot but intentionally preserve its uncertain pending intent.
         private void CacheUiLanguage(UiPreferences value)
@@ -458,7 +470,7 @@ namespace Misavex.Cloud
         // Treat an OAuth code as single-use. Keep the flow alive through cancellation or node synchronization.
         internal async Task CompleteGoogleLogin(GoogleOAuth flow, string code, bool remember, CancellationToken cancellation)
         {
-            await GoogleOAuth.WithTimeout(flow.CompleteLoopback(code, remember, cancellation), CloudHttp.RequestTimeout, cancellation);
+            await GoogleOAuth.WithTimeout(CompleteGoogleSignIn(flow, code, remember, cancellation), CloudHttp.RequestTimeout, cancellation);
             // The previous session and runtime token are cleared before anything of the signed-in
             // account is read.
             CurrentSession = null; RuntimeToken = null; DE.OnTokenChanged("");
@@ -466,7 +478,7 @@ namespace Misavex.Cloud
             using (Cancellation.Linked(cancellation, CloudHttp.Cancel)) await ReadWorkspace(true, true, false);
             // The session is remembered only after the workspace read succeeded and an account is
             // current.
-            if (remember && Current != null) await flow.RememberSession(Current);
+            if (remember && Current != null) StoreSession();
         }
 
         internal AssistantCache ReadAssistantCache()
@@ -512,8 +524,8 @@ namespace Misavex.Cloud
         internal async Task<AssistantThread> OrganizeAssistantThread(AssistantThread thread, string action)
         {
             return thread.thread_type == "project" && action == "move"
-                ? await OrganizeAssistantThread(thread, action, null, null)
-                : await Invoke<AssistantThread>(new { action = action, thread = thread.id, name = thread.name, pinned = thread.pinned });
+                ? await CommandAssistantThread(thread, action)
+                : await Invoke<AssistantThread>(new { action = action, thread = thread.id, name = thread.title, pinned = thread.is_pinned });
         }
 
         internal async Task<AssistantTurn[]> AssistantHistory(string thread)
@@ -529,6 +541,8 @@ namespace Misavex.Cloud
             return AssistantInvoke(new { action = "send", thread = thread, request = request, message = message, model = model, output_language = UiText.IsEnglish ? "en-US" : "zh-CN", timezone_offset_minutes = (int)DateTimeOffset.Now.Offset.TotalMinutes }, UiText.T("助手回复"));
         }
 
+        // Built copy: ReviewAssistantProposal in CloudClient.9.cs.
+#if FIRST_COMMIT_COPY
         internal async Task<string> ReviewAssistantProposal(string action, string thread, string turn, string skillId = null)
         {
             // client_request is sent only when a skill id is given.
@@ -537,6 +551,7 @@ namespace Misavex.Cloud
                 : new { action = action, thread = thread, turn = turn, client_request = skillId };
             return (await Invoke<AssistantReply>(body, UiText.T("应用更新"))).reply;
         }
+#endif
 
         internal Task<AssistantReply> AssistantTitle(string thread)
         {
@@ -603,6 +618,8 @@ namespace Misavex.Cloud
             return await Invoke<AssistantThread>(new { action = "model", thread = thread.id, model = model });
         }
 
+        // Built copy: AssistantInvoke in CloudClient.10.cs.
+#if FIRST_COMMIT_COPY
         private async Task<AssistantReply> AssistantInvoke(object body, string title)
         {
             using (Cancellation.Linked(CloudHttp.Cancel))
@@ -613,6 +630,7 @@ namespace Misavex.Cloud
                 return reply;
             }
         }
+#endif
 
         // Bound only the response wait; polling keeps the original client request id.
         internal async Task<AssistantReply> AssistantSendStream(string thread, string request, string message, string model, Action<AssistantStreamEvent> update, CancellationToken cancel, AssistantInputFile[] inputFiles = null, string skillId = null, bool projectFollow = false, string followId = null, bool followCompose = false, string findingId = null)

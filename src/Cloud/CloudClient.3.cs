@@ -56,7 +56,7 @@ namespace Misavex.Cloud {
             }
             if(file==null) {
                 if(!online) {
-                    string offlinePath=OfflineArtifactPath(parsed.ToString());
+                    string offlinePath=ArtifactCachedPath(parsed.ToString());
                     if(offlinePath!=null) return offlinePath;
                 }
                 if(!online)
@@ -84,7 +84,7 @@ namespace Misavex.Cloud {
                         file.latest_revision_id)+"/download",destination,
                         CancellationToken.None);
             } else {
-                destination=OfflineArtifactPath(parsed.ToString());
+                destination=ArtifactCachedPath(parsed.ToString());
                 if(destination==null)
                     throw new CloudFailure(UiText.T("这个文件不在本地离线副本中，请连接云端后再打开。"),
                         true,false,false,0);
@@ -125,7 +125,7 @@ namespace Misavex.Cloud {
                     // instead of refreshing. A refresh failure also gives an empty list.
                     if(Current==null || Pending!=null)
                         return new AssistantSkill[0];
-                    try{ await RefreshSession(CancellationToken.None,false); }
+                    try{ await EnsureSession(false,null); }
                     catch{ return new AssistantSkill[0]; }
                 }
                 string encoded=await Send("assistant/v1/skills?limit=50",
@@ -206,7 +206,7 @@ namespace Misavex.Cloud {
         private sealed class CalendarPreference {
             public string task_view;
         }
-        private async Task<SaveResult> CompleteExactSave(PendingSave request) {
+        internal async Task<SaveResult> CompleteExactSave(PendingSave request) {
             await commandGate.WaitAsync();
             try {
                 if(!Connected)
@@ -234,12 +234,14 @@ namespace Misavex.Cloud {
                     command.kind=="person" && command.record.ContainsKey(
                     "avatar_jpeg") && command.record["avatar_jpeg"]!=null ?
                     Activity.Begin(CloudActivityKind.Upload,UiText.T("上传头像与个人资料")) : null) {
-                    return await ResolvePendingCore();
+                    return await ResolvePendingSaveAsync();
                 }
             } finally {
                 commandGate.Release();
             }
         }
+        // Built copy: ProjectFollow in CloudClient.12.cs.
+#if FIRST_COMMIT_COPY
         internal async Task<ProjectFollowReply> ProjectFollow(
             string action,object data=null) {
             Dictionary<string,object> body=new Dictionary<string,object>();
@@ -260,6 +262,7 @@ namespace Misavex.Cloud {
                         Current.project=parsed.membership.project_id;
             return parsed;
         }
+#endif
         internal bool SystemNotificationsEnabled {
             // Notifications are on by default. The marker file's presence turns them off.
             get{return !File.Exists(Path.Combine(root,"system-notifications-off"));}

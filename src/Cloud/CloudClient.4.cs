@@ -142,7 +142,7 @@ namespace Misavex.Cloud
             }
         }
 
-        async Task<Snapshot> ReadSnapshot(CancellationToken cancellation)
+        internal async Task<Snapshot> ReadSnapshot(CancellationToken cancellation)
         {
             // Snapshot reads run one at a time. If the wait is cancelled, nothing was acquired, so
             // nothing is released.

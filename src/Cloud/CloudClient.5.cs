@@ -112,7 +112,7 @@ namespace Misavex.Cloud
                     Pending = null;
                     throw new CloudFailure(UiText.T("无法保存请求恢复信息，本次未发送，请检查本机磁盘空间。"), false, false, false, 0);
                 }
-                return await ResolvePendingCore();
+                return await ResolvePendingSaveAsync();
             }
             finally { commandGate.Release(); }
         }
@@ -120,7 +120,7 @@ namespace Misavex.Cloud
         public async Task<SaveResult> Resolve()
         {
             await commandGate.WaitAsync();
-            try { return await ResolvePendingCore(); }
+            try { return await ResolvePendingSaveAsync(); }
             finally { commandGate.Release(); }
         }
 
@@ -144,7 +144,7 @@ namespace Misavex.Cloud
                     Pending = null;
                     throw new CloudFailure(UiText.T("无法保存请求恢复信息，本次未发送。"), false, false, false, 0);
                 }
-                return await ResolvePendingCore();
+                return await ResolvePendingSaveAsync();
             }
             finally { commandGate.Release(); }
         }
@@ -180,7 +180,7 @@ namespace Misavex.Cloud
                     Pending = null;
                     throw new CloudFailure(UiText.T("无法保存请求恢复信息，本次未发送。"), false, false, false, 0);
                 }
-                return await ResolvePendingCore();
+                return await ResolvePendingSaveAsync();
             }
             finally { commandGate.Release(); }
         }

@@ -73,7 +73,7 @@ sealed partial class CloudClient : IDisposable {
         if (DateTime.UtcNow < RetryAfterUtc)
             throw new CloudFailure(UiText.T("请求较频繁，请稍后再试。"), true, false, false, (int)Math.Ceiling((RetryAfterUtc - DateTime.UtcNow).TotalSeconds));
         try {
-            using (var request = new HttpRequestMessage(method ?? HttpMethod.Post, "https://backend.example/" + route)) {
+            using (var request = new HttpRequestMessage(method ?? HttpMethod.Post, BaseUrl + "/" + route)) {
                 // Only a GET goes without a body; a null method means POST with the serialized
                 // data.
                 if (method != HttpMethod.Get) request.Content = new StringContent(Json.Write(data), Encoding.UTF8, "application/json");

@@ -52,7 +52,7 @@ internal sealed partial class CloudClient : IDisposable
             // recovery record.
             try { ProtectWrite(Path.Combine(AccountDirectory, "pending.dpapi"), Pending); }
             catch { Pending = null; throw new CloudFailure(UiText.T("无法保存请求恢复信息，本次未发送。"), false, false, false, 0); }
-            return await ResolvePendingCore();
+            return await ResolvePendingSaveAsync();
         }
         finally { commandGate.Release(); }
     }
@@ -61,9 +61,9 @@ internal sealed partial class CloudClient : IDisposable
         string text = await Authorized("rest/v1/rpc/doto_file_transfer", new { action = action, transfer = transfer }, CancellationToken.None);
         return Json.Read<FileTransfer>(text);
     }
-    async Task<HttpResponseMessage> Storage(string method, string url, byte[] bytes, CancellationToken cancel, Dictionary<string, string> headers = null, string contentType = null)
+    async Task<HttpResponseMessage> Storage(string method, string url, byte[] bytes = null, CancellationToken cancel = default(CancellationToken), Dictionary<string, string> headers = null, string contentType = null)
     {
-        const string officialHost = "files-primary.example"; const string chinaHost = "files-storage.example";
+        string officialHost = new Uri(BaseUrl).Host; const string chinaHost = "files-storage.example";
         // The URL is checked before the bearer token is attached. It must be https on one of the
         // two storage hosts, have a path under /storage/v1/, and carry no user info.
         Uri uri; if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || uri.Scheme != "https" || (uri.Host != officialHost && uri.Host != chinaHost) || !uri.AbsolutePath.StartsWith("/storage/v1/", StringComparison.Ordinal) || (uri.UserInfo.Length > 0)) throw new CloudFailure(UiText.T("文件服务地址无效。"), false, false, false, 0);
@@ -111,10 +111,12 @@ internal sealed partial class CloudClient : IDisposable
     {
         using (CloudActivity.Operation operation=Activity.Begin(CloudActivityKind.Upload,UiText.T("上传 ")+Path.GetFileName(path)))
         {
-            try { return await UploadAssetCore(path,title,notes,separate,progress,cancel,operation); }
+            try { return await AddFile(path,title,notes,separate,progress,cancel,operation); }
             catch(Exception ex) { operation.Fail(ex); CloudFailure f=ex as CloudFailure; if(f!=null&&f.Transient) Connected=false; throw; }
         }
     }
+    // Built copy: AddFile in CloudClient.8.cs (UploadAsset above calls it).
+#if FIRST_COMMIT_COPY
     async Task<Asset> UploadAssetCore(string path,string title,string notes,bool separate,IProgress<string> progress,CancellationToken cancel,CloudActivity.Operation operation)
     {
         FileInfo file=new FileInfo(path);
@@ -159,5 +161,6 @@ internal sealed partial class CloudClient : IDisposable
         await FinishActivePromise();
         return asset;
     }
+#endif
 }
 }

@@ -39,12 +39,12 @@ namespace Misavex.Cloud
                 var create = TusHeaders();
                 create["Upload-Length"] = ticket.size.ToString();
                 create["Upload-Metadata"] = $"bucketName {B64("doto-files")},objectName {B64(transfer.object_path)},contentType {B64("application/octet-stream")},cacheControl {B64("3600")}";
-                using var created = await Storage("POST", "https://project-storage.example/storage/v1/upload/resumable", new byte[0], cancel, create);
+                using var created = await Storage("POST", BaseUrl + "/storage/v1/upload/resumable", new byte[0], cancel, create);
                 StorageOK(created);
                 if (created.Headers.Location == null) throw new CloudFailure(UiText.T("续传地址未返回，请重试。"), true);
                 // Location may be relative, so it is resolved against the storage host before
                 // being saved.
-                ticket.tus_url = new Uri(new Uri("https://project-storage.example"), created.Headers.Location).AbsoluteUri;
+                ticket.tus_url = new Uri(new Uri(BaseUrl), created.Headers.Location).AbsoluteUri;
                 // Persist the session URL at once so a later run can resume it.
                 SaveTicket(ticket);
             }
@@ -112,7 +112,7 @@ namespace Misavex.Cloud
             operation.Report(UiText.T("正在检查已上传副本"));
             // An earlier attempt may already have stored the object. If so, both upload paths are
             // skipped.
-            var remote = await Download(transfer.object_path, ticket.size, cancel, visible: true);
+            var remote = await StorageDownload(transfer.object_path, ticket.size, cancel, true);
             if (remote == null && bytes.Length <= Chunk)
             {
                 operation.Report(UiText.T("正在上传文件，等待云端确认"));
@@ -148,7 +148,7 @@ namespace Misavex.Cloud
             using var operation = Activity.Begin(CloudActivityKind.Download, UiText.T("下载 ") + (asset.OriginalName ?? asset.Title));
             try
             {
-                var bytes = await Download(asset.Location, asset.Size, cancel, visible: false, progress: operation);
+                var bytes = await StorageDownload(asset.Location, asset.Size, cancel, false, operation);
                 operation.Report(UiText.T("正在校验下载内容"));
                 if (!string.Equals(Hash(bytes), asset.Hash, StringComparison.OrdinalIgnoreCase)) throw new CloudFailure(UiText.T("资料校验失败，未替换本机文件。"));
                 cancel.ThrowIfCancellationRequested();

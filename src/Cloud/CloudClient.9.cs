@@ -28,7 +28,7 @@ namespace Misavex.Cloud {
                     }
                     // The storage object is deleted before the transfer is marked removed. If the
                     // delete fails, the record keeps its state and is retried on the next pass.
-                    using (HttpResponseMessage response = await Storage("DELETE", "https://backend.example/storage/v1/object/doto-files", Encoding.UTF8.GetBytes(Json.Write(new { prefixes = new string[1] { transfer.object_path } })), CancellationToken.None, null, "application/json")) {
+                    using (HttpResponseMessage response = await Storage("DELETE", BaseUrl + "/storage/v1/object/doto-files", Encoding.UTF8.GetBytes(Json.Write(new { prefixes = new string[1] { transfer.object_path } })), CancellationToken.None, null, "application/json")) {
                         StorageOK(response);
                     }
                     await Transfer("removed", new { id = transfer.id });

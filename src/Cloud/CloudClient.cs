@@ -17,7 +17,7 @@ internal sealed partial class CloudClient : IDisposable {
  /// <summary>
  /// Chunk is 6 × 1024 × 1024 bytes.
  /// </summary>
- public const string Project="PROJECT_REF";const string BaseUrl="https://project-ref.example";const int Chunk=6291456;
+ public const string Project="PROJECT_REF";internal const string BaseUrl="https://project-ref.example";const int Chunk=6291456;
  readonly HttpClient http,assistantHttp;readonly SemaphoreSlim sessionGate=new SemaphoreSlim(1,1),commandGate=new SemaphoreSlim(1,1);
  readonly string publishable,root;readonly bool enforceSingleInstance;internal readonly CloudActivity Activity=new CloudActivity();
  FileStream instanceLock;string instanceAccount;RecoveryGrant passwordRecovery;internal string GoogleExpectedAccount;

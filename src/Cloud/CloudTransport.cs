@@ -27,7 +27,7 @@ internal sealed class CloudTask {
 internal sealed class RevisionReply { public string account_id; public long revision; }
 internal sealed class AuthUser { public string id, email; }
 internal sealed class AuthReply { public string access_token, refresh_token; public long expires_in; public AuthUser user; }
-internal sealed class Session { public string project, account, email, access_token, refresh_token; public long expires_at; public bool remember; }
+internal sealed class Session { public string project, account, email, access_token, refresh_token, status; public long expires_at; public bool remember; }
 internal sealed class PendingSave { public string request_id; public long expected_version; public CloudTask task; public WorkCommand command; public LedgerCommand ledger; public ReminderCommand reminder; }
 internal sealed class CloudFailure : Exception {
   public readonly bool Transient, AuthInvalid, Conflict;
@@ -62,5 +62,9 @@ internal static class Json {
   /// </summary>
   public static string Write(object value) { var serializer = new JavaScriptSerializer { MaxJsonLength = 16777216 }; return serializer.Serialize(value); }
   public static T Read<T>(string value) { var serializer = new JavaScriptSerializer { MaxJsonLength = 16777216 }; return serializer.Deserialize<T>(value); }
+  /// <summary>
+  /// The items of a JSON array; a JSON null gives none.
+  /// </summary>
+  public static IEnumerable<object> ArrayItems(string value) { return Read<object[]>(value) ?? new object[0]; }
 }
 }

@@ -12,7 +12,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Misavex.Localization;
 
 namespace Misavex.Cloud
 {
@@ -33,7 +32,7 @@ namespace Misavex.Cloud
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             // The random path segment means only a request that knows this exact URI is accepted.
             Callback = new Uri("http://127.0.0.1:" + port + "/flowyspace/google/" + RandomValue());
-            Authorization = new Uri("https://auth-project.example/auth/v1/authorize?provider=google&redirect_to=" +
+            Authorization = new Uri(CloudClient.BaseUrl + "/auth/v1/authorize?provider=google&redirect_to=" +
                 Uri.EscapeDataString(Callback.AbsoluteUri) + "&code_challenge=" + Challenge(verifier) +
                 "&code_challenge_method=s256&prompt=select_account");
         }
@@ -183,6 +182,20 @@ namespace Misavex.Cloud
             byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + (status == 200 ? " OK" : status == 404 ? " Not Found" : " Bad Request") +
                 "\r\nContent-Type: text/html; charset=utf-8\r\nCache-Control: no-store\r\nContent-Security-Policy: default-src 'none'; frame-ancestors 'none'\r\nX-Content-Type-Options: nosniff\r\nConnection: close\r\nContent-Length: " + body.Length + "\r\n\r\n");
             stream.Write(header, 0, header.Length); stream.Write(body, 0, body.Length);
+        }
+        /// <summary>
+        /// Waits for work up to timeout. The caller's cancellation surfaces as
+        /// OperationCanceledException and the timeout as a failure; work itself is not stopped.
+        /// </summary>
+        internal static async Task WithTimeout(Task work, TimeSpan timeout, CancellationToken cancellation)
+        {
+            Task finished = await Task.WhenAny(work, Task.Delay(timeout, cancellation));
+            if (finished != work)
+            {
+                cancellation.ThrowIfCancellationRequested();
+                throw new CloudFailure(UiText.T("Google 登录等待已超时，请重新点击登录。"), true, false, false);
+            }
+            await work;
         }
         internal string ConsumeVerifier()
         {

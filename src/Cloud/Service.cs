@@ -13,7 +13,7 @@ sealed class GeneratedDocumentSpec {
 
 sealed class AssistantArtifact {
   public string id, turn_id, filename, format, state;
-  public string object_path, sha256, asset_id, error;
+  public string object_path, sha256, asset_id, error, latest_revision_id, document_json;
   public long size;
   public GeneratedDocumentSpec spec = new GeneratedDocumentSpec();
 }
