@@ -24,7 +24,7 @@ namespace Misavex {
             foreach (string id in m.Attendees) {
                 // Each click handler captures its own copy of the attendee id.
                 string person = id;
-                detail.Children.Add(RecordLink(P(person), delegate { OpenPerson(person); }));
+                detail.Children.Add(RecordLink(P(person), delegate { Open("person", person); }));
             }
             Section(UiText.T("关联内容"));
             foreach (string id in m.MatterIds) {
@@ -80,7 +80,7 @@ namespace Misavex {
             if (m.TaskIds.Count == 0) detail.Children.Add(Txt(UiText.T("暂无关联待办。新增会创建一条记录；关联已有仅添加引用。"), 12));
             foreach (Todo linked in tasks.Where(delegate (Todo x) { return m.TaskIds.Contains(x.Id); })) {
                 Todo t = linked;
-                detail.Children.Add(RecordLink(t.Title + " · " + UiText.T(t.StatusLabel) + "\n" + P(t.Owner) + " · " + M(t.MatterId), delegate { OpenTask(t); }));
+                detail.Children.Add(RecordLink(t.Title + " · " + UiText.T(t.StatusLabel) + "\n" + P(t.Owner) + " · " + M(t.MatterId), delegate { Open("task", t.Id); }));
                 detail.Children.Add(Btn(UiText.T("解除本次会议关联：") + t.Title, delegate { store.UnlinkMeeting(m, t); return null; }, false));
             }
             Section(UiText.T("记录信息"));

@@ -403,6 +403,8 @@ public sealed partial class P1Shell {
         } finally { updatingLanguage = false; }
     }
 
+    // Built copy: SaveLanguageSetting in P1Shell.Part57.cs.
+#if FIRST_COMMIT_COPY
     private async Task SaveLanguageSetting() {
         if (updatingLanguage || cloudHost == null || cloudHost.Closed || languageSaving)
             return;
@@ -440,6 +442,7 @@ public sealed partial class P1Shell {
             UpdateLanguageSettings();
         }
     }
+#endif
 
     private void RefreshLanguage() {
         if (cloudHost == null || cloudHost.Closed)

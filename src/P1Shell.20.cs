@@ -65,6 +65,8 @@ namespace Misavex
             await ReadAssistantThread(assistantThreadId);
         }
 
+        // Built copy: ReadAssistantThread in P1Shell.37.cs.
+#if FIRST_COMMIT_COPY
         async System.Threading.Tasks.Task ReadAssistantThread(string thread)
         {
             // A null thread is a no-op.
@@ -92,6 +94,7 @@ namespace Misavex
             }
             catch (Exception exception) { AssistantMiloFailure(exception); }
         }
+#endif
 
         async System.Threading.Tasks.Task SendAssistant()
         {

@@ -113,6 +113,8 @@ namespace Misavex
   /// the old one but keeps the earlier replacement_id, and it returns true only if the same account
   /// and thread are still shown and the render succeeds.
   /// </summary>
+  // Built copy: VerifyAssistantProposal in P1Shell.41.cs.
+#if FIRST_COMMIT_COPY
   async Task<bool> VerifyAssistantProposal(string account,string thread,AssistantTurn proposal,bool draft)
   {var result=await Task.Run(()=>commands.ConfirmAssistantProposal(proposal.id));
    if(result.ok)
@@ -134,6 +136,7 @@ namespace Misavex
    bool rendered=RenderAssistant(thread,true,draft);
    assistantNotice.Text=UiText.T("以上变更已被刷新或新的确认替换，请刷新后查看最新状态。");
    return rendered;}
+#endif
   Border AssistantActionsCard(AssistantTurn turn){AssistantAction[] actions=turn.result.actions;string disposition=AssistantProposalDisposition(assistantThreadId,turn);bool awaitingAccepted=actions.Any(a=>a.state=="submitted");var panel=new StackPanel();
    // Title precedence: all done, then any submitted, then superseded, then dismissed, and
    // otherwise pending.
@@ -162,6 +165,8 @@ namespace Misavex
     panel.Children.Add(row);}
    var border=new Border{Background=UiTheme.Brush("#FFFFFF"),BorderBrush=UiTheme.Brush("#DCE3EE"),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(8),Padding=new Thickness(16),Margin=new Thickness(18,4,0,8),Child=panel};
    return border;}
+  // Built copy: ReconcileAssistantActions in P1Shell.41.cs.
+#if FIRST_COMMIT_COPY
   async Task ReconcileAssistantActions(string thread,AssistantTurn[] turns)
   {await Task.Run(()=>commands.ReconcileAssistantActions(turns));
    // After the await, reconciliation stops if the user switched threads or the thread's turns are
@@ -187,5 +192,6 @@ namespace Misavex
    // Threads whose id starts with "draft:" render in draft mode.
    if(render)RenderAssistant(thread,thread!=null&&thread.StartsWith("draft:"),thread!=null&&thread.StartsWith("draft:"));
   }
+#endif
  }
 }

@@ -114,7 +114,7 @@ public sealed partial class P1Shell {
             }
             var panel=new StackPanel{Margin=new Thickness(16)};
             panel.Children.Add(button);
-            string opened=UiText.TFormat("已打开生成手册：{0}",file.filename);
+            string opened=UiText.F("已打开生成手册：{0}",file.filename);
             ShowAssistantArtifactOverlay(UiText.T("附件预览"),AssistantMarkdown(file.content,"#182033",14.5,opened),panel);
         }catch(Exception ex){
             // Failures show their message in the same overlay unless the shell is gone.

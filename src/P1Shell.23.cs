@@ -126,6 +126,8 @@ namespace Misavex
         /// Fetches the skill list off the UI thread; the await resumes on the dispatcher. The
         /// loading flag rejects overlapping calls, and the first render shows the loading text.
         /// </summary>
+        // Built copy: LoadAssistantSkills in P1Shell.42.cs.
+#if FIRST_COMMIT_COPY
         async System.Threading.Tasks.Task LoadAssistantSkills()
         {
             if (assistantSkillLoading) return;
@@ -148,6 +150,7 @@ namespace Misavex
             // "loading".
             if (assistantSkillOpen) RenderAssistantSkillPicker();
         }
+#endif
 
         /// <summary>
         /// Rebuilds every row from scratch on each call. A list that has not loaded yet is treated

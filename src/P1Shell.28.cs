@@ -329,7 +329,7 @@ namespace Misavex {
         private void QuickAddClick(object s, RoutedEventArgs e) { NewCurrent(); }
         private void QuickAddKey(object s, KeyEventArgs e) { if (e.Key == Key.Return) { QuickAdd(); e.Handled = true; } }
         private void QuickTextChanged(object s, TextChangedEventArgs e) { quickId = null; }
-        private void UndoClick(object s, RoutedEventArgs e) { Undo(); }
+        private void UndoClick(object s, RoutedEventArgs e) { UndoComplete(); }
         private void QueryTextChanged(object s, TextChangedEventArgs e) { QueryChanged(); }
         private void ListChanged(object s, SelectionChangedEventArgs e) {
             // Selection changes raised while refreshing are ignored so a rebuild does not count as

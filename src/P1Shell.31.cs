@@ -109,6 +109,8 @@ namespace Misavex
             Note(UiText.T("资料已保存；相同内容默认复用。"));
         }
 
+        // Built copy: EditAsset in P1Shell.2.cs.
+#if FIRST_COMMIT_COPY
         async Task EditAsset(Asset a)
         {
             var f = Form.OpenWG(Body, UiText.T("编辑资料"), UiText.T("只更改名称和备注，不移动项目关系。"));
@@ -129,6 +131,9 @@ namespace Misavex
             f.Accept();
             Note(UiText.T("资料信息已更新。"));
         }
+#endif
+        // Built copy: OpenAsset in P1Shell.2.cs.
+#if FIRST_COMMIT_COPY
         async Task OpenAsset(Asset a)
         {
             // Its returned path is discarded; the path to open comes from the store.
@@ -146,6 +151,9 @@ namespace Misavex
                 throw;
             }
         }
+#endif
+        // Built copy: SaveAssetCopy in P1Shell.2.cs.
+#if FIRST_COMMIT_COPY
         async Task SaveAssetCopy(Asset a)
         {
             string source = await commands.AssetPath(a);
@@ -168,6 +176,7 @@ namespace Misavex
             System.IO.File.Copy(source, save.FileName, true);
             Note(UiText.T("文件副本已保存。"));
         }
+#endif
 
         async Task Contract(Contract c)
         {

@@ -12,7 +12,7 @@ public sealed partial class P1Shell
  /// <summary>
  /// Waiting to-dos go to follow-up instead of being completed.
  /// </summary>
- async Task Advance(Todo t){if(t.Status=="waiting"){Follow(t,null);return;}await Complete(t);}
+ async Task Advance(Todo t){if(t.Status=="waiting"){Follow(t,null);return;}await CompleteTask(t);}
  async Task TogglePin(Todo t){await commands.ChangeStatus(t,t.Status=="todo"?"doing":"todo",null,null,null);Refresh();}
  async Task ReopenMatter(Matter m){if(!Confirm(UiText.T("重新打开事项，已结束的待办保持原状态。"),"请确认"))return;await commands.EndMatter(m,false);Refresh();}
  static bool ActiveIn(Todo t,Matter m)=>t.MatterId==m.Id&&t.Active;

@@ -108,6 +108,50 @@ namespace Misavex
             await commands.ChangeStatus(t, Value(status), null, null, null);
             f.Accept();
         }
+        async Task SaveFollow(Form f, Todo t, string id, TextBox content, MomentPicker occurred, ComboBox outcome, MomentPicker next)
+        {
+            bool received=Value(outcome)=="received";
+            if(received && !f.Confirm(UiText.T("确认这条待办要求的完整结果已收到？\n只完成本条待办，不会结束事项或其他人的等待。"))) return;
+            // When the result is received, no next follow-up time is sent.
+            await commands.RecordFollowUp(t, id, occurred.Stamp, content.Text, received, received ? null : next.Stamp);
+            f.Accept();
+            Note(received ? UiText.T("本条待办已完成，事项和其他待办保持原状态。") : UiText.T("已记录本次联系，继续等待下次跟进。"));
+        }
+        async Task SaveCorrection(Form f, FollowUp h, TextBox content, TextBox reason)
+        {
+            await commands.CorrectFollowUp(h, content.Text, reason.Text);
+            f.Accept();
+        }
+        async Task SaveCancel(Form f, Todo t, TextBox reason)
+        {
+            await commands.ChangeStatus(t, "cancelled", null, null, reason.Text);
+            f.Accept();
+            Note(UiText.T("待办已取消，可从已取消中恢复。"));
+        }
+        async Task SaveRestore(Form f, Todo t, ComboBox status, ComboBox person, MomentPicker at)
+        {
+            bool waiting=Value(status)=="waiting";
+            // A follow-up time is sent only for the waiting status; any other status clears it.
+            string next=waiting ? at.Stamp : null;
+            if(waiting && next!=null && WorkTime.Local(next)<WorkTime.Now && !f.Confirm(UiText.T("原跟进时间已过期。确认仍恢复到这个时间并立即待跟进？"))) return;
+            await commands.ChangeStatus(t, Value(status), waiting ? Value(person) : null, next, null);
+            f.Accept();
+            Note(UiText.T("待办已恢复，历史联系记录保留。"));
+        }
+        async Task SaveMatterCompletion(Form f, Matter m)
+        {
+            await commands.EndMatter(m, true);
+            f.Accept();
+            Note(UiText.T("事项已完成。需要新增待办时请先重新打开事项。"));
+        }
+        async Task SaveSnooze(Form f, Reminder r, Dictionary<string, long> expected, ComboBox choice, MomentPicker custom)
+        {
+            bool useCustom=Value(choice)=="custom"; string snoozed=useCustom ? custom.Stamp : null;
+            // A custom choice with no time is rejected before any command is sent.
+            if(useCustom && snoozed==null) throw new ArgumentException(UiText.T("请填写稍后提醒时间。"));
+            await commands.MarkReminders(new[] { r.Id }, "snooze", useCustom ? 0 : int.Parse(Value(choice)), snoozed, expected);
+            f.Accept(); ClearReminderBanner(); Note(UiText.T("稍后提醒已保存，业务时间保持原值。"));
+        }
         void UpdateFollowUpNext(ComboBox outcome, MomentPicker next)
         {
             next.IsEnabled=Value(outcome)=="continue";

@@ -1,3 +1,5 @@
+// Not built: Snooze stands in P1Shell.7.cs, CompleteProject and LinkMatter in P1Shell.9.cs; the menus here are called by nothing.
+#if FIRST_COMMIT_COPY
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -132,3 +134,4 @@ namespace Misavex
 		#endregion
     }
 }
+#endif

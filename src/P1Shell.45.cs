@@ -69,6 +69,8 @@ async Task StageAssistantAttachments(string[] paths) {
 	var next = picked.Select(p => new LocalAttachment { path = p, name = Path.GetFileName(p), reading = new CancellationTokenSource() }).ToArray();
 	await QueueAssistantAttachments(thread, files, next);
 }
+// Built copy: QueueAssistantAttachments in P1Shell.26.cs.
+#if FIRST_COMMIT_COPY
 async Task QueueAssistantAttachments(string thread, List<LocalAttachment> files, LocalAttachment[] batch) {
 	assistantAttachments[thread] = files;
 	assistantAttachmentRetries.Remove(thread);
@@ -91,6 +93,9 @@ async Task QueueAssistantAttachments(string thread, List<LocalAttachment> files,
 	// Reads run concurrently, and each one updates its own card when it settles.
 	await Task.WhenAll(batch.Select(f => ReadAssistantAttachment(thread, files, f, false)));
 }
+#endif
+// Built copy: ReadAssistantAttachment in P1Shell.26.cs.
+#if FIRST_COMMIT_COPY
 async Task ReadAssistantAttachment(string thread, List<LocalAttachment> files, LocalAttachment file, bool retry) {
 	// Kept locally because file.reading is cleared in finally. A cancellation not raised by this
 	// source is reported as an inaccessible file.
@@ -120,6 +125,7 @@ async Task ReadAssistantAttachment(string thread, List<LocalAttachment> files, L
 		}
 	}
 }
+#endif
 async Task RefreshAssistantProjectFiles(ProjectFilePicker picker, bool add) {
 	if (!ProjectPickerIsCurrent(picker) || picker.Busy || (add && picker.Selected.Count == 0)) return;
 	picker.BeginRead(add);

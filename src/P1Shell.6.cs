@@ -191,26 +191,24 @@ namespace Misavex
             actions.Children.Add(Btn(UiText.T("编辑待办"), () => EditTask(t, null, null, null, null, null), true));
             if (t.Active)
             {
-                // A waiting task's primary button is labelled as recording a follow-up, yet it
-                // runs CompleteAsync.
-                actions.Children.Add(Btn(t.Status == "waiting" ? UiText.T("记录跟进") : UiText.T("完成待办"), async () => await Task(commands.CompleteAsync(t))));
+                actions.Children.Add(Btn(t.Status == "waiting" ? UiText.T("记录跟进") : UiText.T("完成待办"), async () => await Advance(t)));
                 if (t.Status == "waiting")
                 {
                     actions.Children.Add(Btn(UiText.T("调整跟进时间"), () => EditFollow(t)));
-                    actions.Children.Add(Btn(UiText.T("取消等待"), () => Safe(() => commands.ResumeWaiting(t))));
+                    actions.Children.Add(Btn(UiText.T("取消等待"), () => SetSimpleState(t)));
                 }
                 else
                 {
-                    actions.Children.Add(Btn(t.Status == "todo" ? UiText.T("开始处理") : UiText.T("恢复待处理"), async () => await Task(commands.StartAsync(t))));
+                    actions.Children.Add(Btn(t.Status == "todo" ? UiText.T("开始处理") : UiText.T("恢复待处理"), async () => await TogglePin(t)));
                     actions.Children.Add(Btn(UiText.T("设为等待中"), () => EditFollow(t)));
                 }
-                actions.Children.Add(Btn(UiText.T("取消待办"), () => EditCancel(t)));
+                actions.Children.Add(Btn(UiText.T("取消待办"), () => CancelTask(t)));
             }
-            else actions.Children.Add(Btn(t.Status == "cancelled" ? UiText.T("恢复待办") : UiText.T("重新打开"), new Action(async () => await Task(commands.ReopenAsync(t)))));
+            else actions.Children.Add(Btn(t.Status == "cancelled" ? UiText.T("恢复待办") : UiText.T("重新打开"), () => Restore(t)));
 
             Section(UiText.T("目标与安排"));
             Line(UiText.T("说明"), t.Notes);
-            detail.Children.Add(RecordLink(UiText.T("负责人：") + P(t.Owner), () => OpenPerson(t.Owner)));
+            detail.Children.Add(RecordLink(UiText.T("负责人：") + P(t.Owner), () => Open("person", t.Owner)));
             if (t.MatterId != null) detail.Children.Add(RecordLink(UiText.T("事项：") + M(t.MatterId), () => Open("matter", t.MatterId)));
             else Line(UiText.T("归属"), UiText.T("独立待办"));
             Line(UiText.T("计划"), (t.Planned ?? UiText.T("未安排")) + " " + t.PlannedRange);
@@ -219,7 +217,7 @@ namespace Misavex
             {
                 Section(UiText.T("等待与跟进"));
                 detail.Children.Add(RecordLink(UiText.T("等待对象：") + P(t.WaitingPerson),
-                    () => OpenPerson(t.WaitingPerson)));
+                    () => Open("person", t.WaitingPerson)));
                 Line(UiText.T("跟进人"), P("self"));
                 Line(UiText.T("下次跟进"), WorkTime.Show(t.FollowAt));
             }
@@ -227,7 +225,7 @@ namespace Misavex
             if (t.Completed != null) { Section(UiText.T("完成信息")); Line(UiText.T("完成时间"), WorkTime.Show(t.Completed)); }
             if (t.Status == "cancelled") { Section(UiText.T("取消信息")); Line(UiText.T("取消时间"), WorkTime.Show(t.Cancelled)); Line(UiText.T("取消原因"), t.CancelReason); }
             if (t.Participants.Count > 0) Section(UiText.T("参与人员 · ") + t.Participants.Count);
-            foreach (var p in t.Participants) detail.Children.Add(RecordLink(UiText.T("参与：") + P(p.Key) + " · " + p.Value, () => OpenPerson(p.Key)));
+            foreach (var p in t.Participants) detail.Children.Add(RecordLink(UiText.T("参与：") + P(p.Key) + " · " + p.Value, () => Open("person", p.Key)));
             var fps = store.FollowUps(t.Id);
             Section(UiText.T("实际联系记录 · ") + fps.Count);
             if (!fps.Any()) detail.Children.Add(Txt(UiText.T("还没有记录实际联系。调整时间不计为联系。"), 12));
@@ -239,7 +237,7 @@ namespace Misavex
                 Line(UiText.T("结果"), f.Content); Line(UiText.T("处理"), f.Outcome == "progress" ? UiText.T("已记录进展，待办状态保持不变") : f.Outcome == "received" ? UiText.T("完整结果已收到") : UiText.T("继续等待 · 下次 ") + WorkTime.Show(f.Next));
                 Line(UiText.T("记录时间"), WorkTime.Show(f.Recorded));
                 if (f.Reverted != null) Line(UiText.T("后续状态"), UiText.T("完成已撤销/重新打开 · ") + WorkTime.Show(f.Reverted));
-                detail.Children.Add(Btn(UiText.T("更正记录"), () => EditCorrect(f)));
+                detail.Children.Add(Btn(UiText.T("更正记录"), () => Correct(f)));
                 foreach (var msg in store.Corrections(f.Id))
                     detail.Children.Add(Txt(msg, 12));
             }
@@ -305,15 +303,15 @@ namespace Misavex
             if (m.Status == "active")
             {
                 actions.Children.Add(Btn(UiText.T("在此事项新建待办"), () => EditTask(null, m.Id)));
-                actions.Children.Add(Btn(UiText.T("完成事项"), () => EditMatterCompletion(m)));
+                actions.Children.Add(Btn(UiText.T("完成事项"), () => CompleteMatter(m)));
             }
-            else actions.Children.Add(Btn(UiText.T("重新打开事项"), async () => await Task(commands.ReopenMatterAsync(m))));
+            else actions.Children.Add(Btn(UiText.T("重新打开事项"), async () => await ReopenMatter(m)));
             Section(UiText.T("目标与安排"));
             Line(UiText.T("目标 / 范围"), m.Description);
             Line(UiText.T("事项截止"), m.Due + " " + m.DueTime);
-            detail.Children.Add(RecordLink(UiText.T("事项负责人：") + P(m.Owner), () => OpenPerson(m.Owner)));
+            detail.Children.Add(RecordLink(UiText.T("事项负责人：") + P(m.Owner), () => Open("person", m.Owner)));
             if (m.Participants.Count > 0) Section(UiText.T("参与人员 · ") + m.Participants.Count);
-            foreach (var p in m.Participants) detail.Children.Add(RecordLink(UiText.T("参与：") + P(p.Key) + " · " + p.Value, () => OpenPerson(p.Key)));
+            foreach (var p in m.Participants) detail.Children.Add(RecordLink(UiText.T("参与：") + P(p.Key) + " · " + p.Value, () => Open("person", p.Key)));
             MatterP3(m);
             var linked = tasks.Where(t => t.MatterId == m.Id).ToList();
             // Cancelled tasks are not valid. With 5 linked, 1 cancelled and 2 completed, the
@@ -349,11 +347,11 @@ namespace Misavex
                     return;
                 }
                 if (view.Page == "asset" || view.Page == "finance") { NewP3(); return; }
-                if (view.Page == "project") { EditProject(); return; }
-                if (view.Page == "meeting") { EditMeeting(); return; }
-                if (view.Page == "person") { EditPerson(); return; }
+                if (view.Page == "project") { EditProject(null); return; }
+                if (view.Page == "meeting") { EditMeeting(null, null, null, null); return; }
+                if (view.Page == "person") { EditPerson(null, null); return; }
                 // Any other page falls back to a new task.
-                if (view.Page == "matter") EditMatter(); else EditTask();
+                if (view.Page == "matter") EditMatter(null); else EditTask(null, null);
             });
         }
         /// <summary>

@@ -21,7 +21,7 @@ namespace Misavex
             var desc = f.Input(UiText.T("人物说明"), p.Description, true);
             var phone = f.Input(UiText.T("电话"), p.Phone, false);
             var email = f.Input(UiText.T("邮箱"), p.Email, false);
-            RunForm(f, () => SavePerson(f, p, name, org, dept, role, desc, phone, email, after));
+            RunForm(f, () => SavePersonForm(f, p, name, org, dept, role, desc, phone, email, after));
         }
 
         private ComboBox PersonChoice(Form f, string label, string selected)
@@ -153,7 +153,7 @@ namespace Misavex
             var phase = f.Input(UiText.T("阶段"), m.Phase, false);
             var due = f.Schedule(UiText.T("事项截止"), m.Due, m.DueTime);
             var participants = ParticipantFields(f, m.Participants);
-            RunForm(f, () => SaveMatter(f, original, m, title, desc, owner, project, phase, due, participants));
+            RunForm(f, () => SaveMatterForm(f, m, original, title, desc, owner, project, phase, due, participants));
         }
 
         /// <summary>
@@ -212,16 +212,16 @@ namespace Misavex
                 f.InsertAfter(duration, linkedMeeting);
                 f.Track(() => LinkedMeetingState(linkedMeeting));
             }
-            RunForm(f, () => SaveTask(f, original, source, t, title, notes, owner, matter, project, planned, duration, due, reminder, participants, linkedMeeting));
+            RunForm(f, () => SaveTaskForm(f, t, original, source, title, notes, owner, matter, project, planned, duration, due, reminder, participants, linkedMeeting));
         }
 
-        private void Waiting(Todo t)
+        private void EditFollow(Todo t)
         {
             var f = new Form(Window, t.Status == "waiting" ? UiText.T("调整等待安排") : UiText.T("设为等待中"), false);
             f.Info(UiText.T("目标：") + t.Title + UiText.T("\n跟进人固定为自己；每条待办只等一个人。调整安排不计为实际联系。"));
             var person = PersonChoice(f, UiText.T("等待对象 *"), t.WaitingPerson);
             var at = f.Moment(UiText.T("下次跟进 *"), t.FollowAt, false);
-            RunForm(f, () => SaveWaiting(f, t, person, at));
+            RunForm(f, () => SaveWaitingForm(f, t, person, at));
         }
 
         private void SetSimpleState(Todo t)
@@ -229,7 +229,7 @@ namespace Misavex
             var f = new Form(Window, UiText.T("取消等待"), false);
             f.Info(UiText.T("只取消等待安排，待办仍继续推进；原等待对象和时间保留在变更历史。"));
             var status = f.Select(UiText.T("恢复为"), new[] { K("todo", "待处理"), K("doing", "进行中") }, "todo", false, null, null);
-            RunForm(f, () => SaveSimpleState(f, t, status));
+            RunForm(f, () => SaveStatusForm(f, t, status));
         }
 
         private void Follow(Todo t, FollowUp recovered = null)
@@ -324,7 +324,7 @@ namespace Misavex
             if (r.Snoozed != null)
                 Line(UiText.T("稍后时间"), WorkTime.Show(r.Snoozed));
             if (t != null)
-                detail.Children.Add(Btn(UiText.T("查看待办"), new Action(() => OpenTask(t)), true));
+                detail.Children.Add(Btn(UiText.T("查看待办"), new Action(() => Open("task", t.Id)), true));
             // Invalid reminders get no seen or snooze actions; cancelling a snooze is offered only
             // when one is set.
             if (r.State != "invalid")

@@ -97,6 +97,11 @@ namespace Misavex
             foreach (var m in related) detail.Children.Add(RecordLink(m.Title + " · " + UiText.T(m.StatusLabel), () => Open("meeting", m.Id)));
         }
 
+        void MatterP3(Matter m)
+        {
+            Section(UiText.T("费用")); detail.Children.Add(RecordLink(FinanceSummary(m.Id), () => Open("finance", m.Id)));
+        }
+
         void PersonP2(Person p)
         {
             Section(UiText.T("负责项目")); foreach (var pr in projects.Where(x => x.Owner == p.Id)) detail.Children.Add(RecordLink(pr.Title, () => Open("project", pr.Id)));

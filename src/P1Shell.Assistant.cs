@@ -61,10 +61,13 @@ namespace Misavex
             catch (Exception exception) { assistantNotice.Text = AssistantFailureMessage(exception); assistantInput.IsEnabled = true; }
         }
 
+        // Built copy: ApplyAssistantActions in P1Shell.41.cs.
+#if FIRST_COMMIT_COPY
         private async Task ApplyAssistantActions(string thread, AssistantTurn turn)
         {
             await ExecuteAssistantActions(thread, turn, false);
         }
+#endif
 
         private string AssistantDisplayName
         {

@@ -52,6 +52,8 @@ namespace Misavex {
                 if (account == assistantAccount) UpdateAssistantIdentitySettings();
             }
         }
+        // Built copy: SaveAssistantName in P1Shell.Assistant.cs.
+#if FIRST_COMMIT_COPY
         private async Task SaveAssistantName(string name, long version) {
             commands.RequireWritable();
             string normalized = name.Trim();
@@ -63,6 +65,9 @@ namespace Misavex {
             SynchronizeAssistantIdentity();
             RenderAssistantMessagesKeepingScroll();
         }
+#endif
+        // Built copy: LoadAssistantArtifacts in P1Shell.Assistant.cs.
+#if FIRST_COMMIT_COPY
         private async Task LoadAssistantArtifacts(AssistantTurn turn) {
             // Stops a second load of the same turn while one is still running.
             if (assistantArtifactLoading.Contains(turn.id) || !cloudHost.Online) return;
@@ -99,14 +104,21 @@ namespace Misavex {
                 if (account == assistantAccount) RenderAssistantMessagesKeepingScroll();
             }
         }
+#endif
 
+        // Built copy: OpenAssistantArtifact in P1Shell.Assistant.cs.
+#if FIRST_COMMIT_COPY
         private async Task OpenAssistantArtifact(string id) {
             await OpenAssistantArtifact(id, error => DialogService.Error(this, UiText.T("打开云端附件"), error));
         }
+#endif
 
+        // Built copy: OpenAssistantArtifact in P1Shell.Assistant.cs.
+#if FIRST_COMMIT_COPY
         private async Task OpenAssistantArtifact(string id, Action<string> onError) {
             try { Process.Start(new ProcessStartInfo(await cloudHost.Client.EnsureArtifact(id, cloudHost.Online)) { UseShellExecute = true }); }
             catch (Exception ex) { onError(UiText.T("附件未能打开：") + ex.Message); }
         }
+#endif
     }
 }

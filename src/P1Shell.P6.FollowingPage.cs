@@ -241,6 +241,8 @@ namespace Misavex {
 					!string.IsNullOrWhiteSpace(followingInput.Text);
 			}
 		}
+		// Built copy: ApplyFollowingState in P1Shell.FollowingActions.cs.
+#if FIRST_COMMIT_COPY
 		private async Task<bool> ApplyFollowingState(ProjectFollowItem item, string action) {
 			if(item == null || !MadeSelection()) return false;
 			try {
@@ -274,6 +276,7 @@ namespace Misavex {
 				return false;
 			}
 		}
+#endif
 		private static string FollowingStateLabel(ProjectFollowItem item) {
 			if(item.project_available == false) return UiText.T("项目已无法访问");
 			// A failure overrides the label only while the follow is active. Paused and ended

@@ -64,6 +64,8 @@ public sealed partial class P1Shell {
         }
     }
 
+    // Built copy: MarkRecentRemindersRead in P1Shell.Part57.cs.
+#if FIRST_COMMIT_COPY
     async Task MarkRecentRemindersRead(string[] ids) {
         List<string> marked = new List<string>();
         foreach (string id in ids)
@@ -84,6 +86,7 @@ public sealed partial class P1Shell {
             Visible();
         }
     }
+#endif
 
     void SetupUpdateBadge() {
         updateBadge = BarButton("", "refresh", delegate { if (updateBadgeAction != null) updateBadgeAction(); });

@@ -71,7 +71,7 @@ namespace Misavex
             // UpdateCalendarCapacity reads back.
             var cell = new CalendarCell { Outer = new Border { Tag = day, BorderBrush = UiTheme.Brush("#E1E7F0"), BorderThickness = new Thickness(0, 0, index % 7 == 6 ? 0 : 1, index / 7 == weeks - 1 ? 0 : 1), Child = outer } };
             var stroke = UiTheme.Brush("#91ACF2");
-            var select = CalendarButton(UiText.T("日期 ") + WorkTime.Date(day), delegate { SelectCalendarDay(day, false); });
+            var select = CalendarButton(UiText.T("日期 ") + WorkTime.Date(day), delegate { SelectCalendarDate(day, false); });
             select.Style = (Style)Window.Resources["MonthDay"];
             select.Margin = new Thickness(0); select.Height = 26; select.MinHeight = 0; select.Padding = new Thickness(0); select.VerticalAlignment = VerticalAlignment.Stretch;
             select.HorizontalContentAlignment = HorizontalAlignment.Left; select.VerticalContentAlignment = VerticalAlignment.Center;
@@ -110,7 +110,7 @@ namespace Misavex
                 cell.Events.Add(entryButton);
                 cell.Items.Children.Add(entryButton);
             }
-            cell.More = CalendarButton(UiText.T("更多"), delegate { SelectCalendarDay(day, false); });
+            cell.More = CalendarButton(UiText.T("更多"), delegate { SelectCalendarDate(day, false); });
             cell.More.Style = (Style)Window.Resources["MonthEntry"]; cell.More.Height = 22; cell.More.Margin = new Thickness(0);
             cell.More.MinHeight = 0; cell.More.Padding = new Thickness(3,0,0,0); cell.More.HorizontalContentAlignment = HorizontalAlignment.Left;
             cell.More.Foreground = UiTheme.AccentInk; cell.More.Visibility = Visibility.Collapsed; cell.Items.Children.Add(cell.More);

@@ -201,7 +201,6 @@ namespace Misavex {
         /// switches.
         /// </summary>
         internal static string F(string key, params object[] values) => string.Format(Culture, T(key), values);
-        internal static string TFormat(string key, params object[] values) => F(key, values);
 
         internal static string DatePattern(string pattern) {
             Initialize();
