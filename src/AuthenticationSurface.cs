@@ -238,7 +238,7 @@ namespace Misavex {
             if (workChanged != null) workChanged(true);
             googleCancellation = new CancellationTokenSource();
             try {
-                using (GoogleOAuth oauth = new GoogleOAuth()) {
+                using (GoogleOAuth oauth = new GoogleOAuth(client.BaseUrl)) {
                     page.Cancel.Content = UiText.T("取消登录");
                     page.Cancel.IsEnabled = true;
                     page.SetNotice(UiText.T("请在浏览器中完成 Google 登录。"), false);
@@ -439,7 +439,7 @@ namespace Misavex {
                         EnsureActive();
                         NetworkPending = true;
                         active.SetNotice(UiText.T("正在注册并发送验证码…"), false);
-                        await client.Register(updatedEmail, PasswordField.Password, nameValue,
+                        await client.RegisterAsync(updatedEmail, PasswordField.Password, nameValue,
                             new Dictionary<string, string> {
                                 { "organization", organization },
                                 { "department", department }, { "role", role }, { "phone", phone }
@@ -464,7 +464,7 @@ namespace Misavex {
                         throw new ArgumentException(UiText.T("两次输入的新密码不一致，请重新检查。"));
                     NetworkPending = true;
                     active.SetNotice(UiText.T("正在重设密码…"), false);
-                    await client.CompletePasswordRecovery(PasswordField.Password,
+                    await client.ResetPasswordWithCode(PasswordField.Password,
                         ConfirmationPasswordField.Password);
                     Working = false;
                     Navigate(AuthenticationPage.Password);
@@ -482,10 +482,10 @@ namespace Misavex {
                         NetworkPending = true;
                         active.SetNotice(UiText.T("正在发送验证码…"), false);
                         if (Page == AuthenticationPage.EmailCode)
-                            await client.SendLoginCode(updatedEmail, proof);
+                            await client.SendEmailCodeAsync(updatedEmail, proof);
                         else if (Page == AuthenticationPage.RecoverPassword)
-                            await client.SendRecoveryCode(updatedEmail, proof);
-                        else await client.ResendRegistration(updatedEmail, proof);
+                            await client.RequestPasswordRecovery(updatedEmail, proof);
+                        else await client.ResendRegistrationAsync(updatedEmail, proof);
                     }
                     SetWait(updatedEmail, 60);
                     active.SetNotice(UiText.T("发送请求已提交，请查看邮箱中的最新验证码。"), false);
@@ -496,7 +496,7 @@ namespace Misavex {
                     active.SetNotice(UiText.T("正在验证邮箱…"), false);
                     // A successful check makes the reset page reachable. If the client still
                     // reports no recovery, Navigate falls back to RecoverPassword.
-                    await client.VerifyRecoveryCode(updatedEmail, CodeField.Text);
+                    await client.VerifyPasswordRecovery(updatedEmail, CodeField.Text);
                     Working = false;
                     Navigate(AuthenticationPage.ResetPassword);
                 }
@@ -504,9 +504,9 @@ namespace Misavex {
                     NetworkPending = true;
                     active.SetNotice(UiText.T("正在验证并登录…"), false);
                     if (Page == AuthenticationPage.EmailCode)
-                        await client.VerifyLoginCode(updatedEmail, CodeField.Text,
+                        await client.VerifyEmailCodeAsync(updatedEmail, CodeField.Text,
                             rememberValue);
-                    else await client.VerifyRegistration(updatedEmail, CodeField.Text,
+                    else await client.FinishRegistrationSignInAsync(updatedEmail, CodeField.Text,
                         rememberValue);
                     authenticated = true;
                 }

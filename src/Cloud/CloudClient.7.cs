@@ -64,9 +64,10 @@ internal sealed partial class CloudClient : IDisposable
     async Task<HttpResponseMessage> Storage(string method, string url, byte[] bytes = null, CancellationToken cancel = default(CancellationToken), Dictionary<string, string> headers = null, string contentType = null)
     {
         string officialHost = new Uri(BaseUrl).Host; const string chinaHost = "files-storage.example";
-        // The URL is checked before the bearer token is attached. It must be https on one of the
-        // two storage hosts, have a path under /storage/v1/, and carry no user info.
-        Uri uri; if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || uri.Scheme != "https" || (uri.Host != officialHost && uri.Host != chinaHost) || !uri.AbsolutePath.StartsWith("/storage/v1/", StringComparison.Ordinal) || (uri.UserInfo.Length > 0)) throw new CloudFailure(UiText.T("文件服务地址无效。"), false, false, false, 0);
+        // The URL is checked before the bearer token is attached. It must be https (http only to
+        // this machine) on one of the two storage hosts, have a path under /storage/v1/, and carry
+        // no user info.
+        Uri uri; if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || !Secure(uri) || (uri.Host != officialHost && uri.Host != chinaHost) || !uri.AbsolutePath.StartsWith("/storage/v1/", StringComparison.Ordinal) || (uri.UserInfo.Length > 0)) throw new CloudFailure(UiText.T("文件服务地址无效。"), false, false, false, 0);
         // There are at most two attempts. A 401 on the first refreshes the session for that bearer
         // and retries. A 401 on the second is returned to the caller.
         for (int attempt = 0; attempt < 2; attempt++)

@@ -17,7 +17,7 @@ internal sealed partial class CloudClient : IDisposable {
  /// <summary>
  /// Chunk is 6 × 1024 × 1024 bytes.
  /// </summary>
- public const string Project="PROJECT_REF";internal const string BaseUrl="https://project-ref.example";const int Chunk=6291456;
+ public const string Project="PROJECT_REF";internal readonly string BaseUrl;const int Chunk=6291456;
  readonly HttpClient http,assistantHttp;readonly SemaphoreSlim sessionGate=new SemaphoreSlim(1,1),commandGate=new SemaphoreSlim(1,1);
  readonly string publishable,root;readonly bool enforceSingleInstance;internal readonly CloudActivity Activity=new CloudActivity();
  FileStream instanceLock;string instanceAccount;RecoveryGrant passwordRecovery;internal string GoogleExpectedAccount;
@@ -43,7 +43,9 @@ internal sealed partial class CloudClient : IDisposable {
   // This setting is process-wide and allows only TLS 1.2.
   ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
   var values=Json.Read<Dictionary<string,string>>(File.ReadAllText(configPath));
-  if(values["project_ref"]!=Project||values["url"]!=BaseUrl||!values["publishable_key"].StartsWith("sb_publishable_"))throw new InvalidOperationException(UiText.T("云端配置不匹配。"));
+  // Every address derives from the configured url ({url}/auth/v1, /rest/v1, /storage/v1, /functions/v1).
+  Uri url;if(values["project_ref"]!=Project||!Uri.TryCreate(values["url"],UriKind.Absolute,out url)||!Secure(url)||url.UserInfo.Length!=0||url.Query.Length!=0||url.Fragment.Length!=0||!values["publishable_key"].StartsWith("sb_publishable_"))throw new InvalidOperationException(UiText.T("云端配置不匹配。"));
+  BaseUrl=url.GetLeftPart(UriPartial.Path).TrimEnd('/');
   publishable=values["publishable_key"];root=storageRoot??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Doto",Project);
   var configured=handler??new HttpClientHandler{AllowAutoRedirect=false};
   http=new HttpClient(configured){Timeout=TimeSpan.FromSeconds(20)};
@@ -52,6 +54,10 @@ internal sealed partial class CloudClient : IDisposable {
   assistantHttp=new HttpClient(configured,false){Timeout=TimeSpan.FromSeconds(115)};
   http.DefaultRequestHeaders.Add("apikey",publishable);http.DefaultRequestHeaders.Add("X-Client-Info","doto-windows/0.5.7.4");
  }
+ /// <summary>
+ /// https, or plain http only to this machine (127.0.0.1, localhost, ::1).
+ /// </summary>
+ internal static bool Secure(Uri uri){return uri.Scheme==Uri.UriSchemeHttps||uri.Scheme==Uri.UriSchemeHttp&&uri.IsLoopback;}
  static long Now { get { return DateTimeOffset.UtcNow.ToUnixTimeSeconds(); } }
  /// <summary>
  /// Guid.Parse gives the same directory name for any casing of the account id. It throws if Current

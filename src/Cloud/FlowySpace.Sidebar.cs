@@ -22,7 +22,7 @@ namespace Misavex.Cloud
         private int consumed, disposed;
         internal readonly Uri Callback, Authorization;
 
-        internal GoogleOAuth()
+        internal GoogleOAuth(string baseUrl)
         {
             verifier = RandomValue();
             // Port 0 lets the system choose a free loopback port, which the callback URI then
@@ -32,7 +32,7 @@ namespace Misavex.Cloud
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             // The random path segment means only a request that knows this exact URI is accepted.
             Callback = new Uri("http://127.0.0.1:" + port + "/flowyspace/google/" + RandomValue());
-            Authorization = new Uri(CloudClient.BaseUrl + "/auth/v1/authorize?provider=google&redirect_to=" +
+            Authorization = new Uri(baseUrl + "/auth/v1/authorize?provider=google&redirect_to=" +
                 Uri.EscapeDataString(Callback.AbsoluteUri) + "&code_challenge=" + Challenge(verifier) +
                 "&code_challenge_method=s256&prompt=select_account");
         }
