@@ -15,6 +15,8 @@ namespace Misavex
 {
     public sealed partial class P1Shell
     {
+        // Built copy: LoadAssistantState and RefreshAssistantThreads in P1Shell.39.cs / P1Shell.37.cs.
+#if FIRST_COMMIT_COPY
         /// <summary>
         /// Load failures are swallowed and the existing state is kept.
         /// </summary>
@@ -64,6 +66,7 @@ namespace Misavex
                 StartAssistantMiloWelcome();
             await ReadAssistantThread(assistantThreadId);
         }
+#endif
 
         // Built copy: ReadAssistantThread in P1Shell.37.cs.
 #if FIRST_COMMIT_COPY
@@ -96,6 +99,8 @@ namespace Misavex
         }
 #endif
 
+        // Built copy: SubmitAssistantInput in P1Shell.37.cs.
+#if FIRST_COMMIT_COPY
         async System.Threading.Tasks.Task SendAssistant()
         {
             string thread = assistantThreadId; bool fromComposer = assistantInput.Text.Trim().Length > 0;
@@ -285,7 +290,10 @@ namespace Misavex
                 if (draftText != null) assistantNotice.Text = disconnected ? UiText.T("连接失败，内容仍保留在输入框。") : exception.Message;
             }
         }
+#endif
 
+        // Built copy: SendAssistantMessage in P1Shell.38.cs.
+#if FIRST_COMMIT_COPY
         async System.Threading.Tasks.Task<Misavex.Cloud.AssistantTurn> SendAssistantMessage(string thread, string draftText, string followId, bool fromComposer)
         {
             // Streaming is used only when the thread is still the current one; otherwise the reply
@@ -325,6 +333,7 @@ namespace Misavex
             }
             return turn;
         }
+#endif
 
         void RenderAssistantMessages() { RenderAssistantMessagesCore(false); }
         void RenderAssistantMessagesCore(bool keepScroll, bool reopen = false)
@@ -554,7 +563,7 @@ namespace Misavex
             }
             else
             {
-                Button confirm = AssistantButton(UiText.T("确认创建"), () => ConfirmAssistantDraft(draft), true);
+                Button confirm = AssistantButton(UiText.T("确认创建"), () => ApproveAssistantProposal(draft), true);
                 // Confirm is blocked on read-only commands, archived threads, and while this draft
                 // is saving or the thread is sending.
                 confirm.IsEnabled = commands.Writable && !AssistantCurrentArchived && !assistantSaving.Contains(draft.id) && !assistantSending.Contains(assistantThreadId);
@@ -578,6 +587,8 @@ namespace Misavex
             assistantNotice.Text = UiText.T("说明要调整的内容，我会重新整理草稿，请确认最新一条。");
         }
 
+        // Built copy: ApproveAssistantProposal in P1Shell.39.cs.
+#if FIRST_COMMIT_COPY
         async System.Threading.Tasks.Task ConfirmAssistantDraft(Misavex.Cloud.AssistantDraft draft)
         {
             // The thread's context version is captured before any await and sent as the base, so
@@ -680,6 +691,7 @@ namespace Misavex
                 else assistantNotice.Text = disconnected ? UiText.T("草稿确认失败，请稍后重试。") : (MiloFeature.Enabled ? UiText.T("当前请求已经停止，资料没有被改动。") : exception.Message);
             }
         }
+#endif
 
         bool AssistantCurrentArchived { get { return assistantArchivedThreads.Any(archived => archived.id == assistantThreadId); } }
 

@@ -18,7 +18,7 @@ namespace Misavex
 {
     public sealed partial class P1Shell
     {
-async Task<AssistantTurn> SendAssistantQuestion(string draftText, bool fromComposer, string thread, string followId)
+async Task<AssistantTurn> SendAssistantMessage(string thread, string draftText, string followId, bool fromComposer)
 {
     var account = assistantAccount; bool attached, receivedReply;
     string skillId = fromComposer && AssistantCurrentSkill != null ? AssistantCurrentSkill.id : null;

@@ -159,7 +159,7 @@ namespace Misavex
             }
         }
 
-        private async Task RefreshProjectFollowState(bool requested)
+        private async Task RefreshProjectFollows(bool requested)
         {
             if (!SameProjectFollowAccount(assistantAccount) || !cloudHost.Online || projectFollowLoading) return;
             // Automatic polling runs every 1 minute when follow is supported, otherwise every 5,

@@ -90,7 +90,7 @@ namespace Misavex
         }
 
         /// <summary>Carries the user's explicit project decision line by line across app-server Free↔Enhanced transitions.</summary>
-        private async Task<bool> ConfirmProjectFollowProposal(AssistantTurn turn, string action, string thread) {
+        private async Task<bool> FinishProjectFollowProposal(AssistantTurn turn, string action, string thread) {
             var proposal = turn.result.project_follow;
             // Adding to the busy set fails while a decision for this turn is still running, so
             // repeated clicks are rejected.

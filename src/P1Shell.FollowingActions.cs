@@ -100,7 +100,7 @@ namespace Misavex
                 try
                 {
                     // A failed call leaves reply null, which triggers the detail check below.
-                    try { reply = await cloudHost.Client.ProjectFollow(action, new os<string, long>(item.id, item.version)); }
+                    try { reply = await cloudHost.Client.ProjectFollow(action, new { id = item.id, version = item.version }); }
                     catch { }
                     if (!SameProjectFollowAccount(account)) return false;
                     var saved = reply == null ? null : reply.item;
@@ -108,7 +108,7 @@ namespace Misavex
                     {
                         try
                         {
-                            var detailState = await cloudHost.Client.ProjectFollow("detail", new rh<string>(item.id));
+                            var detailState = await cloudHost.Client.ProjectFollow("detail", new { id = item.id });
                             if (!SameProjectFollowAccount(account)) return false;
                             // Any action other than pause or stop is expected to leave the item
                             // active.

@@ -360,23 +360,19 @@ namespace Misavex
             followingDetail.Children.Clear(); followingDetail.Children.Add(FollowingDetailLoadingSkeleton());
             // The host is refreshed and kept locally so the response can be checked against the
             // host that served it.
-            var detailHost = cloudHost = CloudHost(); ApplyCloudState();
+            var detailHost = cloudHost;
             try
             {
                 // Having no host or client is reported through the same catch path as binding
                 // failures.
                 if (detailHost == null || detailHost.Client == null) throw new AccountBindingException(AccountBindingKind.Offline);
-                var response = await detailHost.Client.ReadProjectFollowAsync(id, findingId);
-                if (!IsCurrentCloudHost(detailHost, response.Context)) return;
                 if (generation != followingDetailGeneration || followingSelection != id) return;
-                RenderFollowingDetail(response);
+                await LoadFollowingDetail(id);
             }
             catch (AccountBindingException ex)
             {
                 // Cloud state is reset before the generation check, so it happens even when this
                 // request is stale.
-                cloudHost = BackgroundCloudHost();
-                ApplyCloudState();
                 if (generation != followingDetailGeneration || followingSelection != id) return;
                 followingDetail.Children.Clear();
                 followingDetail.Children.Add(FollowingLabel(UiText.T("关注详情暂时无法打开。") + " " + ex.Message, 15, true));

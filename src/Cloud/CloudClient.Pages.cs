@@ -1,0 +1,19 @@
+using System.Threading.Tasks;
+
+namespace Misavex.Cloud
+{
+    // Client calls that the assistant and following pages name and that no other client member
+    // does under another name. They go over the doto_project_follow actions.
+    internal sealed partial class CloudClient
+    {
+        internal Task<ProjectFollowReply> GetProjectFollowAsync(string id)
+        {
+            return ProjectFollow("detail", new { id = id });
+        }
+
+        internal Task<ProjectFollowReply> ReadProjectFollowFindingAsync(string id)
+        {
+            return ProjectFollow("read", new { id = id });
+        }
+    }
+}
