@@ -210,7 +210,7 @@ public sealed partial class P1Shell {
                     var saved = view;
                     DataRefreshed();
                     if (view.Page != saved.Page || view.Kind != saved.Kind || view.Id != saved.Id) {
-                        Frame(ex.Code == "version_conflict" ? UiText.T("资料刚被更新，请先处理后再保存。") : ApiErrors.Explain(ex));
+                        Note(ex.Code == "version_conflict" ? UiText.T("资料刚被更新，请先处理后再保存。") : ApiErrors.Explain(ex));
                         CancelForm(true);
                         return;
                     }
@@ -264,7 +264,7 @@ public sealed partial class P1Shell {
 
     private async void RequestCloudSearch() {
         view.Query = view.Query.Trim();
-        Frame(UiText.T("正在查找云端记录…"));
+        Note(UiText.T("正在查找云端记录…"));
         try {
             var rows = await cloudHost.Client.Search(view.Query);
             // A response that arrives after the user left search or changed the query is dropped.
@@ -275,11 +275,11 @@ public sealed partial class P1Shell {
             view.CloudResultCount = rows.results.Length;
             Refresh();
         } catch (ApiException ex) {
-            Frame(string.IsNullOrEmpty(ex.Message) ? UiText.T("云端搜索失败。") : ex.Message);
+            Note(string.IsNullOrEmpty(ex.Message) ? UiText.T("云端搜索失败。") : ex.Message);
         } catch (Exception) {
             // Network failure falls back to rendering cached results. Without a snapshot, only
             // editable work data is checked.
-            Frame(cloudHost.Snapshot == null
+            Note(cloudHost.Snapshot == null
                 ? UiText.T("网络不可用。缓存搜索只检查可编辑的工作数据。")
                 : UiText.T("网络不可用。显示缓存搜索结果。"));
             RenderList(); RenderDetail();
@@ -320,7 +320,7 @@ public sealed partial class P1Shell {
         var a = r as Asset;
         if (a != null) { EditAsset(a); return; }
         var c = r as Contract;
-        if (c != null) { EditContract(c, r.MatterId); return; }
+        if (c != null) { Contract(c); return; }
         var q = r as Quote;
         if (q != null) { EditQuote(q, r.MatterId); return; }
         var p = r as Payment;
@@ -333,7 +333,7 @@ public sealed partial class P1Shell {
             if (p2 != null) { EditRefund(fd, p2); return; }
         }
         var b = r as Budget;
-        if (b != null) { EditBudget(r.MatterId, b); return; }
+        if (b != null) { Budget(b); return; }
         var d = r as Decision;
         if (d != null) {
             // Only a decision with version 0 reopens its editor. Any other decision shows the

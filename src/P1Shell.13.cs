@@ -29,7 +29,7 @@ namespace Misavex
             reminderPopoverSummary = new TextBlock { FontSize = 12, Foreground = Muted, Margin = new Thickness(0, 5, 0, 0) };
             heading.Children.Add(reminderPopoverSummary);
             header.Children.Add(heading);
-            reminderReadAll = Btn(UiText.T("全部已读"), async delegate { await MarkReminders("", commands.Write("mark-all-reminders-read"), UiText.T("全部提醒已标为已读")); }, false);
+            reminderReadAll = Btn(UiText.T("全部已读"), async delegate { await MarkAllRecentRemindersRead(); }, false);
             reminderCollapse = new Button { Content = UiText.T("收起"), FontSize = 12, MinHeight = 32, Padding = new Thickness(6, 4, 6, 4), Margin = new Thickness(0), Style = (Style)Window.Resources["Nav"], VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed };
             AutomationProperties.SetName(reminderCollapse, UiText.T("收起展开的提醒"));
             reminderCollapse.Click += delegate { reminderDeckExpanded = false; reminderDeckStart = 0; reminderDeckHistory.Clear(); RefreshReminderDeck(); };

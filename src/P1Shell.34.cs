@@ -44,9 +44,9 @@ namespace Misavex
         }
         void RestoreClicked(object sender, EventArgs e)
         {
-            var t = current; var reopen = t.FollowUpAt != null && WorkTime.Local(t.FollowUpAt) < WorkTime.Now;
+            var t = current; var reopen = t.FollowAt != null && WorkTime.Local(t.FollowAt) < WorkTime.Now;
             var f = new Form(); f.Title = UiText.T("恢复待办"); f.Choice(UiText.T("谁先跟进"), out ComboBox status); f.Choice(UiText.T("等待谁"), out ComboBox person);
-            f.MomentRow(UiText.T("下次跟进"), out MomentPicker at, t.FollowUpAt);
+            f.MomentRow(UiText.T("下次跟进"), out MomentPicker at, t.FollowAt);
             status.SelectionChanged += (s, a) => at.IsEnabled = Value(status) == "waiting";
             if (reopen) f.Text(UiText.T("保存，原时间已过，恢复为待跟进"), out _);
             f.Ok(async () =>
@@ -63,7 +63,7 @@ namespace Misavex
         {
             // Only the latest contact can be corrected. With no contacts this does nothing.
             if (followUps.Count == 0) return; var h = followUps[followUps.Count - 1];
-            var f = new Form(); f.Title = UiText.T("更正最近联系记录"); f.Text(UiText.T("更正后的内容"), out TextBox content, h.Full); f.Text(UiText.T("更正原因"), out TextBox reason);
+            var f = new Form(); f.Title = UiText.T("更正最近联系记录"); f.Text(UiText.T("更正后的内容"), out TextBox content, h.Content); f.Text(UiText.T("更正原因"), out TextBox reason);
             f.Ok(async () => { await commands.CorrectFollowUp(h, content.Text, reason.Text); f.Accept(); });
         }
         void FollowUpFormClicked(object sender, EventArgs e)
@@ -76,7 +76,7 @@ namespace Misavex
             outcome.Checked += delegate { next.IsEnabled = false; }; outcome.Unchecked += delegate { next.IsEnabled = true; };
             f.Ok(async () =>
             {
-                var received = Value(outcome) == "received";
+                var received = outcome.IsChecked == true;
                 if (received && !f.Confirm(UiText.T("确认这条待办要求的完整结果已收到？\n只完成本条待办，不会结束事项或其他人的等待。"))) return;
                 // When the result is received, no next follow-up time is sent.
                 await commands.RecordFollowUp(t, id, occurred.Stamp, content.Text, received, received ? null : next.Stamp);
@@ -94,7 +94,7 @@ namespace Misavex
 
         void ShowReminder(Reminder r)
         {
-            var t = store.Tasks.FirstOrDefault(x => x.Id == r.TaskId); if (t == null) return;
+            var t = tasks.FirstOrDefault(x => x.Id == r.TaskId); if (t == null) return;
             // Opening skips marking when the reminder is invalid or the store is read-only, but
             // still opens the to-do. Mark-seen has no such check.
             ShowReminderBanner(r, t,

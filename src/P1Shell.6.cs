@@ -365,7 +365,7 @@ namespace Misavex
             {
                 commands.RequireWritable();
                 if (commands.IsCloud && view.Page == "reminder") { Note(UiText.T("此模块尚未接入云端，请继续在本机正式版使用。")); return; }
-                var text = ((TextBox)quick.Content).Text.Trim();
+                var text = quick.Text.Trim();
                 if (IsCalendarPage)
                 {
                     if (string.IsNullOrWhiteSpace(text))
@@ -375,17 +375,14 @@ namespace Misavex
                     }
                     // The box is cleared only after the add succeeds, so the text survives a
                     // failure.
-                    await commands.QuickAddAsync(text);
-                    ((TextBox)quick.Content).Text = "";
-                    Refresh();
+                    await SaveQuickUnscheduled();
                     return;
                 }
                 // Empty text defers to NewCurrent, which runs its own guards again.
                 if (string.IsNullOrWhiteSpace(text)) { NewCurrent(); return; }
                 // Asset and finance pages ignore the typed text, and it is not cleared.
-                if (view.Page == "asset" || view.Page == "finance") { AIQuickCreate(); return; }
-                await commands.QuickAddAsync(text);
-                ((TextBox)quick.Content).Text = ""; Refresh();
+                if (view.Page == "asset" || view.Page == "finance") { NewP3(); return; }
+                await SaveQuickUnscheduled();
             }
             catch (Exception e) { Note(e is UnauthorizedAccessException ? UiText.T("只读审查副本禁止新建或修改") : e.Message); }
         }

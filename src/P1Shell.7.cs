@@ -192,7 +192,7 @@ namespace Misavex
                 f.Info(UiText.T("来源会议：") + source.Title + (source.MatterIds.Count > 1 ? UiText.T("\n本次涉及多个事项，请明确选择一个事项，或选择独立待办。") : ""));
             var project = f.Select(UiText.T("所属项目（事项内自动跟随）"), ProjectChoices(UiText.T("不归属项目")), EffectiveProjectId(t) ?? "", false, null, null);
             project.IsEnabled = string.IsNullOrEmpty(Value(matter));
-            matter.SelectionChanged += (s, e) => TaskMatterChanged(t, matter, project);
+            matter.SelectionChanged += (s, e) => SyncProjectWithMatter(matter, project);
             f.Info(UiText.T("所属事项确定后，项目随事项归属；脱离事项时，请在直属项目中明确保留或取消项目归属。"));
             var planned = f.Schedule(UiText.T("计划安排"), t.Planned, t.PlannedTime);
             var minutes = Enumerable.Range(1, 96).Select(n => n * 15).Concat(new[] { t.PlannedMinutes });
@@ -210,7 +210,7 @@ namespace Misavex
             {
                 linkedMeeting = new TaskMeetingFields(() => { }, recoveredMeeting);
                 f.InsertAfter(duration, linkedMeeting);
-                f.Track(() => LinkedMeetingState(linkedMeeting));
+                f.Track(() => linkedMeeting.Snapshot);
             }
             RunForm(f, () => SaveTaskForm(f, t, original, source, title, notes, owner, matter, project, planned, duration, due, reminder, participants, linkedMeeting));
         }
@@ -329,10 +329,10 @@ namespace Misavex
             // when one is set.
             if (r.State != "invalid")
             {
-                detail.Children.Add(Btn(UiText.T("标为已查看"), new Func<Task>(() => MarkReminderSeen(r)), false));
-                detail.Children.Add(Btn(UiText.T("稍后提醒"), new Func<Task>(() => SnoozeReminder(r)), false));
+                detail.Children.Add(Btn(UiText.T("标为已查看"), new Func<Task>(() => MarkRecentRemindersRead(new[] { r.Id })), false));
+                detail.Children.Add(Btn(UiText.T("稍后提醒"), new Action(() => Snooze(r)), false));
                 if (r.Snoozed != null)
-                    detail.Children.Add(Btn(UiText.T("取消稍后提醒"), new Func<Task>(() => CancelSnooze(r)), false));
+                    detail.Children.Add(Btn(UiText.T("取消稍后提醒"), new Func<Task>(async () => { await commands.CancelSnooze(r.Id); Refresh(); }), false));
             }
         }
 

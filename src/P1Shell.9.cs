@@ -14,13 +14,12 @@ namespace Misavex
         {
             detail.Children.Add(Txt(p.Title, 18, true));
             Line(UiText.T("状态"), UiText.T(p.Status == "active" ? "进行中" : "已完成")); var a = Actions();
-            a.Children.Add(Btn(UiText.T("编辑项目"), () => ShowProject(p), true));
-            // The flag is flipped before saving, so the event records the new state as "true" or
-            // "false".
-            a.Children.Add(Btn(p.Followed ? UiText.T("取消关注") : UiText.T("关注项目"), () => { p.Followed = !p.Followed; return RunEvent(() => store.SaveProject(p, "toggle_project_follow", p.Followed ? "true" : "false")); }));
+            a.Children.Add(Btn(UiText.T("编辑项目"), () => EditProject(p), true));
+            // The flag is flipped before saving, so the saved project carries the new state.
+            a.Children.Add(Btn(p.Followed ? UiText.T("取消关注") : UiText.T("关注项目"), () => { p.Followed = !p.Followed; return RunEvent(() => commands.SaveProject(p)); }));
             // Completing goes through the check dialog. Reopening skips it and clears the
             // completion time.
-            a.Children.Add(Btn(p.Status == "active" ? UiText.T("完成项目") : UiText.T("重新打开项目"), async () => { if (p.Status == "active") CompleteProject(p); else await RunEvent(() => { p.Status = "active"; p.Completed = null; return store.SaveProject(p, "reopen", null); }); }));
+            a.Children.Add(Btn(p.Status == "active" ? UiText.T("完成项目") : UiText.T("重新打开项目"), async () => { if (p.Status == "active") CompleteProject(p); else await RunEvent(() => commands.EndProject(p, false)); }));
             Section(UiText.T("项目信息"));
             Line(UiText.T("项目说明"), p.Description);
             detail.Children.Add(RecordLink(UiText.T("负责人：") + P(p.Owner), () => Open("person", p.Owner)));
@@ -29,20 +28,20 @@ namespace Misavex
             // This list of linked matters also feeds the costs, meetings and people sections
             // below.
             var pm = matters.Where(x => x.ProjectId == p.Id).ToList(); Section(UiText.T("关联事项 · ") + pm.Count); a = Actions();
-            if (p.Status == "active") a.Children.Add(Btn(UiText.T("在此项目新建事项"), () => ShowMatter(null, p.Id), false));
+            if (p.Status == "active") a.Children.Add(Btn(UiText.T("在此项目新建事项"), () => EditMatter(null, p.Id), false));
             a.Children.Add(Btn(UiText.T("关联已有事项"), () => LinkMatter(p), false));
             if (pm.Count == 0) detail.Children.Add(Txt(UiText.T("尚未关联事项，可新建或从已有事项中选择。"), 12));
             // After unlinking, the page is refreshed and the project reopened so the lists are
             // rebuilt without this matter.
-            foreach (var m in pm) { detail.Children.Add(RecordLink(m.Title + " · " + UiText.T(m.Status == "active" ? "进行中" : "已完成"), () => Open("matter", m.Id))); detail.Children.Add(Btn(UiText.T("移出项目：") + m.Title, async () => { m.ProjectId = null; await RunEvent(() => store.SaveMatter(m, "link_project", null)); Refresh(); Open("project", p.Id); }, false)); }
+            foreach (var m in pm) { detail.Children.Add(RecordLink(m.Title + " · " + UiText.T(m.Status == "active" ? "进行中" : "已完成"), () => Open("matter", m.Id))); detail.Children.Add(Btn(UiText.T("移出项目：") + m.Title, async () => { await RunEvent(() => commands.MoveMatter(m, null)); Refresh(); Open("project", p.Id); }, false)); }
             var tasksInProject = store.ProjectTasks(p.Id); Section(UiText.T("项目待办 · ") + tasksInProject.Count);
-            if (p.Status == "active") detail.Children.Add(Btn(UiText.T("新建项目直属待办"), () => ShowTask(null, projectId: p.Id), false));
+            if (p.Status == "active") detail.Children.Add(Btn(UiText.T("新建项目直属待办"), () => EditTask(null, null, p.Id), false));
             // Each to-do shows whether it sits directly under the project or comes from a matter.
             foreach (var t in tasksInProject) detail.Children.Add(RecordLink(t.Title + " · " + UiText.T(t.StatusLabel) + "\n" + (t.MatterId == null ? UiText.T("项目直属") : UiText.T("来源事项：") + M(t.MatterId)), () => Open("task", t.Id)));
             if (tasksInProject.Count == 0) detail.Children.Add(Txt(UiText.T("暂无待办。可在事项中拆分下一步，或新增直属待办。"), 12));
             Section(UiText.T("事项费用")); foreach (var item in pm) detail.Children.Add(RecordLink(item.Title + "\n" + FinanceSummary(item.Id), () => Open("matter", item.Id)));
             Section(UiText.T("等待跟进")); Links(tasksInProject.Where(t => t.Status == "waiting"), UiText.T("暂无等待中的待办"));
-            Section(UiText.T("相关会议")); detail.Children.Add(Btn(UiText.T("在此项目新建会议"), () => ShowMeeting(null, projectId: p.Id), false));
+            Section(UiText.T("相关会议")); detail.Children.Add(Btn(UiText.T("在此项目新建会议"), () => EditMeeting(null, null, p.Id, null), false));
             var related = store.ProjectMeetings(p.Id); if (!related.Any()) detail.Children.Add(Txt(UiText.T("暂无相关会议。"), 12));
             // One meeting can list several reasons at once: direct link, through a linked matter,
             // and through a project to-do.
@@ -64,20 +63,20 @@ namespace Misavex
         /// Matters already in this project are disabled. Every other matter, including one with no
         /// project, must pass ConfirmMove before it is relinked.
         /// </summary>
-        void LinkMatter(Project p) { var f = new Form(Window, UiText.T("关联已有事项"), false); f.Info(UiText.T("选择已有事项，不会复制事项或待办。每次关联一件，属于其他项目时需确认转移。")); var choice = f.Select(UiText.T("选择事项 *"), matters.Select(m => K(m.Id, m.Title + " · " + ProjectName(m.ProjectId)))); foreach (ComboBoxItem item in choice.Items) if (matters.Find(x => x.Id == (string)item.Tag).ProjectId == p.Id) item.IsEnabled = false; RunForm(f, async () => { var m = matters.Find(x => x.Id == C(choice)); if (m.ProjectId != p.Id && !ConfirmMove(m, p.Id)) return; m.ProjectId = p.Id; await store.SaveMatter(m, "link_project", null); }); }
+        void LinkMatter(Project p) { var f = new Form(Window, UiText.T("关联已有事项"), false); f.Info(UiText.T("选择已有事项，不会复制事项或待办。每次关联一件，属于其他项目时需确认转移。")); var choice = f.Select(UiText.T("选择事项 *"), matters.Select(m => K(m.Id, m.Title + " · " + ProjectName(m.ProjectId)))); foreach (ComboBoxItem item in choice.Items) if (matters.Find(x => x.Id == (string)item.Tag).ProjectId == p.Id) item.IsEnabled = false; RunForm(f, async () => { var m = matters.Find(x => x.Id == Value(choice)); if (m.ProjectId != p.Id && !ConfirmMove(m, p.Id)) return; await commands.MoveMatter(m, p.Id); }); }
 
         /// <summary>
         /// Completion is blocked while any active matter of the project or any unfinished direct
         /// to-do exists. To-dos under a matter are covered through their matter's status. The
         /// project is saved as completed first, then its follow flag is cleared in a second save.
         /// </summary>
-        void CompleteProject(Project p) { var f = new Form(Window, UiText.T("完成项目检查"), false); var active = matters.Where(x => x.ProjectId == p.Id && x.Status == "active").ToList(); var pending = tasks.Where(t => t.ProjectId == p.Id && t.MatterId == null && t.Status != "completed" && t.Status != "cancelled").ToList(); f.Info(UiText.T("未结束事项 ") + active.Count + UiText.T(" 件，未结束直属待办 ") + pending.Count + UiText.T(" 条。需先处理完这些记录。")); foreach (var m in active) f.Button(UiText.T("查看事项：") + m.Title, () => Open("matter", m.Id)); foreach (var t in pending) f.Button(UiText.T("查看待办：") + t.Title, () => Open("task", t.Id)); f.Info(UiText.T("项目完成不会删除历史，也不表示合同与费用已结清。")); f.Save.Content = UiText.T("完成项目"); f.Save.IsEnabled = active.Count + pending.Count == 0; RunForm(f, async () => { p.Status = "completed"; p.Completed = WorkTime.Now; await store.SaveProject(p, "complete", null); p.Followed = false; await store.SaveProject(p, "remove_project_follow", null); }); }
+        void CompleteProject(Project p) { var f = new Form(Window, UiText.T("完成项目检查"), false); var active = matters.Where(x => x.ProjectId == p.Id && x.Status == "active").ToList(); var pending = tasks.Where(t => t.DirectProjectId == p.Id && t.MatterId == null && t.Status != "completed" && t.Status != "cancelled").ToList(); f.Info(UiText.T("未结束事项 ") + active.Count + UiText.T(" 件，未结束直属待办 ") + pending.Count + UiText.T(" 条。需先处理完这些记录。")); foreach (var m in active) f.Button(UiText.T("查看事项：") + m.Title, () => Open("matter", m.Id)); foreach (var t in pending) f.Button(UiText.T("查看待办：") + t.Title, () => Open("task", t.Id)); f.Info(UiText.T("项目完成不会删除历史，也不表示合同与费用已结清。")); f.Save.Content = UiText.T("完成项目"); f.Save.IsEnabled = active.Count + pending.Count == 0; RunForm(f, async () => { var done = await commands.EndProject(p, true); done.Followed = false; await commands.SaveProject(done); }); }
 
         void MatterP2(Matter m)
         {
             Section(UiText.T("项目与关注")); if (m.ProjectId != null) detail.Children.Add(RecordLink(UiText.T("项目：") + ProjectName(m.ProjectId), () => Open("project", m.ProjectId))); else Line(UiText.T("项目"), UiText.T("独立事项"));
-            detail.Children.Add(Btn(m.Followed ? UiText.T("取消关注") : UiText.T("关注事项"), () => { m.Followed = !m.Followed; return RunEvent(() => store.SaveMatter(m, "toggle_matter_follow", m.Followed ? "true" : "false")); }, false));
-            Section(UiText.T("相关会议")); detail.Children.Add(Btn(UiText.T("在此事项新建会议"), () => ShowMeeting(null, m.Id), false));
+            detail.Children.Add(Btn(m.Followed ? UiText.T("取消关注") : UiText.T("关注事项"), () => { m.Followed = !m.Followed; return RunEvent(() => commands.FollowMatter(m, m.Followed)); }, false));
+            Section(UiText.T("相关会议")); detail.Children.Add(Btn(UiText.T("在此事项新建会议"), () => EditMeeting(null, m.Id, null, null), false));
             var related = store.MatterMeetings(m.Id);
             if (!related.Any()) detail.Children.Add(Txt(UiText.T("暂无相关会议。"), 12));
             // A meeting listed here either links this matter directly or arrives through one of
@@ -102,21 +101,41 @@ namespace Misavex
             Section(UiText.T("费用")); detail.Children.Add(RecordLink(FinanceSummary(m.Id), () => Open("finance", m.Id)));
         }
 
+        /// <summary>
+        /// Contracts where the person is the counterparty, and the matters whose quotes, decisions
+        /// or payments name them.
+        /// </summary>
+        void PersonP3(Person p)
+        {
+            var contracts = store.Records<Contract>().Where(c => c.Counterparty == p.Id).ToList();
+            var ids = store.Records<Quote>().Where(q => q.Supplier == p.Id).Select(q => q.MatterId).Concat(store.Records<Decision>().Where(d => d.Person == p.Id).Select(d => d.MatterId)).Concat(store.Records<Payment>().Where(x => x.Payee == p.Id).Select(x => x.MatterId)).Distinct().ToList();
+            Section(UiText.T("合同与费用 · ") + (contracts.Count + ids.Count));
+            foreach (var c in contracts) detail.Children.Add(RecordLink(UiText.T("合同：") + c.Title + " · " + Money.Format(c.Amount), () => Open("contract", c.Id)));
+            foreach (var id in ids) detail.Children.Add(RecordLink(UiText.T("费用：") + M(id) + "\n" + FinanceSummary(id), () => Open("finance", id)));
+            if (contracts.Count + ids.Count == 0) detail.Children.Add(Txt(UiText.T("暂无合同或费用记录。"), 12));
+        }
+
+        /// <summary>
+        /// Runs one save from a detail button, then rebuilds the page; a failure is shown and the
+        /// page stays as it was.
+        /// </summary>
+        System.Threading.Tasks.Task RunEvent(Func<System.Threading.Tasks.Task> save) => SafeAsync(async () => { await save(); Refresh(); });
+
         void PersonP2(Person p)
         {
             Section(UiText.T("负责项目")); foreach (var pr in projects.Where(x => x.Owner == p.Id)) detail.Children.Add(RecordLink(pr.Title, () => Open("project", pr.Id)));
-            Section(UiText.T("参会记录")); var newMeeting = Actions(); newMeeting.Children.Add(Btn(UiText.T("为此人新建会议"), () => ShowMeeting(null, person: p.Id), false)); newMeeting.Children.Add(Btn(UiText.T("关联已参加的会议"), () => LinkPersonMeeting(p), false));
+            Section(UiText.T("参会记录")); var newMeeting = Actions(); newMeeting.Children.Add(Btn(UiText.T("为此人新建会议"), () => EditMeeting(null, null, null, p.Id), false)); newMeeting.Children.Add(Btn(UiText.T("关联已参加的会议"), () => LinkPersonMeeting(p), false));
             var related = meetings.Where(m => m.Attendees.Contains(p.Id)).ToList();
             if (related.Count == 0) detail.Children.Add(Txt(UiText.T("暂无参会记录。负责项目或事项不代表参加其中所有会议。"), 12));
             // The label follows meeting status. A recorded meeting means actual attendance, any
             // other non-cancelled one means planned.
-            foreach (var m in related) { detail.Children.Add(RecordLink(m.Title + " · " + (m.Status == "recorded" ? UiText.T("实际参加") : m.Status == "cancelled" ? UiText.T("会议已取消") : UiText.T("计划参加")) + "\n" + (m.Start == null ? UiText.T("时间待定") : WorkTime.Show(m.Start)), () => Open("meeting", m.Id))); detail.Children.Add(Btn(UiText.T("移除参会关系：") + m.Title, () => { m.Attendees.Remove(p.Id); return RunEvent(() => store.SaveMeeting(m, "remove_person", p.Id)); }, false)); }
+            foreach (var m in related) { detail.Children.Add(RecordLink(m.Title + " · " + (m.Status == "recorded" ? UiText.T("实际参加") : m.Status == "cancelled" ? UiText.T("会议已取消") : UiText.T("计划参加")) + "\n" + (m.Start == null ? UiText.T("时间待定") : WorkTime.Show(m.Start)), () => Open("meeting", m.Id))); detail.Children.Add(Btn(UiText.T("移除参会关系：") + m.Title, () => RunEvent(() => commands.SetAttendee(m, p.Id, false)), false)); }
         }
         /// <summary>
         /// Only recorded meetings are offered, and those the person already attends are disabled.
         /// If Add reports the person was already present, nothing is saved.
         /// </summary>
-        void LinkPersonMeeting(Person p) { var f = new Form(Window, UiText.T("关联已参加的会议"), false); f.Info(UiText.T("只选择已记录会议。保存会把此人加入该会议的实际参会名单。")); var choice = f.Select(UiText.T("选择已记录会议 *"), meetings.Where(m => m.Status == "recorded").Select(m => K(m.Id, m.Title + " · " + WorkTime.Show(m.Start)))); foreach (ComboBoxItem item in choice.Items) if (meetings.Find(x => x.Id == (string)item.Tag).Attendees.Contains(p.Id)) item.IsEnabled = false; RunForm(f, async () => { var m = meetings.Find(x => x.Id == C(choice)); if (!m.Attendees.Add(p.Id)) return; await store.SaveMeeting(m, "attendees", string.Join(",", m.Attendees)); }); }
+        void LinkPersonMeeting(Person p) { var f = new Form(Window, UiText.T("关联已参加的会议"), false); f.Info(UiText.T("只选择已记录会议。保存会把此人加入该会议的实际参会名单。")); var choice = f.Select(UiText.T("选择已记录会议 *"), meetings.Where(m => m.Status == "recorded").Select(m => K(m.Id, m.Title + " · " + WorkTime.Show(m.Start)))); foreach (ComboBoxItem item in choice.Items) if (meetings.Find(x => x.Id == (string)item.Tag).Attendees.Contains(p.Id)) item.IsEnabled = false; RunForm(f, async () => { var m = meetings.Find(x => x.Id == Value(choice)); if (m.Attendees.Contains(p.Id)) return; await commands.SetAttendee(m, p.Id, true); }); }
 
         void EditMeeting(Meeting original, string matter, string project, string person, DateTime? defaultDate = null)
         {
@@ -133,25 +152,21 @@ namespace Misavex
             var attendees = MultiChoice(f, UiText.T("参会人员"), people.Select(p => K(p.Id, p.Display)), m.Attendees); var linked = MultiChoice(f, UiText.T("关联事项"), matters.Select(x => K(x.Id, x.Title + " · " + ProjectName(x.ProjectId))), m.MatterIds); var direct = f.Select(UiText.T("直接关联项目（额外关联，可不选）"), ProjectChoices(UiText.T("不设置直接项目")), m.DirectProjectId ?? ""); f.Info(UiText.T("事项所属项目会自动汇集此会议；这里的直接项目是额外关联。会议保存后，可在详情新建或关联待办。"));
             // The cancel reason can be typed only while the status is cancelled, and it follows
             // later status changes.
-            var agenda = f.Input(UiText.T("会前议题"), m.Agenda, true); var discussion = f.Input(UiText.T("讨论记录"), m.Discussion, true); var minutes = f.Input(UiText.T("会议纪要"), m.Minutes, true); var decisions = f.Input(UiText.T("会议决定文本"), m.Decisions, true); f.Info(UiText.T("会议决定只保存文字，不会生成财务方案选定记录。资料可在会议详情中添加或关联。")); var reason = f.Input(UiText.T("取消原因（已取消时必填）"), m.CancelReason, true); reason.IsEnabled = m.Status == "cancelled"; status.SelectionChanged += (_, __) => reason.IsEnabled = C(status) == "cancelled";
+            var agenda = f.Input(UiText.T("会前议题"), m.Agenda, true); var discussion = f.Input(UiText.T("讨论记录"), m.Discussion, true); var minutes = f.Input(UiText.T("会议纪要"), m.Minutes, true); var decisions = f.Input(UiText.T("会议决定文本"), m.Decisions, true); f.Info(UiText.T("会议决定只保存文字，不会生成财务方案选定记录。资料可在会议详情中添加或关联。")); var reason = f.Input(UiText.T("取消原因（已取消时必填）"), m.CancelReason, true); reason.IsEnabled = m.Status == "cancelled"; status.SelectionChanged += (_, __) => reason.IsEnabled = Value(status) == "cancelled";
             RunForm(f, async () => {
-                var dateWasSet = start.Enabled.IsChecked == true;
+                var dateWasSet = start.EnabledChoice.IsChecked == true;
                 // An unticked start box clears the start time, even if the meeting had one before.
-                m.Title = title.Text; m.Start = dateWasSet ? AskDate(start, f.Window) : null; m.End = WorkTime.New(end.Enabled.IsChecked == true, end.Date.SelectedDate, end.Hour, end.Minute); m.Location = location.Text; m.Status = C(status); m.DirectProjectId = C(direct); m.Attendees = attendees(); m.MatterIds = linked(); m.Agenda = agenda.Text; m.Discussion = discussion.Text; m.Minutes = minutes.Text; m.Decisions = decisions.Text; m.CancelReason = reason.Text;
-                // AskDate yields null for an incomplete date. A ticked start box with no usable
-                // value is rejected here rather than saved as "no start time".
+                m.Title = title.Text; m.Start = start.Stamp; m.End = end.Stamp; m.Location = location.Text; m.Status = Value(status); m.DirectProjectId = Value(direct); m.Attendees = Selected(attendees); m.MatterIds = Selected(linked); m.Agenda = agenda.Text; m.Discussion = discussion.Text; m.Minutes = minutes.Text; m.Decisions = decisions.Text; m.CancelReason = reason.Text;
+                // Stamp rejects an incomplete date. A ticked start box with no usable value is
+                // rejected here rather than saved as "no start time".
                 if (dateWasSet && m.Start is null) throw new Exception(UiText.T("请填写完整的日期、24 小时制小时和两位数分钟"));
-                // The order check is an ordinal string comparison, made before both values pass
-                // through Stamp below. It runs only when a start time was set, so an end time
-                // alone is accepted unchecked.
+                // The order check is an ordinal string comparison of the two UTC stamps. It runs
+                // only when a start time was set, so an end time alone is accepted unchecked.
                 if (m.End is not null && dateWasSet && string.CompareOrdinal(m.End, m.Start) < 0) throw new Exception(UiText.T("结束时间不能早于开始时间"));
-                // Both times are normalised by Stamp only after validation passes.
-                if (m.Start is not null) m.Start = WorkTime.Stamp(m.Start); if (m.End is not null) m.End = WorkTime.Stamp(m.End);
                 // The reason is required only for cancelled meetings. Other statuses save whatever
                 // text is left.
                 if (m.Status == "cancelled" && m.CancelReason.Length == 0) throw new Exception(UiText.T("取消会议时请填写取消原因"));
-                // New meetings are saved with the "create" event, edits with "record".
-                await store.SaveMeeting(m, original == null ? "create" : "record", "");
+                await commands.SaveMeeting(m);
             });
         }
     }

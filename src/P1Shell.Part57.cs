@@ -25,10 +25,10 @@ namespace Misavex
             {
                 try
                 {
-                    BitmapSource source = ProfileAvatar.PickSource(drq.Window);
+                    BitmapSource source = ProfileAvatar.PickSource(shell.Window);
                     if (source != null)
                     {
-                        drq.ShowAccountCrop(f, source, value =>
+                        shell.ShowAccountCrop(f, source, value =>
                         {
                             draft.avatar_jpeg = value;
                             redraw();
@@ -63,7 +63,7 @@ namespace Misavex
             {
                 // The writable check comes before name validation, so a read-only session fails
                 // first.
-                drq.commands.RequireWritable();
+                shell.commands.RequireWritable();
                 if (string.IsNullOrWhiteSpace(name.Text))
                 {
                     throw new ArgumentException(UiText.T("请填写名字。"));
@@ -76,10 +76,10 @@ namespace Misavex
                 // Notes keep their whitespace; the other fields are trimmed.
                 draft.notes = notes.Text;
                 draft.is_self = true;
-                await drq.cloudHost.Commit(WorkCommand.Make(draft, "save", null, null));
+                await shell.cloudHost.Commit(WorkCommand.Make(draft, "save", null, null));
                 // Reached only if Commit succeeds; on failure the form stays open.
                 f.Accept();
-                drq.Note(UiText.T("个人资料已保存。"));
+                shell.Note(UiText.T("个人资料已保存。"));
             }
 
             public void ApplyCrop(string value)
@@ -258,7 +258,7 @@ namespace Misavex
         {
             // Drops ids that cannot be marked and duplicates; an empty list returns before the
             // writable check, so it never throws.
-            ids = ids.Where(CanMarkReminder).Distinct().ToArray();
+            ids = ids.Where(NotMarkingReminder).Distinct().ToArray();
             if (ids.Length == 0)
             {
                 return;

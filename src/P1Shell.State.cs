@@ -96,7 +96,6 @@ namespace Misavex
         // Reminders
         private readonly HashSet<string> activeReminderIds = new HashSet<string>();
         private Border avatarReminderDot;
-        private Func<string, bool> CanMarkReminder;
         private bool checkingReminders;
         private string cloudBannerStamp;
         private readonly HashSet<string> displayed = new HashSet<string>();
@@ -251,7 +250,8 @@ namespace Misavex
         private Func<DateTime> RemoteReminderNow;
         private Action RemoteReminderPoll;
         private Action RemoteSearch;
-        private Action RenderAccountPage;
+        private Action<string> OpenSettingsPage;
+        private Func<bool> RenderAccountPage;
         private Func<bool> SearchHasSnapshot;
         private Button statusAction;
         private bool statusAnimate;
@@ -503,6 +503,13 @@ namespace Misavex
         {
             public P1Shell cmn;
             public bool completed;
+        }
+        // Captured state of the attendee-removal handler (P1Shell.36.cs).
+        private sealed partial class jx
+        {
+            public P1Shell shell;
+            public Person p;
+            public Meeting m;
         }
     }
 }

@@ -183,6 +183,14 @@ namespace Misavex
             }
             row.Children.Add(Btn(UiText.T("清除搜索条件"), delegate { view.SearchKind = ""; view.SearchCompleted = view.SearchCancelled = false; view.SearchLimits.Clear(); view.Query = ""; view.Id = null; Refresh(); FocusSearch(); }, false));
         }
+        /// <summary>
+        /// Cloud mode asks the server (RemoteSearch); locally the list is rebuilt, which runs
+        /// RenderSearch against the store.
+        /// </summary>
+        private void RequestSearch()
+        {
+            if (RemoteSearch != null) RemoteSearch(); else RenderList();
+        }
         private void ResetSearch()
         {
             view.SearchLimits.Clear();
@@ -278,8 +286,8 @@ namespace Misavex
         private void ReminderFilters(WrapPanel row)
         {
             row.Children.Add(Choice(UiText.T("提醒状态"), new[] { K("all", UiText.T("全部提醒")), K("pending", UiText.T("未查看")), K("seen", UiText.T("已查看")), K("snoozed", UiText.T("稍后提醒")), K("invalid", UiText.T("已失效")) }, view.ReminderState, s => { view.ReminderState = s; RenderList(); }, false));
-            // A sync runs only when the store reports that something changed.
-            row.Children.Add(Btn(UiText.T("全部标为已查看"), async delegate { try { if (store.MarkAllRemindersSeen()) { await commands.Sync(); } Refresh(); RestoreFocus(UiText.T("全部标为已查看")); } catch (Exception error) { ErrorBox(error); } }, false));
+            // Every due pending reminder is marked seen through the commands.
+            row.Children.Add(Btn(UiText.T("全部标为已查看"), async delegate { try { await commands.MarkReminders(store.DueReminders(WorkTime.Now).Select(r => r.Id).ToList(), "seen"); Refresh(); RestoreFocus(UiText.T("全部标为已查看")); } catch (Exception error) { ErrorBox(error); } }, false));
             row.Children.Add(Btn(UiText.T("提醒设置"), ReminderSettings, false));
         }
         private bool ReminderStateMatches(Reminder r)
@@ -296,7 +304,7 @@ namespace Misavex
                 return;
             }
             // The version is read before the form opens and sent with the save.
-            CommandExpectation expected = commands.ReminderSettingsVersion;
+            long expected = commands.ReminderSettingsVersion;
             Form form = new Form(Window, UiText.T("提醒设置"), false);
             form.Info(UiText.T("关闭弹窗后，今日待办和提醒中心仍会显示到时事项。退出客户端或休眠期间不发送通知，恢复后集中补查。"));
             CheckBox enabled = new CheckBox { Content = UiText.T("显示应用内到时提示"), IsChecked = store.ReminderPopupsEnabled, Margin = new Thickness(0, 12, 0, 16) };
@@ -305,12 +313,14 @@ namespace Misavex
             form.Track(delegate { return enabled.IsChecked == true ? "1" : "0"; });
             RunForm(form, async delegate
             {
-                if (await commands.ReminderSettings(enabled.IsChecked == true, expected))
-                {
-                    Refresh();
-                    Poll();
-                    RestoreFocus(UiText.T("提醒设置"));
-                }
+                await commands.SetReminderPopups(enabled.IsChecked == true, expected);
+                // Only local workspaces release the claims held by this reminder owner.
+                if (!commands.IsCloud) store.ReleaseReminderClaims(reminderOwner);
+                displayed.Clear(); ClearReminderBanner(); recoveryCheck = true;
+                form.Accept();
+                Refresh();
+                Poll();
+                RestoreFocus(UiText.T("提醒设置"));
             });
             Poll();
         }
@@ -414,7 +424,7 @@ namespace Misavex
             // A batch banner is used for more than one reminder, or on a recovery pass where any
             // reminder is at least 15 minutes past due. A single reminder due at 09:00 and found
             // on resume at 09:20 still shows as a batch.
-            if (claimed.Count > 1 || (recovered && claimed.Any(r => now - r.Due >= TimeSpan.FromMinutes(15))))
+            if (claimed.Count > 1 || (recovered && claimed.Any(r => now - WorkTime.Local(r.Due) >= TimeSpan.FromMinutes(15))))
             {
                 List<string> ids = claimed.Select(r => r.Id).ToList();
                 banner.Children.Add(Txt((recovered ? UiText.T("恢复后补提醒") : UiText.T("到时提醒")) + " · " + claimed.Count + UiText.T(" 条待处理"), 14, true));
@@ -424,7 +434,7 @@ namespace Misavex
                 row.Children.Add(Btn(UiText.T("查看提醒"), delegate { ClearReminderBanner(); ShowRecentReminders(); }, false));
                 row.Children.Add(Btn(UiText.T("关闭这批提示"), async delegate
                 {
-                    try { store.MarkRemindersShown(ids, now); await commands.Sync(); ClearReminderBanner(); Refresh(); Poll(); RestoreFocus(UiText.T("查看提醒")); } catch (Exception error) { ErrorBox(error); }
+                    try { await commands.MarkReminders(ids, "seen"); ClearReminderBanner(); Refresh(); Poll(); RestoreFocus(UiText.T("查看提醒")); } catch (Exception error) { ErrorBox(error); }
                 }, false));
                 return;
             }
@@ -444,21 +454,20 @@ namespace Misavex
             {
                 try
                 {
-                    ClearReminderBanner(); store.Seen(r2, now);
-                    bool sync = await commands.Sync(); Refresh(); ShowReminderTask(item);
-                    if (sync) { RestoreFocus(UiText.T("返回")); } else { RestoreFocus(UiText.T("云端同步失败，待办已显示。")); }
+                    ClearReminderBanner(); await commands.MarkReminders(new[] { r2.Id }, "seen");
+                    Refresh(); Open("task", item.Id); RestoreFocus(UiText.T("返回"));
                 }
                 catch (Exception error) { ErrorBox(error); }
             }, false));
             actions.Children.Add(Btn(UiText.T("稍后提醒"), new Action(async delegate
             {
                 // The snooze ends 15 minutes from the click, not from the poll time held in now.
-                try { ClearReminderBanner(); store.Snooze(r2, now, WorkTime.Now.AddMinutes(15)); bool sync = await commands.Sync(); Refresh(); Poll(); if (sync) { RestoreFocus(UiText.T("稍后提醒")); } else { RestoreFocus(UiText.T("云端同步失败，提醒已保存。")); } }
+                try { ClearReminderBanner(); await commands.MarkReminders(new[] { r2.Id }, "snooze", 15); Refresh(); Poll(); RestoreFocus(UiText.T("稍后提醒")); }
                 catch (Exception error) { ErrorBox(error); }
             }), false));
             actions.Children.Add(Btn(UiText.T("关闭提醒"), async delegate
             {
-                try { ClearReminderBanner(); store.Dismiss(r2, now); bool sync = await commands.Sync(); Refresh(); Poll(); if (sync) { RestoreFocus(UiText.T("关闭提醒")); } else { RestoreFocus(UiText.T("云端同步失败，提醒已保存。")); } }
+                try { ClearReminderBanner(); await commands.MarkReminders(new[] { r2.Id }, "seen"); Refresh(); Poll(); RestoreFocus(UiText.T("关闭提醒")); }
                 catch (Exception error) { ErrorBox(error); }
             }, false));
         }
