@@ -1,0 +1,340 @@
+// Stand-in for the AI services of the cloud backend: functions/v1/doto-assistant (a reply composed
+// from the question and the account's open work, streamed as text/event-stream when the client asks
+// for a stream), the doto_assistant_* functions (threads, turns and memories kept in memory), the
+// project-follow items with findings drawn from the project's record history (doto_project_follow),
+// and the test notification (functions/v1/doto-notifications). No model is called.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+
+namespace Misavex.StandIn {
+sealed class AssistantSpace {
+  internal readonly List<Dictionary<string,object>> Threads = new List<Dictionary<string,object>>();
+  internal readonly Dictionary<string,List<Dictionary<string,object>>> Turns = new Dictionary<string,List<Dictionary<string,object>>>();
+  internal readonly List<Dictionary<string,object>> Memories = new List<Dictionary<string,object>>();
+  internal readonly Dictionary<string,Dictionary<string,object>> Artifacts = new Dictionary<string,Dictionary<string,object>>();
+  internal long MemoryVersion, AssistantNameVersion, UserNameVersion; internal bool MemoryEnabled = true;
+  internal string AssistantName = "Milo", UserName;
+  internal static readonly string[] Models = { "gpt-6-luna", "gpt-6.1-sol" };
+
+  internal Dictionary<string,object> Thread(string id) { return Threads.FirstOrDefault(t => J.S(t, "id") == id); }
+  internal Dictionary<string,object> NewThread(string title, string model) {
+    var thread = new Dictionary<string,object> { { "id", Guid.NewGuid().ToString() }, { "title", title }, { "updated_at", J.Now() }, { "model_id", model ?? Models[0] }, { "pinned_at", null }, { "archived_at", null },
+      { "organization_version", 1L }, { "is_pinned", false }, { "title_generated", false }, { "command_running", false }, { "thread_type", "chat" } };
+    Threads.Add(thread); Turns[J.S(thread, "id")] = new List<Dictionary<string,object>>(); return thread;
+  }
+  internal Dictionary<string,object> Turn(string thread, string id) { List<Dictionary<string,object>> turns; return Turns.TryGetValue(thread ?? "", out turns) ? turns.FirstOrDefault(t => J.S(t, "id") == id) : null; }
+  static HttpError Missing() { return HttpError.Code("DOTO_ASSISTANT_THREAD_CONFLICT", 409); }
+
+  internal Dictionary<string,object> State() {
+    return new Dictionary<string,object> { { "memory_version", MemoryVersion }, { "assistant_name_version", AssistantNameVersion }, { "user_name_version", UserNameVersion }, { "user_name", UserName },
+      { "memory_enabled", MemoryEnabled }, { "assistant_name", AssistantName }, { "available_models", Models }, { "memories", Memories.Select(J.Copy).ToArray() } };
+  }
+  string MemoryHash() { return CloudServer.Sha256(Encoding.UTF8.GetBytes(string.Join("|", Memories.Select(m => J.S(m, "id") + ":" + J.L(m, "version"))))); }
+
+  // doto_assistant_session
+  internal object Session(Dictionary<string,object> body) {
+    if (J.S(body, "action") == "read") { List<Dictionary<string,object>> turns; return new Dictionary<string,object> { { "turns", Turns.TryGetValue(J.S(body, "thread_id") ?? "", out turns) ? turns.ToArray() : new object[0] } }; }
+    return new Dictionary<string,object> { { "threads", Threads.Where(t => J.S(t, "archived_at") == null).ToArray() }, { "archived", Threads.Where(t => J.S(t, "archived_at") != null).ToArray() } };
+  }
+  /// <summary>Pin, unpin, archive, unarchive, rename or move a thread at its organization version.</summary>
+  internal object ThreadCommand(Dictionary<string,object> body) {
+    var thread = Thread(J.S(body, "thread_id") ?? J.S(body, "thread"));
+    if (thread == null || (J.Get(body, "organization_version") != null && J.L(body, "organization_version") != J.L(thread, "organization_version"))) throw Missing();
+    string action = J.S(body, "action"), now = J.Now();
+    if (J.S(thread, "archived_at") != null && action != "unarchive" && action != "archive") throw HttpError.Code("DOTO_ASSISTANT_ARCHIVED");
+    switch (action) {
+      case "pin": thread["is_pinned"] = true; thread["pinned_at"] = now; break;
+      case "unpin": thread["is_pinned"] = false; thread["pinned_at"] = null; break;
+      case "archive": thread["archived_at"] = now; break;
+      case "unarchive": thread["archived_at"] = null; break;
+      case "rename": case "title": if (!string.IsNullOrWhiteSpace(J.S(body, "name"))) thread["title"] = J.S(body, "name").Trim(); break;
+      case "move": thread["thread_type"] = J.S(thread, "thread_type") == "project" ? "chat" : "project"; break;
+      default: throw HttpError.Code("DOTO_INVALID_INPUT");
+    }
+    if (J.Get(body, "pinned") != null) { thread["is_pinned"] = J.B(body, "pinned"); thread["pinned_at"] = J.B(body, "pinned") ? now : null; }
+    thread["organization_version"] = J.L(thread, "organization_version") + 1; thread["updated_at"] = now;
+    return new Dictionary<string,object> { { "thread", thread } };
+  }
+  internal object ActionState(Dictionary<string,object> body) {
+    var turn = Turn(J.S(body, "thread_id") ?? J.S(body, "thread"), J.S(body, "turn_id") ?? J.S(body, "turn"));
+    var actions = turn == null ? null : J.Get(J.M(turn, "result"), "actions") as object[];
+    int index = (int)J.L(body, "action_index", J.L(body, "index", -1));
+    if (actions == null || index < 0 || index >= actions.Length) throw HttpError.Code("DOTO_INVALID_INPUT");
+    var action = (Dictionary<string,object>)actions[index]; string next = J.S(body, "next_state") ?? J.S(body, "state");
+    if (next != null && new[] { "pending", "submitted", "done", "dismissed" }.Contains(next)) action["state"] = next;
+    return new Dictionary<string,object> { { "state", J.S(action, "state") ?? "pending" } };
+  }
+  internal object Artifact(Dictionary<string,object> body) {
+    var data = J.M(body, "data") ?? new Dictionary<string,object>(); string action = J.S(body, "action");
+    if (action == "list") return Artifacts.Values.Where(a => J.S(data, "turn_id") == null || J.S(a, "turn_id") == J.S(data, "turn_id")).ToArray();
+    Dictionary<string,object> artifact;
+    if (!Artifacts.TryGetValue(J.S(data, "id") ?? "", out artifact)) throw HttpError.Code("DOTO_REFERENCE_MISSING");
+    return artifact;
+  }
+  /// <summary>Without confirmation a preview (count and hash); with it, the memories go if the hash still matches.</summary>
+  internal object ClearMemory(Dictionary<string,object> body) {
+    bool confirmed = J.B(body, "confirmed"); string hash = MemoryHash(); int count = Memories.Count;
+    if (!confirmed) return new Dictionary<string,object> { { "count", count }, { "hash", hash }, { "cleared", false } };
+    if (J.S(body, "request_hash") != hash) throw HttpError.Code("DOTO_ASSISTANT_MEMORY_CHANGED", 409);
+    Memories.Clear(); MemoryVersion++;
+    return new Dictionary<string,object> { { "count", count }, { "hash", MemoryHash() }, { "cleared", true } };
+  }
+  internal object Intelligence(Dictionary<string,object> body) {
+    var data = J.M(body, "data") ?? new Dictionary<string,object>();
+    switch (J.S(body, "action")) {
+      case "model": {
+        var thread = Thread(J.S(data, "thread_id"));
+        if (thread == null || (J.Get(data, "expected_version") != null && J.L(data, "expected_version") != J.L(thread, "organization_version"))) throw Missing();
+        if (!Models.Contains(J.S(data, "model"))) throw HttpError.Code("DOTO_ASSISTANT_MODEL_FORBIDDEN");
+        thread["model_id"] = J.S(data, "model"); thread["organization_version"] = J.L(thread, "organization_version") + 1;
+        return new Dictionary<string,object> { { "thread", thread } };
+      }
+      case "enabled": MemoryEnabled = J.B(data, "enabled"); MemoryVersion++; break;
+      case "assistant_name": if (!string.IsNullOrWhiteSpace(J.S(data, "name"))) { AssistantName = J.S(data, "name").Trim(); AssistantNameVersion++; } break;
+      case "user_name": UserName = J.S(data, "name"); UserNameVersion++; break;
+      case "memory_delete": if (Memories.RemoveAll(m => J.S(m, "id") == J.S(data, "id")) > 0) MemoryVersion++; break;
+    }
+    return State();
+  }
+  internal Dictionary<string,object> Remember(string thread, string turnId, string role) {
+    var turn = Turn(thread, turnId); if (turn == null) throw Missing();
+    string text = role == "assistant" ? J.S(J.M(turn, "result"), "text") : J.S(turn, "message");
+    var memory = new Dictionary<string,object> { { "id", Guid.NewGuid().ToString() }, { "source_thread_id", thread }, { "source_turn_id", turnId }, { "source_role", role ?? "user" },
+      { "summary", (text ?? "").Length > 120 ? text.Substring(0, 120) : text }, { "created_at", J.Now() }, { "version", 1L } };
+    Memories.Add(memory); MemoryVersion++; return memory;
+  }
+}
+
+sealed partial class Workspace {
+  readonly List<Dictionary<string,object>> follows = new List<Dictionary<string,object>>();
+  readonly List<Dictionary<string,object>> findings = new List<Dictionary<string,object>>();
+  bool followInApp = true, followSystem = true; long followSettingsVersion = 1;
+
+  /// <summary>The reply text: the question answered with the account's open work.</summary>
+  internal string Answer(string message) {
+    var open = Of("task").Where(Active).OrderBy(t => J.S(t, "planned_date") ?? "9999").ToList();
+    var text = new StringBuilder("收到：" + (message ?? "").Trim() + "\n");
+    if (open.Count == 0) text.Append("你当前没有进行中的待办。");
+    else { text.Append("你当前有 " + open.Count + " 条进行中的待办："); text.Append(string.Join("；", open.Take(5).Select(t => J.S(t, "title") + (J.S(t, "planned_date") == null ? "" : "（" + J.S(t, "planned_date") + "）")))); text.Append("。"); }
+    return text.ToString();
+  }
+
+  internal Dictionary<string,object> Project(string id) { return Get("project", id); }
+
+  /// <summary>
+  /// Findings of a follow item: every record of its project changed since the last check, with
+  /// the version before and after.
+  /// </summary>
+  void Check(Dictionary<string,object> item) {
+    if (J.S(item, "state") != "active") return;
+    string project = J.A(item, "scope").FirstOrDefault(), since = J.S(item, "checked_at"), now = J.Now();
+    Func<Dictionary<string,object>,bool> inside = r => {
+      if (r == null) return false;
+      string kind = J.S(r, "kind"); if (kind == "project") return J.S(r, "id") == project;
+      if (J.S(r, "project_id") == project || J.S(r, "direct_project_id") == project) return true;
+      var matter = Get("matter", J.S(r, "matter_id")); return matter != null && J.S(matter, "project_id") == project;
+    };
+    foreach (var h in history.Where(h => string.CompareOrdinal(J.S(h, "recorded_at"), since) > 0 && inside(J.M(h, "snapshot"))).ToList()) {
+      string kind = J.S(h, "kind"), id = J.S(h, "id"); long version = J.L(h, "version");
+      var before = history.Where(x => J.S(x, "kind") == kind && J.S(x, "id") == id && J.L(x, "version") < version).OrderBy(x => J.L(x, "version")).LastOrDefault();
+      Func<Dictionary<string,object>,object> source = x => x == null ? null : new Dictionary<string,object> { { "kind", kind }, { "id", id }, { "title", J.S(J.M(x, "snapshot"), "title") }, { "version", J.L(x, "version") }, { "fields", Out(J.M(x, "snapshot")) } };
+      var finding = new Dictionary<string,object> { { "id", Guid.NewGuid().ToString() }, { "follow_id", J.S(item, "id") }, { "goal", J.S(item, "goal") },
+        { "suggestion", (before == null ? "新增：" : "已更新：") + J.S(J.M(h, "snapshot"), "title") }, { "deadline", J.S(J.M(h, "snapshot"), "due_date") }, { "found_at", now }, { "read_at", null }, { "remind_at", null },
+        { "project_title", J.S(item, "project_title") }, { "can_remind", true }, { "evidence", new[] { new Dictionary<string,object> { { "key", kind + "|" + id + "|" + version }, { "before", source(before) }, { "after", source(h) } } } } };
+      findings.Add(finding); item["latest_finding"] = finding; item["unread"] = J.L(item, "unread") + 1;
+      item["activity"] = ((J.Get(item, "activity") as object[]) ?? new object[0]).Concat(new[] { new Dictionary<string,object> { { "event", "finding" }, { "at", now }, { "text", J.S(finding, "suggestion") } } }).ToArray();
+    }
+    item["checked_at"] = now; item["last_success_at"] = now;
+  }
+
+  Dictionary<string,object> Settings() { return new Dictionary<string,object> { { "in_app", followInApp }, { "system_notice", followSystem }, { "version", followSettingsVersion } }; }
+  Dictionary<string,object> FollowItem(string id) { return follows.FirstOrDefault(f => J.S(f, "id") == id); }
+  Dictionary<string,object> Finding(string id) { return findings.FirstOrDefault(f => J.S(f, "id") == id); }
+
+  internal object ProjectFollow(string action, Dictionary<string,object> data) {
+    foreach (var item in follows) Check(item);
+    var reply = new Dictionary<string,object> { { "supported", true }, { "available", true }, { "workspace_schema", 1 } };
+    string id = J.S(data, "id") ?? J.S(data, "Item1") ?? J.S(data, "value");
+    switch (action) {
+      case "list": reply["settings"] = Settings(); reply["items"] = follows.ToArray(); break;
+      case "detail": reply["item"] = FollowItem(id); reply["findings"] = findings.Where(f => J.S(f, "follow_id") == id).ToArray(); break;
+      case "feed": {
+        var mine = new HashSet<string>(follows.Where(f => J.S(f, "thread_id") == J.S(data, "thread_id")).Select(f => J.S(f, "id")));
+        reply["findings"] = findings.Where(f => mine.Contains(J.S(f, "follow_id"))).ToArray(); break;
+      }
+      case "finding": reply["finding"] = Finding(id); break;
+      case "read":
+        foreach (var f in findings.Where(f => J.S(f, "id") == id || J.S(f, "follow_id") == id)) if (J.S(f, "read_at") == null) f["read_at"] = J.Now();
+        foreach (var item in follows.Where(f => J.S(f, "id") == id || findings.Any(x => J.S(x, "id") == id && J.S(x, "follow_id") == J.S(f, "id")))) item["unread"] = findings.Count(f => J.S(f, "follow_id") == J.S(item, "id") && J.S(f, "read_at") == null);
+        reply["state"] = "read"; break;
+      case "snooze": {
+        var finding = Finding(id); var at = J.Time(J.S(data, "remind_at"));
+        if (finding == null || at == null || at <= DateTimeOffset.UtcNow) { reply["state"] = "invalid_time"; break; }
+        finding["remind_at"] = at.Value.UtcDateTime.ToString("o"); finding.Remove("lease"); reply["finding"] = finding; break;
+      }
+      case "source": {
+        var finding = Finding(id); var evidence = finding == null ? null : ((object[])finding["evidence"]).Cast<Dictionary<string,object>>().FirstOrDefault(e => J.S(e, "key") == J.S(data, "key"));
+        var source = evidence == null ? null : J.M(evidence, "after") ?? J.M(evidence, "before");
+        reply["source"] = source;
+        var current = source == null ? null : Get(J.S(source, "kind"), J.S(source, "id"));
+        reply["historical_source"] = source != null && (current == null || J.L(current, "version") != J.L(source, "version"));
+        break;
+      }
+      case "settings":
+        if (J.L(data, "version") != followSettingsVersion) { reply["state"] = "conflict"; break; }
+        followInApp = J.B(data, "in_app"); followSystem = J.B(data, "system") || J.B(data, "system_notice"); followSettingsVersion++; reply["settings"] = Settings(); break;
+      case "system_claim": {
+        if (!followSystem) break;
+        var due = findings.FirstOrDefault(f => J.S(f, "read_at") == null && J.Get(f, "claimed") == null && (J.Time(J.S(f, "remind_at")) ?? DateTimeOffset.MinValue) <= DateTimeOffset.UtcNow);
+        if (due != null) { due["claimed"] = J.Token(12); reply["id"] = J.S(due, "id"); reply["lease"] = J.S(due, "claimed"); }
+        break;
+      }
+      case "system_ack": {
+        var finding = Finding(id);
+        if (finding == null || J.S(finding, "claimed") != J.S(data, "lease")) { reply["state"] = "conflict"; break; }
+        if (!J.B(data, "delivered")) finding.Remove("claimed");
+        reply["state"] = "acknowledged"; break;
+      }
+      case "pause": case "stop": case "resume": case "retry": {
+        var item = FollowItem(id);
+        if (item == null || J.S(item, "state") == "ended" || (J.Get(data, "version") != null && J.L(data, "version") != J.L(item, "version"))) { reply["state"] = "conflict"; break; }
+        item["state"] = action == "pause" ? "paused" : action == "stop" ? "ended" : "active"; item["failure"] = null;
+        if (action == "stop") item["ended_at"] = J.Now();
+        item["version"] = J.L(item, "version") + 1; reply["item"] = item; reply["state"] = item["state"]; break;
+      }
+      case "confirm": case "dismiss": return Proposal(J.S(data, "thread_id"), J.S(data, "envelope_id"), action);
+      default: reply["state"] = "unsupported"; break;
+    }
+    return reply;
+  }
+
+  /// <summary>Confirms or dismisses the follow proposal of an assistant turn; confirming starts the follow item.</summary>
+  Dictionary<string,object> Proposal(string thread, string turnId, string action) {
+    var turn = Assistant.Turn(thread, turnId); var proposal = turn == null ? null : J.M(J.M(turn, "result"), "project_follow");
+    if (proposal == null) return new Dictionary<string,object> { { "state", "missing" } };
+    string id = J.S(proposal, "id"); var item = FollowItem(id);
+    if (J.S(proposal, "state") != "pending") return new Dictionary<string,object> { { "state", J.S(proposal, "state") == "applied" ? "duplicate" : J.S(proposal, "state") }, { "item", item } };
+    if (action == "dismiss") { proposal["state"] = "dismissed"; return new Dictionary<string,object> { { "state", "dismissed" } }; }
+    string now = J.Now(), project = J.S(proposal, "project_id");
+    item = new Dictionary<string,object> { { "id", id }, { "state", "active" }, { "goal", J.S(turn, "message") }, { "thread_id", thread }, { "project_title", J.S(proposal, "project_title") }, { "scope", new[] { project } },
+      { "project_available", true }, { "checking", false }, { "unread", 0 }, { "version", 1L }, { "started_at", now }, { "checked_at", now }, { "last_success_at", now }, { "failure", null },
+      { "activity", new object[] { new Dictionary<string,object> { { "event", "started" }, { "at", now }, { "text", "开始关注" } } } } };
+    follows.Add(item); proposal["state"] = "applied";
+    return new Dictionary<string,object> { { "state", "applied" }, { "item", item } };
+  }
+
+  /// <summary>doto_assistant_proposal_review: a turn's proposal is confirmed, dismissed or its generation stopped.</summary>
+  internal object ProposalReview(Dictionary<string,object> body) {
+    string thread = J.S(body, "thread_id"), turnId = J.S(body, "turn_id"), action = J.S(body, "action");
+    var turn = Assistant.Turn(thread, turnId); if (turn == null) throw HttpError.Code("DOTO_ASSISTANT_THREAD_CONFLICT", 409);
+    if (J.M(J.M(turn, "result"), "project_follow") != null && (action == "confirm" || action == "dismiss"))
+      return new Dictionary<string,object> { { "turn_id", turnId }, { "state", J.S(Proposal(thread, turnId, action), "state") } };
+    string state = action == "stop" ? "stopped" : action == "dismiss" ? "dismissed" : "applied";
+    turn["status"] = state; J.M(turn, "result")["proposal_review"] = new Dictionary<string,object> { { "turn_id", turnId }, { "state", state } };
+    return new Dictionary<string,object> { { "turn_id", turnId }, { "state", state } };
+  }
+}
+
+public sealed partial class CloudServer {
+  object NotificationTest(Account account, Dictionary<string,object> body) {
+    if (J.S(body, "action") != "test") throw HttpError.Code("DOTO_INVALID_INPUT");
+    var notice = Space(account).Notify("test", null, null); notice["state"] = "sent";
+    outbox.Add(new Mail { To = account.Email, Kind = "notification", Code = null, SentAt = J.Now() });
+    return new Dictionary<string,object> { { "state", "sent" } };
+  }
+
+  /// <summary>
+  /// functions/v1/doto-assistant: both generations of the client's actions (thread_id/request_id/
+  /// model_id and thread/request/model). A send is answered once per request id; with stream set the
+  /// reply goes out as status and delta events and a final event.
+  /// </summary>
+  Reply AssistantRoute(Call call) {
+    Workspace space; Dictionary<string,object> body, turn = null, thread = null; string action;
+    lock (gate) {
+      var account = RestAccount(call); space = Space(account);
+      if (call.Method == "GET") {
+        Dictionary<string,object> artifact;
+        if (!space.Assistant.Artifacts.TryGetValue(call.Header("x-doto-artifact-id") ?? "", out artifact) || J.S(artifact, "token") != call.Header("x-doto-artifact-token")) throw new HttpError(404, new Dictionary<string,object> { { "error", "not found" } });
+        byte[] bytes; space.Objects.TryGetValue(J.S(artifact, "object_path") ?? "", out bytes);
+        return new Reply { ContentType = "image/png", Body = bytes ?? new byte[0] };
+      }
+      body = call.Json; action = J.S(body, "action"); var a = space.Assistant;
+      string threadId = J.S(body, "thread_id") ?? J.S(body, "thread");
+      switch (action) {
+        case "send": case "send_with_attachments": case "send_with_skill": break;
+        case "threads": return Reply.Json(a.Threads.Where(t => J.S(t, "archived_at") == null).ToArray());
+        case "history": { List<Dictionary<string,object>> turns; return Reply.Json(a.Turns.TryGetValue(threadId ?? "", out turns) ? turns.ToArray() : new object[0]); }
+        case "title": {
+          thread = a.Thread(threadId); if (thread == null) return Reply.Json(new Dictionary<string,object> { { "error", "对话不存在。" } });
+          var first = a.Turns[threadId].FirstOrDefault(); if (first != null) { string m = J.S(first, "message") ?? ""; thread["title"] = m.Length > 20 ? m.Substring(0, 20) : m; thread["title_generated"] = true; }
+          return Reply.Json(new Dictionary<string,object> { { "thread", thread } });
+        }
+        case "remember": return Reply.Json(new Dictionary<string,object> { { "memory", a.Remember(threadId, J.S(body, "turn"), J.S(body, "role")) } });
+        case "suggest": {
+          var source = a.Turns.Where(p => threadId == null || p.Key == threadId).SelectMany(p => p.Value.Select(t => new { thread = p.Key, turn = t })).LastOrDefault();
+          string text = source == null ? "今天有哪些待办需要先处理？" : "关于“" + J.S(source.turn, "message") + "”，下一步要安排谁来跟进？";
+          return Reply.Json(new Dictionary<string,object> { { "suggestion", text }, { "source_turn_id", source == null ? null : J.S(source.turn, "id") }, { "source_thread_id", source == null ? null : source.thread }, { "pending", false } });
+        }
+        case "overview": case "memory_summary":
+          return Reply.Json(new Dictionary<string,object> { { "text", a.Memories.Count == 0 ? "暂无记忆。" : string.Join("\n", a.Memories.Select(m => "· " + J.S(m, "summary"))) }, { "updated_at", J.Now() }, { "pending", false }, { "stale", false } });
+        case "clear_preview": return Reply.Json(a.ClearMemory(new Dictionary<string,object>()));
+        case "clear": return Reply.Json(J.S(body, "confirmation") == "DELETE_ALL_AI_MEMORY" ? a.ClearMemory(new Dictionary<string,object> { { "confirmed", true }, { "request_hash", J.S(body, "confirmation_hash") } }) : new Dictionary<string,object> { { "error", "请先确认后再清除记忆。" } });
+        case "state": case "enabled": case "memory_delete": case "assistant_name": case "user_name":
+          return Reply.Json(a.Intelligence(new Dictionary<string,object> { { "action", action }, { "data", J.M(body, "data") ?? new Dictionary<string,object>() } }));
+        case "model": return Reply.Json(J.M((Dictionary<string,object>)a.Intelligence(new Dictionary<string,object> { { "action", "model" }, { "data", new Dictionary<string,object> { { "thread_id", threadId }, { "model", J.S(body, "model") } } } }), "thread"));
+        case "action_state": return Reply.Json(J.S((Dictionary<string,object>)a.ActionState(body), "state"));
+        case "artifacts": return Reply.Json(a.Artifact(new Dictionary<string,object> { { "action", "list" }, { "data", new Dictionary<string,object> { { "turn_id", J.S(body, "turn") } } } }));
+        case "skills": return Reply.Json(new Dictionary<string,object> { { "skills", new object[0] } });
+        case "pin": case "unpin": case "archive": case "unarchive": case "move": case "rename":
+          return Reply.Json(J.M((Dictionary<string,object>)a.ThreadCommand(body), "thread"));
+        case "stop": {
+          var stopped = a.Turns.Values.SelectMany(t => t).FirstOrDefault(t => J.S(t, "request_id") == J.S(body, "request"));
+          return Reply.Json(new Dictionary<string,object> { { "turn", stopped } });
+        }
+        default: return Reply.Json(new Dictionary<string,object> { { "error", "不支持此操作。" } });
+      }
+      if (action == "send_with_skill") return Reply.Json(new Dictionary<string,object> { { "error", "不支持此操作。" } });
+      // A send: one turn per request id, so a resend after a lost stream gets the same turn.
+      string request = J.S(body, "request_id") ?? J.S(body, "request") ?? Guid.NewGuid().ToString(), message = J.S(body, "message") ?? "";
+      if (string.IsNullOrWhiteSpace(message)) return Reply.Json(new Dictionary<string,object> { { "error", "请输入问题。" } });
+      thread = threadId == null ? null : a.Thread(threadId);
+      if (threadId != null && thread == null) return Reply.Json(new Dictionary<string,object> { { "error", "对话不存在。" } });
+      if (thread != null && J.S(thread, "archived_at") != null) throw HttpError.Code("DOTO_ASSISTANT_ARCHIVED");
+      if (thread == null) thread = a.NewThread(message.Length > 20 ? message.Substring(0, 20) : message, J.S(body, "model_id") ?? J.S(body, "model"));
+      var list = a.Turns[J.S(thread, "id")];
+      turn = list.FirstOrDefault(t => J.S(t, "request_id") == request);
+      if (turn == null) {
+        string model = J.S(body, "model_id") ?? J.S(body, "model") ?? J.S(thread, "model_id"), text = space.Answer(message);
+        var result = new Dictionary<string,object> { { "status", "completed" }, { "text", text }, { "interrupted", false }, { "actions", new object[0] }, { "sources", new object[0] },
+          { "usage", new Dictionary<string,object> { { "model_id", model }, { "input_tokens", message.Length }, { "output_tokens", text.Length }, { "context_budget", 32000 }, { "history_turns", list.Count }, { "compacted", false } } },
+          { "web_sources", new object[0] }, { "artifacts", new object[0] } };
+        // Asking to follow a project (project_follow with its id) gives a follow proposal to confirm.
+        string project = J.S(body, "follow_id") ?? J.S(body, "project_id");
+        if ((J.B(body, "project_follow") || J.S(body, "project_id") != null) && space.Project(project) != null && (J.B(body, "follow_compose") || J.S(body, "follow_mode") == "compose" || message.Contains("关注"))) {
+          string follow = Guid.NewGuid().ToString();
+          result["project_follow"] = new Dictionary<string,object> { { "id", follow }, { "state", "pending" }, { "project_title", J.S(space.Project(project), "title") }, { "project_id", project } };
+          result["project_follow_id"] = follow;
+        }
+        turn = new Dictionary<string,object> { { "id", Guid.NewGuid().ToString() }, { "request_id", request }, { "message", message }, { "status", "completed" }, { "created_at", J.Now() }, { "skill_id", null }, { "result", result } };
+        list.Add(turn); thread["updated_at"] = J.Now();
+      }
+      turn = J.Copy(turn); thread = J.Copy(thread);
+    }
+    var reply = new Dictionary<string,object> { { "thread", thread }, { "turn", turn }, { "pending", false } };
+    if (!J.B(body, "stream")) return Reply.Json(reply);
+    string answer = J.S(J.M(turn, "result"), "text") ?? "";
+    return new Reply { ContentType = "text/event-stream", Stream = response => {
+      response.SendChunked = true; response.Headers["Cache-Control"] = "no-cache";
+      var output = response.OutputStream;
+      Action<object> send = value => { byte[] data = Encoding.UTF8.GetBytes("data: " + J.Write(value) + "\n\n"); output.Write(data, 0, data.Length); output.Flush(); };
+      send(new Dictionary<string,object> { { "type", "status" }, { "text", "正在整理回复" } });
+      for (int i = 0; i < answer.Length; i += 16) send(new Dictionary<string,object> { { "type", "delta" }, { "text", answer.Substring(i, Math.Min(16, answer.Length - i)) } });
+      send(new Dictionary<string,object> { { "type", "final" }, { "reply", reply } });
+    } };
+  }
+}
+}

@@ -1,0 +1,30 @@
+// Stand-in for the cloud backend of the cloud program (see CloudServer.cs). Run it before starting
+// the cloud program: `mono CloudServer.exe --port 54321`, then put
+// {"project_ref":"PROJECT_REF","url":"http://127.0.0.1:54321","publishable_key":"sb_publishable_local"}
+// in cloud-config.json beside the program. Everything is kept in memory until it stops; the codes
+// that would be mailed are printed here and listed at GET /stand-in/v1/outbox.
+using System;
+using System.Linq;
+using System.Threading;
+
+namespace Misavex.StandIn {
+static class Program {
+  static int Main(string[] args) {
+    int port = 54321, at = Array.IndexOf(args, "--port");
+    if (at >= 0 && (at + 1 >= args.Length || !int.TryParse(args[at + 1], out port))) { Console.Error.WriteLine("usage: CloudServer.exe [--port N]"); return 2; }
+    using (var server = new CloudServer()) {
+      server.Start(port);
+      Console.WriteLine("FlowySpace cloud stand-in at " + server.BaseUrl + " (Ctrl+C stops it)");
+      var stop = new ManualResetEvent(false);
+      Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+      int shown = 0;
+      while (!stop.WaitOne(1000)) {
+        var mails = server.Outbox;
+        foreach (var mail in mails.Skip(shown)) Console.WriteLine("mail to " + mail.To + " (" + mail.Kind + "): " + mail.Code);
+        shown = mails.Length;
+      }
+    }
+    return 0;
+  }
+}
+}
