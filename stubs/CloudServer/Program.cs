@@ -14,7 +14,7 @@ static class Program {
     if (at >= 0 && (at + 1 >= args.Length || !int.TryParse(args[at + 1], out port))) { Console.Error.WriteLine("usage: CloudServer.exe [--port N]"); return 2; }
     using (var server = new CloudServer()) {
       server.Start(port);
-      Console.WriteLine("FlowySpace cloud stand-in at " + server.BaseUrl + " (Ctrl+C stops it)");
+      Console.WriteLine("Cloud stand-in at " + server.BaseUrl + " (Ctrl+C stops it)");
       var stop = new ManualResetEvent(false);
       Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
       int shown = 0;
