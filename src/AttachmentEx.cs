@@ -73,6 +73,8 @@ namespace Misavex {
     /// and on drop.
     /// </summary>
     internal static class AssetFileDrop {
+        /// <summary>The target a file is being dragged over, or null.</summary>
+        internal static System.Windows.FrameworkElement Current;
         internal static bool HasFileDrop(IDataObject data) {
             // Any exception from the data object counts as no file drop, so the drag is left to
             // other handlers.
@@ -112,6 +114,7 @@ namespace Misavex {
                 // Handled is set and the effect refused first, so every early exit leaves the drop
                 // rejected.
                 e.Handled = true; e.Effects = DragDropEffects.None;
+                Current = target;
                 if (!enabled()) { highlight(false, null); return; }
                 // Hover runs the same validation as the drop, so the feedback matches what a drop
                 // would do. An error keeps the highlight on and carries the message.
@@ -120,11 +123,11 @@ namespace Misavex {
             };
             // One handler serves enter and over, so feedback is refreshed while the pointer moves.
             target.PreviewDragEnter += over; target.PreviewDragOver += over;
-            target.PreviewDragLeave += delegate(object sender, DragEventArgs e) { highlight(false, null); };
+            target.PreviewDragLeave += delegate(object sender, DragEventArgs e) { Current = null; highlight(false, null); };
             target.PreviewDrop += delegate(object sender, DragEventArgs e) {
                 if (activePage != null && !activePage() || !HasFileDrop(e.Data)) return;
                 // The highlight is cleared before validation because the drag ends either way.
-                e.Handled = true; e.Effects = DragDropEffects.None; highlight(false, null);
+                e.Handled = true; e.Effects = DragDropEffects.None; Current = null; highlight(false, null);
                 // A disabled target still consumes the drop, but does nothing.
                 if (!enabled()) return;
                 // Copy is set only after select returns. If select throws, the effect stays None

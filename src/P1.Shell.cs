@@ -295,6 +295,10 @@ namespace Misavex
             }
         }
 
+        [DllImport("user32.dll")] static extern bool GetWindowRect(IntPtr window, out FrameRect rect);
+        [DllImport("user32.dll")] static extern IntPtr MonitorFromWindow(IntPtr window, uint flags);
+        [DllImport("user32.dll")] static extern bool GetMonitorInfo(IntPtr monitor, ref FrameMonitor info);
+
         bool ReadFrameBounds(out FrameRect bounds, out FrameRect work, out Matrix scale)
         {
             bounds = new FrameRect(); work = new FrameRect(); scale = Matrix.Identity;

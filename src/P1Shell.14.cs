@@ -95,7 +95,7 @@ public sealed partial class P1Shell {
     leaveActions.Children.Add(CalendarButton(UiText.T("放弃并离开"),()=>{var act=weekLeaveAction;CloseWeekComposer();act?.Invoke();}));weekLeavePrompt.Children.Add(leaveActions);form.Children.Add(weekLeavePrompt);
     var actions=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Right,Margin=new Thickness(18,8,18,14)};
     actions.Children.Add(CalendarButton(UiText.T("取消"),()=>{if(!weekSaving) CloseWeekComposer();}));
-    var save=Btn(UiText.T("保存"),SaveWeekDraft,true);save.Margin=new Thickness(0);save.Width=80;AutomationProperties.SetName(save,UiText.T("保存周历待办"));actions.Children.Add(save);
+    var save=Btn(UiText.T("保存"),SubmitWeekComposer,true);save.Margin=new Thickness(0);save.Width=80;AutomationProperties.SetName(save,UiText.T("保存周历待办"));actions.Children.Add(save);
     var layout=new Grid();layout.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});layout.RowDefinitions.Add(new RowDefinition());layout.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
     layout.Children.Add(header);var formScroll=new ScrollViewer{Content=form,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled};Grid.SetRow(formScroll,1);layout.Children.Add(formScroll);Grid.SetRow(actions,2);layout.Children.Add(actions);
     weekComposerShadow=new Border{CornerRadius=new CornerRadius(8),Background=UiTheme.Brush("#FFFFFF"),IsHitTestVisible=false,Effect=new System.Windows.Media.Effects.DropShadowEffect{Color=System.Windows.Media.Colors.Black,Opacity=.16,BlurRadius=18,ShadowDepth=3}};
@@ -153,6 +153,8 @@ public sealed partial class P1Shell {
   /// the overlay.
   /// </summary>
   private void CloseWeekComposer(){if(weekSaving)return;weekDragTimer.Stop();var owner=weekDragDay;weekDragDay=null;if(owner!=null)owner.ReleaseMouseCapture();weekOverlay.Children.Clear();weekComposer=null;weekComposerShadow=null;weekDraft=null;weekMeeting=null;weekLeaveAction=null;weekDraftDirty=false;RemoveWeekSelection();}
+#if FIRST_COMMIT_COPY
+  // Built copy: SubmitWeekComposer (P1Shell.37.cs).
   private async void SaveWeekDraft(){
     // Every early return below deactivates the button again.
     if(weekSaving)return;var save=Activate(Window.FindName("saveButton") as Button);weekError.Visibility=Visibility.Collapsed;if(string.IsNullOrWhiteSpace(weekTitle.Text)){weekError.Text=UiText.T("请先填写待办标题");weekError.Visibility=Visibility.Visible;save.Deactivate();return;}
@@ -167,5 +169,6 @@ public sealed partial class P1Shell {
     // The catch keeps exceptions from escaping this async void handler onto the dispatcher.
     try{await commands.Apply(Store.AddTodo(commands.main,item));}catch(Exception exception){commands.Notice(Errors.Message(exception,UiText.T("保存失败，草稿仍在本机")));}
   }
+#endif
 }
 }

@@ -86,7 +86,7 @@ namespace Misavex
             {
                 if (weekChange == null || weekChange.Button != button) return;
                 e.Handled = true;
-                FinishWeekChange(e.GetPosition(weekTimeGrid), e.GetPosition(weekScroll));
+                EndWeekPointerDrag(e.GetPosition(weekTimeGrid), e.GetPosition(weekScroll));
             };
             button.LostMouseCapture += (s, e) =>
             {
@@ -287,6 +287,8 @@ namespace Misavex
             if (change.Button.IsMouseCaptured) change.Button.ReleaseMouseCapture();
         }
 
+#if FIRST_COMMIT_COPY
+        // Built copy: EndWeekPointerDrag (P1Shell.37.cs).
         private async void FinishWeekChange(Point point, Point viewport)
         {
             WeekChange change = weekChange;
@@ -358,6 +360,7 @@ namespace Misavex
             catch { MessageBox.Show(UiText.T("文件还没有保存成功。这里暂时保留原来的显示，请检查权限后再试。"), "星时"); }
             finally { weekSaving = false; Refresh(); }
         }
+#endif
 
         /// <summary>
         /// This returns reschedule jobs that are queued or running and not yet reflected in the

@@ -243,6 +243,14 @@ namespace Misavex
             menu.IsOpen = true;
         }
         /// <summary>
+        /// A double-click or Shift+Enter on a month day opens a new to-do planned on that day, as
+        /// the task item of the new menu does.
+        /// </summary>
+        private void OpenCalendarComposer(DateTime day)
+        {
+            NewCalendarWithHistory(delegate { EditTask(null, null, null, null, day); });
+        }
+        /// <summary>
         /// A history entry is recorded before create runs. It is popped again when create left no
         /// record open (view.Id is null) but still grew the back stack.
         /// </summary>

@@ -100,9 +100,6 @@ namespace Misavex
                 // "C:\docs/report.v2.pdf" becomes "report.v2".
                 string suggested = Path.GetFileNameWithoutExtension(path.Split(new[] { '\\', '/' }).Last()); if (title.Text == "" || title.Text == suggestedTitle) title.Text = suggested; suggestedTitle = suggested;
                 location.Text = path;
-                // This is fire-and-forget. The empty continuation observes the task so a failed
-                // script call is not left unobserved.
-                if (fromDrop) commands.CallAsync("window.top.postMessage({type:'file-drop-processing', name:" + Js(path) + "},'*')").ContinueWith(_ => { });
                 f.SetSubmitLabel(UiText.T("保存资料")); updateCard();
             };
             updateCard = delegate {
@@ -152,7 +149,7 @@ namespace Misavex
             // The pause button exists only in cloud mode and starts hidden. Cancel can throw
             // ObjectDisposedException once the source has been disposed, and that is ignored.
             uploadCancel = null; pause = null; if (commands.IsCloud) { pause = f.FooterButton(UiText.T("暂停上传"), delegate { if (!busy) return; if (uploadCancel != null) try { uploadCancel.Cancel(); } catch (ObjectDisposedException) { } pause.Content = UiText.T("正在暂停上传…"); pause.IsEnabled = false; }, true); pause.Visibility = Visibility.Collapsed; }
-            RunForm(f, delegate { return SaveAssetAsync(f, kind, record); });
+            RunForm(f, delegate { return SaveAssetAsync(f, kind, record, Value(source), title.Text, location.Text, notes.Text, purpose.Text, separate.IsChecked == true); });
         }
         /// <summary>
         /// A managed copy gets no path field, so path stays null for it. Its content cannot be
@@ -186,10 +183,9 @@ namespace Misavex
         /// </summary>
         async Task SaveAssetCopy(Asset a) { await ChooseSaveLocation(UiText.T("另存资料副本"), UiText.T("副本文件"), Path.GetFileName(a.OriginalName), async delegate (string destination) { destination = EnsureExtension(destination, Path.GetExtension(a.OriginalName)); Body(UiText.T("正在保存资料副本…")); try { await Run(delegate { File.Copy(store.AssetPath(a), destination, true); return true; }); } finally { Cleanup(); } Toast(UiText.T("资料副本已另存")); }); }
         /// <summary>
-        /// The path is resolved through Run, and Cleanup runs before the external open starts. The
-        /// open call is fire-and-forget.
+        /// The path is resolved through Run, and Cleanup runs before the external open starts.
         /// </summary>
-        async Task OpenAsset(Asset a) { Body(UiText.T("正在打开资料…")); string path; try { path = await Run(delegate { return store.OpenAsset(a); }); } finally { Cleanup(); } commands.CallAsync("window.top.P1.openExternal(" + Js(path) + ")").ContinueWith(_ => { }); RegisterOpenedLocatorTracking(path); Toast(UiText.T("正在打开资料")); }
+        async Task OpenAsset(Asset a) { Body(UiText.T("正在打开资料…")); string path; try { path = await Run(delegate { return store.ResolveAssetOpenPath(a.Id); }); } finally { Cleanup(); } OpenExternal(path); Toast(UiText.T("正在打开资料")); }
         /// <summary>
         /// Boxes start checked for the record's current Files.
         /// </summary>

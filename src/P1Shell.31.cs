@@ -14,6 +14,8 @@ namespace Misavex
 {
     public sealed partial class P1Shell
     {
+        // Built copy: AddAsset (P1Shell.2.cs) -> SaveAssetAsync (P1Shell.AssetJobs.cs); nothing calls AssetFile.
+#if FIRST_COMMIT_COPY
         /// <summary>
         /// Shows the asset form, then either imports a managed file or records an external
         /// reference. Pausing cancels only the upload, and the form stays open so the user can save
@@ -108,6 +110,7 @@ namespace Misavex
             f.Accept();
             Note(UiText.T("资料已保存；相同内容默认复用。"));
         }
+#endif
 
         // Built copy: EditAsset in P1Shell.2.cs.
 #if FIRST_COMMIT_COPY

@@ -50,7 +50,7 @@ public sealed partial class P1Shell {
             open.Content = body;
             AutomationProperties.SetName(open, UiText.T("打开提醒：") + taskTitle + "，" + when);
             AutomationProperties.SetAutomationId(open, "recent-reminder-" + r.Id);
-            open.Click += delegate { view.Id = null; Page(r.Kind == "follow" ? "follow" : (r.Due.Date == ReminderNow.Date ? "today" : "planned")); };
+            open.Click += delegate { view.Id = null; Navigate(r.Kind == "follow" ? "follow" : (WorkTime.Local(r.Due).Date == ReminderNow.Date ? "today" : "planned")); };
             row.Children.Add(open);
             if (!seen) {
                 Button done = Btn(UiText.T("标为已读"), async delegate { await MarkRecentRemindersRead(new[] { r.Id }); });
@@ -139,7 +139,7 @@ public sealed partial class P1Shell {
             Viewbox badge = BuildUpdateBadge(state, out updateProgress);
             updateBadge.Content = badge;
             updateBadge.Visibility = Visibility.Visible;
-            if (CanAnimateUpdateBadge) badge.BeginAnimation(OpacityProperty, BadgeAnimation(0, 1, 100));
+            if (CanAnimateUpdateBadge) badge.BeginAnimation(UIElement.OpacityProperty, BadgeAnimation(0, 1, 100));
         }
         if (updateProgress != null && (changed || old != updateFraction)) {
             // The bar animates only when it grows within the same state from a known value. A new
@@ -203,16 +203,16 @@ public sealed partial class P1Shell {
         // The bar spans the track from x 5 to 19: a ratio of 0.5 puts X2 at 12, and 1 puts it at
         // 19.
         double oldX2 = progress.X2, x2 = 5 + 14 * ratio;
-        progress.BeginAnimation(Line.X2Property, null);
+        progress.BeginAnimation(System.Windows.Shapes.Line.X2Property, null);
         progress.X2 = x2;
         // At a ratio of 0 the bar is hidden, so an empty bar draws nothing.
         progress.Visibility = ratio > 0 ? Visibility.Visible : Visibility.Collapsed;
-        if (animate && oldX2 < x2) progress.BeginAnimation(Line.X2Property, BadgeAnimation(oldX2, x2, 120));
+        if (animate && oldX2 < x2) progress.BeginAnimation(System.Windows.Shapes.Line.X2Property, BadgeAnimation(oldX2, x2, 120));
     }
 
     void StopUpdateBadgeMotion() {
         var badge = updateBadge.Content as Viewbox;
-        if (badge != null) badge.BeginAnimation(OpacityProperty, null);
+        if (badge != null) badge.BeginAnimation(UIElement.OpacityProperty, null);
         // Repainting without animation jumps the bar straight to its current width.
         if (updateProgress != null) UpdateBadgeProgress(false);
     }

@@ -130,7 +130,7 @@ namespace Misavex
 
         // Calendar and week
         private readonly Border calendarAgendaCard = new Border();
-        private sbyte calendarAgendaDesired;
+        private double calendarAgendaDesired;
         private readonly List<CalendarCell> calendarCells = new List<CalendarCell>();
         private readonly Grid calendarDates = new Grid();
         private List<CalendarEntry> calendarEntries = new List<CalendarEntry>();
@@ -154,7 +154,7 @@ namespace Misavex
         private DatePicker weekDate;
         private readonly List<Canvas> weekDays = new List<Canvas>();
         private Todo weekDraft;
-        private string weekDraftDate;
+        private DateTime weekDraftDate;
         private bool weekDraftDirty;
         private Canvas weekDragDay;
         private int weekDragEnd;
@@ -175,7 +175,10 @@ namespace Misavex
         private TextBox weekNotes;
         private readonly Canvas weekOverlay = new Canvas();
         private ComboBox weekOwner;
-        private readonly Dictionary<WeekEntry, Action> weekPreviewPositions = new Dictionary<WeekEntry, Action>();
+        private readonly Dictionary<WeekEntry, WeekEntry> weekPreviewPositions = new Dictionary<WeekEntry, WeekEntry>();
+        private readonly List<Action> weekPositions = new List<Action>();
+        private int weekDragAnchor;
+        private bool weekDragMoved;
         private bool weekSaving;
         private ScrollViewer weekScroll;
         private Border weekSelection;
@@ -321,7 +324,7 @@ namespace Misavex
         private string AssistantId;
         private TextBox assistantInput;
         private readonly Dictionary<string, string> assistantInputs = new Dictionary<string, string>();
-        private readonly Dictionary<string, string> assistantLiveAnswers = new Dictionary<string, string>();
+        private readonly Dictionary<string, AssistantMessageText> assistantLiveAnswers = new Dictionary<string, AssistantMessageText>();
         private bool assistantLoading;
         private Grid assistantMain;
         private StackPanel assistantMemoryBody;
@@ -408,7 +411,7 @@ namespace Misavex
         private readonly Dictionary<string, List<AssistantTurn>> assistantTurns = new Dictionary<string, List<AssistantTurn>>();
         private bool assistantUpdatingTitles;
         private readonly Dictionary<string, string> homeAssistantAttachments = new Dictionary<string, string>();
-        private bool IsAssistantPage;
+        private bool IsAssistantPage { get { return view.Page == "assistant" && !HasAccountPage; } }
         private string miloAvatarTurn;
         private string miloReplyThread;
         private string miloTerminal;

@@ -24,6 +24,7 @@ namespace Misavex
         {
             if (!IsCalendarPage) return;
             if (IsWeekPage) { RenderWeekCalendar(); return; }
+            calendarMonthCard.Child = calendarDates;
             var days = MonthCalendar.Days(view.CalendarMonth);
             var tasks = CalendarTasks(false);
             var meetings = CalendarMeetings();

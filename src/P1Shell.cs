@@ -471,6 +471,23 @@ namespace Misavex
                 catch (Exception error) { ErrorBox(error); }
             }, false));
         }
+        /// <summary>
+        /// One reminder whose actions the caller supplies: view the to-do, close (mark seen) and
+        /// snooze.
+        /// </summary>
+        private void ShowReminderBanner(Reminder r, Todo item, Func<System.Threading.Tasks.Task> open, Func<System.Threading.Tasks.Task> seen, Func<System.Threading.Tasks.Task> snooze)
+        {
+            displayed.Add(r.Id + "/" + r.Snoozed);
+            activeReminderIds.Add(r.Id);
+            bannerId = r.Id;
+            banner.Children.Clear();
+            banner.Children.Add(Txt(UiText.T("到时提醒 · ") + item.Title + " · " + WorkTime.Show(r.Snoozed ?? r.Due), 14, true));
+            WrapPanel actions = new WrapPanel();
+            banner.Children.Add(actions);
+            actions.Children.Add(Btn(UiText.T("查看待办"), open, false));
+            actions.Children.Add(Btn(UiText.T("稍后提醒"), snooze, false));
+            actions.Children.Add(Btn(UiText.T("关闭提醒"), seen, false));
+        }
         private void RestoreFocus(string name)
         {
             Window.Dispatcher.BeginInvoke(new Action(delegate
