@@ -338,8 +338,8 @@ namespace Misavex
         void RenderAssistantMessages() { RenderAssistantMessagesCore(false); }
         void RenderAssistantMessagesCore(bool keepScroll, bool reopen = false)
         {
-            if (assistantMessages == null) return; double oldOffset = assistantScroll.VerticalOffset; bool selected = assistantMessageViews.Values.Any(view => view.SelectionCount > 0);
-            AssistantMessageText focusedView = assistantMessageViews.Values.FirstOrDefault(view => view.FocusWithin);
+            if (assistantMessages == null) return; double oldOffset = assistantScroll.VerticalOffset; bool selected = assistantMessageViews.Values.Any(view => !view.Selection.IsEmpty);
+            AssistantMessageText focusedView = assistantMessageViews.Values.FirstOrDefault(view => view.IsKeyboardFocusWithin);
             // A thread switch or forced reopen drops cached views, the history window, selection
             // and focus. It also bumps the generation so pending loads are ignored.
             if (reopen || assistantRenderedThread != assistantThreadId)
@@ -386,9 +386,9 @@ namespace Misavex
             Window.Dispatcher.BeginInvoke(new Action(() =>
             {
                 if (assistantScroll == null) return;
-                if (assistantMessages.Children.Count > 0) assistantMessages.Children[assistantMessages.Children.Count - 1].BringIntoView();
+                if (assistantMessages.Children.Count > 0) ((FrameworkElement)assistantMessages.Children[assistantMessages.Children.Count - 1]).BringIntoView();
                 else assistantScroll.ScrollToEnd();
-                if (assistantMessages.Children.Count > 0) AssistantMiloStripViewportRole();
+                if (assistantMessages.Children.Count > 0) UpdateAssistantMilo();
             }));
         }
 

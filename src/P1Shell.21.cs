@@ -159,8 +159,8 @@ namespace Misavex
     // adds a warning and changes the button label.
     if(disposition==null){if(assistantActionSecond.Contains(turn.id))panel.Children.Add(AssistantText(UiText.T("请再次确认以上删除或批量修改，执行后会改变原记录。"),12,true));
     // A null thread id is mapped to "" for the sending check.
-    bool enabled=!busy&&commands.Writable&&!AssistantCurrentArchived&&!assistantSending.Contains(assistantThreadId??"");var confirm=AssistantButton(assistantActionSecond.Contains(turn.id)?UiText.T("确认执行以上变更"):UiText.T("确认执行"),()=>ConfirmAssistantActions(turn),true);AutomationProperties.SetName(confirm,UiText.T("确认执行助手变更"));confirm.IsEnabled=enabled;row.Children.Add(confirm);
-    var dismiss=AssistantButton(UiText.T("放弃未提交项"),()=>DismissAssistantActions(turn),false);dismiss.IsEnabled=enabled;row.Children.Add(dismiss);}
+    bool enabled=!busy&&commands.Writable&&!AssistantCurrentArchived&&!assistantSending.Contains(assistantThreadId??"");var confirm=AssistantButton(assistantActionSecond.Contains(turn.id)?UiText.T("确认执行以上变更"):UiText.T("确认执行"),()=>AssistantConfirmActions(turn),true);AutomationProperties.SetName(confirm,UiText.T("确认执行助手变更"));confirm.IsEnabled=enabled;row.Children.Add(confirm);
+    var dismiss=AssistantButton(UiText.T("放弃未提交项"),()=>ReconcileSubmittedAssistantAction(turn),false);dismiss.IsEnabled=enabled;row.Children.Add(dismiss);}
     if(awaitingAccepted)row.Children.Add(AssistantButton(UiText.T("查看后台任务"),()=>cloudHost.OpenBackground(),false));
     panel.Children.Add(row);}
    var border=new Border{Background=UiTheme.Brush("#FFFFFF"),BorderBrush=UiTheme.Brush("#DCE3EE"),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(8),Padding=new Thickness(16),Margin=new Thickness(18,4,0,8),Child=panel};

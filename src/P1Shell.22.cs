@@ -83,6 +83,8 @@ public sealed partial class P1Shell {
         return dialog;
     }
 
+    // Built copy: the artifact preview is PreviewGeneratedArtifact in P1Shell.42.cs.
+#if FIRST_COMMIT_COPY
     private async Task PreviewAssistantArtifact(string id){
         // Reads off the UI thread with a deadline of AssistantStartupSyncTimeoutMs plus 2000 ms.
         try{var file=await Task.Run(delegate{return cloudHost.Client.ReadAssistantArtifact(id,new CancellationTokenSource(AssistantStartupSyncTimeoutMs+2000).Token);});
@@ -121,6 +123,7 @@ public sealed partial class P1Shell {
             if(!IsDisposed())ShowAssistantArtifactOverlay(UiText.T("附件预览"),Txt(ex.Message,14,false),null);
         }
     }
+#endif
 
     private void ShowAssistantArtifactImport(Misavex.Cloud.AssistantArtifact[] artifacts){
         var panel=new StackPanel{Margin=new Thickness(18)};
@@ -178,7 +181,7 @@ public sealed partial class P1Shell {
             // Stays disabled until the import finishes, so a second click cannot start a
             // duplicate.
             save.IsEnabled=false;
-            Task.Run(delegate{return cloudHost.Client.ImportAssistantArtifact(threadId,artifact.id,name,projectId);}).ContinueWith(delegate(Task<string> task){RunOnUi(delegate{
+            Task.Run(delegate{return cloudHost.Client.ImportAssistantArtifact(artifact.id,name,projectId);}).ContinueWith(delegate(Task<Misavex.Cloud.AssistantArtifact> task){RunOnUi(delegate{
                 if(IsDisposed())return;
                 // The overlay changed while the import ran, so no import is recorded here; the
                 // button is only re-enabled.
@@ -187,9 +190,9 @@ public sealed partial class P1Shell {
                 // pre-fills the box next time.
                 if(task.Status==TaskStatus.RanToCompletion){assistantArtifactImports.Add(artifact.id);assistantArtifactImportNames[artifact.id]=name;CloseAssistantArtifactOverlay();return;}
                 save.IsEnabled=true;
-                string detail=Ops.Localize(Diag.Message(task.Exception));
+                string detail=task.Exception==null?null:AssistantFailureMessage(task.Exception.GetBaseException());
                 // An empty localized message falls back to the generic import failure text.
-                error.Text=string.IsNullOrEmpty(detail)?Ops.OfficeImportFailure("AssistantArtifact.Import",detail):detail;
+                error.Text=string.IsNullOrEmpty(detail)?UiText.T("添加未完成，请稍后重试"):detail;
             });},TaskScheduler.Default);
         };
     }

@@ -103,9 +103,9 @@ namespace Misavex
                         assistantSkillPopup.IsHitTestVisible = true;
                         // Drops any running opacity animation first. With FillBehavior.Stop, the
                         // 100 ms fade hands back to the base opacity when it ends.
-                        assistantSkillPopup.BeginAnimation(OpacityProperty, null);
+                        assistantSkillPopup.BeginAnimation(UIElement.OpacityProperty, null);
                         if (SystemParameters.ClientAreaAnimation)
-                            assistantSkillPopup.BeginAnimation(OpacityProperty,
+                            assistantSkillPopup.BeginAnimation(UIElement.OpacityProperty,
                                 new SystemMediaAnimation.DoubleAnimation(0.0, 1.0, TimeSpan.FromMilliseconds(100))
                                 { FillBehavior = SystemMediaAnimation.FillBehavior.Stop });
                         RenderAssistantSkillPicker();

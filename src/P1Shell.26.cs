@@ -198,7 +198,7 @@ namespace Misavex
                 if (paths != null)
                 {
                     e.Effects = DragDropEffects.Copy;
-                    AddAssistantAttachments(paths);
+                    StageAssistantAttachments(paths);
                 }
             };
         }
@@ -393,9 +393,11 @@ namespace Misavex
                 Filter = UiText.T("可读取的文件") + "|" + AssistantAttachmentReader.FileDialogPattern
             };
             bool? result = dialog.ShowDialog(Window);
-            if (result == true) AddAssistantAttachments(dialog.FileNames);
+            if (result == true) StageAssistantAttachments(dialog.FileNames);
         }
 
+        // Built copy: StageAssistantAttachments and QueueAssistantAttachments in P1Shell.45.cs.
+#if FIRST_COMMIT_COPY
         private async Task AddAssistantAttachments(string[] paths)
         {
             if (!CanAttachAssistantFiles || paths == null) return;
@@ -490,6 +492,7 @@ namespace Misavex
                 if (file.previewScale == 0) await file.DecodePreview();
             }
         }
+#endif
 
         /// <summary>
         /// An attachment is current only if its thread still maps to the same list instance and
@@ -502,6 +505,8 @@ namespace Misavex
             return assistantAttachments.TryGetValue(thread, out current) && ReferenceEquals(current, files) && files.Contains(file);
         }
 
+        // Built copy: ReadAssistantAttachment in P1Shell.45.cs.
+#if FIRST_COMMIT_COPY
         private async Task ReadAssistantAttachment(string thread, List<LocalAttachment> files, LocalAttachment file, bool retry = false)
         {
             if (!IsCurrentAssistantAttachment(thread, files, file)) return;
@@ -531,6 +536,7 @@ namespace Misavex
             }
             finally { if (IsCurrentAssistantAttachment(thread, files, file)) { file.reading = null; RenderAssistantAttachments(); UpdateAssistantInput(); } }
         }
+#endif
 
         private void ResetAssistantAttachments()
         {

@@ -21,7 +21,7 @@ public sealed partial class P1Shell
         // this draft is saving, or once a task with the draft's id exists. This keeps double
         // clicks from saving twice.
         if (AssistantCurrentArchived || assistantSending.Contains(assistantThreadId ?? "") ||
-            assistantSaving.Contains(draft.id) || tasks.Any(t => t.id == draft.id)) return;
+            assistantSaving.Contains(draft.id) || tasks.Any(t => t.Id == draft.id)) return;
         var current = assistantThreadId != null && assistantTurns.TryGetValue(assistantThreadId, out var turns)
             ? turns.LastOrDefault(t => t.result?.draft != null) : null;
         // Only the newest draft in the open thread can be approved, and only while it has no
@@ -39,7 +39,7 @@ public sealed partial class P1Shell
         RenderAssistantMessages();
         try
         {
-            if (!await VerifyAssistantProposal(account, thread, current, mutating: true)) return;
+            if (!await VerifyAssistantProposal(account, thread, current, draft: true)) return;
             commands.RequireWritable();
             var task = draft.TaskRecord();
             task.ValidatePlanDuration();

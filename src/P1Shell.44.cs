@@ -5,7 +5,7 @@ using System.Windows.Controls;
 
 namespace Misavex {
   public sealed partial class P1Shell {
-    private async Task OpenProjectFinding(string id) {
+    internal async Task OpenProjectFinding(string id) {
       Guid parsed;
       // A malformed id, or no online cloud host, returns silently.
       if (!Guid.TryParse(id, out parsed) || cloudHost == null || !cloudHost.Online) {

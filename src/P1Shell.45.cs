@@ -69,8 +69,6 @@ async Task StageAssistantAttachments(string[] paths) {
 	var next = picked.Select(p => new LocalAttachment { path = p, name = Path.GetFileName(p), reading = new CancellationTokenSource() }).ToArray();
 	await QueueAssistantAttachments(thread, files, next);
 }
-// Built copy: QueueAssistantAttachments in P1Shell.26.cs.
-#if FIRST_COMMIT_COPY
 async Task QueueAssistantAttachments(string thread, List<LocalAttachment> files, LocalAttachment[] batch) {
 	assistantAttachments[thread] = files;
 	assistantAttachmentRetries.Remove(thread);
@@ -93,15 +91,12 @@ async Task QueueAssistantAttachments(string thread, List<LocalAttachment> files,
 	// Reads run concurrently, and each one updates its own card when it settles.
 	await Task.WhenAll(batch.Select(f => ReadAssistantAttachment(thread, files, f, false)));
 }
-#endif
-// Built copy: ReadAssistantAttachment in P1Shell.26.cs.
-#if FIRST_COMMIT_COPY
 async Task ReadAssistantAttachment(string thread, List<LocalAttachment> files, LocalAttachment file, bool retry) {
 	// Kept locally because file.reading is cleared in finally. A cancellation not raised by this
 	// source is reported as an inaccessible file.
 	var cancel = file.reading;
 	try {
-		var path = file.projectFile == null ? file.path : await ResolveAssistantProjectFile(thread, files, file, retry, cancel.Token);
+		var path = file.projectFile == null ? file.path : await EnsureAssistantAttachmentFile(thread, files, file, retry, cancel.Token);
 		cancel.Token.ThrowIfCancellationRequested();
 		var data = await AssistantAttachmentReader.ReadAsync(path, cancel.Token);
 		// The result is dropped if the file was removed or the thread's list was replaced during
@@ -125,7 +120,6 @@ async Task ReadAssistantAttachment(string thread, List<LocalAttachment> files, L
 		}
 	}
 }
-#endif
 async Task RefreshAssistantProjectFiles(ProjectFilePicker picker, bool add) {
 	if (!ProjectPickerIsCurrent(picker) || picker.Busy || (add && picker.Selected.Count == 0)) return;
 	picker.BeginRead(add);
@@ -137,7 +131,7 @@ async Task RefreshAssistantProjectFiles(ProjectFilePicker picker, bool add) {
 			Misavex.Cloud.Snapshot current;
 			// An incremental read from the known revision is used when a snapshot exists. A null
 			// result keeps the previous snapshot.
-			if (snapshot != null) current = await client.ReadChanges(snapshot.revision, cancel);
+			if (snapshot != null) current = await client.ReadSnapshot(cancel);
 			else current = await client.ReadSnapshot(cancel);
 			if (current != null) snapshot = current;
 		}

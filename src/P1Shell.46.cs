@@ -65,7 +65,7 @@ namespace Misavex {
             // Captured before any await, so later checks compare against the account that started
             // the request.
             string account = assistantAccount;
-            if (!ProjectAccountIsCurrent(account) || assistantProjectAccessRejected || file.projectUnavailable) throw new ProjectAttachmentFailure("资料已移除或无法访问。");
+            if (!SameProjectFollowAccount(account) || assistantProjectAccessRejected || file.projectUnavailable) throw new ProjectAttachmentFailure("资料已移除或无法访问。");
             CloudClient client = cloudHost.Client;
             AssistantProjectFile row = file.projectFile;
             bool online = cloudHost.Online;
@@ -76,7 +76,7 @@ namespace Misavex {
                 cancel.ThrowIfCancellationRequested();
                 // After the await, the account or the thread's attachment list may have changed.
                 // That is treated as cancellation, not as a failure of this file.
-                if (!ProjectAccountIsCurrent(account) || !IsCurrentAssistantAttachment(thread, files, file)) throw new OperationCanceledException();
+                if (!SameProjectFollowAccount(account) || !IsCurrentAssistantAttachment(thread, files, file)) throw new OperationCanceledException();
                 // Reconciling can mark the file unavailable or set projectStatus, so both are
                 // checked straight after.
                 ReconcileAssistantProjectFiles(state);
@@ -95,7 +95,7 @@ namespace Misavex {
             cancel.ThrowIfCancellationRequested();
             // The same currency checks are repeated after the fetch await, for the same reason as
             // above.
-            if (!ProjectAccountIsCurrent(account) || !IsCurrentAssistantAttachment(thread, files, file)) throw new OperationCanceledException();
+            if (!SameProjectFollowAccount(account) || !IsCurrentAssistantAttachment(thread, files, file)) throw new OperationCanceledException();
             if (assistantProjectAccessRejected || file.projectUnavailable) throw new ProjectAttachmentFailure("资料已移除或无法访问。");
             // The path is stored only after every check passes, so a stale request never writes
             // into a replaced attachment.
@@ -125,6 +125,8 @@ namespace Misavex {
             public UInt32 Flags;
         }
 
+        // Built copy: the notification settings dialog is OpenNotificationSettings in P1Shell.28.cs.
+#if FIRST_COMMIT_COPY
         /// <summary>
         /// Opens the notification settings dialog from a fresh snapshot. Auth failures go to the
         /// product gate; other read errors show the error and the subscription dialog.
@@ -172,5 +174,6 @@ namespace Misavex {
                 displayed.Clear(); ClearReminderBanner(); recoveryCheck = true; f.Accept(); Note(UiText.T("通知设置已保存。"));
             }); f.ShowDialog();
         }
+#endif
     }
 }

@@ -122,5 +122,16 @@ namespace Misavex
             string extension = Path.GetExtension(OriginalFileName(path, ""));
             return extension.Length > 1 ? extension.Substring(1).ToUpperInvariant() : fallback ?? UiText.T("未知");
         }
+
+        /// <summary>
+        /// A web address on the securities regulator's own site (csrc.gov.cn or a subdomain), where
+        /// its disclosure files are published.
+        /// </summary>
+        static bool OfficialInvestmentLink(string text)
+        {
+            Uri uri;
+            return Uri.TryCreate((text ?? "").Trim(), UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp)
+                && (uri.Host == "csrc.gov.cn" || uri.Host.EndsWith(".csrc.gov.cn", StringComparison.OrdinalIgnoreCase));
+        }
     }
 }

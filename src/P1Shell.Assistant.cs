@@ -17,6 +17,8 @@ namespace Misavex
 {
     public sealed partial class P1Shell
     {
+        // Built copy: AssistantConfirmActions and ReconcileSubmittedAssistantAction (the dismissal) in P1Shell.41.cs.
+#if FIRST_COMMIT_COPY
         private async Task DismissAssistantActions(AssistantTurn turn)
         {
             // Dismiss and confirm submit the turn's message against its id. Dismiss omits the
@@ -60,6 +62,7 @@ namespace Misavex
             }
             catch (Exception exception) { assistantNotice.Text = AssistantFailureMessage(exception); assistantInput.IsEnabled = true; }
         }
+#endif
 
         // Built copy: ApplyAssistantActions in P1Shell.41.cs.
 #if FIRST_COMMIT_COPY
@@ -166,7 +169,7 @@ namespace Misavex
             assistantNameSaving = true; if (assistantNameError != null) assistantNameError.Visibility = Visibility.Collapsed; UpdateAssistantIdentitySettings();
             try
             {
-                var saved = await cloudHost.Client.UpdateAssistantName(name, version);
+                var saved = await cloudHost.Client.AssistantPreferences("assistant_name", new { value = name, expected_version = version });
                 assistantState.assistant_name = saved.assistant_name;
                 assistantState.assistant_name_version = saved.assistant_name_version;
                 // Clear the draft before syncing so the settings box is refreshed to the saved
@@ -295,6 +298,8 @@ namespace Misavex
             catch { return null; }
         }
 
+        // Built copy: LoadAssistantArtifacts in P1Shell.AssistantArtifacts.cs.
+#if FIRST_COMMIT_COPY
         private async Task LoadAssistantArtifacts(AssistantTurn turn)
         {
             if (!cloudHost.Online) return;
@@ -321,6 +326,7 @@ namespace Misavex
             catch (Exception exception) { if (account == assistantAccount) { assistantArtifactErrors[turn.id] = AssistantFailureMessage(exception); RenderAssistant(); } }
             finally { assistantArtifactLoading.Remove(turn.id); }
         }
+#endif
 
         /// <summary>
         /// Without a callback, errors go to the assistant notice.
@@ -333,25 +339,25 @@ namespace Misavex
             var account = assistantAccount;
             try
             {
-                var response = await cloudHost.Client.AssistantArtifact(id);
+                var cached = cloudHost.Client.CachedArtifact(id);
                 // Re-checked after each await so nothing opens for an account that is no longer
                 // current.
                 if (account != assistantAccount) return;
                 // A missing artifact is treated as an empty one that is not ready, so nothing is
                 // opened.
-                var file = response.artifact ?? new AssistantArtifact();
+                var file = cached ?? new AssistantArtifact();
                 var ready = file.state == "ready";
                 // Ready PNGs are previewed in-app; other ready files are handed to the shell.
                 var shouldPreview = ready && file.format == "png";
                 if (shouldPreview)
                 {
-                    var path = await cloudHost.Client.ArtifactPath(file.id);
+                    var path = await cloudHost.Client.EnsureArtifact(file.id, cloudHost.Online);
                     if (account != assistantAccount) return;
                     ShowAssistantImagePreview(file, File.ReadAllBytes(path));
                     return;
                 }
                 assistantNotice.Text = file.state == "failed" ? (file.error ?? UiText.T("图片未能生成")) : (ready ? (UiText.T("正在打开：") + file.filename) : (UiText.T("正在生成：") + file.filename));
-                var localPath = ready ? await cloudHost.Client.ArtifactPath(file.id) : null;
+                var localPath = ready ? await cloudHost.Client.EnsureArtifact(file.id, cloudHost.Online) : null;
                 if (account != assistantAccount) return;
                 if (ready) Process.Start(new ProcessStartInfo(localPath) { UseShellExecute = true });
             }

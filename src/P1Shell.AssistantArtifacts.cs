@@ -66,8 +66,6 @@ namespace Misavex {
             RenderAssistantMessagesKeepingScroll();
         }
 #endif
-        // Built copy: LoadAssistantArtifacts in P1Shell.Assistant.cs.
-#if FIRST_COMMIT_COPY
         private async Task LoadAssistantArtifacts(AssistantTurn turn) {
             // Stops a second load of the same turn while one is still running.
             if (assistantArtifactLoading.Contains(turn.id) || !cloudHost.Online) return;
@@ -104,7 +102,6 @@ namespace Misavex {
                 if (account == assistantAccount) RenderAssistantMessagesKeepingScroll();
             }
         }
-#endif
 
         // Built copy: OpenAssistantArtifact in P1Shell.Assistant.cs.
 #if FIRST_COMMIT_COPY

@@ -42,7 +42,7 @@ namespace Misavex {
 			foreach(var file in files.Where(f => f.state == "ready" && !string.IsNullOrWhiteSpace(f.filename))) {
 				DockPanel fileLine = new DockPanel { Margin = new Thickness(0, 2, 0, 3) };
 				StackPanel fileActions = new StackPanel { Orientation = Orientation.Horizontal };
-				fileActions.Children.Add(FollowingButton(UiText.T("打开文件"), () => OpenFollowingArtifact(file.id)));
+				fileActions.Children.Add(FollowingButton(UiText.T("打开文件"), () => OpenAssistantArtifact(file.id)));
 				fileActions.Children.Add(FollowingButton(UiText.T("添加到项目资料"), () => {
 					ShowAssistantArtifactImport(new[] { file });
 				}));
@@ -57,10 +57,10 @@ namespace Misavex {
 				bool failed = files.Any(f => assistantArtifactErrors.ContainsKey(f.id));
 				block.Children.Add(ProjectFollowText(UiText.T(failed ? "成果文件暂不可用。" : "正在准备成果文件…"), 13, false, Muted));
 				if(failed) block.Children.Add(FollowingButton(UiText.T("重试获取附件"),
-					() => PrepareFollowingArtifacts(turn, item.id, true)));
+					() => LoadAssistantArtifacts(turn)));
 				else if(!assistantArtifactLoaded.Contains(turn.id) && !assistantArtifactLoading.Contains(turn.id) && cloudHost.Online)
 					Window.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
-						new Action(() => PrepareFollowingArtifacts(turn, item.id, false)));
+						new Action(() => LoadAssistantArtifacts(turn)));
 			}
 			// Sources that resolve to no target are dropped. Duplicates by kind and id keep only
 			// the first occurrence.
@@ -88,6 +88,8 @@ namespace Misavex {
 			}
 			panel.Children.Add(block);
 		}
+		// Built copies: LoadAssistantArtifacts in P1Shell.AssistantArtifacts.cs and OpenAssistantArtifact in P1Shell.Assistant.cs.
+#if FIRST_COMMIT_COPY
 		/// <summary>
 		/// Polls the cloud until each pending file of the turn is ready. Any failure is recorded
 		/// against the file being processed.
@@ -165,6 +167,7 @@ namespace Misavex {
 				await OpenMadeArtifactAsync(file, stream);
 			}
 		}
+#endif
 		private UIElement BuildFollowingReply(ProjectFollowItem item) {
 			Grid reply = new Grid { Margin = new Thickness(0, 10, 0, 0) };
 			reply.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });

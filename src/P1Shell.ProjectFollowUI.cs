@@ -250,7 +250,7 @@ namespace Misavex
             foreach (var change in evidence)
             {
                 var sourceTitle = change.Source.title;
-                var open = ProjectFollowAction(sourceTitle, delegate { return OpenProjectFindingSource(finding, change, feedback); });
+                var open = ProjectFollowAction(sourceTitle, delegate { return OpenProjectFollowSource(finding, change, feedback); });
                 open.ToolTip = UiText.F("查看来源 · 版本 {0}", change.Source.version);
                 open.MaxWidth = 290;
                 open.HorizontalContentAlignment = HorizontalAlignment.Left;
@@ -287,7 +287,7 @@ namespace Misavex
                 draft.Focus();
                 // Preparing a draft marks the finding read, and so does opening the comparison;
                 // collapsing it does not.
-                ReadProjectFinding(finding.id);
+                MarkProjectFollowFindingRead(finding.id);
             }, true));
             // The variable is declared first so the click handler can refer to its own button.
             Button compare = null;
@@ -298,7 +298,7 @@ namespace Misavex
                 comparison.Visibility = willOpen ? Visibility.Visible : Visibility.Collapsed;
                 compare.Content = UiText.T(willOpen ? "收起对比" : "查看对比");
                 AutomationProperties.SetName(compare, (string)compare.Content);
-                if (willOpen) ReadProjectFinding(finding.id);
+                if (willOpen) MarkProjectFollowFindingRead(finding.id);
             });
             actions.Children.Add(compare);
             // The click is wired separately below because the menu is anchored to this button.

@@ -86,6 +86,7 @@ namespace Misavex.Cloud
     internal sealed class AssistantTurn
     {
         public string id;
+        public string thread_id;
         public string message;
         public string status;
         public string created_at;

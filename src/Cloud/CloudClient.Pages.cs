@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Threading.Tasks;
 
 namespace Misavex.Cloud
@@ -14,6 +15,16 @@ namespace Misavex.Cloud
         internal Task<ProjectFollowReply> ReadProjectFollowFindingAsync(string id)
         {
             return ProjectFollow("read", new { id = id });
+        }
+
+        /// <summary>
+        /// Opens a generated file in the program the system gives its type, fetching it first when
+        /// no checked local copy is held.
+        /// </summary>
+        internal async Task OpenArtifact(string id)
+        {
+            string path = await EnsureArtifact(id, true);
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
         }
     }
 }

@@ -24,11 +24,11 @@ internal sealed class ProjectFollowEvidence {
 }
 internal sealed class ProjectFinding {
   public string id, follow_id, goal, suggestion, deadline, found_at, read_at, remind_at, project_title;
-  public bool can_remind;
+  public bool can_remind, reminder_due;
   public ProjectFollowEvidence[] evidence;
 }
 internal sealed class ProjectFollowItem {
-  public string id, state, goal, thread_id, project_title, failure, progress_text, progress_at, progress_turn_id, started_at, ended_at, last_success_at;
+  public string id, state, goal, thread_id, project_id, project_title, failure, progress_text, progress_at, progress_turn_id, started_at, ended_at, last_success_at;
   public long version;
   public string[] scope;
   public bool? project_available;
@@ -42,7 +42,7 @@ internal sealed class ProjectFollowProposal { public string id, state, project_t
 internal sealed class ProjectFollowReply {
   public bool supported, available, historical_source;
   public int workspace_schema;
-  public string id, lease, state;
+  public string id, lease, state, finding_id;
   public ProjectFollowPreferences settings;
   public ProjectFollowItem item;
   public ProjectFollowItem[] items;
@@ -50,7 +50,12 @@ internal sealed class ProjectFollowReply {
   public ProjectFinding[] findings;
   public ProjectFollowSource source;
   public AssistantTurn[] turns;
+  public CloudDocument[] documents;
 }
+/// <summary>
+/// A document of the followed project, as the follow detail lists it.
+/// </summary>
+internal sealed class CloudDocument { public string kind, id, title; public long version; }
 internal sealed class NotificationLease { public string notification_id, lease, expires_at; }
 internal sealed class NotificationEnvelope { public string notification_id; public NotificationLease lease; }
 internal sealed class NotificationHistoryPage { public NotificationHistory[] notifications; }
