@@ -283,7 +283,7 @@ namespace Misavex.Cloud {
             if(ok) body["ok"]=true;
             // Without a lease the call reserves the notification. With a lease it completes it.
             string path=lease==null ? "alert/v1/reserve" : "alert/v1/complete";
-            string encoded=await Send(path,Json.Write(body),Current.access_token,
+            string encoded=await Send(path,body,Current.access_token,
                 CancellationToken.None);
             NotificationEnvelope parsed=Json.Read<NotificationEnvelope>(encoded);
             // When no lease comes back, a lease holding only the notification id is returned.

@@ -2,7 +2,9 @@
 // from the question and the account's open work, streamed as text/event-stream when the client asks
 // for a stream), the doto_assistant_* functions (threads, turns and memories kept in memory), the
 // project-follow items with findings drawn from the project's record history (doto_project_follow),
-// and the test notification (functions/v1/doto-notifications). No model is called.
+// the test notification (functions/v1/doto-notifications), and the REST-named routes of the notices
+// (alert/v1/*), the assistant's files (artifacts, artifact-revisions, doto_run_command
+// "project.artifact.add") and its skills (assistant/v1/skills). No model is called.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,6 +18,8 @@ sealed class AssistantSpace {
   internal readonly Dictionary<string,List<Dictionary<string,object>>> Turns = new Dictionary<string,List<Dictionary<string,object>>>();
   internal readonly List<Dictionary<string,object>> Memories = new List<Dictionary<string,object>>();
   internal readonly Dictionary<string,Dictionary<string,object>> Artifacts = new Dictionary<string,Dictionary<string,object>>();
+  /// <summary>The skill catalog: the stand-in offers none, as it refuses send_with_skill.</summary>
+  internal readonly List<Dictionary<string,object>> Skills = new List<Dictionary<string,object>>();
   internal long MemoryVersion, AssistantNameVersion, UserNameVersion; internal bool MemoryEnabled = true;
   internal string AssistantName = "Milo", UserName;
   internal static readonly string[] Models = { "gpt-6-luna", "gpt-6.1-sol" };
@@ -124,6 +128,27 @@ sealed partial class Workspace {
   }
 
   internal Dictionary<string,object> Project(string id) { return Get("project", id); }
+  /// <summary>Two ids naming the same GUID, whatever their form (the client sends them hyphenated).</summary>
+  internal static bool SameId(string a, string b) { Guid x, y; return Guid.TryParse(a ?? "", out x) && Guid.TryParse(b ?? "", out y) && x == y; }
+
+  /// <summary>
+  /// doto_run_command "project.artifact.add": the assistant's ready file becomes a managed asset of
+  /// the library (verified against its stored bytes), linked to the project.
+  /// </summary>
+  internal object RunCommand(string name, Dictionary<string,object> arguments, string label, CloudServer server) {
+    if (name != "project.artifact.add") throw HttpError.Code("DOTO_INVALID_INPUT");
+    var file = Assistant.Artifacts.Values.FirstOrDefault(a => SameId(J.S(a, "id"), J.S(arguments, "artifact_id")));
+    var project = Of("project").FirstOrDefault(p => SameId(J.S(p, "id"), J.S(arguments, "project_id")));
+    if (file == null || project == null || J.S(file, "state") != "ready") throw HttpError.Code("DOTO_REFERENCE_MISSING");
+    string title = string.IsNullOrWhiteSpace(label) ? J.S(file, "filename") : label;
+    Receipt(Guid.NewGuid().ToString(), () => {
+      var result = Ledger(new Dictionary<string,object> { { "kind", "assets" }, { "action", "save" }, { "expected_version", 0L }, { "link_kind", "project" }, { "link_id", J.S(project, "id") },
+        { "body", new Dictionary<string,object> { { "Id", Guid.NewGuid().ToString("N") }, { "Title", title }, { "OriginalName", title }, { "Source", "managed" }, { "Location", J.S(file, "object_path") }, { "Hash", J.S(file, "sha256") }, { "Size", J.L(file, "size") }, { "Files", new object[0] } } } }, server);
+      file["asset_id"] = J.S(J.M(result, "ledger"), "Id"); file["updated_at"] = J.Now();
+      return result;
+    });
+    return new Dictionary<string,object> { { "assistant_artifacts", new Dictionary<string,object> { { "items", new[] { J.Copy(file) } } } } };
+  }
 
   /// <summary>
   /// Findings of a follow item: every record of its project changed since the last check, with
@@ -240,6 +265,58 @@ sealed partial class Workspace {
 }
 
 public sealed partial class CloudServer {
+  /// <summary>
+  /// Test hook: a ready file of the assistant of the account of email, as its document generation
+  /// leaves it (the row with its latest revision, and the bytes in storage); returns the file's id.
+  /// </summary>
+  public string AddArtifact(string email, string filename, string format, byte[] content) {
+    lock (gate) {
+      var account = Find(email); var space = Space(account); string id = Guid.NewGuid().ToString(), path = account.Id + "/artifacts/" + id, now = J.Now();
+      space.Objects[path] = content;
+      space.Assistant.Artifacts[id] = new Dictionary<string,object> { { "id", id }, { "turn_id", null }, { "filename", filename }, { "format", format }, { "state", "ready" }, { "object_path", path },
+        { "sha256", Sha256(content) }, { "size", content.LongLength }, { "latest_revision_id", Guid.NewGuid().ToString() }, { "token", J.Token() }, { "created_at", now }, { "updated_at", now } };
+      return id;
+    }
+  }
+
+  /// <summary>
+  /// The assistant's files: artifacts?select=&account_id=eq.&limit=&offset= (a page of rows with the
+  /// selected columns), artifacts/&lt;id&gt; (the row, null when there is none) and
+  /// rest/v1/artifact-revisions/&lt;revision&gt;/download (the bytes of the file's latest revision).
+  /// </summary>
+  Reply ArtifactRoute(Workspace space, Call call) {
+    var files = space.Assistant.Artifacts.Values.OrderBy(a => J.S(a, "created_at")).ThenBy(a => J.S(a, "id")).ToList();
+    string[] parts = call.Path.Split('/');
+    if (parts[1] == "rest") {
+      var file = parts.Length == 6 && parts[5] == "download" ? files.FirstOrDefault(a => Workspace.SameId(J.S(a, "latest_revision_id"), parts[4])) : null;
+      byte[] bytes;
+      if (file == null || !space.Objects.TryGetValue(J.S(file, "object_path") ?? "", out bytes)) throw new HttpError(404, new Dictionary<string,object> { { "message", "not found" } });
+      return new Reply { ContentType = "application/octet-stream", Body = bytes };
+    }
+    if (parts.Length > 2) return Reply.Json(files.Where(a => Workspace.SameId(J.S(a, "id"), parts[2])).Select(J.Copy).FirstOrDefault());
+    string owner = call.Param("account_id"); string[] columns = (call.Param("select") ?? "*").Split(','); int offset, limit;
+    if (!int.TryParse(call.Param("offset"), out offset)) offset = 0;
+    if (!int.TryParse(call.Param("limit"), out limit)) limit = int.MaxValue;
+    return Reply.Json(files.Where(a => owner == null || owner == "eq." + space.AccountId).Skip(offset).Take(limit)
+      .Select(a => columns.Contains("*") ? J.Copy(a) : columns.Where(a.ContainsKey).ToDictionary(c => c, c => a[c])).ToArray());
+  }
+
+  /// <summary>alert/v1/*: the system notice reserved (reserve) or completed (complete), the test notification, and the notification history (these two come with a null body).</summary>
+  object Alert(Account account, string action, Call call) {
+    var space = Space(account);
+    switch (action) {
+      case "reserve": case "complete": {
+        var body = call.Json; string lease = J.S(body, "leaseToken");
+        if ((action == "complete") != (lease != null)) throw HttpError.Code("DOTO_INVALID_INPUT");
+        var notice = space.SystemNotice(new Dictionary<string,object> { { "p_id", J.S(body, "notificationId") }, { "p_version", J.L(body, "notificationVersion") }, { "p_lease", lease }, { "p_ok", J.B(body, "ok") } });
+        return new Dictionary<string,object> { { "notification_id", J.S(notice, "notification_id") }, { "lease", J.S(notice, "lease") == null ? null : notice } };
+      }
+      case "test": return NotificationTest(account, new Dictionary<string,object> { { "action", "test" } });
+      case "history": return new Dictionary<string,object> { { "notifications", space.Notifications.Select(J.Copy).ToArray() } };
+    }
+    throw new HttpError(404, new Dictionary<string,object> { { "message", "not found: alert/v1/" + action } });
+  }
+
   object NotificationTest(Account account, Dictionary<string,object> body) {
     if (J.S(body, "action") != "test") throw HttpError.Code("DOTO_INVALID_INPUT");
     var notice = Space(account).Notify("test", null, null); notice["state"] = "sent";
@@ -288,7 +365,7 @@ public sealed partial class CloudServer {
         case "model": return Reply.Json(J.M((Dictionary<string,object>)a.Intelligence(new Dictionary<string,object> { { "action", "model" }, { "data", new Dictionary<string,object> { { "thread_id", threadId }, { "model", J.S(body, "model") } } } }), "thread"));
         case "action_state": return Reply.Json(J.S((Dictionary<string,object>)a.ActionState(body), "state"));
         case "artifacts": return Reply.Json(a.Artifact(new Dictionary<string,object> { { "action", "list" }, { "data", new Dictionary<string,object> { { "turn_id", J.S(body, "turn") } } } }));
-        case "skills": return Reply.Json(new Dictionary<string,object> { { "skills", new object[0] } });
+        case "skills": return Reply.Json(new Dictionary<string,object> { { "skills", a.Skills.ToArray() } });
         case "pin": case "unpin": case "archive": case "unarchive": case "move": case "rename":
           return Reply.Json(J.M((Dictionary<string,object>)a.ThreadCommand(body), "thread"));
         case "stop": {

@@ -166,6 +166,10 @@ public sealed partial class CloudServer : IDisposable {
     if (path.StartsWith("/storage/v1/", StringComparison.Ordinal)) lock (gate) return StorageRoute(call, path.Substring("/storage/v1/".Length));
     if (path == "/functions/v1/doto-assistant") return AssistantRoute(call);
     if (path == "/functions/v1/doto-notifications") lock (gate) { var account = RestAccount(call); return Reply.Json(NotificationTest(account, call.Json)); }
+    // The REST-named routes of the notices, the assistant's files and its skills (CloudClient.3.cs).
+    if (path.StartsWith("/alert/v1/", StringComparison.Ordinal)) lock (gate) return Reply.Json(Alert(RestAccount(call), path.Substring("/alert/v1/".Length), call));
+    if (path == "/artifacts" || path.StartsWith("/artifacts/", StringComparison.Ordinal) || path.StartsWith("/rest/v1/artifact-revisions/", StringComparison.Ordinal)) lock (gate) return ArtifactRoute(Space(RestAccount(call)), call);
+    if (path == "/assistant/v1/skills") lock (gate) { var account = RestAccount(call); int limit; return Reply.Json(new Dictionary<string,object> { { "items", Space(account).Assistant.Skills.Take(int.TryParse(call.Param("limit"), out limit) ? limit : int.MaxValue).ToArray() } }); }
     throw new HttpError(404, new Dictionary<string,object> { { "message", "not found: " + path } });
   }
 
@@ -187,6 +191,7 @@ public sealed partial class CloudServer : IDisposable {
       case "doto_project_follow": return space.ProjectFollow(J.S(body, "p_action"), J.M(body, "p_data") ?? new Dictionary<string,object>());
       case "doto_notification_history": return space.Notifications.ToArray();
       case "doto_system_notice": return space.SystemNotice(body);
+      case "doto_run_command": return space.RunCommand(J.S(body, "p_command"), J.M(body, "p_arguments") ?? new Dictionary<string,object>(), J.S(body, "p_label"), this);
       case "doto_assistant_session": return space.Assistant.Session(body);
       case "doto_assistant_thread_command": return space.Assistant.ThreadCommand(body);
       case "doto_assistant_proposal_review": return space.ProposalReview(body);

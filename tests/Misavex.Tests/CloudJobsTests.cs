@@ -315,6 +315,26 @@ namespace Misavex.Tests {
             Assert.Equal(2, (await client.NotificationHistory()).Length);
         }
 
+        [Fact] public async Task OpenAnAssistantFileAndAddItToAProject() {
+            var client = await SignedUp();
+            var bytes = Encoding.UTF8.GetBytes("# 会议纪要\n下周一交付。");
+            string id = server.AddArtifact(Mail, "会议纪要", "md", bytes);
+            // Offline the file is found in the cloud's list but has no local copy yet.
+            Assert.Contains("离线副本", (await Assert.ThrowsAsync<CloudFailure>(() => client.EnsureArtifact(id, false))).Message);
+            Assert.Equal(bytes, File.ReadAllBytes(await client.EnsureArtifact(id, true)));
+            var project = new WorkRecord { kind = "project", id = Id(), title = "新办公室", status = "active", owner = "self" };
+            await Save(client, project);
+            var added = await client.AddArtifactToProject(id, "会议纪要.md", project.id);
+            var snapshot = await client.ReadSnapshot(CancellationToken.None);
+            Assert.Equal(added.asset_id, ((Asset)snapshot.ledger.Single(e => e.kind == "assets").Record()).Id);
+            Assert.Equal(project.id, snapshot.asset_links.Single(l => l.Kind == "project").RecordId);
+        }
+
+        [Fact] public async Task ReadTheAssistantSkills() {
+            var client = await SignedUp();
+            Assert.Empty(await client.AssistantSkills());
+        }
+
         // ---- the client's branches ----
 
         [Fact] public async Task AStaleVersionIsAConflict() {
