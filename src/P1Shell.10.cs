@@ -13,7 +13,7 @@ namespace Misavex {
         void MeetingDetail(Meeting m) {
             detail.Children.Add(Txt(m.Title, 18, true));
             Line(UiText.T("记录状态"), UiText.T(m.StatusLabel));
-            detail.Children.Add(Btn(UiText.T("编辑会议与纪要"), delegate { Meeting(m); }, true));
+            detail.Children.Add(Btn(UiText.T("编辑会议与纪要"), delegate { EditMeeting(m, null, null, null, null); }, true));
             Section(UiText.T("时间与地点"));
             Line(UiText.T("开始"), m.Start == null ? UiText.T("时间待定") : WorkTime.Show(m.Start));
             Line(UiText.T("结束"), m.End == null ? UiText.T("未设置") : WorkTime.Show(m.End));
@@ -29,10 +29,10 @@ namespace Misavex {
             Section(UiText.T("关联内容"));
             foreach (string id in m.MatterIds) {
                 string matter = id;
-                detail.Children.Add(RecordLink(UiText.T("事项：") + M(matter), delegate { OpenMatter(matter); }));
+                detail.Children.Add(RecordLink(UiText.T("事项：") + M(matter), delegate { Open("matter", matter); }));
             }
             if (m.DirectProjectId != null)
-                detail.Children.Add(RecordLink(UiText.T("直接项目：") + ProjectName(m.DirectProjectId), delegate { OpenProject(m.DirectProjectId); }));
+                detail.Children.Add(RecordLink(UiText.T("直接项目：") + ProjectName(m.DirectProjectId), delegate { Open("project", m.DirectProjectId); }));
             // Derived projects come from two places: the project of each linked matter that has
             // one, and the effective project of each linked task, with nulls dropped. Distinct
             // lists a project once even when it arrives by both routes.
@@ -40,7 +40,7 @@ namespace Misavex {
                 .Concat(tasks.Where(delegate (Todo x) { return m.TaskIds.Contains(x.Id); }).Select(EffectiveProjectId).Where(delegate (string id) { return id != null; })).Distinct();
             foreach (string id in derived) {
                 string project = id;
-                detail.Children.Add(RecordLink(UiText.T("推导项目：") + ProjectName(project), delegate { OpenProject(project); }));
+                detail.Children.Add(RecordLink(UiText.T("推导项目：") + ProjectName(project), delegate { Open("project", project); }));
             }
             LinkedFiles("meeting", m.Id);
             Section(UiText.T("议题与纪要"));
@@ -51,6 +51,10 @@ namespace Misavex {
             foreach (string id in m.MatterIds) {
                 string matter = id;
                 detail.Children.Add(Btn(UiText.T("记录正式费用决策：") + M(matter), delegate {
+                    // Built copy: the decision editor EditDecision in P1Shell.32.cs, as DecisionScope
+                    // (P1Shell.36.cs) opens it for a meeting.
+                    EditDecision(matter, m.Id, null);
+#if FIRST_COMMIT_COPY
                     var f = new Form(Window, UiText.T("记录正式费用决策"), false);
                     f.Info(UiText.T("将费用决策记录：") + M(matter));
                     var amount = f.Input(UiText.T("确认金额 *"), "", false);
@@ -69,24 +73,35 @@ namespace Misavex {
                         return RunCloud(f, delegate { return store.RecordMeetingFundDecision(m, matter, value, currency.Value, when.Date, text.Text); });
                     });
                     RunForm(f);
+#endif
                 }, false));
             }
             Section(string.Concat(UiText.T("关联待办 · "), m.TaskIds.Count));
             WrapPanel Actions = this.Actions();
             // New follow-up tasks cannot be created for a cancelled meeting, but existing tasks
-            // can still be linked. A new task is linked with the meeting owner as the person.
-            if (m.Status != "cancelled") Actions.Children.Add(Btn(UiText.T("新建会后待办"), delegate { NewTask(delegate (Todo t) { store.LinkTask(m, t, person: m.Owner); }); }, false));
+            // can still be linked. The new task is saved as this meeting's follow-up task.
+            if (m.Status != "cancelled") Actions.Children.Add(Btn(UiText.T("新建会后待办"), delegate { EditTask(null, m.MatterIds.Count == 1 ? m.MatterIds.First() : null, m.MatterIds.Count == 0 ? m.DirectProjectId : null, m, null, null); }, false));
             Actions.Children.Add(Btn(UiText.T("关联已有待办"), delegate { LinkTask(m); }, false));
             if (m.TaskIds.Count == 0) detail.Children.Add(Txt(UiText.T("暂无关联待办。新增会创建一条记录；关联已有仅添加引用。"), 12));
             foreach (Todo linked in tasks.Where(delegate (Todo x) { return m.TaskIds.Contains(x.Id); })) {
                 Todo t = linked;
                 detail.Children.Add(RecordLink(t.Title + " · " + UiText.T(t.StatusLabel) + "\n" + P(t.Owner) + " · " + M(t.MatterId), delegate { Open("task", t.Id); }));
-                detail.Children.Add(Btn(UiText.T("解除本次会议关联：") + t.Title, delegate { store.UnlinkMeeting(m, t); return null; }, false));
+                detail.Children.Add(Btn(UiText.T("解除本次会议关联：") + t.Title, delegate { return commands.LinkMeetingTask(m, t, false); }, false));
             }
             Section(UiText.T("记录信息"));
             Line(UiText.T("最后保存"), WorkTime.Show(m.Updated));
         }
         void LinkTask(Meeting m) {
+            // Built through LinkTaskScope (P1Shell.36.cs): every task is listed, linked ones are
+            // marked and disabled, and the link is saved through LinkMeetingTask.
+            var form = new Form(Window, UiText.T("关联已有待办"), false);
+            form.Info(UiText.T("只建立会议引用，负责人、归属、日期和完成状态保持原值。"));
+            var scope = new LinkTaskScope { f = form, shell = this, m = m, search = form.Input(UiText.T("搜索待办"), "", false), choice = form.Select(UiText.T("选择待办 *"), new KeyValuePair<string, string>[0]) };
+            scope.fill = scope.Fill;
+            scope.fill();
+            scope.search.TextChanged += scope.OnSearchChanged;
+            RunForm(form, scope.Link);
+#if FIRST_COMMIT_COPY
             var f = new Form(Window, UiText.T("关联已有待办"), false);
             f.Info(UiText.T("只建立会议引用，负责人、归属、日期和完成状态保持原值。"));
             var search = f.Input(UiText.T("搜索待办"), "", false);
@@ -116,6 +131,7 @@ namespace Misavex {
                         t.Id, "meetings", null, "meeting_task");
                 });
             });
+#endif
         }
         #region Cloud writes
         internal bool CloudPickerOpen {
@@ -138,8 +154,19 @@ namespace Misavex {
             // open, the main window owns it.
             get { return cloudForms.Count > 0 ? cloudForms.Peek().Window : Window; }
         }
+        /// <summary>
+        /// The window, for the cloud host that runs it.
+        /// </summary>
+        internal Window CloudWindow { get { return Window; } }
+        /// <summary>
+        /// The cloud host adds the pages only the cloud program has.
+        /// </summary>
+        internal void AddCloudNav(string key, string label, int index) { AddNav(key, label, index); }
         internal void AttachCloud(P5Host host) {
             cloudHost = host;
+            commands = new CloudCommands(store, host);
+            // The caption's close button hides the window to the tray once the host has one.
+            DesktopHideRequest = delegate { if (host.Desktop != null) host.Desktop.Hide(); else SystemCommands.CloseWindow(Window); };
             ReadTaskViewPreference = host.Client.ReadTaskViewPreference;
             WriteTaskViewPreference = delegate (string target) {
                 if (!host.Client.SaveTaskViewPreference(target))
@@ -190,7 +217,7 @@ namespace Misavex {
             }
             if (cloudHost != null && (cloudHost.HasPending || !cloudHost.Online)) {
                 var tools = new WrapPanel();
-                cloudRecover = Btn(cloudHost.HasPending ? UiText.T("核对上次保存") : UiText.T("重新连接"), delegate { return RecoverCloud(); });
+                cloudRecover = Btn(cloudHost.HasPending ? UiText.T("核对上次保存") : UiText.T("重新连接"), delegate { return SyncCloud(); });
                 tools.Children.Add(cloudRecover);
                 cloudMessages.Children.Add(tools);
             }
@@ -259,10 +286,10 @@ namespace Misavex {
                 f.SetCloudInputLocked(true);
                 f.SetError(UiText.T("当前为只读模式，请重新连接后操作。"));
             }
-            var recover = f.FooterButton(UiText.T("重新连接"), delegate { RecoverCloud(); }, false);
+            var recover = f.FooterButton(UiText.T("重新连接"), delegate { SyncCloud(); }, false);
             var check = f.FooterButton(UiText.T("核对保存结果"), async delegate {
                 try {
-                    await RecoverCloud();
+                    await SyncCloud();
                 } catch (Exception ex) {
                     // Reauthentication errors are rethrown inside HandleAuthErrors so the host
                     // handles them. Cancellation is silent. On CONFLICT the view refreshes if the
@@ -406,13 +433,13 @@ namespace Misavex {
             // Lists are refreshed before the lookups so the editor gets the latest record.
             Refresh();
             switch (r.kind) {
-                case "task": EditTask(tasks.Find(delegate (Todo x) { return x.Id == r.id; })); break;
+                case "task": EditTask(tasks.Find(delegate (Todo x) { return x.Id == r.id; }), null); break;
                 case "person":
                     if (r.id == "self") EditMyProfile(r);
-                    else EditPerson(people.Find(delegate (Person x) { return x.Id == r.id; })); break;
+                    else EditPerson(people.Find(delegate (Person x) { return x.Id == r.id; }), null); break;
                 case "matter": EditMatter(matters.Find(delegate (Matter x) { return x.Id == r.id; })); break;
                 case "project": EditProject(projects.Find(delegate (Project x) { return x.Id == r.id; })); break;
-                case "meeting": EditMeeting(meetings.Find(delegate (Meeting x) { return x.Id == r.id; })); break;
+                case "meeting": EditMeeting(meetings.Find(delegate (Meeting x) { return x.Id == r.id; }), null, null, null); break;
                 case "followup":
                     var f = store.FollowUps(r.task_id).Find(delegate (FollowUp x) { return x.Id == r.id; });
                     // Only follow-ups are skipped when not found. The other kinds pass whatever

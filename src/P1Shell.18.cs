@@ -98,7 +98,7 @@ namespace Misavex {
         /// Archive, profile, general and about go to their own pages. Any section other than
         /// connection or reminders is ignored.
         /// </summary>
-        void OpenAccountPage(string section) {
+        internal void OpenAccountPage(string section) {
             if (section == "archive") { OpenAssistantArchiveSettings(); return; }
             if (section == "profile") { EditMyProfile(null); return; }
             if (section == "general") { OpenAppearancePage(); return; }

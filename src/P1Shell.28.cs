@@ -187,7 +187,7 @@ namespace Misavex {
         }
         internal void ReconcileAssistantProjectFiles(Misavex.Cloud.Snapshot snapshot) {
             // A snapshot from another account is ignored and leaves the attachments untouched.
-            if (!ProjectAccountIsCurrent(snapshot.account_id)) return;
+            if (!SameProjectFollowAccount(snapshot.account_id)) return;
             // Only attachments last checked against an older revision are processed. Each one then
             // takes the snapshot's revision, so the same snapshot is never applied twice.
             LocalAttachment[] files = assistantAttachments.Values
@@ -254,24 +254,44 @@ namespace Misavex {
             MountAccountForm(f, async delegate {
                 bool appChanged = app.IsChecked != savedApp;
                 bool mailChanged = mail.IsChecked != savedMail;
+                // E-mail goes with a settings_v2 command that carries both flags, so a popup
+                // change made at the same time rides along instead of racing it on one version.
                 Task settings = mailChanged
-                    ? commands.SaveReminderSettingsAsync(new ReminderSettings(
-                        mail.IsChecked == true, version))
+                    ? cloudHost.CommitReminder(new Misavex.Cloud.ReminderCommand { action = "settings_v2",
+                        enabled = app.IsChecked == true, email_enabled = mail.IsChecked == true, settings_version = version })
                     : Task.CompletedTask;
                 // The prompt appears only when switching system notifications on from off. If it
                 // is declined, the box is unchecked and the setting is stored as off.
                 if (native.IsChecked == true && !cloudHost.Client.SystemNotificationsEnabled && !await PromptAnyKeyAsync())
                     native.IsChecked = false;
-                cloudHost.Client.SetSystemNotificationsEnabled(native.IsChecked == true);
-                Task popups = appChanged
-                    ? commands.SetReminderPopupsAsync(app.IsChecked == true)
+                cloudHost.Client.SetSystemNotifications(native.IsChecked == true);
+                Task popups = appChanged && !mailChanged
+                    ? commands.SetReminderPopups(app.IsChecked == true, version)
                     : Task.CompletedTask;
                 // The reminder and popup saves run concurrently. Follow settings are saved only
                 // after both finish.
                 await Task.WhenAll(settings, popups);
-                await SaveProjectFollowSettingsEdits(follow);
+                await SaveProjectFollowSettings(follow);
             });
             AddProjectFollowSettings(f, follow);
+        }
+        /// <summary>
+        /// Switching system notifications on sends a test notification and asks whether it
+        /// arrived. It stays off when Windows refused it or the user did not see it.
+        /// </summary>
+        private async Task<bool> PromptAnyKeyAsync() {
+            if (cloudHost.Desktop == null || cloudHost.Client.Current == null) return false;
+            bool before = cloudHost.Client.SystemNotificationsEnabled;
+            cloudHost.Client.SetSystemNotifications(true);
+            bool sent = cloudHost.Desktop.Send(cloudHost.Client.Current.account, null, UiText.T("FlowySpace 系统通知已开启"), UiText.T("FlowySpace 在后台或托盘运行时会这样提醒你。"), "notice-check");
+            cloudHost.Client.SetSystemNotifications(before);
+            if (!sent) {
+                DotoDialog.Show(Window, cloudHost.Desktop.Error ?? UiText.T("系统通知暂时不可用，请检查 Windows 通知设置"), UiText.T("系统通知"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                return false;
+            }
+            // The question waits until Windows has had a moment to show the notification.
+            await Task.Delay(1500);
+            return DotoDialog.Show(Window, UiText.T("已发送一条测试通知。你看到了吗？"), UiText.T("系统通知"), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
         }
         private CheckBox NotificationToggle(Form f, StackPanel group, string name, string description, bool value, bool last) {
             Grid row = new Grid { Height = 76, Margin = new Thickness(18, 0, 18, 0) };

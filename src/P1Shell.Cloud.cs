@@ -17,6 +17,12 @@ namespace Misavex {
         /// section has this panel. The toggle and the clear button are disabled while offline or
         /// while any memory operation is saving.
         /// </summary>
+        private void AttachAssistantMemorySettings(StackPanel content) {
+            // The panel lives until ClearAppearanceChoices drops it with the general page.
+            assistantMemoryPanel = new StackPanel { Margin = new Thickness(0, 22, 0, 0) };
+            content.Children.Add(assistantMemoryPanel);
+            RenderAssistantMemorySettings();
+        }
         private void RenderAssistantMemorySettings() {
             if (assistantMemoryPanel == null || accountSection != "general") return;
             assistantMemoryPanel.Children.Clear();
@@ -53,7 +59,7 @@ namespace Misavex {
             // assistantState.memory_enabled is unchanged and the redraw in the finally block shows
             // the old value again.
             preferenceToggle.Click += async delegate {
-                await SetAssistantMemoryEnabled(preferenceToggle.IsChecked == true);
+                await UpdateAssistantMemoryPreferenceAsync(preferenceToggle.IsChecked == true);
             };
             block.Children.Add(preference);
             block.Children.Add(new Border {
@@ -112,7 +118,7 @@ namespace Misavex {
             clearDesc.Margin = new Thickness(0);
             copy.Children.Add(clearDesc);
             clear.Children.Add(copy);
-            var clearButton = Btn(UiText.T("清除"), new Func<Task>(PrepareAssistantMemoryClear), false);
+            var clearButton = Btn(UiText.T("清除"), new Func<Task>(OpenAssistantMemoryClearAsync), false);
             clearButton.Foreground = UiTheme.Brush("#B22222");
             clearButton.IsEnabled = cloudHost.Online && !assistantPreferenceSaving;
             clearButton.Margin = new Thickness(0);
@@ -136,6 +142,8 @@ namespace Misavex {
             }
         }
 
+        // Built copy: UpdateAssistantMemoryPreferenceAsync in P1Shell.40.cs.
+#if FIRST_COMMIT_COPY
         /// <summary>
         /// Skips the call while another save, removal or clear is in flight, and when the requested
         /// value already matches the state. In both cases the finally-block redraw never runs, so
@@ -168,7 +176,10 @@ namespace Misavex {
                 RenderAssistantMessages();
             }
         }
+#endif
 
+        // Built copy: DeleteAssistantMemoryAsync in P1Shell.40.cs.
+#if FIRST_COMMIT_COPY
         /// <summary>
         /// Optimistic removal. The overview is first drawn as if the item were gone. The finally
         /// block redraws from assistantState.overview, so the projected view never outlasts the
@@ -195,6 +206,7 @@ namespace Misavex {
                 RenderAssistantMessages();
             }
         }
+#endif
 
         private void OpenAssistantMemoryOverview() {
             // Only one overlay at a time.
@@ -401,7 +413,7 @@ namespace Misavex {
             assistantOverviewLoading = true;
             RenderAssistantMemoryOverview(cloudHost.Client.ReadAssistantCache().overview ?? new AssistantMemoryOverview());
             try {
-                var overview = await Task.Run(() => cloudHost.Client.ReadAssistantMemoryOverview());
+                var overview = await Task.Run(() => cloudHost.Client.AssistantOverview());
                 if ((object)assistantMemoryOverlay != null) RenderAssistantMemoryOverview(overview);
             } catch {
                 if ((object)assistantMemoryOverlay != null) RenderAssistantMemoryOverview(cloudHost.Client.ReadAssistantCache().overview ?? new AssistantMemoryOverview());
@@ -451,6 +463,8 @@ namespace Misavex {
             return new Canvas { Width = 16, Height = 16, IsHitTestVisible = false, Children = { path } };
         }
 
+        // Built copy: OpenAssistantMemoryClearAsync and ConfirmAssistantMemoryClearAsync in P1Shell.40.cs.
+#if FIRST_COMMIT_COPY
         /// <summary>
         /// Clears all memories on the server as soon as it is invoked. A projected overview is
         /// shown during the call, and the finally block redraws from assistantState.overview as in
@@ -475,5 +489,6 @@ namespace Misavex {
                 RenderAssistantMessages();
             }
         }
+#endif
     }
 }

@@ -1,0 +1,95 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
+using Xunit;
+namespace Misavex.Tests {
+    // The assistant's attachment reader (AssistantAttachmentReader) as P1Shell.26.cs calls it:
+    // inspect, expand a dropped folder, then read the batch. The files are made here.
+    public class AttachmentReaderTests : IDisposable {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "misavex-attach-" + Guid.NewGuid().ToString("N"));
+        public AttachmentReaderTests() { Directory.CreateDirectory(dir); }
+        public void Dispose() { try { Directory.Delete(dir, true); } catch (IOException) { } }
+
+        /// <summary>A two-page PDF: text on page 1, nothing on page 2.</summary>
+        string Pdf(string name, params string[] lines) {
+            var builder = new PdfDocumentBuilder();
+            var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+            var page = builder.AddPage(PageSize.A4);
+            double y = 700;
+            foreach (string line in lines) { page.AddText(line, 12, new PdfPoint(40, y), font); y -= 20; }
+            builder.AddPage(PageSize.A4);
+            string path = Path.Combine(dir, name);
+            File.WriteAllBytes(path, builder.Build());
+            return path;
+        }
+
+        [Fact] public void ReadsPdfPages() {
+            string path = Pdf("report.pdf", "Quarterly report", "Revenue grew");
+            Assert.True(AssistantAttachmentReader.Supports(path));
+            Assert.True(AssistantAttachmentReader.TryInspect(path, out var name, out var size, out var failure));
+            Assert.Equal(("report.pdf", new FileInfo(path).Length), (name, size)); Assert.Null(failure);
+            Assert.True(AssistantAttachmentReader.PdfAnalyzable(path));
+            var read = AssistantAttachmentReader.Read(path);
+            Assert.Null(read.error);
+            Assert.Equal("page", read.unit);
+            var part = Assert.Single(read.parts);
+            Assert.Contains("Quarterly report", part.text); Assert.Contains("Revenue grew", part.text);
+            Assert.Equal((1, 1), (part.start, part.end));
+            Assert.Equal(new[] { 2 }, read.textless_pages);
+            Assert.Equal(new FileInfo(path).Length, read.source_length);
+            Assert.Matches("^[0-9a-f]{64}$", read.sha256);
+        }
+
+        [Fact] public void ReadsTextInPartsAndEncodings() {
+            string utf8 = Path.Combine(dir, "notes.txt");
+            var lines = Enumerable.Range(1, 500).Select(i => "第 " + i + " 行：会议纪要与后续安排").ToArray();
+            File.WriteAllText(utf8, string.Join("\r\n", lines), new UTF8Encoding(true));
+            var read = AssistantAttachmentReader.Read(utf8);
+            Assert.Null(read.error); Assert.Equal("line", read.unit);
+            Assert.True(read.parts.Length > 1);
+            // Parts cover every line once, in order, without the carriage returns.
+            Assert.Equal(1, read.parts[0].start); Assert.Equal(500, read.parts.Last().end);
+            for (int i = 1; i < read.parts.Length; i++) Assert.Equal(read.parts[i - 1].end + 1, read.parts[i].start);
+            Assert.Equal(lines, read.parts.SelectMany(p => p.text.Split('\n')).ToArray());
+            Assert.All(read.parts, p => Assert.True(p.text.Length <= 4000));
+            // A file saved in GB18030 reads the same.
+            string gb = Path.Combine(dir, "legacy.csv");
+            File.WriteAllBytes(gb, Encoding.GetEncoding(54936).GetBytes("姓名,部门\n张三,财务"));
+            Assert.Equal("姓名,部门\n张三,财务", AssistantAttachmentReader.Read(gb).parts.Single().text);
+        }
+
+        [Fact] public async Task ReadsABatchAndRefusesWhatItCannotRead() {
+            string pdf = Pdf("a.pdf", "Alpha");
+            string text = Path.Combine(dir, "b.md"); File.WriteAllText(text, "# Beta\nbody");
+            Directory.CreateDirectory(Path.Combine(dir, "sub"));
+            string image = Path.Combine(dir, "c.png"); File.WriteAllBytes(image, new byte[] { 1, 2, 3 });
+            // A dropped folder stands for its readable files, in name order.
+            var expanded = AssistantAttachmentReader.ExpandPaths(new[] { dir, "  " }).ToArray();
+            Assert.Equal(new[] { pdf, text }, expanded);
+            var items = await AssistantAttachmentReader.ReadAll(expanded);
+            Assert.Equal(new[] { "page", "line" }, items.Select(i => i.unit).ToArray());
+            Assert.Contains("Alpha", items[0].parts[0].text);
+            Assert.Equal("# Beta\nbody", items[1].parts[0].text);
+            // Unsupported, missing and empty files are refused with a message.
+            Assert.False(AssistantAttachmentReader.TryInspect(image, out _, out _, out var unsupported)); Assert.NotNull(unsupported);
+            Assert.False(AssistantAttachmentReader.TryInspect(Path.Combine(dir, "gone.txt"), out _, out _, out var missing)); Assert.NotNull(missing);
+            string empty = Path.Combine(dir, "empty.txt"); File.WriteAllBytes(empty, new byte[0]);
+            Assert.False(AssistantAttachmentReader.TryInspect(empty, out _, out _, out _));
+            // A PDF with no text layer fails the batch with a message for the user.
+            string scanned = Pdf("scan.pdf");
+            Assert.False(AssistantAttachmentReader.PdfAnalyzable(image));
+            var error = await Assert.ThrowsAsync<UserVisibleException>(() => AssistantAttachmentReader.ReadAll(new[] { text, scanned }));
+            Assert.StartsWith("scan.pdf", error.Message);
+            // A damaged PDF comes back as an error, not an exception.
+            string broken = Path.Combine(dir, "broken.pdf"); File.WriteAllText(broken, "%PDF-1.7 not really");
+            Assert.False(AssistantAttachmentReader.PdfAnalyzable(broken));
+            Assert.NotNull(AssistantAttachmentReader.Read(broken).error);
+        }
+    }
+}
