@@ -122,8 +122,10 @@ namespace Misavex {
             cachedFeed = Path.Combine(directory, "latest.json");
         }
         internal static DesktopUpdate Open(string directory) {
+            // The shipped settings name the update stand-in on this machine (stubs/CloudServer), so
+            // plain http is allowed for 127.0.0.1, as cloud-config.json allows it for loopback.
             using (var reader = new System.IO.StreamReader(typeof(DesktopUpdate).Assembly.GetManifestResourceStream(ConfigName), Utf8))
-                return new DesktopUpdate(Json.Read<Settings>(reader.ReadToEnd()), directory, false);
+                return new DesktopUpdate(Json.Read<Settings>(reader.ReadToEnd()), directory, true);
         }
         internal async Task<Release> ReadLatest(CancellationToken stopping) {
             using (var linked = CancellationTokenSource.CreateLinkedTokenSource(stopping)) {

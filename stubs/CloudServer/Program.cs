@@ -3,6 +3,8 @@
 // {"project_ref":"PROJECT_REF","url":"http://127.0.0.1:54321","publishable_key":"sb_publishable_local"}
 // in cloud-config.json beside the program. Everything is kept in memory until it stops; the codes
 // that would be mailed are printed here and listed at GET /stand-in/v1/outbox.
+// `--release VERSION PATH` also serves the update feed of FlowySpace.UpdateSettings.json (UpdateFeed.cs):
+// VERSION (four parts, e.g. 1.0.0.1) with the installer at PATH.
 using System;
 using System.Linq;
 using System.Threading;
@@ -10,10 +12,11 @@ using System.Threading;
 namespace Misavex.StandIn {
 static class Program {
   static int Main(string[] args) {
-    int port = 54321, at = Array.IndexOf(args, "--port");
-    if (at >= 0 && (at + 1 >= args.Length || !int.TryParse(args[at + 1], out port))) { Console.Error.WriteLine("usage: CloudServer.exe [--port N]"); return 2; }
+    int port = 54321, at = Array.IndexOf(args, "--port"), release = Array.IndexOf(args, "--release");
+    if (at >= 0 && (at + 1 >= args.Length || !int.TryParse(args[at + 1], out port)) || release >= 0 && release + 2 >= args.Length) { Console.Error.WriteLine("usage: CloudServer.exe [--port N] [--release VERSION PATH]"); return 2; }
     using (var server = new CloudServer()) {
       server.Start(port);
+      if (release >= 0) server.PublishRelease(args[release + 1], args[release + 2]);
       Console.WriteLine("Cloud stand-in at " + server.BaseUrl + " (Ctrl+C stops it)");
       var stop = new ManualResetEvent(false);
       Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
