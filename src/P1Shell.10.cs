@@ -155,10 +155,6 @@ namespace Misavex {
             get { return cloudForms.Count > 0 ? cloudForms.Peek().Window : Window; }
         }
         /// <summary>
-        /// The window, for the cloud host that runs it.
-        /// </summary>
-        internal Window CloudWindow { get { return Window; } }
-        /// <summary>
         /// The cloud host adds the pages only the cloud program has.
         /// </summary>
         internal void AddCloudNav(string key, string label, int index) { AddNav(key, label, index); }
@@ -172,7 +168,7 @@ namespace Misavex {
                 if (!host.Client.SaveTaskViewPreference(target))
                     Note(UiText.T("视图已切换，本机暂未能保存该偏好。"));
             };
-            RemoteSearch = RequestCloudSearch;
+            RemoteSearch = RefreshCloudSearch;
             SearchHasSnapshot = delegate { return host.Snapshot != null; };
             RemoteReminderNow = delegate { return host.ReminderNow; };
             RemoteReminderPoll = delegate { host.PollCloudReminders(false); };

@@ -20,6 +20,8 @@ using Misavex.Cloud;
 
 namespace Misavex {
 public sealed partial class P1Shell {
+    // Built copy of the profile editor: EditMyProfile below, with the la class (P1Shell.36.cs, P1Shell.Part57.cs).
+#if FIRST_COMMIT_COPY
     internal void EditMyProfile(WorkRecord recovered = null) {
         var row = recovered ?? WorkData.Find(cloudHost.Snapshot, "person", "self");
         if (row == null)
@@ -226,6 +228,85 @@ public sealed partial class P1Shell {
             }
         });
     }
+#endif
+
+    /// <summary>
+    /// The profile page of the settings: the signed-in user's own person record ("self"), its
+    /// picture and fields. The state and handlers live in la; the save goes through
+    /// cloudHost.Commit (la.SaveAsync).
+    /// </summary>
+    internal void EditMyProfile(WorkRecord recovered = null) {
+        var row = recovered ?? WorkData.Find(cloudHost.Snapshot, "person", "self");
+        if (row == null)
+            return;
+        // The draft is a copy, so picture changes and field writes do not touch row until a save.
+        var c = new la { shell = this, recovered = recovered, draft = row.Copy() };
+        if (!BeginAccountPage("profile", c.ReopenRecovered, recovered != null))
+            return;
+        c.f = new Form(Window, UiText.T("个人资料"), true);
+        c.portrait = new Border { HorizontalAlignment = HorizontalAlignment.Left };
+        c.header = new Grid();
+        c.header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        c.header.ColumnDefinitions.Add(new ColumnDefinition());
+        c.header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        c.header.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        c.header.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        c.header.Children.Add(c.portrait);
+        c.displayName = new TextBlock { FontSize = 18, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(18, 0, 18, 0) };
+        AutomationProperties.SetName(c.displayName, UiText.T("个人资料名称"));
+        Grid.SetColumn(c.displayName, 1);
+        c.header.Children.Add(c.displayName);
+        c.buttons = new WrapPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right };
+        var open = new Button { Content = UiText.T("更换头像") };
+        c.reset = new Button { Content = UiText.T("恢复默认头像"), Margin = new Thickness(8, 0, 0, 0) };
+        open.Click += c.PickAvatar;
+        c.reset.Click += c.ResetAvatar;
+        c.buttons.Children.Add(open);
+        c.buttons.Children.Add(c.reset);
+        Grid.SetColumn(c.buttons, 2);
+        c.header.Children.Add(c.buttons);
+        c.header.SizeChanged += c.OnHeaderSizeChanged;
+        c.f.Add(c.header);
+        c.f.Add(new Border { Height = 1, Background = UiTheme.Brush("#E5EAF2"), Margin = new Thickness(0, 18, 0, 18) });
+        var basic = Txt(UiText.T("基本信息"), 18, true);
+        basic.Margin = new Thickness(0, 0, 0, 12);
+        c.f.Add(basic);
+
+        // la.Arrange pairs the first six cells in the wide layout; column 1 is its gutter.
+        c.layout = new Grid();
+        c.layout.ColumnDefinitions.Add(new ColumnDefinition());
+        c.layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(24) });
+        c.layout.ColumnDefinitions.Add(new ColumnDefinition());
+        for (int r = 0; r < 7; r++)
+            c.layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        c.cells = new StackPanel[7];
+        for (int i = 0; i < c.cells.Length; i++) {
+            c.cells[i] = new StackPanel { Margin = new Thickness(0, 0, 0, i == c.cells.Length - 1 ? 0 : 14) };
+            c.layout.Children.Add(c.cells[i]);
+        }
+        c.name = c.f.InputIn(c.cells[0], UiText.T("名字 *"), c.draft.title);
+        c.name.MaxLength = 100;
+        c.cells[0].Children.Add(new TextBlock { Text = UiText.T("与人员模块中的“我”共用名字和基本资料。"), FontSize = 12, Foreground = Muted, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 7, 0, 0) });
+        c.org = c.f.InputIn(c.cells[1], UiText.T("公司 / 组织"), c.draft.organization);
+        c.dept = c.f.InputIn(c.cells[2], UiText.T("部门"), c.draft.department);
+        c.role = c.f.InputIn(c.cells[3], UiText.T("职务"), c.draft.role);
+        c.phone = c.f.InputIn(c.cells[4], UiText.T("电话"), c.draft.phone);
+        var email = c.f.InputIn(c.cells[5], UiText.T("登录邮箱"), cloudHost.Client.Current == null ? "" : cloudHost.Client.Current.email);
+        email.IsReadOnly = true;
+        email.Background = UiTheme.Brush("#F4F6FA");
+        c.notes = c.f.InputIn(c.cells[6], UiText.T("个人描述"), c.draft.notes, true);
+        c.arrange = c.Arrange;
+        c.redraw = c.RenderPreview;
+        c.layout.SizeChanged += c.OnLayoutSizeChanged;
+        c.arrange();
+        c.f.Add(c.layout);
+        c.name.TextChanged += c.NameChanged;
+        // Fields are joined with the U+001F unit separator, so moving text from one field to the
+        // next still changes the fingerprint; the picture counts too. Email is read-only.
+        c.f.Track(() => c.name.Text + "\u001f" + c.org.Text + "\u001f" + c.dept.Text + "\u001f" + c.role.Text + "\u001f" + c.phone.Text + "\u001f" + c.notes.Text + "\u001f" + c.AvatarValue());
+        c.redraw();
+        MountAccountForm(c.f, c.SaveAsync);
+    }
 
     internal void CloudClearReminderDisplay() {
         cloudBannerStamp = null;
@@ -262,6 +343,8 @@ public sealed partial class P1Shell {
         CloudState();
     }
 
+    // Built copy of the cloud search: RefreshCloudSearch (P1Shell.Part57.cs), which searches the refreshed snapshot.
+#if FIRST_COMMIT_COPY
     private async void RequestCloudSearch() {
         view.Query = view.Query.Trim();
         Note(UiText.T("正在查找云端记录…"));
@@ -285,6 +368,7 @@ public sealed partial class P1Shell {
             RenderList(); RenderDetail();
         }
     }
+#endif
 
     private void CloudSearchStatus() {
         if (view.Page != "search")
@@ -299,6 +383,21 @@ public sealed partial class P1Shell {
     }
 
     internal string LedgerDescription(LedgerRecord r) { return Describe(r); }
+    /// <summary>
+    /// One line for a ledger record, as the finance and asset pages list it.
+    /// </summary>
+    string Describe(LedgerRecord r) {
+        var a = r as Asset; var c = r as Contract; var b = r as Budget; var q = r as Quote;
+        var d = r as Decision; var p = r as Payment; var f = r as Refund;
+        if (a != null) return a.Title + " · " + SourceName(a);
+        if (c != null) return c.Title + " · " + ContractStatus(c.Status) + " · " + Money.Format(c.Amount);
+        if (b != null) return UiText.T("预算金额") + " · " + Money.Format(b.Amount);
+        if (q != null) return q.Title + " · " + P(q.Supplier) + " · " + (q.Complete ? Money.Format(q.Subtotal) : UiText.T("含待确定项 · 已知 ") + Money.Format(q.Subtotal)) + (q.Invalid ? UiText.T(" · 已无效") : "");
+        if (d != null) return UiText.T(DecisionLabel(d.Outcome)) + " · " + P(d.Person) + " · " + d.Date;
+        if (p != null) return Money.Format(p.Amount) + " · " + P(p.Payee) + " · " + p.Date + (p.Voided ? UiText.T(" · 已作废") : "");
+        if (f != null) return UiText.T("退款：") + Money.Format(f.Amount) + " · " + f.Date + (f.Voided ? UiText.T(" · 已作废") : "");
+        return r.Title;
+    }
     internal void AdoptLedger(LedgerRecord r) {
         // The form is marked clean before Accept, so closing it does not prompt about unsaved
         // changes. The ledger editor reopens through cloudAfterForm once the form has closed.

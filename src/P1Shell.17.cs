@@ -534,6 +534,7 @@ namespace Misavex
             connectionEmail = connectionState = null;
             connectionUpdated = null;
             connectionRefresh = null;
+            assistantArchiveSettingsRows = null;
             ClearAppearanceChoices();
             ClearAboutPage();
             if (old != null) { old.DetachInline(); FinishCommandForm(old); }

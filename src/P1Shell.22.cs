@@ -24,10 +24,8 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
-using PdfTextStyle = global::UglyToad.PdfPig.Content.TextStyle;
 
 using Microsoft.Win32;
-using Misavex.PdfLayout;
 using Misavex.Cloud;
 
 namespace Misavex {

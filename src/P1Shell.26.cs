@@ -15,6 +15,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Web.Script.Serialization;
@@ -282,6 +283,16 @@ namespace Misavex
             // composer is not visible. The origin is 65% across and 12 px down the composer, in
             // assistantMain coordinates.
             if (!SystemParameters.ClientAreaAnimation || !IsAssistantPage || !assistantAttachmentComposer.IsVisible) return null;
+            // The photo of the attachment cards is taken now, while the composer still shows
+            // them; AnimateAssistantAttachmentSend flies it into the sent message.
+            Size size = assistantAttachmentRegion.RenderSize;
+            if (size.Width < 1 || size.Height < 1) return null;
+            var shot = new RenderTargetBitmap((int)Math.Ceiling(size.Width), (int)Math.Ceiling(size.Height), 96, 96, PixelFormats.Pbgra32);
+            shot.Render(assistantAttachmentRegion);
+            shot.Freeze();
+            assistantAttachmentPhoto = new Image { Source = shot, Stretch = Stretch.Fill };
+            assistantAttachmentPhoto.Measure(size);
+            assistantAttachmentPhoto.Arrange(new Rect(size));
             return assistantAttachmentComposer.TranslatePoint(new Point(assistantAttachmentComposer.ActualWidth * .65, 12), assistantMain);
         }
 
@@ -311,7 +322,7 @@ namespace Misavex
                 TimeSpan cleanupAt = TimeSpan.FromMilliseconds(1240);
                 // Clone the photo so later changes to the composer image do not alter the ghost
                 // mid-flight.
-                var photo = new ImageBrush(CloneFrozenImageSource(assistantAttachmentPhoto.ImageSource));
+                var photo = new ImageBrush(CloneFrozenImageSource(assistantAttachmentPhoto.Source));
                 photo.Stretch = Stretch.UniformToFill; photo.AlignmentX = AlignmentX.Left; photo.AlignmentY = AlignmentY.Top;
                 var ghost = new Border
                 {

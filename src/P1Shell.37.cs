@@ -118,7 +118,7 @@ namespace Misavex
                     await ReadAssistantThread(assistantThreadId);
                 assistantNotice.Text = "";
                 RenderArchivedConversations();
-                await LoadAssistantPreferences();
+                await LoadAssistantState();
                 RefreshAssistantTitles();
                 RefreshProjectFollows(true);
             }
@@ -177,5 +177,10 @@ namespace Misavex
             }
             await SendAssistantMessage(thread, text, null, true);
         }
+
+        /// <summary>
+        /// The message as it stands in the composer; SendAssistantMessage trims it.
+        /// </summary>
+        string AssistantMessageDraft() { return assistantInput.Text; }
     }
 }

@@ -21,6 +21,8 @@ using Microsoft.Toolkit.Uwp.Notifications;
 
 namespace Misavex {
 public sealed partial class P1Shell {
+// Built copy of the sent-message fly-in: AnimateAssistantAttachmentSend (P1Shell.26.cs), called by SendAssistantMessage.
+#if FIRST_COMMIT_COPY
 private void FlyAssistantSend(string thread, Border bubble, int version) {
 	BeginAssistantRun(thread, version);
 	// The origin is measured now, before the queued callback runs, so the start offset is taken
@@ -54,6 +56,7 @@ private void FlyAssistantSend(string thread, Border bubble, int version) {
 		bubble.BeginAnimation(UIElement.OpacityProperty, anim(.76, 1));
 	}));
 }
+#endif
 async Task StageAssistantAttachments(string[] paths) {
 	if (!CanAttachAssistantFiles || paths.Length == 0) return;
 	var thread = assistantThreadId;

@@ -49,7 +49,7 @@ namespace Misavex
         private readonly Button undoButton = new Button();
         private DateTime undoUntil;
         private ViewState view = new ViewState();
-        private readonly Window Window;
+        internal readonly Window Window;
 
         // Main layout
         private readonly StackPanel banner = new StackPanel();
@@ -144,7 +144,6 @@ namespace Misavex
         private readonly Grid calendarSurface = new Grid();
         private Button calendarUnscheduledButton;
         private ComboBox calendarViewChoice;
-        private UserTimeZone userTimeZone;
         private WeekChange weekChange;
         private readonly List<Border> weekChangePreview = new List<Border>();
         private DispatcherTimer weekClockTimer;
@@ -298,7 +297,7 @@ namespace Misavex
         private UniformGrid assistantAttachmentCards;
         private Border assistantAttachmentComposer;
         private TextBlock assistantAttachmentIssue;
-        private ImageBrush assistantAttachmentPhoto;
+        private Image assistantAttachmentPhoto;
         private StackPanel assistantAttachmentRegion;
         private readonly Dictionary<string, AttachmentRetry> assistantAttachmentRetries = new Dictionary<string, AttachmentRetry>();
         private readonly Dictionary<string, List<LocalAttachment>> assistantAttachments = new Dictionary<string, List<LocalAttachment>>();
@@ -310,7 +309,6 @@ namespace Misavex
         private Button assistantAttachProjects;
         private Button assistantAttachUpload;
         private string[] AssistantAvailableModels = new string[0];
-        private AssistantCapabilityTool assistantCapabilityTool;
         private AssistantClearPreview assistantClearPreview;
         private bool assistantClearSubmitting;
         private string assistantDraftThreadId;
@@ -359,7 +357,6 @@ namespace Misavex
         private int assistantPendingAttachmentAnimations;
         private string assistantPreferenceError;
         private bool assistantPreferenceSaving;
-        private AssistantProfile assistantProfile;
         private bool assistantProjectAccessRejected;
         private readonly List<AssistantProjectFile> assistantProjectFiles = new List<AssistantProjectFile>();
         private P1Shell.ProjectFilePicker assistantProjectPicker;

@@ -120,7 +120,7 @@ namespace Misavex {
             store = new TaskStore(":memory:", false);
             store.ProjectCloud(null);
             Shell = new P1Shell(store, false, client.BaseUrl);
-            Window = Shell.CloudWindow;
+            Window = Shell.Window;
             Window.Title = "FlowySpace";
             Shell.AttachCloud(this);
             Shell.AddCloudNav("assistant", UiText.T("助手"), 2);

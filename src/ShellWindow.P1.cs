@@ -22,7 +22,6 @@ using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.WordExtractor;
 using WinForms = System.Windows.Forms;
 using Misavex.Cloud;
-using P2 = Misavex.P2;
 
 namespace Misavex {
     public sealed partial class P1Shell {

@@ -44,6 +44,11 @@ namespace Misavex
         public long Version;
         public string Description = "", Owner = "self", Status = "active";
         public bool Followed;
+        /// <summary>
+        /// The project's documents as the last follow detail listed them (cloud only, not stored).
+        /// </summary>
+        internal Cloud.CloudDocument[] CloudDocuments = new Cloud.CloudDocument[0];
+        internal void SetCloudDocuments(Cloud.CloudDocument[] documents) { CloudDocuments = documents; }
     }
     public sealed class Meeting
     {
