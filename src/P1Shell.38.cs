@@ -55,7 +55,7 @@ async Task<AssistantTurn> SendAssistantMessage(string thread, string draftText, 
         if (fromComposer && thread == assistantThreadId) { assistantInput.Clear(); assistantNotice.Text = ""; }
         if (attached) RenderAssistantAttachments();
         RenderAssistantMessages();
-        if (sendOrigin.HasValue) AnimateAssistantAttachmentSend(thread, turn.id, sendOrigin.Value);
+        if (sendOrigin.HasValue) { assistantDraftThreadId = thread; assistantPendingAttachmentAnimations++; AnimateAssistantAttachmentSend(thread, turn.id, sendOrigin.Value); }
         UpdateAssistantInput();
         var reply = await cloudHost.Client.AssistantSendStream(thread, turn.id, question, ModelForAssistantThread(thread), e => {
             // Only content events count as a reply. The finally block uses this flag to decide

@@ -38,7 +38,7 @@ private async Task RememberCurrentTurnAsync(string thread, string turn, string r
         if (result.pending) assistantNotice.Text = UiText.T("这条记忆仍在整理，请稍后刷新核对。");
         else
         {
-            assistantState = await cloudHost.Client.AssistantPreferences("state");
+            assistantState = await cloudHost.Client.ReadAssistantIntelligence("state", null);
             if (account != assistantAccount) return;
             assistantNotice.Text = UiText.T("已提炼并保存到记忆，可在设置 → 通用中查看记忆摘要。");
         }
@@ -64,7 +64,7 @@ private async Task UpdateAssistantMemoryPreferenceAsync(bool enabled)
     try
     {
         // Carries the memory version this view last saw as expected_version.
-        var next = await cloudHost.Client.AssistantPreferences("enabled", new { enabled, expected_version = assistantState.memory_version });
+        var next = await cloudHost.Client.ReadAssistantIntelligence("enabled", new { enabled, expected_version = assistantState.memory_version });
         if (account != assistantAccount) return;
         assistantState = next;
     }
@@ -82,7 +82,7 @@ private async Task DeleteAssistantMemoryAsync(Misavex.Cloud.AssistantMemory item
     var account = assistantAccount;
     try
     {
-        var next = await cloudHost.Client.AssistantPreferences("memory_delete", new { id = item.id, expected_version = item.version });
+        var next = await cloudHost.Client.ReadAssistantIntelligence("memory_delete", new { id = item.id, expected_version = item.version });
         if (account != assistantAccount) return;
         assistantState = next; assistantMemoryDelete = null;
     }
@@ -105,10 +105,10 @@ private async Task LoadAssistantMemoryOverviewAsync()
     RenderAssistantMemoryOverview(cloudHost.Client.ReadAssistantCache().overview ?? new Misavex.Cloud.AssistantMemoryOverview());
     try
     {
-        var overview = await cloudHost.Client.AssistantOverview();
+        var overview = await cloudHost.Client.LoadAssistantMemory();
         // A stale overview is fetched once more. If the second reply is still stale, it is shown
         // as it is.
-        if (overview.stale) overview = await cloudHost.Client.AssistantOverview();
+        if (overview.stale) overview = await cloudHost.Client.LoadAssistantMemory();
         if (account != assistantAccount || overlay != assistantMemoryOverlay) return;
         assistantOverviewLoading = false;
         RenderAssistantMemoryOverview(overview);
@@ -139,7 +139,7 @@ private async Task OpenAssistantMemoryClearAsync()
     var account = assistantAccount;
     try
     {
-        var preview = await cloudHost.Client.AssistantClearMemory(false);
+        var preview = await cloudHost.Client.ClearAssistantMemory(false, null);
         if (account != assistantAccount) return;
         ShowAssistantMemoryClear(preview);
     }
@@ -160,7 +160,7 @@ private async Task ConfirmAssistantMemoryClearAsync()
     var hash = assistantClearPreview.hash;
     try
     {
-        await cloudHost.Client.AssistantClearMemory(true, hash);
+        await cloudHost.Client.ClearAssistantMemory(true, hash);
         if (account != assistantAccount) return;
         // The state is taken from the local cache after clearing, because the clear call's result
         // is not used.
@@ -194,7 +194,7 @@ private async Task UpdateAssistantInputSuggestionsAsync()
     try
     {
         // The "recent" scope is sent as no scope.
-        await cloudHost.Client.AssistantSuggest(scope == "recent" ? null : scope);
+        await cloudHost.Client.LoadAssistantSuggestion(scope == "recent" ? null : scope);
         if (account == assistantAccount) UpdateAssistantInput();
     }
     catch (Exception) { }

@@ -169,7 +169,7 @@ namespace Misavex
             assistantNameSaving = true; if (assistantNameError != null) assistantNameError.Visibility = Visibility.Collapsed; UpdateAssistantIdentitySettings();
             try
             {
-                var saved = await cloudHost.Client.AssistantPreferences("assistant_name", new { value = name, expected_version = version });
+                var saved = await cloudHost.Client.ReadAssistantIntelligence("assistant_name", new { value = name, expected_version = version });
                 assistantState.assistant_name = saved.assistant_name;
                 assistantState.assistant_name_version = saved.assistant_name_version;
                 // Clear the draft before syncing so the settings box is refreshed to the saved

@@ -33,7 +33,7 @@ namespace Misavex {
                 }
                 string message = saveError.Message;
                 try {
-                    AssistantState latest = await cloudHost.Client.AssistantPreferences("state", null);
+                    AssistantState latest = await cloudHost.Client.ReadAssistantIntelligence("state", null);
                     if (account != assistantAccount) return;
                     assistantState = latest;
                     if (latest.assistant_name_version != originalVersion) {

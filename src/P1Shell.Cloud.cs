@@ -413,7 +413,7 @@ namespace Misavex {
             assistantOverviewLoading = true;
             RenderAssistantMemoryOverview(cloudHost.Client.ReadAssistantCache().overview ?? new AssistantMemoryOverview());
             try {
-                var overview = await Task.Run(() => cloudHost.Client.AssistantOverview());
+                var overview = await Task.Run(() => cloudHost.Client.LoadAssistantMemory());
                 if ((object)assistantMemoryOverlay != null) RenderAssistantMemoryOverview(overview);
             } catch {
                 if ((object)assistantMemoryOverlay != null) RenderAssistantMemoryOverview(cloudHost.Client.ReadAssistantCache().overview ?? new AssistantMemoryOverview());

@@ -518,7 +518,8 @@ namespace Misavex.Cloud
 
         internal async Task<AssistantThread[]> AssistantThreads()
         {
-            return await Invoke<AssistantThread[]>(new { action = "threads" });
+            // The session list also keeps the archived threads that the pages read from the cache.
+            return await ListAssistantThreads();
         }
 
         internal async Task<AssistantThread> OrganizeAssistantThread(AssistantThread thread, string action)

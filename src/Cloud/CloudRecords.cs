@@ -41,7 +41,8 @@ internal sealed class ProjectFollowPreferences { public bool in_app, system_noti
 internal sealed class ProjectFollowProposal { public string id, state, project_title; }
 internal sealed class ProjectFollowReply {
   public bool supported, available, historical_source;
-  public int workspace_schema;
+  public int workspace_schema, matched;
+  public Dictionary<string, int> counts;
   public string id, lease, state, finding_id;
   public ProjectFollowPreferences settings;
   public ProjectFollowItem item;

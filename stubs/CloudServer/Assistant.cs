@@ -25,8 +25,8 @@ sealed class AssistantSpace {
   internal static readonly string[] Models = { "gpt-6-luna", "gpt-6.1-sol" };
 
   internal Dictionary<string,object> Thread(string id) { return Threads.FirstOrDefault(t => J.S(t, "id") == id); }
-  internal Dictionary<string,object> NewThread(string title, string model) {
-    var thread = new Dictionary<string,object> { { "id", Guid.NewGuid().ToString() }, { "title", title }, { "updated_at", J.Now() }, { "model_id", model ?? Models[0] }, { "pinned_at", null }, { "archived_at", null },
+  internal Dictionary<string,object> NewThread(string title, string model, string id = null) {
+    var thread = new Dictionary<string,object> { { "id", id ?? Guid.NewGuid().ToString() }, { "title", title }, { "updated_at", J.Now() }, { "model_id", model ?? Models[0] }, { "pinned_at", null }, { "archived_at", null },
       { "organization_version", 1L }, { "is_pinned", false }, { "title_generated", false }, { "command_running", false }, { "thread_type", "chat" } };
     Threads.Add(thread); Turns[J.S(thread, "id")] = new List<Dictionary<string,object>>(); return thread;
   }
@@ -44,22 +44,24 @@ sealed class AssistantSpace {
     if (J.S(body, "action") == "read") { List<Dictionary<string,object>> turns; return new Dictionary<string,object> { { "turns", Turns.TryGetValue(J.S(body, "thread_id") ?? "", out turns) ? turns.ToArray() : new object[0] } }; }
     return new Dictionary<string,object> { { "threads", Threads.Where(t => J.S(t, "archived_at") == null).ToArray() }, { "archived", Threads.Where(t => J.S(t, "archived_at") != null).ToArray() } };
   }
-  /// <summary>Pin, unpin, archive, unarchive, rename or move a thread at its organization version.</summary>
+  /// <summary>Pin, unpin, archive, unarchive (restore), rename, move or delete a thread at its organization version.</summary>
   internal object ThreadCommand(Dictionary<string,object> body) {
     var thread = Thread(J.S(body, "thread_id") ?? J.S(body, "thread"));
     if (thread == null || (J.Get(body, "organization_version") != null && J.L(body, "organization_version") != J.L(thread, "organization_version"))) throw Missing();
     string action = J.S(body, "action"), now = J.Now();
-    if (J.S(thread, "archived_at") != null && action != "unarchive" && action != "archive") throw HttpError.Code("DOTO_ASSISTANT_ARCHIVED");
+    if (J.S(thread, "archived_at") != null && action != "unarchive" && action != "restore" && action != "archive" && action != "delete") throw HttpError.Code("DOTO_ASSISTANT_ARCHIVED");
     switch (action) {
       case "pin": thread["is_pinned"] = true; thread["pinned_at"] = now; break;
       case "unpin": thread["is_pinned"] = false; thread["pinned_at"] = null; break;
       case "archive": thread["archived_at"] = now; break;
-      case "unarchive": thread["archived_at"] = null; break;
+      case "unarchive": case "restore": thread["archived_at"] = null; break;
+      case "delete": Threads.Remove(thread); Turns.Remove(J.S(thread, "id")); return new Dictionary<string,object> { { "thread", thread } };
       case "rename": case "title": if (!string.IsNullOrWhiteSpace(J.S(body, "name"))) thread["title"] = J.S(body, "name").Trim(); break;
       case "move": thread["thread_type"] = J.S(thread, "thread_type") == "project" ? "chat" : "project"; break;
       default: throw HttpError.Code("DOTO_INVALID_INPUT");
     }
-    if (J.Get(body, "pinned") != null) { thread["is_pinned"] = J.B(body, "pinned"); thread["pinned_at"] = J.B(body, "pinned") ? now : null; }
+    // The client sends the thread's current pin state with every action; pin and unpin change it.
+    if (J.Get(body, "pinned") != null && action != "pin" && action != "unpin") { thread["is_pinned"] = J.B(body, "pinned"); thread["pinned_at"] = J.B(body, "pinned") ? now : null; }
     thread["organization_version"] = J.L(thread, "organization_version") + 1; thread["updated_at"] = now;
     return new Dictionary<string,object> { { "thread", thread } };
   }
@@ -98,7 +100,8 @@ sealed class AssistantSpace {
         return new Dictionary<string,object> { { "thread", thread } };
       }
       case "enabled": MemoryEnabled = J.B(data, "enabled"); MemoryVersion++; break;
-      case "assistant_name": if (!string.IsNullOrWhiteSpace(J.S(data, "name"))) { AssistantName = J.S(data, "name").Trim(); AssistantNameVersion++; } break;
+      // The settings page sends the new name as value.
+      case "assistant_name": { string name = J.S(data, "name") ?? J.S(data, "value"); if (!string.IsNullOrWhiteSpace(name)) { AssistantName = name.Trim(); AssistantNameVersion++; } break; }
       case "user_name": UserName = J.S(data, "name"); UserNameVersion++; break;
       case "memory_delete": if (Memories.RemoveAll(m => J.S(m, "id") == J.S(data, "id")) > 0) MemoryVersion++; break;
     }
@@ -185,7 +188,15 @@ sealed partial class Workspace {
     var reply = new Dictionary<string,object> { { "supported", true }, { "available", true }, { "workspace_schema", 1 } };
     string id = J.S(data, "id") ?? J.S(data, "Item1") ?? J.S(data, "value");
     switch (action) {
-      case "list": reply["settings"] = Settings(); reply["items"] = follows.ToArray(); break;
+      case "list": {
+        // The following page asks for one state, a search text and a batch; it shows the counts.
+        string status = J.S(data, "status"), query = J.S(data, "query") ?? "";
+        var matched = follows.Where(f => (status == null || J.S(f, "state") == status) && ((J.S(f, "goal") ?? "") + (J.S(f, "project_title") ?? "")).Contains(query)).ToList();
+        reply["settings"] = Settings(); reply["matched"] = matched.Count;
+        reply["items"] = matched.Skip((int)J.L(data, "offset")).Take(J.Get(data, "limit") == null ? int.MaxValue : (int)J.L(data, "limit")).ToArray();
+        reply["counts"] = new[] { "active", "paused", "ended" }.ToDictionary(s => s, s => follows.Count(f => J.S(f, "state") == s));
+        break;
+      }
       case "detail": reply["item"] = FollowItem(id); reply["findings"] = findings.Where(f => J.S(f, "follow_id") == id).ToArray(); break;
       case "feed": {
         var mine = new HashSet<string>(follows.Where(f => J.S(f, "thread_id") == J.S(data, "thread_id")).Select(f => J.S(f, "id")));
@@ -252,12 +263,15 @@ sealed partial class Workspace {
     return new Dictionary<string,object> { { "state", "applied" }, { "item", item } };
   }
 
-  /// <summary>doto_assistant_proposal_review: a turn's proposal is confirmed, dismissed or its generation stopped.</summary>
+  /// <summary>doto_assistant_proposal_review: a turn's proposal is checked, confirmed, dismissed or its generation stopped.</summary>
   internal object ProposalReview(Dictionary<string,object> body) {
     string thread = J.S(body, "thread_id"), turnId = J.S(body, "turn_id"), action = J.S(body, "action");
     var turn = Assistant.Turn(thread, turnId); if (turn == null) throw HttpError.Code("DOTO_ASSISTANT_THREAD_CONFLICT", 409);
     if (J.M(J.M(turn, "result"), "project_follow") != null && (action == "confirm" || action == "dismiss"))
       return new Dictionary<string,object> { { "turn_id", turnId }, { "state", J.S(Proposal(thread, turnId, action), "state") } };
+    // A check reads the proposal's disposition before it is applied and changes nothing.
+    var reviewed = J.M(J.M(turn, "result"), "proposal_review");
+    if (action == "check") return new Dictionary<string,object> { { "turn_id", turnId }, { "state", J.S(turn, "status") == "running" ? "processing" : reviewed == null ? "ready" : J.S(reviewed, "state") } };
     string state = action == "stop" ? "stopped" : action == "dismiss" ? "dismissed" : "applied";
     turn["status"] = state; J.M(turn, "result")["proposal_review"] = new Dictionary<string,object> { { "turn_id", turnId }, { "state", state } };
     return new Dictionary<string,object> { { "turn_id", turnId }, { "state", state } };
@@ -366,7 +380,7 @@ public sealed partial class CloudServer {
         case "action_state": return Reply.Json(J.S((Dictionary<string,object>)a.ActionState(body), "state"));
         case "artifacts": return Reply.Json(a.Artifact(new Dictionary<string,object> { { "action", "list" }, { "data", new Dictionary<string,object> { { "turn_id", J.S(body, "turn") } } } }));
         case "skills": return Reply.Json(new Dictionary<string,object> { { "skills", a.Skills.ToArray() } });
-        case "pin": case "unpin": case "archive": case "unarchive": case "move": case "rename":
+        case "pin": case "unpin": case "archive": case "unarchive": case "restore": case "delete": case "move": case "rename":
           return Reply.Json(J.M((Dictionary<string,object>)a.ThreadCommand(body), "thread"));
         case "stop": {
           var stopped = a.Turns.Values.SelectMany(t => t).FirstOrDefault(t => J.S(t, "request_id") == J.S(body, "request"));
@@ -379,9 +393,10 @@ public sealed partial class CloudServer {
       string request = J.S(body, "request_id") ?? J.S(body, "request") ?? Guid.NewGuid().ToString(), message = J.S(body, "message") ?? "";
       if (string.IsNullOrWhiteSpace(message)) return Reply.Json(new Dictionary<string,object> { { "error", "请输入问题。" } });
       thread = threadId == null ? null : a.Thread(threadId);
-      if (threadId != null && thread == null) return Reply.Json(new Dictionary<string,object> { { "error", "对话不存在。" } });
+      // The page names a new conversation by an id of its own; its first send starts that thread.
+      if (threadId != null && thread == null && !Guid.TryParse(threadId, out _)) return Reply.Json(new Dictionary<string,object> { { "error", "对话不存在。" } });
       if (thread != null && J.S(thread, "archived_at") != null) throw HttpError.Code("DOTO_ASSISTANT_ARCHIVED");
-      if (thread == null) thread = a.NewThread(message.Length > 20 ? message.Substring(0, 20) : message, J.S(body, "model_id") ?? J.S(body, "model"));
+      if (thread == null) thread = a.NewThread(message.Length > 20 ? message.Substring(0, 20) : message, J.S(body, "model_id") ?? J.S(body, "model"), threadId);
       var list = a.Turns[J.S(thread, "id")];
       turn = list.FirstOrDefault(t => J.S(t, "request_id") == request);
       if (turn == null) {

@@ -1,0 +1,179 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Misavex.Cloud;
+using Misavex.StandIn;
+using Xunit;
+namespace Misavex.Tests {
+    // The assistant and following pages' jobs through the CloudClient calls those pages make,
+    // against the backend stand-in of stubs/CloudServer on a free port of 127.0.0.1.
+    public class AssistantFollowJobsTests : IDisposable {
+        readonly CloudServer server = new CloudServer();
+        readonly string dir = Path.Combine(Path.GetTempPath(), "misavex-assistantjobs-" + Guid.NewGuid().ToString("N"));
+        readonly List<CloudClient> clients = new List<CloudClient>();
+        const string Mail = "li.si@example.com", Password = "secret-123";
+
+        public AssistantFollowJobsTests() { server.Start(0); Directory.CreateDirectory(dir); }
+        public void Dispose() {
+            foreach (var client in clients) client.Dispose();
+            server.Dispose(); try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+
+        async Task<CloudClient> SignedUp() {
+            string config = Path.Combine(dir, "cloud-config.json");
+            File.WriteAllText(config, "{\"project_ref\":\"PROJECT_REF\",\"url\":\"" + server.BaseUrl + "\",\"publishable_key\":\"sb_publishable_test\"}", Encoding.UTF8);
+            var client = new CloudClient(config, Path.Combine(dir, "state"), null, true); clients.Add(client);
+            await client.RegisterAsync(Mail, Password, "李四", null, null);
+            await client.FinishRegistrationSignInAsync(Mail, server.LastCode(Mail, "signup"), true);
+            return client;
+        }
+        /// <summary>A send from the composer of a new conversation, whose id the page made itself.</summary>
+        static async Task<AssistantReply> Send(CloudClient client, string thread, string message, List<AssistantStreamEvent> events = null) {
+            return await client.AssistantSendStream(thread, Guid.NewGuid().ToString(), message, "gpt-6-luna", e => { if (events != null) events.Add(e); }, CancellationToken.None);
+        }
+        static string Id() => Guid.NewGuid().ToString("N");
+
+        [Fact] public async Task SendFromTheComposerStreamsTheReply() {
+            var client = await SignedUp();
+            string thread = Guid.NewGuid().ToString();
+            var events = new List<AssistantStreamEvent>();
+            var reply = await Send(client, thread, "今天先做什么？", events);
+            Assert.Equal(thread, reply.thread.id);
+            Assert.StartsWith("收到：今天先做什么？", reply.turn.result.text);
+            Assert.Equal(reply.turn.result.text, string.Concat(events.Where(e => e.type == "delta").Select(e => e.text)));
+            Assert.Single(await client.AssistantHistory(thread));
+        }
+
+        [Fact] public async Task ThreadsAreTitledPinnedArchivedRestoredAndDeleted() {
+            var client = await SignedUp();
+            string id = Guid.NewGuid().ToString();
+            await Send(client, id, "整理本周的会议安排");
+            await client.AssistantTitle(id);
+            var thread = (await client.AssistantThreads()).Single();
+            Assert.Equal("整理本周的会议安排", thread.title);
+            await client.OrganizeAssistantThread(thread, "pin");
+            Assert.True((await client.AssistantThreads()).Single().is_pinned);
+            await client.OrganizeAssistantThread(thread, "archive");
+            Assert.Empty(await client.AssistantThreads());
+            // The archived list that the pages show comes with the thread list.
+            Assert.Equal(id, client.ReadAssistantCache().archived.Single().id);
+            await client.OrganizeAssistantThread(thread, "restore");
+            Assert.Equal(id, (await client.AssistantThreads()).Single().id);
+            Assert.Empty(client.ReadAssistantCache().archived);
+            await client.OrganizeAssistantThread(thread, "delete");
+            Assert.Empty(await client.AssistantThreads());
+            Assert.Empty(client.ReadAssistantCache().archived);
+        }
+
+        [Fact] public async Task ChangeTheModelOfAThread() {
+            var client = await SignedUp();
+            string id = Guid.NewGuid().ToString();
+            await Send(client, id, "你好");
+            var thread = (await client.AssistantThreads()).Single();
+            Assert.Equal("gpt-6.1-sol", (await client.AssistantModel(thread, "gpt-6.1-sol")).model_id);
+            Assert.Equal("gpt-6.1-sol", (await client.AssistantThreads()).Single().model_id);
+        }
+
+        [Fact] public async Task ASuggestionIsKeptForTheComposerHint() {
+            var client = await SignedUp();
+            await Send(client, Guid.NewGuid().ToString(), "合同审批");
+            var suggestion = await client.LoadAssistantSuggestion(null);
+            Assert.Contains("合同审批", suggestion.suggestion);
+            Assert.Equal(suggestion.suggestion, client.ReadAssistantCache().suggestions["recent"].suggestion);
+        }
+
+        [Fact] public async Task RememberATurnDeleteAMemoryAndClearThemAll() {
+            var client = await SignedUp();
+            string id = Guid.NewGuid().ToString();
+            await Send(client, id, "我每周一上午开例会");
+            await Send(client, id, "报销找财务王五");
+            var turns = await client.AssistantHistory(id);
+            foreach (var turn in turns) await client.AssistantRemember(id, turn.id, "user");
+            var state = await client.ReadAssistantIntelligence("state", null);
+            Assert.Equal(2, state.memories.Length);
+            Assert.Contains("每周一上午开例会", (await client.LoadAssistantMemory()).text);
+            Assert.Contains("每周一上午开例会", client.ReadAssistantCache().overview.text);
+            var first = state.memories.First();
+            state = await client.ReadAssistantIntelligence("memory_delete", new { id = first.id, expected_version = first.version });
+            Assert.Single(state.memories);
+            var preview = await client.ClearAssistantMemory(false, null);
+            Assert.Equal(1, preview.count);
+            Assert.True((await client.ClearAssistantMemory(true, preview.hash)).cleared);
+            // The settings page reads the state from the cache after clearing.
+            Assert.Empty(client.ReadAssistantCache().state.memories);
+            Assert.Empty((await client.ReadAssistantIntelligence("state", null)).memories);
+        }
+
+        [Fact] public async Task RenameTheAssistantAndTurnMemoryOff() {
+            var client = await SignedUp();
+            var state = await client.ReadAssistantIntelligence("state", null);
+            var renamed = await client.ReadAssistantIntelligence("assistant_name", new { value = "小米", expected_version = state.assistant_name_version });
+            Assert.Equal("小米", renamed.assistant_name);
+            Assert.True(renamed.assistant_name_version > state.assistant_name_version);
+            Assert.False((await client.ReadAssistantIntelligence("enabled", new { enabled = false, expected_version = renamed.memory_version })).memory_enabled);
+        }
+
+        [Fact] public async Task AProposalIsCheckedBeforeItIsApplied() {
+            var client = await SignedUp();
+            string id = Guid.NewGuid().ToString();
+            var reply = await Send(client, id, "帮我建一条待办");
+            Assert.Equal("ready", await client.ReviewAssistantProposal("check", id, reply.turn.id, null));
+            Assert.Equal("ready", await client.ReviewAssistantProposal("check", id, reply.turn.id, null));
+            Assert.Equal("stopped", await client.ReviewAssistantProposal("stop", id, reply.turn.id, null));
+            Assert.Equal("stopped", await client.ReviewAssistantProposal("check", id, reply.turn.id, null));
+        }
+
+        /// <summary>A project followed from the following page's composer and confirmed.</summary>
+        async Task<ProjectFollowItem> Followed(CloudClient client) {
+            var project = new WorkRecord { kind = "project", id = Id(), title = "新仓库", status = "active", owner = "self" };
+            await client.ApplyWork(WorkCommand.Make(project, "save", null));
+            string thread = Guid.NewGuid().ToString();
+            var reply = await client.AssistantSendStream(thread, Guid.NewGuid().ToString(), "请关注这个项目", "gpt-6-luna", e => { }, CancellationToken.None, null, null, true, project.id, true);
+            Assert.Equal("applied", (await client.ProjectFollow("confirm", new { thread_id = thread, envelope_id = reply.turn.id })).state);
+            var task = new WorkRecord { kind = "task", id = Id(), title = "盘点货架", status = "todo", owner = "self", direct_project_id = project.id };
+            await client.ApplyWork(WorkCommand.Make(task, "save", null));
+            return (await client.ProjectFollow("list", new { status = "active", query = "", offset = 0, limit = 30 })).items.Single();
+        }
+
+        [Fact] public async Task PauseResumeStopAndRetryAFollow() {
+            var client = await SignedUp();
+            var item = await Followed(client);
+            var paused = (await client.ProjectFollow("pause", new { id = item.id, version = item.version })).item;
+            Assert.Equal("paused", paused.state);
+            var list = await client.ProjectFollow("list", new { status = "paused", query = "", offset = 0, limit = 30 });
+            Assert.Equal(item.id, list.items.Single().id);
+            Assert.Equal(1, list.matched);
+            Assert.Equal(1, list.counts["paused"]); Assert.Equal(0, list.counts["active"]);
+            // A change from a version the page no longer holds is refused.
+            Assert.Equal("conflict", (await client.ProjectFollow("resume", new { id = item.id, version = item.version })).state);
+            var resumed = (await client.ProjectFollow("resume", new { id = item.id, version = paused.version })).item;
+            Assert.Equal("active", (await client.GetProjectFollowAsync(item.id)).item.state);
+            var ended = (await client.ProjectFollow("stop", new { id = item.id, version = resumed.version })).item;
+            Assert.Equal("ended", ended.state);
+            Assert.Equal("conflict", (await client.ProjectFollow("retry", new { id = item.id, version = ended.version })).state);
+            Assert.Empty((await client.ProjectFollow("list", new { status = "active", query = "", offset = 0, limit = 30 })).items);
+        }
+
+        [Fact] public async Task ReadSnoozeAndNotifyAFinding() {
+            var client = await SignedUp();
+            var item = await Followed(client);
+            var finding = (await client.GetProjectFollowAsync(item.id)).findings.Single();
+            Assert.Contains("盘点货架", finding.suggestion);
+            var claim = await client.ProjectFollow("system_claim", null);
+            Assert.Equal(finding.id, claim.id);
+            Assert.Equal("acknowledged", (await client.ProjectFollow("system_ack", new { id = claim.id, lease = claim.lease, delivered = true })).state);
+            string at = DateTimeOffset.Now.AddHours(2).ToString("o");
+            Assert.NotNull((await client.ProjectFollow("snooze", new { id = finding.id, remind_at = at })).finding.remind_at);
+            Assert.Equal("read", (await client.ReadProjectFollowFindingAsync(finding.id)).state);
+            Assert.Equal(0, (await client.ProjectFollow("list", null)).items.Single().unread);
+            var settings = (await client.ProjectFollow("list", null)).settings;
+            var saved = await client.ProjectFollow("settings", new { in_app = false, system = true, version = settings.version });
+            Assert.False(saved.settings.in_app);
+            Assert.Equal("conflict", (await client.ProjectFollow("settings", new { in_app = true, system = true, version = settings.version })).state);
+        }
+    }
+}
