@@ -1,6 +1,6 @@
 // Test-only type shell of WPF's PresentationCore, for running the program's non-UI code under Mono,
-// which has no WPF. It holds only the types that loading UiText needs, with no behaviour: nothing
-// is rendered, and the program never ships with it.
+// which has no WPF. It holds only the types that loading UiText and UiText.Select need, with no
+// behaviour: nothing is rendered, and the program never ships with it.
 using System.Reflection;
 [assembly: AssemblyVersion("4.0.0.0")]
 namespace System.Windows {
@@ -12,4 +12,7 @@ namespace System.Windows {
     }
     public class Visual : DependencyObject { }
     public class UIElement : Visual { }
+}
+namespace System.Windows.Markup {
+    public sealed class XmlLanguage { public static XmlLanguage GetLanguage(string ietfLanguageTag) { return null; } }
 }
