@@ -44,7 +44,7 @@ namespace Misavex
             else foreach (var a in store.Records<Asset>().Where(a => (view.Owner == null || a.Source == view.Owner || (view.Owner == "contract" && store.AssetContractReferenced(a.Id))) && (view.Matter == null || AssetInMatter(a, view.Matter)) && Match(a.Title + " " + a.OriginalName + " " + a.Notes))) AddRow(new Row { Kind = "asset", Id = a.Id, Title = a.Title, Meta = SourceName(a) + (a.Source == "managed" ? " · " + a.Size.ToString("N0") + UiText.T(" 字节") : ""), Note = UiText.T("添加 ") + WorkTime.Show(store.Revision<Asset>(a.Id, 1).Updated) + " · " + store.AssetReferenceCount(a.Id) + UiText.T(" 处引用") + (store.AssetContractReferenced(a.Id) ? UiText.T(" · 合同附件") : "") + (string.IsNullOrWhiteSpace(a.Notes) ? "" : "\n" + a.Notes) });
         }
         void P3Detail() { if (view.Kind == "asset") { var a = store.Record<Asset>(view.Id); if (a != null) AssetDetail(a); } else if (view.Kind == "contract") { var c = store.Record<Contract>(view.Id); if (c != null) ContractDetail(c); } else if (view.Kind == "finance") FinanceDetail(view.Id); }
-        void NewP3() { if (view.Page == "asset") { if (view.State == "合同") Contract(new Contract { MatterId = view.Matter }); else AddAsset(null, null); return; } if (view.Matter != null) Open("finance", view.Matter); else { var f = new Form(Window, UiText.T("选择费用所属事项")); var choice = f.Select(UiText.T("所属事项 *"), matters.Select(m => K(m.Id, m.Title))); f.Info(UiText.T("费用围绕事项记录。若没有事项，请先新建事项。")); RunForm(f, delegate { Open("finance", RequireMatterChoice(choice)); return Task.FromResult(true); }); } }
+        void NewP3() { if (view.Page == "asset") { if (view.State == "合同") SafeAsync(() => Contract(new Contract { MatterId = view.Matter })); else AddAsset(null, null); return; } if (view.Matter != null) Open("finance", view.Matter); else { var f = new Form(Window, UiText.T("选择费用所属事项")); var choice = f.Select(UiText.T("所属事项 *"), matters.Select(m => K(m.Id, m.Title))); f.Info(UiText.T("费用围绕事项记录。若没有事项，请先新建事项。")); RunForm(f, delegate { Open("finance", RequireMatterChoice(choice)); f.Accept(); return Task.FromResult(true); }); } }
         void LinkedFiles(string kind, string record) {
             var links = store.Links(kind, record);
             Section(UiText.T("关联资料 · ") + links.Count);
@@ -67,7 +67,7 @@ namespace Misavex
             // two assets share an Id.
             var choice = f.Select(UiText.T("选择资料 *"), items.Select(a => K(a.Id, a.Title + " · " + SourceName(a))), null, false, UiText.T("搜索资料名称、文件名或说明"), items.ToDictionary(a => a.Id, a => a.Title + " " + a.OriginalName + " " + a.Notes));
             var purpose = f.Input(UiText.T("本次用途"));
-            RunForm(f, delegate { return LinkAssetAsync(kind, record, Value(choice), purpose.Text.Trim()); });
+            RunForm(f, async delegate { await LinkAssetAsync(kind, record, Value(choice), purpose.Text.Trim()); f.Accept(); });
         }
         void AddAsset(string kind, string record, string droppedFile = null) {
             var f = new Form(Window, UiText.T("添加资料"));

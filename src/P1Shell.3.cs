@@ -233,7 +233,7 @@ namespace Misavex {
             var status = new DockPanel();
             undoButton.Content = UiText.T("撤销完成");
             undoButton.Visibility = Visibility.Collapsed;
-            undoButton.Click += (_, __) => UndoComplete();
+            undoButton.Click += (_, __) => SafeAsync(UndoComplete);
             DockPanel.SetDock(undoButton, Dock.Right);
             status.Children.Add(undoButton);
             feedback.Foreground = Muted;

@@ -196,13 +196,13 @@ namespace Misavex
             f.AddField(UiText.T("依据报价"), out ComboBox quote, Fill(new[] { K("", UiText.T("不依据报价")) }.Concat(store.Records<Quote>().Where(q => InMatter(q, c.MatterId)).Select(q => K(q.Id, q.Title + " · " + P(q.Supplier)))), c.QuoteId ?? ""));
             f.AddField(UiText.T("备注"), out TextBox notes, Form.Box(c.Notes)); var files = Evidence(f, c); f.AddField(UiText.T("修改原因"), out TextBox reason, Form.Box(UiText.T("合同修改"), false));
             await f.ShowAsync(); c.MatterId = RequireMatterChoice(parent); c.Title = title.Text; c.Counterparty = Value(party); c.Number = number.Text; c.Status = Value(status); c.Amount = Money.Parse(amount.Text); c.Signed = Form.DateValue(signed); c.Effective = Form.DateValue(effective); c.QuoteId = Null(Value(quote)); c.Notes = notes.Text; c.Files = Selected(files).ToList(); c.Reason = reason.Text;
-            LedgerRecord r = await commands.SaveLedger(c); view.Kind = "contract"; view.Id = r.Id; f.Accept(); Note(UiText.T("合同版本已保存。"));
+            LedgerRecord r = await commands.SaveLedger(c); view.Kind = "contract"; view.Id = r.Id; f.Accept(); Refresh(); Note(UiText.T("合同版本已保存。"));
         }
         async Task Budget(Budget b)
         {
             var f = Form.OpenWG(Note, UiText.T("预算"), UiText.T("保存项目版预算基线。"));
             f.AddField(UiText.T("金额"), out TextBox amount, Form.Box(Money.Input(b.Amount))); f.AddField(UiText.T("备注"), out TextBox notes, Form.Box(b.Notes));
-            await f.ShowAsync(); b.Amount = Money.Parse(amount.Text); b.Notes = notes.Text; await commands.SaveLedger(b); f.Accept(); Note(UiText.T("预算已保存。"));
+            await f.ShowAsync(); b.Amount = Money.Parse(amount.Text); b.Notes = notes.Text; await commands.SaveLedger(b); f.Accept(); Refresh(); Note(UiText.T("预算已保存。"));
         }
         // Built copy: EditQuote in P1Shell.32.cs (its save is SaveQuote there).
 #if FIRST_COMMIT_COPY

@@ -148,6 +148,7 @@ public sealed partial class P1Shell {
             // The page, state and selection are set here; RunForm refreshes after the save, so the
             // rebuilt list is the project list with this project selected.
             view.Page = "project"; view.State = "当前"; view.Kind = "project"; view.Id = p.Id;
+            f.Accept();
         });
     }
 }

@@ -63,14 +63,14 @@ namespace Misavex
         /// Matters already in this project are disabled. Every other matter, including one with no
         /// project, must pass ConfirmMove before it is relinked.
         /// </summary>
-        void LinkMatter(Project p) { var f = new Form(Window, UiText.T("关联已有事项"), false); f.Info(UiText.T("选择已有事项，不会复制事项或待办。每次关联一件，属于其他项目时需确认转移。")); var choice = f.Select(UiText.T("选择事项 *"), matters.Select(m => K(m.Id, m.Title + " · " + ProjectName(m.ProjectId)))); foreach (ComboBoxItem item in choice.Items) if (matters.Find(x => x.Id == (string)item.Tag).ProjectId == p.Id) item.IsEnabled = false; RunForm(f, async () => { var m = matters.Find(x => x.Id == Value(choice)); if (m.ProjectId != p.Id && !ConfirmMove(m, p.Id)) return; await commands.MoveMatter(m, p.Id); }); }
+        void LinkMatter(Project p) { var f = new Form(Window, UiText.T("关联已有事项"), false); f.Info(UiText.T("选择已有事项，不会复制事项或待办。每次关联一件，属于其他项目时需确认转移。")); var choice = f.Select(UiText.T("选择事项 *"), matters.Select(m => K(m.Id, m.Title + " · " + ProjectName(m.ProjectId)))); foreach (ComboBoxItem item in choice.Items) if (matters.Find(x => x.Id == (string)item.Tag).ProjectId == p.Id) item.IsEnabled = false; RunForm(f, async () => { var m = matters.Find(x => x.Id == Value(choice)); if (m.ProjectId != p.Id && !ConfirmMove(m, p.Id)) return; await commands.MoveMatter(m, p.Id); f.Accept(); }); }
 
         /// <summary>
         /// Completion is blocked while any active matter of the project or any unfinished direct
         /// to-do exists. To-dos under a matter are covered through their matter's status. The
         /// project is saved as completed first, then its follow flag is cleared in a second save.
         /// </summary>
-        void CompleteProject(Project p) { var f = new Form(Window, UiText.T("完成项目检查"), false); var active = matters.Where(x => x.ProjectId == p.Id && x.Status == "active").ToList(); var pending = tasks.Where(t => t.DirectProjectId == p.Id && t.MatterId == null && t.Status != "completed" && t.Status != "cancelled").ToList(); f.Info(UiText.T("未结束事项 ") + active.Count + UiText.T(" 件，未结束直属待办 ") + pending.Count + UiText.T(" 条。需先处理完这些记录。")); foreach (var m in active) f.Button(UiText.T("查看事项：") + m.Title, () => Open("matter", m.Id)); foreach (var t in pending) f.Button(UiText.T("查看待办：") + t.Title, () => Open("task", t.Id)); f.Info(UiText.T("项目完成不会删除历史，也不表示合同与费用已结清。")); f.Save.Content = UiText.T("完成项目"); f.Save.IsEnabled = active.Count + pending.Count == 0; RunForm(f, async () => { var done = await commands.EndProject(p, true); done.Followed = false; await commands.SaveProject(done); }); }
+        void CompleteProject(Project p) { var f = new Form(Window, UiText.T("完成项目检查"), false); var active = matters.Where(x => x.ProjectId == p.Id && x.Status == "active").ToList(); var pending = tasks.Where(t => t.DirectProjectId == p.Id && t.MatterId == null && t.Status != "completed" && t.Status != "cancelled").ToList(); f.Info(UiText.T("未结束事项 ") + active.Count + UiText.T(" 件，未结束直属待办 ") + pending.Count + UiText.T(" 条。需先处理完这些记录。")); foreach (var m in active) f.Button(UiText.T("查看事项：") + m.Title, () => Open("matter", m.Id)); foreach (var t in pending) f.Button(UiText.T("查看待办：") + t.Title, () => Open("task", t.Id)); f.Info(UiText.T("项目完成不会删除历史，也不表示合同与费用已结清。")); f.Save.Content = UiText.T("完成项目"); f.Save.IsEnabled = active.Count + pending.Count == 0; RunForm(f, async () => { var done = await commands.EndProject(p, true); done.Followed = false; await commands.SaveProject(done); f.Accept(); }); }
 
         void MatterP2(Matter m)
         {
@@ -135,7 +135,7 @@ namespace Misavex
         /// Only recorded meetings are offered, and those the person already attends are disabled.
         /// If Add reports the person was already present, nothing is saved.
         /// </summary>
-        void LinkPersonMeeting(Person p) { var f = new Form(Window, UiText.T("关联已参加的会议"), false); f.Info(UiText.T("只选择已记录会议。保存会把此人加入该会议的实际参会名单。")); var choice = f.Select(UiText.T("选择已记录会议 *"), meetings.Where(m => m.Status == "recorded").Select(m => K(m.Id, m.Title + " · " + WorkTime.Show(m.Start)))); foreach (ComboBoxItem item in choice.Items) if (meetings.Find(x => x.Id == (string)item.Tag).Attendees.Contains(p.Id)) item.IsEnabled = false; RunForm(f, async () => { var m = meetings.Find(x => x.Id == Value(choice)); if (m.Attendees.Contains(p.Id)) return; await commands.SetAttendee(m, p.Id, true); }); }
+        void LinkPersonMeeting(Person p) { var f = new Form(Window, UiText.T("关联已参加的会议"), false); f.Info(UiText.T("只选择已记录会议。保存会把此人加入该会议的实际参会名单。")); var choice = f.Select(UiText.T("选择已记录会议 *"), meetings.Where(m => m.Status == "recorded").Select(m => K(m.Id, m.Title + " · " + WorkTime.Show(m.Start)))); foreach (ComboBoxItem item in choice.Items) if (meetings.Find(x => x.Id == (string)item.Tag).Attendees.Contains(p.Id)) item.IsEnabled = false; RunForm(f, async () => { var m = meetings.Find(x => x.Id == Value(choice)); if (m.Attendees.Contains(p.Id)) return; await commands.SetAttendee(m, p.Id, true); f.Accept(); }); }
 
         void EditMeeting(Meeting original, string matter, string project, string person, DateTime? defaultDate = null)
         {
@@ -156,7 +156,7 @@ namespace Misavex
             RunForm(f, async () => {
                 var dateWasSet = start.EnabledChoice.IsChecked == true;
                 // An unticked start box clears the start time, even if the meeting had one before.
-                m.Title = title.Text; m.Start = start.Stamp; m.End = end.Stamp; m.Location = location.Text; m.Status = Value(status); m.DirectProjectId = Value(direct); m.Attendees = Selected(attendees); m.MatterIds = Selected(linked); m.Agenda = agenda.Text; m.Discussion = discussion.Text; m.Minutes = minutes.Text; m.Decisions = decisions.Text; m.CancelReason = reason.Text;
+                m.Title = title.Text; m.Start = start.Stamp; m.End = end.Stamp; m.Location = location.Text; m.Status = Value(status); m.DirectProjectId = Null(Value(direct)); m.Attendees = Selected(attendees); m.MatterIds = Selected(linked); m.Agenda = agenda.Text; m.Discussion = discussion.Text; m.Minutes = minutes.Text; m.Decisions = decisions.Text; m.CancelReason = reason.Text;
                 // Stamp rejects an incomplete date. A ticked start box with no usable value is
                 // rejected here rather than saved as "no start time".
                 if (dateWasSet && m.Start is null) throw new Exception(UiText.T("请填写完整的日期、24 小时制小时和两位数分钟"));
@@ -167,6 +167,7 @@ namespace Misavex
                 // text is left.
                 if (m.Status == "cancelled" && m.CancelReason.Length == 0) throw new Exception(UiText.T("取消会议时请填写取消原因"));
                 await commands.SaveMeeting(m);
+                f.Accept();
             });
         }
     }

@@ -50,7 +50,9 @@ public sealed partial class P1Shell {
             open.Content = body;
             AutomationProperties.SetName(open, UiText.T("打开提醒：") + taskTitle + "，" + when);
             AutomationProperties.SetAutomationId(open, "recent-reminder-" + r.Id);
-            open.Click += delegate { view.Id = null; Navigate(r.Kind == "follow" ? "follow" : (WorkTime.Local(r.Due).Date == ReminderNow.Date ? "today" : "planned")); };
+            // "follow" and "planned" are no pages of this window; the row opens its to-do through
+            // ReminderTaskLink (P1Shell.Part57.cs), marking an unread reminder read.
+            open.Click += new ReminderTaskLink { item = new ReminderItem { state = new ReminderPopoverState { shell = this, seen = seen }, r = r }, task = task }.Open;
             row.Children.Add(open);
             if (!seen) {
                 Button done = Btn(UiText.T("标为已读"), async delegate { await MarkRecentRemindersRead(new[] { r.Id }); });

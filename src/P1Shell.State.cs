@@ -116,7 +116,8 @@ namespace Misavex
         private string reminderListStamp;
         private Button reminderMore;
         private int reminderMotion;
-        private DateTime ReminderNow;
+        // The cloud host's clock (server offset applied) when attached, otherwise local time.
+        private DateTime ReminderNow { get { return RemoteReminderNow != null ? RemoteReminderNow() : WorkTime.Now; } }
         private readonly string reminderOwner = Guid.NewGuid().ToString("N");
         private Popup reminderPopover;
         private Border reminderPopoverCard;
@@ -237,13 +238,16 @@ namespace Misavex
         private string desktopUpdateHint;
         private DesktopUpdatePhase desktopUpdatePhase;
         private Version desktopUpdateTarget;
-        private bool HasAccountPage;
+        // Set through AccountPageVisible by the settings pages (P1Shell.17.cs); false without them.
+        private bool HasAccountPage { get { return AccountPageVisible != null && AccountPageVisible(); } }
         private ComboBox languageChoice;
         private TextBlock languageError;
         private bool languageSaving;
         private RadioButton lightModeChoice;
         private Border lightModeMark;
-        private Action ManualRefresh;
+        // F5 and the refresh button: the cloud host's manual refresh, or locally a reread and a
+        // reminder check.
+        private void ManualRefresh() { if (ManualRemoteRefresh != null) ManualRemoteRefresh(); else { Refresh(); Poll(); } }
         private Action ManualRemoteRefresh;
         private const string ProductSupportEmail = "support@flowyspace.example";
         private const string ProductWebsite = "https://flowyspace.example";
@@ -278,7 +282,8 @@ namespace Misavex
         private string UpdateRestartBlockedText;
         private bool updatingAppearance;
         private bool updatingLanguage;
-        private Action UserRefresh;
+        // Window activation: the cloud host's refresh, or locally a reread of the store.
+        private void UserRefresh() { if (RemoteRefresh != null) RemoteRefresh(); else Refresh(); }
         private Action<string> WriteTaskViewPreference;
 
         // Assistant
