@@ -86,7 +86,7 @@ namespace Misavex {
             foreach (Todo linked in tasks.Where(delegate (Todo x) { return m.TaskIds.Contains(x.Id); })) {
                 Todo t = linked;
                 detail.Children.Add(RecordLink(t.Title + " · " + UiText.T(t.StatusLabel) + "\n" + P(t.Owner) + " · " + M(t.MatterId), delegate { Open("task", t.Id); }));
-                detail.Children.Add(Btn(UiText.T("解除本次会议关联：") + t.Title, delegate { return commands.LinkMeetingTask(m, t, false); }, false));
+                detail.Children.Add(Btn(UiText.T("解除本次会议关联：") + t.Title, delegate { return new MeetingTaskScope { owner = new MeetingScope { shell = this, m = m }, t = t }.Unlink(); }, false));
             }
             Section(UiText.T("记录信息"));
             Line(UiText.T("最后保存"), WorkTime.Show(m.Updated));

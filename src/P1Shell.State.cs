@@ -249,8 +249,8 @@ namespace Misavex
         // reminder check.
         private void ManualRefresh() { if (ManualRemoteRefresh != null) ManualRemoteRefresh(); else { Refresh(); Poll(); } }
         private Action ManualRemoteRefresh;
-        private const string ProductSupportEmail = "support@flowyspace.example";
-        private const string ProductWebsite = "https://flowyspace.example";
+        private const string ProductSupportEmail = "support@support.example";
+        private const string ProductWebsite = "https://website.example";
         private Func<string> ReadTaskViewPreference;
         private Action RemoteRefresh;
         private Func<DateTime> RemoteReminderNow;
@@ -279,7 +279,7 @@ namespace Misavex
         private double? updateFraction;
         private int? updatePercentage;
         private System.Windows.Shapes.Line updateProgress;
-        private string UpdateRestartBlockedText;
+        private const string UpdateRestartBlockedText = "还有未保存的编辑或云端保存未完成，完成后再重启更新。";
         private bool updatingAppearance;
         private bool updatingLanguage;
         // Window activation: the cloud host's refresh, or locally a reread of the store.
