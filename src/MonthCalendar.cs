@@ -7,8 +7,6 @@ namespace Misavex {
     internal sealed class CalendarEntry {
         internal string RecordKind, Id, Title, Type, TimeLabel, Hint, FollowUpId, LinkedMeetingId, LinkedMeetingTitle;
         internal DateTime Day; internal TimeSpan? Time; internal bool Complete;
-        // The record's version when the entry was read, sent back with a move.
-        internal long Version;
     }
     internal static class MonthCalendar {
         internal static DateTime First(DateTime day) { return new DateTime(day.Year, day.Month, 1); }

@@ -67,7 +67,7 @@ namespace Misavex
             // two assets share an Id.
             var choice = f.Select(UiText.T("选择资料 *"), items.Select(a => K(a.Id, a.Title + " · " + SourceName(a))), null, false, UiText.T("搜索资料名称、文件名或说明"), items.ToDictionary(a => a.Id, a => a.Title + " " + a.OriginalName + " " + a.Notes));
             var purpose = f.Input(UiText.T("本次用途"));
-            RunForm(f, async delegate { await LinkAssetAsync(kind, record, Value(choice), purpose.Text.Trim()); f.Accept(); });
+            RunForm(f, new dz { f = f, choice = choice, purpose = purpose, cqa = this, kind = kind, record = record }.cqb);
         }
         void AddAsset(string kind, string record, string droppedFile = null) {
             var f = new Form(Window, UiText.T("添加资料"));
@@ -185,7 +185,7 @@ namespace Misavex
         /// <summary>
         /// The path is resolved through Run, and Cleanup runs before the external open starts.
         /// </summary>
-        async Task OpenAsset(Asset a) { Body(UiText.T("正在打开资料…")); string path; try { path = await Run(delegate { return store.ResolveAssetOpenPath(a.Id); }); } finally { Cleanup(); } OpenExternal(path); Toast(UiText.T("正在打开资料")); }
+        async Task OpenAsset(Asset a) { Body(UiText.T("正在打开资料…")); string path; try { path = await Run(delegate { return store.ResolveAssetOpenPath(a.Id); }); } finally { Cleanup(); } OpenAboutExternal(path); Toast(UiText.T("正在打开资料")); }
         /// <summary>
         /// Boxes start checked for the record's current Files.
         /// </summary>

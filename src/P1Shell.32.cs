@@ -90,17 +90,17 @@ public sealed partial class P1Shell
   Section(UiText.T("预算"));
   if(budget==null)detail.Children.Add(Txt(UiText.T("尚未设定预算。"),12));else{Line(UiText.T("预算金额"),Money.Format(budget.Amount));Line(UiText.T("备注"),budget.Notes);}
   var quotes=store.Records<Quote>().Where(q=>InMatter(q,matter)).ToList();Section(UiText.T("报价 · ")+quotes.Count);
-  foreach(var q in quotes)detail.Children.Add(RecordLink(q.Title+" · "+P(q.Supplier)+" · "+(q.Complete?Money.Format(q.Subtotal):UiText.T("含待确定项 · 已知 ")+Money.Format(q.Subtotal))+(q.Invalid?UiText.T(" · 已无效"):""),()=>EditQuote(q,matter)));
+  foreach(var q in quotes)detail.Children.Add(RecordLink(Describe(q),()=>EditQuote(q,matter)));
   var current=store.CurrentDecision(matter);var decisions=store.Records<Decision>().Where(d=>d.MatterId==matter).ToList();Section(UiText.T("决策 · ")+decisions.Count);
   if(current!=null){Line(UiText.T("当前决策"),UiText.T(DecisionLabel(current.Outcome))+" · "+P(current.Person)+" · "+current.Date);if(current.Amount!=null)Line(UiText.T("选定金额"),Money.Format(current.Amount));if(current.MeetingId!=null)detail.Children.Add(RecordLink(UiText.T("决策会议：")+MeetingName(current.MeetingId),()=>Open("meeting",current.MeetingId)));ShowFiles(current.Files);}
   foreach(var d in decisions.Where(d=>current==null||d.Id!=current.Id))Line(UiText.T("历史决策"),UiText.T(DecisionLabel(d.Outcome))+" · "+P(d.Person)+" · "+d.Date+(string.IsNullOrEmpty(d.Reason)?"":" · "+d.Reason));
   var contracts=store.Records<Contract>().Where(c=>InMatter(c,matter)).ToList();Section(UiText.T("合同 · ")+contracts.Count);
-  foreach(var c in contracts)detail.Children.Add(RecordLink(c.Title+" · "+ContractStatus(c.Status)+" · "+Money.Format(c.Amount),()=>Open("contract",c.Id)));
+  foreach(var c in contracts)detail.Children.Add(RecordLink(Describe(c),()=>Open("contract",c.Id)));
   var payments=store.Records<Payment>().Where(p=>p.MatterId==matter).ToList();Section(UiText.T("付款 · ")+payments.Count);
   foreach(var p in payments)
   {
-   detail.Children.Add(RecordLink(Money.Format(p.Amount)+" · "+P(p.Payee)+" · "+p.Date+(p.Voided?UiText.T(" · 已作废"):""),()=>EditPayment(p,matter)));
-   foreach(var r in store.Records<Refund>().Where(r=>r.PaymentId==p.Id))detail.Children.Add(RecordLink(UiText.T("退款：")+Money.Format(r.Amount)+" · "+r.Date+(r.Voided?UiText.T(" · 已作废"):""),()=>EditRefund(r,p)));
+   detail.Children.Add(RecordLink(Describe(p),()=>EditPayment(p,matter)));
+   foreach(var r in store.Records<Refund>().Where(r=>r.PaymentId==p.Id))detail.Children.Add(RecordLink(Describe(r),()=>EditRefund(r,p)));
    if(!p.Voided)detail.Children.Add(Btn(UiText.T("记录退款：")+Money.Format(p.Amount),()=>EditRefund(null,p),false));
   }
  }

@@ -74,9 +74,9 @@ public sealed partial class P1Shell
             // The archived list is read from the cache only after the thread list has been
             // fetched.
             assistantArchivedThreads = cloudHost.Client.ReadAssistantCache().archived ?? Array.Empty<AssistantThread>();
-            // Archiving or deleting the open conversation moves the view to a new one.
-            if ((action == "archive" || action == "delete") && assistantThreadId == thread.id) NewAssistantConversation();
-            assistantNotice.Text = action == "archive" || action == "delete" ? "" : action == "restore" ? UiText.T("对话已取消归档。")
+            // Archiving the open conversation moves the view to a new one.
+            if (action == "archive" && assistantThreadId == thread.id) NewAssistantConversation();
+            assistantNotice.Text = action == "archive" ? "" : action == "restore" ? UiText.T("对话已取消归档。")
                 : action == "pin" ? UiText.T("对话已置顶。") : UiText.T("已取消置顶。");
         }
         catch (Exception error) { if (account == assistantAccount) { assistantOrganizationError = error.Message; assistantNotice.Text = error.Message; } }

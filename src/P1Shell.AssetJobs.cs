@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -9,7 +8,7 @@ using Microsoft.Win32;
 
 namespace Misavex
 {
-    // The asset page's saves and helpers that P1Shell.2.cs calls (add, link, unlink, edit, open,
+    // The asset page's saves and helpers that P1Shell.2.cs calls (add, unlink, edit, open,
     // save a copy, copy the location).
     public sealed partial class P1Shell
     {
@@ -29,18 +28,10 @@ namespace Misavex
             Note(UiText.T("资料已保存；相同内容默认复用。"));
         }
 
-        async Task LinkAssetAsync(string kind, string record, string asset, string purpose)
+        // The unlink is the detail button's handler dv.cpk (P1Shell.30.cs): confirm, unlink, offer undo.
+        Task UnlinkAssetAsync(string kind, string record, AssetLink link)
         {
-            if (asset == null) throw new ArgumentException(UiText.T("请选择资料。"));
-            await commands.LinkAsset(asset, kind, record, purpose);
-            Note(UiText.T("资料已关联。"));
-        }
-
-        async Task UnlinkAssetAsync(string kind, string record, AssetLink link)
-        {
-            await commands.UnlinkAsset(link);
-            Refresh();
-            Note(UiText.T("已解除资料关联，资料本身保留。"));
+            return new dv { link = link, cpj = new du { cpg = this, kind = kind, record = record } }.cpk();
         }
 
         /// <summary>
@@ -100,8 +91,6 @@ namespace Misavex
         void Cleanup() { Note(""); }
         void Toast(string text) { Note(text); }
         static Task<T> Run<T>(Func<T> work) { return Task.Run(work); }
-
-        static void OpenExternal(string path) { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }
 
         static string Shorten(string text, int length) { return text.Length <= length ? text : text.Substring(0, Math.Max(0, length - 1)) + "…"; }
 

@@ -24,7 +24,6 @@ namespace Misavex
         private ShellCommands commands;
         private Todo current;
         private bool dialogOpen;
-        private bool dirty;
         private string focusKind;
         private List<FollowUp> followUps = new List<FollowUp>();
         private bool initialBoundsChecked;
@@ -308,7 +307,6 @@ namespace Misavex
         private readonly Dictionary<string, List<LocalAttachment>> assistantAttachments = new Dictionary<string, List<LocalAttachment>>();
         private ScrollViewer assistantAttachmentScroll;
         private readonly HashSet<string> assistantAttachmentSends = new HashSet<string>();
-        private string assistantAttachmentText;
         private Popup assistantAttachMenu;
         private Button assistantAttachPlus;
         private Button assistantAttachProjects;
@@ -324,7 +322,6 @@ namespace Misavex
         private int assistantHistoryGeneration;
         private bool assistantHistoryLoadQueued;
         private string assistantHomeView;
-        private string AssistantId;
         private TextBox assistantInput;
         private readonly Dictionary<string, string> assistantInputs = new Dictionary<string, string>();
         private readonly Dictionary<string, AssistantMessageText> assistantLiveAnswers = new Dictionary<string, AssistantMessageText>();
@@ -342,7 +339,6 @@ namespace Misavex
         private bool assistantMemoryPriorDialog;
         private TextBlock assistantMemoryUpdated;
         private StackPanel assistantMessages;
-        private int assistantMessageSerial;
         private readonly Dictionary<string, AssistantMessageText> assistantMessageViews = new Dictionary<string, AssistantMessageText>();
         private double assistantMessageWidth;
         private MiloCharacter assistantMilo;
@@ -371,14 +367,10 @@ namespace Misavex
         private string assistantRenderedThread;
         private UIElement assistantRenderSentinel;
         private readonly HashSet<string> assistantSaving = new HashSet<string>();
-        private readonly List<string> assistantScratchAttachments = new List<string>();
         private ScrollViewer assistantScroll;
         private readonly HashSet<string> assistantSelectedAttachments = new HashSet<string>();
         private Button assistantSend;
         private readonly HashSet<string> assistantSending = new HashSet<string>();
-        private CancellationTokenSource assistantSessionCancellation = new CancellationTokenSource();
-        private int AssistantSessionGeneration;
-        private string assistantSessionLabel;
         private int assistantSkillAnimation;
         private int assistantSkillCatalogGeneration;
         private bool assistantSkillComposing;
@@ -403,7 +395,6 @@ namespace Misavex
         private Border assistantSkillTag;
         private TextBlock assistantSkillTagName;
         private bool assistantSkillUpdating;
-        private int AssistantStartupSyncTimeoutMs;
         private AssistantState assistantState;
         private readonly Dictionary<string, CancellationTokenSource> assistantStops = new Dictionary<string, CancellationTokenSource>();
         private readonly HashSet<string> assistantSuggesting = new HashSet<string>();
@@ -412,7 +403,6 @@ namespace Misavex
         private AssistantThread[] assistantThreadList = new AssistantThread[0];
         private readonly Dictionary<string, List<AssistantTurn>> assistantTurns = new Dictionary<string, List<AssistantTurn>>();
         private bool assistantUpdatingTitles;
-        private readonly Dictionary<string, string> homeAssistantAttachments = new Dictionary<string, string>();
         private bool IsAssistantPage { get { return view.Page == "assistant" && !HasAccountPage; } }
         private string miloAvatarTurn;
         private string miloReplyThread;

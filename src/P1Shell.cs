@@ -313,11 +313,8 @@ namespace Misavex
             form.Track(delegate { return enabled.IsChecked == true ? "1" : "0"; });
             RunForm(form, async delegate
             {
-                await commands.SetReminderPopups(enabled.IsChecked == true, expected);
-                // Only local workspaces release the claims held by this reminder owner.
-                if (!commands.IsCloud) store.ReleaseReminderClaims(reminderOwner);
-                displayed.Clear(); ClearReminderBanner(); recoveryCheck = true;
-                form.Accept();
+                // The save itself is the settings form's handler, dd.cnb (P1Shell.30.cs).
+                await new dd { f = form, enabled = enabled, cmz = this, expectedVersion = expected }.cnb();
                 Refresh();
                 Poll();
                 RestoreFocus(UiText.T("提醒设置"));

@@ -426,14 +426,6 @@ namespace Misavex {
             await AfterCommit(result.revision);
         }
         /// <summary>
-        /// A save confirmed outside Commit (the profile editor's own command): the form is done
-        /// and the latest data is read.
-        /// </summary>
-        internal void CommitAccepted() {
-            Shell.CloudPendingResolved();
-            Refresh(true);
-        }
-        /// <summary>
         /// Checks the unconfirmed save with its original request id. When the cloud refused it,
         /// the input is not lost: the user keeps the draft to edit again, or takes the cloud's
         /// version.

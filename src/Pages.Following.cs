@@ -358,8 +358,6 @@ namespace Misavex
             followingCurrentDetail = null; followingLinkedFinding = linkedFinding;
             followingList.Visibility = Visibility.Collapsed; followingDetail.Visibility = Visibility.Visible;
             followingDetail.Children.Clear(); followingDetail.Children.Add(FollowingDetailLoadingSkeleton());
-            // The host is refreshed and kept locally so the response can be checked against the
-            // host that served it.
             var detailHost = cloudHost;
             try
             {
@@ -371,8 +369,6 @@ namespace Misavex
             }
             catch (AccountBindingException ex)
             {
-                // Cloud state is reset before the generation check, so it happens even when this
-                // request is stale.
                 if (generation != followingDetailGeneration || followingSelection != id) return;
                 followingDetail.Children.Clear();
                 followingDetail.Children.Add(FollowingLabel(UiText.T("关注详情暂时无法打开。") + " " + ex.Message, 15, true));

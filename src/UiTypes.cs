@@ -29,31 +29,9 @@ namespace Misavex
     internal enum AccountBindingKind { Offline }
 
     /// <summary>
-    /// The kind of work a background save carries.
-    /// </summary>
-    internal enum BackgroundSaveOperation { AssistantEdit }
-
-    /// <summary>
     /// The result of a connection probe.
     /// </summary>
     internal enum ConnectionState { Offline, Online }
-
-    /// <summary>
-    /// An error whose message is written for the user and is shown as it stands.
-    /// </summary>
-    internal sealed class UserVisibleException : Exception
-    {
-        internal UserVisibleException(string message) : base(message) { }
-    }
-
-    /// <summary>
-    /// A refused cloud call: Code is the server's error code (such as "version_conflict").
-    /// </summary>
-    internal sealed class ApiException : Exception
-    {
-        internal readonly string Code;
-        internal ApiException(string code, string message) : base(message) { Code = code; }
-    }
 
     /// <summary>
     /// A cloud call that needs a bound account and has none to use.
@@ -73,15 +51,6 @@ namespace Misavex
     }
 
     /// <summary>
-    /// A form input that cannot be used; Field names the input.
-    /// </summary>
-    internal sealed class UiInputException : Exception
-    {
-        internal readonly string Field;
-        internal UiInputException(string field, string message) : base(message) { Field = field; }
-    }
-
-    /// <summary>
     /// A cloud service failure; Danger carries the service's own notice when it sent one.
     /// </summary>
     internal sealed class CloudServiceException : Exception
@@ -89,14 +58,6 @@ namespace Misavex
         internal sealed class Notice { public string code, message; }
         internal readonly Notice Danger;
         internal CloudServiceException(string message, Notice danger = null) : base(message) { Danger = danger; }
-    }
-
-    /// <summary>
-    /// A change made against a record that has since changed.
-    /// </summary>
-    internal sealed class ConflictException : Exception
-    {
-        internal ConflictException(string message) : base(message) { }
     }
 
     /// <summary>

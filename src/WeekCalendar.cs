@@ -36,16 +36,6 @@ namespace Misavex
         internal static DateTime Start(DateTime day) => day.Date.AddDays(-(((int)day.DayOfWeek + 6) % 7));
 
         /// <summary>
-        /// Rounds to the nearest ten minutes, halves away from zero, so 09:05 becomes 09:10 and
-        /// 09:04:59 becomes 09:00.
-        /// </summary>
-        internal static DateTime RoundTenMinute(DateTime time)
-        {
-            long step = TimeSpan.FromMinutes(10).Ticks;
-            return new DateTime((long)Math.Round(time.Ticks / (double)step, MidpointRounding.AwayFromZero) * step, time.Kind);
-        }
-
-        /// <summary>
         /// Hours are not wrapped, so 1440 shows as "24:00" for an end at midnight.
         /// </summary>
         internal static string Clock(int minutes) => (minutes / 60).ToString("00") + ":" + (minutes % 60).ToString("00");
@@ -182,10 +172,6 @@ namespace Misavex
     {
         internal readonly DateTime Start, End;
         internal WeekSchedule(DateTime start, DateTime end) { Start = start; End = end; }
-        /// <summary>
-        /// A whole day: from one midnight to the next.
-        /// </summary>
-        internal bool AllDay => Start == Start.Date && End == Start.Date.AddDays(1);
         /// <summary>
         /// A task without a valid date, time and positive duration within one day has no
         /// displayable week period and yields null.

@@ -44,7 +44,7 @@ internal sealed partial class CloudClient : IDisposable {
   ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
   var values=Json.Read<Dictionary<string,string>>(File.ReadAllText(configPath));
   // Every address derives from the configured url ({url}/auth/v1, /rest/v1, /storage/v1, /functions/v1).
-  Uri url;if(values["project_ref"]!=Project||!Uri.TryCreate(values["url"],UriKind.Absolute,out url)||!Secure(url)||url.UserInfo.Length!=0||url.Query.Length!=0||url.Fragment.Length!=0||!values["publishable_key"].StartsWith("sb_publishable_"))throw new InvalidOperationException(UiText.T("云端配置不匹配。"));
+  Uri url;if(values["project_ref"]!=Project||!Uri.TryCreate(values["url"],UriKind.Absolute,out url)||!Secure(url)||!values["publishable_key"].StartsWith("sb_publishable_"))throw new InvalidOperationException(UiText.T("云端配置不匹配。"));
   BaseUrl=url.GetLeftPart(UriPartial.Path).TrimEnd('/');
   publishable=values["publishable_key"];root=storageRoot??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Doto",Project);
   var configured=handler??new HttpClientHandler{AllowAutoRedirect=false};

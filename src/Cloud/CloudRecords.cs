@@ -80,17 +80,13 @@ internal sealed class AssistantSkill {
 }
 internal sealed class AssistantSkills { public AssistantSkill[] items; }
 internal sealed class AssistantArtifacts { public AssistantArtifact[] items; }
-internal sealed class AssistantArtifactLooks { public AssistantArtifact[] artifacts; public string error; }
 internal sealed class AssistantArtifactTokenReceipt { public string artifact_id, token, content_type, content_md5_base64; }
-internal sealed class AssistantThreadState { public AssistantTurn[] turns; }
-internal sealed class AssistantSelectedFile { public string id, local_source, project_id; }
-internal sealed class ExactConfirmResult { public AssistantThread thread; public string manual_memory_time; }
-/// <summary>
-/// Cached local file paths of cloud assets, keyed by asset id.
-/// </summary>
 /// <summary>
 /// The body of an rpc that takes no arguments; it is sent as {}.
 /// </summary>
 internal sealed class EmptyRequest { }
+/// <summary>
+/// Cached local file paths of cloud assets, keyed by asset id.
+/// </summary>
 internal sealed class AssetCache { public Dictionary<string,string> mappings = new Dictionary<string,string>(); }
 }

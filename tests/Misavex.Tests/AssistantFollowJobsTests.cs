@@ -10,32 +10,12 @@ using Misavex.StandIn;
 using Xunit;
 namespace Misavex.Tests {
     // The assistant and following pages' jobs through the CloudClient calls those pages make,
-    // against the backend stand-in of stubs/CloudServer on a free port of 127.0.0.1.
-    public class AssistantFollowJobsTests : IDisposable {
-        readonly CloudServer server = new CloudServer();
-        readonly string dir = Path.Combine(Path.GetTempPath(), "misavex-assistantjobs-" + Guid.NewGuid().ToString("N"));
-        readonly List<CloudClient> clients = new List<CloudClient>();
-        const string Mail = "li.si@example.com", Password = "secret-123";
-
-        public AssistantFollowJobsTests() { server.Start(0); Directory.CreateDirectory(dir); }
-        public void Dispose() {
-            foreach (var client in clients) client.Dispose();
-            server.Dispose(); try { Directory.Delete(dir, true); } catch (IOException) { }
-        }
-
-        async Task<CloudClient> SignedUp() {
-            string config = Path.Combine(dir, "cloud-config.json");
-            File.WriteAllText(config, "{\"project_ref\":\"PROJECT_REF\",\"url\":\"" + server.BaseUrl + "\",\"publishable_key\":\"sb_publishable_test\"}", Encoding.UTF8);
-            var client = new CloudClient(config, Path.Combine(dir, "state"), null, true); clients.Add(client);
-            await client.RegisterAsync(Mail, Password, "李四", null, null);
-            await client.FinishRegistrationSignInAsync(Mail, server.LastCode(Mail, "signup"), true);
-            return client;
-        }
+    // against the backend stand-in (StandInTests in CloudJobsTests.cs).
+    public class AssistantFollowJobsTests : StandInTests {
         /// <summary>A send from the composer of a new conversation, whose id the page made itself.</summary>
         static async Task<AssistantReply> Send(CloudClient client, string thread, string message, List<AssistantStreamEvent> events = null) {
             return await client.AssistantSendStream(thread, Guid.NewGuid().ToString(), message, "gpt-6-luna", e => { if (events != null) events.Add(e); }, CancellationToken.None);
         }
-        static string Id() => Guid.NewGuid().ToString("N");
 
         [Fact] public async Task SendFromTheComposerStreamsTheReply() {
             var client = await SignedUp();
@@ -161,8 +141,10 @@ namespace Misavex.Tests {
         [Fact] public async Task ReadSnoozeAndNotifyAFinding() {
             var client = await SignedUp();
             var item = await Followed(client);
-            var finding = (await client.GetProjectFollowAsync(item.id)).findings.Single();
+            var finding = (await client.ProjectFollow("feed", new { thread_id = item.thread_id })).findings.Single();
             Assert.Contains("盘点货架", finding.suggestion);
+            var source = await client.ProjectFollow("source", new { id = finding.id, key = finding.evidence.Single().key });
+            Assert.Equal("盘点货架", source.source.title); Assert.False(source.historical_source);
             var claim = await client.ProjectFollow("system_claim", null);
             Assert.Equal(finding.id, claim.id);
             Assert.Equal("acknowledged", (await client.ProjectFollow("system_ack", new { id = claim.id, lease = claim.lease, delivered = true })).state);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
@@ -9,8 +10,8 @@ using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
 using Xunit;
 namespace Misavex.Tests {
-    // The assistant's attachment reader (AssistantAttachmentReader) as P1Shell.26.cs calls it:
-    // inspect, expand a dropped folder, then read the batch. The files are made here.
+    // The assistant's attachment reader (AssistantAttachmentReader) as P1Shell.45.cs calls it
+    // (ReadAsync, which reads on a pool thread outside the cloud program). The files are made here.
     public class AttachmentReaderTests : IDisposable {
         readonly string dir = Path.Combine(Path.GetTempPath(), "misavex-attach-" + Guid.NewGuid().ToString("N"));
         public AttachmentReaderTests() { Directory.CreateDirectory(dir); }
@@ -32,9 +33,6 @@ namespace Misavex.Tests {
         [Fact] public void ReadsPdfPages() {
             string path = Pdf("report.pdf", "Quarterly report", "Revenue grew");
             Assert.True(AssistantAttachmentReader.Supports(path));
-            Assert.True(AssistantAttachmentReader.TryInspect(path, out var name, out var size, out var failure));
-            Assert.Equal(("report.pdf", new FileInfo(path).Length), (name, size)); Assert.Null(failure);
-            Assert.True(AssistantAttachmentReader.PdfAnalyzable(path));
             var read = AssistantAttachmentReader.Read(path);
             Assert.Null(read.error);
             Assert.Equal("page", read.unit);
@@ -64,32 +62,16 @@ namespace Misavex.Tests {
             Assert.Equal("姓名,部门\n张三,财务", AssistantAttachmentReader.Read(gb).parts.Single().text);
         }
 
-        [Fact] public async Task ReadsABatchAndRefusesWhatItCannotRead() {
-            string pdf = Pdf("a.pdf", "Alpha");
+        [Fact] public async Task RefusesWhatItCannotRead() {
             string text = Path.Combine(dir, "b.md"); File.WriteAllText(text, "# Beta\nbody");
-            Directory.CreateDirectory(Path.Combine(dir, "sub"));
+            Assert.Equal("# Beta\nbody", (await AssistantAttachmentReader.ReadAsync(text, CancellationToken.None)).parts.Single().text);
+            // Unsupported, missing and empty files, a PDF with no text layer and a damaged PDF come
+            // back with a message for the user, not an exception.
             string image = Path.Combine(dir, "c.png"); File.WriteAllBytes(image, new byte[] { 1, 2, 3 });
-            // A dropped folder stands for its readable files, in name order.
-            var expanded = AssistantAttachmentReader.ExpandPaths(new[] { dir, "  " }).ToArray();
-            Assert.Equal(new[] { pdf, text }, expanded);
-            var items = await AssistantAttachmentReader.ReadAll(expanded);
-            Assert.Equal(new[] { "page", "line" }, items.Select(i => i.unit).ToArray());
-            Assert.Contains("Alpha", items[0].parts[0].text);
-            Assert.Equal("# Beta\nbody", items[1].parts[0].text);
-            // Unsupported, missing and empty files are refused with a message.
-            Assert.False(AssistantAttachmentReader.TryInspect(image, out _, out _, out var unsupported)); Assert.NotNull(unsupported);
-            Assert.False(AssistantAttachmentReader.TryInspect(Path.Combine(dir, "gone.txt"), out _, out _, out var missing)); Assert.NotNull(missing);
             string empty = Path.Combine(dir, "empty.txt"); File.WriteAllBytes(empty, new byte[0]);
-            Assert.False(AssistantAttachmentReader.TryInspect(empty, out _, out _, out _));
-            // A PDF with no text layer fails the batch with a message for the user.
-            string scanned = Pdf("scan.pdf");
-            Assert.False(AssistantAttachmentReader.PdfAnalyzable(image));
-            var error = await Assert.ThrowsAsync<UserVisibleException>(() => AssistantAttachmentReader.ReadAll(new[] { text, scanned }));
-            Assert.StartsWith("scan.pdf", error.Message);
-            // A damaged PDF comes back as an error, not an exception.
             string broken = Path.Combine(dir, "broken.pdf"); File.WriteAllText(broken, "%PDF-1.7 not really");
-            Assert.False(AssistantAttachmentReader.PdfAnalyzable(broken));
-            Assert.NotNull(AssistantAttachmentReader.Read(broken).error);
+            foreach (string path in new[] { image, Path.Combine(dir, "gone.txt"), empty, Pdf("scan.pdf"), broken })
+                Assert.NotNull((await AssistantAttachmentReader.ReadAsync(path, CancellationToken.None)).error);
         }
     }
 }

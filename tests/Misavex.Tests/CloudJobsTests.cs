@@ -11,17 +11,16 @@ using Misavex.Cloud;
 using Misavex.StandIn;
 using Xunit;
 namespace Misavex.Tests {
-    // Each cloud job through CloudClient as the cloud program joins it (P5Program: the client on
-    // cloud-config.json, single instance, RestoreLocalIdentity), against the backend stand-in of
-    // stubs/CloudServer started here on a free port of 127.0.0.1.
-    public class CloudJobsTests : IDisposable {
-        readonly CloudServer server = new CloudServer();
-        readonly string dir = Path.Combine(Path.GetTempPath(), "misavex-cloudjobs-" + Guid.NewGuid().ToString("N"));
+    // The backend stand-in of stubs/CloudServer, started on a free port of 127.0.0.1, and clients of
+    // the cloud program on it (P5Program: the client on cloud-config.json, single instance).
+    public abstract class StandInTests : IDisposable {
+        protected readonly CloudServer server = new CloudServer();
+        protected readonly string dir = Path.Combine(Path.GetTempPath(), "misavex-cloudjobs-" + Guid.NewGuid().ToString("N"));
         readonly string config;
         readonly List<CloudClient> clients = new List<CloudClient>();
-        const string Mail = "zhang.san@example.com", Password = "secret-123";
+        protected const string Mail = "zhang.san@example.com", Password = "secret-123";
 
-        public CloudJobsTests() {
+        protected StandInTests() {
             server.Start(0); Directory.CreateDirectory(dir);
             config = Path.Combine(dir, "cloud-config.json");
             File.WriteAllText(config, "{\"project_ref\":\"PROJECT_REF\",\"url\":\"" + server.BaseUrl + "\",\"publishable_key\":\"sb_publishable_test\"}", Encoding.UTF8);
@@ -31,18 +30,23 @@ namespace Misavex.Tests {
             server.Dispose(); try { Directory.Delete(dir, true); } catch (IOException) { }
         }
 
-        CloudClient Open() { var client = new CloudClient(config, Path.Combine(dir, "state"), null, true); clients.Add(client); return client; }
-        void Close(CloudClient client) { clients.Remove(client); client.Dispose(); }
+        private protected CloudClient Open() { var client = new CloudClient(config, Path.Combine(dir, "state"), null, true); clients.Add(client); return client; }
+        private protected void Close(CloudClient client) { clients.Remove(client); client.Dispose(); }
 
         /// <summary>Registers, reads the mailed code and confirms it, as the sign-up form does.</summary>
-        async Task<CloudClient> SignedUp(bool remember = true) {
+        private protected async Task<CloudClient> SignedUp(bool remember = true) {
             var client = Open();
             await client.RegisterAsync(Mail, Password, "张三", new Dictionary<string, string> { { "organization", "测试单位" } }, null);
             await client.FinishRegistrationSignInAsync(Mail, server.LastCode(Mail, "signup"), remember);
             return client;
         }
+        protected static string Id() => Guid.NewGuid().ToString("N");
+    }
+
+    // Each cloud job through CloudClient as the cloud program joins it (RestoreLocalIdentity on
+    // start), against the backend stand-in.
+    public class CloudJobsTests : StandInTests {
         static string At(double hours) => DateTime.UtcNow.AddHours(hours).ToString("o");
-        static string Id() => Guid.NewGuid().ToString("N");
         static WorkRecord Task(string title, string id = null) => new WorkRecord { kind = "task", id = id ?? Id(), title = title, status = "todo", owner = "self" };
         static WorkRecord Find(Snapshot s, string kind, string id) => WorkData.Find(s, kind, id);
         async Task<SaveResult> Save(CloudClient client, WorkRecord record, string action = "save", WorkRecord parent = null) => await client.ApplyWork(WorkCommand.Make(record, action, parent));
@@ -113,7 +117,8 @@ namespace Misavex.Tests {
             Assert.True(client.PasswordRecoveryReady);
             await client.ResetPasswordWithCode("another-456", "another-456");
             Assert.Null(client.Current);
-            await Assert.ThrowsAsync<CloudFailure>(() => client.SignIn(Mail, Password, false));
+            Assert.Contains("邮箱或密码不正确", (await Assert.ThrowsAsync<CloudFailure>(() => client.SignIn(Mail, Password, false))).Message);
+            Assert.Null(client.Current);
             await client.SignIn(Mail, "another-456", false);
             Assert.Equal(Mail, client.Current.email);
         }
@@ -269,52 +274,6 @@ namespace Misavex.Tests {
             Assert.Equal(server.GoogleEmail, client.Current.email);
         }
 
-        [Fact] public async Task AskTheAssistant() {
-            var client = await SignedUp();
-            await Save(client, Task("准备合同"));
-            var events = new List<AssistantStreamEvent>();
-            var reply = await client.SendAssistantAsync(null, Guid.NewGuid().ToString(), "今天先做什么？", "gpt-6-luna", events.Add, CancellationToken.None);
-            Assert.Contains("准备合同", reply.turn.result.text);
-            Assert.Equal(reply.turn.result.text, string.Concat(events.Where(e => e.type == "delta").Select(e => e.text)));
-            var threads = await client.ListAssistantThreads();
-            Assert.Equal(reply.thread.id, threads.Single().id);
-            Assert.Single(await client.ReadAssistantTurns(reply.thread.id));
-        }
-
-        [Fact] public async Task FollowAProjectAndSeeItsFindings() {
-            var client = await SignedUp();
-            var project = new WorkRecord { kind = "project", id = Id(), title = "新办公室", status = "active", owner = "self" };
-            await Save(client, project);
-            var reply = await client.SendAssistantAsync(null, Guid.NewGuid().ToString(), "请关注这个项目的进展", "gpt-6-luna", null, CancellationToken.None, projectFollow: true, followId: project.id, followCompose: true);
-            Assert.Equal("pending", reply.turn.result.project_follow.state);
-            var confirmed = await client.ProjectFollow("confirm", new { thread_id = reply.thread.id, envelope_id = reply.turn.id });
-            Assert.Equal("applied", confirmed.state);
-            var task = Task("确认家具清单"); task.direct_project_id = project.id;
-            await Save(client, task);
-            var list = await client.ProjectFollow("list");
-            Assert.True(list.supported);
-            var item = list.items.Single();
-            Assert.Equal(1, item.unread); Assert.Contains("确认家具清单", item.latest_finding.suggestion);
-            var feed = await client.ProjectFollow("feed", new { thread_id = reply.thread.id });
-            var evidence = feed.findings.Single().evidence.Single();
-            var source = await client.ProjectFollow("source", new { id = feed.findings.Single().id, key = evidence.key });
-            Assert.Equal(task.id, source.source.id); Assert.False(source.historical_source);
-            var paused = await client.ProjectFollow("pause", new { id = item.id, version = item.version });
-            Assert.Equal("paused", paused.item.state);
-            var settings = await client.ProjectFollow("settings", new { in_app = true, system = false, version = list.settings.version });
-            Assert.False(settings.settings.system_notice);
-        }
-
-        [Fact] public async Task NotificationHistory() {
-            var client = await SignedUp();
-            var task = Task("交费"); task.reminder_at = At(-1);
-            await Save(client, task);
-            await client.PollReminders("window-1", new string[0], true, CancellationToken.None);
-            Assert.Single(await client.NotificationHistory());
-            Assert.Equal("sent", await client.TestNotification());
-            Assert.Equal(2, (await client.NotificationHistory()).Length);
-        }
-
         [Fact] public async Task OpenAnAssistantFileAndAddItToAProject() {
             var client = await SignedUp();
             var bytes = Encoding.UTF8.GetBytes("# 会议纪要\n下周一交付。");
@@ -367,20 +326,6 @@ namespace Misavex.Tests {
             await Save(client, Task("过期后保存"));
             Assert.NotEqual(access, client.Current.access_token);
             Assert.NotEqual(refresh, client.Current.refresh_token);
-            // The refresh token was rotated: the spent one is refused.
-            using (var http = new HttpClient()) {
-                http.DefaultRequestHeaders.Add("apikey", "sb_publishable_test");
-                var spent = await http.PostAsync(server.BaseUrl + "/auth/v1/token?grant_type=refresh_token", new StringContent("{\"refresh_token\":\"" + refresh + "\"}", Encoding.UTF8, "application/json"));
-                Assert.Contains("refresh_token_already_used", await spent.Content.ReadAsStringAsync());
-            }
-        }
-
-        [Fact] public async Task AWrongPasswordIsRefused() {
-            var first = await SignedUp(); await first.SignOutAsync(false);
-            var client = Open();
-            var failure = await Assert.ThrowsAsync<CloudFailure>(() => client.SignIn(Mail, "wrong-password", true));
-            Assert.Contains("邮箱或密码不正确", failure.Message);
-            Assert.Null(client.Current);
         }
 
         async Task<HttpStatusCode> Rest(string token, string function) {

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
 namespace Misavex.Tests {
-    // ShellCommands members added for the P1Shell jobs (src/AttachmentEx.cs).
+    // ShellCommands.CancelSnooze (src/AttachmentEx.cs) and the TaskStore reads that the asset and refund pages call.
     public class ShellCommandsAddedTests : IDisposable {
         readonly Db db = new Db();
         public void Dispose() => db.Dispose();

@@ -21,7 +21,7 @@ namespace Misavex.Tests {
         }
 
         [Fact] public async Task StartCompleteReopen() {
-            // TogglePin starts it, CompleteTask completes it, the status form reopens it (ReopenAsync is missing).
+            // TogglePin starts it, CompleteTask completes it, the status form reopens it.
             var t = await db.NewTask("发合同");
             t = await db.Cmd.ChangeStatus(t, "doing", null, null, null);
             Assert.Equal("doing", t.Status);

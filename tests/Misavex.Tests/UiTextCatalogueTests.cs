@@ -5,16 +5,7 @@ using System.Linq;
 using System.Runtime.Serialization.Json;
 using System.Text.RegularExpressions;
 using Xunit;
-namespace System.Runtime.CompilerServices {
-    [AttributeUsage(AttributeTargets.Method)] sealed class ModuleInitializerAttribute : Attribute { }
-}
 namespace Misavex.Tests {
-    static class ChineseInterface {
-        // The tests read the Chinese texts. "system" gives English on a machine whose language is
-        // not Chinese, so the tests choose 简体中文 as a user would, before any test runs.
-        [System.Runtime.CompilerServices.ModuleInitializer] internal static void Choose() => UiText.Select("zh-CN");
-    }
-
     [CollectionDefinition("UiText language", DisableParallelization = true)]
     public class UiTextLanguage { }
 
