@@ -177,15 +177,19 @@ namespace Misavex
             if (store.AssetHistoricallyReferenced(a.Id)) detail.Children.Add(Txt(UiText.T("此资料有合同或费用历史引用，实体受保护。"), 12, false));
         }
         Button ReadAssetButton(string label, Func<Task> action, bool primary = false) { return Btn(label, delegate { SafeAsync(action); }, primary); }
+        // Built copies: OpenAsset and SaveAssetCopy in P1Shell.31.cs.
+#if FIRST_COMMIT_COPY
         /// <summary>
         /// The original extension is enforced and an existing file is overwritten. Cleanup runs
         /// even if the copy fails, and the toast appears only on success.
         /// </summary>
         async Task SaveAssetCopy(Asset a) { await ChooseSaveLocation(UiText.T("另存资料副本"), UiText.T("副本文件"), Path.GetFileName(a.OriginalName), async delegate (string destination) { destination = EnsureExtension(destination, Path.GetExtension(a.OriginalName)); Body(UiText.T("正在保存资料副本…")); try { await Run(delegate { File.Copy(store.AssetPath(a), destination, true); return true; }); } finally { Cleanup(); } Toast(UiText.T("资料副本已另存")); }); }
         /// <summary>
-        /// The path is resolved through Run, and Cleanup runs before the external open starts.
+        /// The path is resolved through Run, and Cleanup runs before the external open starts. The
+        /// open call is fire-and-forget.
         /// </summary>
-        async Task OpenAsset(Asset a) { Body(UiText.T("正在打开资料…")); string path; try { path = await Run(delegate { return store.ResolveAssetOpenPath(a.Id); }); } finally { Cleanup(); } OpenAboutExternal(path); Toast(UiText.T("正在打开资料")); }
+        async Task OpenAsset(Asset a) { Body(UiText.T("正在打开资料…")); string path; try { path = await Run(delegate { return store.OpenAsset(a); }); } finally { Cleanup(); } commands.CallAsync("window.top.P1.openExternal(" + Js(path) + ")").ContinueWith(_ => { }); RegisterOpenedLocatorTracking(path); Toast(UiText.T("正在打开资料")); }
+#endif
         /// <summary>
         /// Boxes start checked for the record's current Files.
         /// </summary>

@@ -135,8 +135,6 @@ namespace Misavex
             Note(UiText.T("资料信息已更新。"));
         }
 #endif
-        // Built copy: OpenAsset in P1Shell.2.cs.
-#if FIRST_COMMIT_COPY
         async Task OpenAsset(Asset a)
         {
             // Its returned path is discarded; the path to open comes from the store.
@@ -154,9 +152,6 @@ namespace Misavex
                 throw;
             }
         }
-#endif
-        // Built copy: SaveAssetCopy in P1Shell.2.cs.
-#if FIRST_COMMIT_COPY
         async Task SaveAssetCopy(Asset a)
         {
             string source = await commands.AssetPath(a);
@@ -179,7 +174,6 @@ namespace Misavex
             System.IO.File.Copy(source, save.FileName, true);
             Note(UiText.T("文件副本已保存。"));
         }
-#endif
 
         /// <summary>Fills an AddField combo box with the items and selects the one tagged selected.</summary>
         static Action<ComboBox> Fill(IEnumerable<KeyValuePair<string, string>> items, string selected)

@@ -4,12 +4,11 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using Microsoft.Win32;
 
 namespace Misavex
 {
-    // The asset page's saves and helpers that P1Shell.2.cs calls (add, unlink, edit, open,
-    // save a copy, copy the location).
+    // The asset page's saves and helpers that P1Shell.2.cs calls (add, unlink, edit, copy the
+    // location).
     public sealed partial class P1Shell
     {
         /// <summary>
@@ -74,23 +73,7 @@ namespace Misavex
         /// </summary>
         void UploadSourcePath(Asset a) { AddAsset(null, null, a.Location); }
 
-        async Task ChooseSaveLocation(string title, string kind, string name, Func<string, Task> save)
-        {
-            var dialog = new SaveFileDialog { Title = title, FileName = name ?? "", Filter = kind + "|*" + Path.GetExtension(name ?? "") + "|" + UiText.T("所有文件") + "|*.*", OverwritePrompt = true };
-            if (dialog.ShowDialog(Window) != true) return;
-            await save(dialog.FileName);
-        }
-
-        static string EnsureExtension(string path, string extension)
-        {
-            if (string.IsNullOrEmpty(extension) || path.EndsWith(extension, StringComparison.OrdinalIgnoreCase)) return path;
-            return path + extension;
-        }
-
         void Body(string text) { Note(text); }
-        void Cleanup() { Note(""); }
-        void Toast(string text) { Note(text); }
-        static Task<T> Run<T>(Func<T> work) { return Task.Run(work); }
 
         static string Shorten(string text, int length) { return text.Length <= length ? text : text.Substring(0, Math.Max(0, length - 1)) + "…"; }
 

@@ -119,6 +119,8 @@ namespace Misavex {
             Client = client;
             store = new TaskStore(":memory:", false);
             store.ProjectCloud(null);
+            // A local-path asset opens only on the device that recorded it.
+            store.CloudDeviceId = client.DeviceId;
             Shell = new P1Shell(store, false, client.BaseUrl);
             Window = Shell.Window;
             Window.Title = "FlowySpace";
@@ -299,6 +301,8 @@ namespace Misavex {
                 }
             }
             Snapshot = snapshot;
+            // Managed files open from the account's file cache, which EnsureAsset fills.
+            store.CloudAssetDirectory = Client.Current == null ? null : Client.FilesDirectory;
             store.ProjectCloud(snapshot);
             if (snapshot != null) Shell.ReconcileAssistantProjectFiles(snapshot);
             if (!Shell.CloudFormOpen && !Shell.CloudPickerOpen) Shell.CloudRepaint(); else Shell.CloudState();
