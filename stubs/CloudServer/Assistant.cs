@@ -1,16 +1,13 @@
 // Stand-in for the AI services of the cloud backend: functions/v1/doto-assistant (a reply composed
-// from the question and the account's open work, streamed as text/event-stream when the client asks
-// for a stream), the doto_assistant_* functions (threads, turns and memories kept in memory), the
-// project-follow items with findings drawn from the project's record history (doto_project_follow),
-// the test notification (functions/v1/doto-notifications), and the REST-named routes of the notices
-// (alert/v1/*), the assistant's files (artifacts, artifact-revisions, doto_run_command
-// "project.artifact.add") and its skills (assistant/v1/skills). No model is called.
+// from the request by the simple rules of Compose, streamed as text/event-stream when the client
+// asks for a stream), the doto_assistant_* functions (threads, turns and memories kept in memory),
+// the project-follow items with findings drawn from the project's record history
+// (doto_project_follow), and the REST-named routes of the assistant's files (artifacts,
+// artifact-revisions) and of its skill catalogue (assistant/v1/skills). No model is called.
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Text;
-using System.Threading;
 
 namespace Misavex.StandIn {
 sealed class AssistantSpace {
@@ -18,10 +15,13 @@ sealed class AssistantSpace {
   internal readonly Dictionary<string,List<Dictionary<string,object>>> Turns = new Dictionary<string,List<Dictionary<string,object>>>();
   internal readonly List<Dictionary<string,object>> Memories = new List<Dictionary<string,object>>();
   internal readonly Dictionary<string,Dictionary<string,object>> Artifacts = new Dictionary<string,Dictionary<string,object>>();
-  /// <summary>The skill catalog: the stand-in offers none, as it refuses send_with_skill.</summary>
-  internal readonly List<Dictionary<string,object>> Skills = new List<Dictionary<string,object>>();
-  internal long MemoryVersion, AssistantNameVersion, UserNameVersion; internal bool MemoryEnabled = true;
-  internal string AssistantName = "Milo", UserName;
+  /// <summary>The skill catalogue: a send naming one of these is answered under its id.</summary>
+  internal readonly Dictionary<string,object>[] Skills = {
+    Skill("2b6f0d52-3c1e-4c8a-9a57-0e4d8f6b1a01", "会议纪要", "把讨论整理成结论、待办和负责人。", "📝"),
+    Skill("7d9a4e10-5b2f-4e6c-8d31-6f2a9c0b7e02", "周报", "汇总本周完成的事和下周计划。", "📅") };
+  static Dictionary<string,object> Skill(string id, string name, string description, string icon) { return new Dictionary<string,object> { { "id", id }, { "name", name }, { "description", description }, { "icon", icon } }; }
+  internal long MemoryVersion, AssistantNameVersion; internal bool MemoryEnabled = true;
+  internal string AssistantName = "Milo";
   internal static readonly string[] Models = { "gpt-6-luna", "gpt-6.1-sol" };
 
   internal Dictionary<string,object> Thread(string id) { return Threads.FirstOrDefault(t => J.S(t, "id") == id); }
@@ -34,53 +34,36 @@ sealed class AssistantSpace {
   static HttpError Missing() { return HttpError.Code("DOTO_ASSISTANT_THREAD_CONFLICT", 409); }
 
   internal Dictionary<string,object> State() {
-    return new Dictionary<string,object> { { "memory_version", MemoryVersion }, { "assistant_name_version", AssistantNameVersion }, { "user_name_version", UserNameVersion }, { "user_name", UserName },
+    return new Dictionary<string,object> { { "memory_version", MemoryVersion }, { "assistant_name_version", AssistantNameVersion },
       { "memory_enabled", MemoryEnabled }, { "assistant_name", AssistantName }, { "available_models", Models }, { "memories", Memories.Select(J.Copy).ToArray() } };
   }
   string MemoryHash() { return CloudServer.Sha256(Encoding.UTF8.GetBytes(string.Join("|", Memories.Select(m => J.S(m, "id") + ":" + J.L(m, "version"))))); }
 
-  // doto_assistant_session
-  internal object Session(Dictionary<string,object> body) {
-    if (J.S(body, "action") == "read") { List<Dictionary<string,object>> turns; return new Dictionary<string,object> { { "turns", Turns.TryGetValue(J.S(body, "thread_id") ?? "", out turns) ? turns.ToArray() : new object[0] } }; }
+  // doto_assistant_session: the thread list and the archived threads.
+  internal object Session() {
     return new Dictionary<string,object> { { "threads", Threads.Where(t => J.S(t, "archived_at") == null).ToArray() }, { "archived", Threads.Where(t => J.S(t, "archived_at") != null).ToArray() } };
   }
-  /// <summary>Pin, unpin, archive, unarchive (restore), rename, move or delete a thread at its organization version.</summary>
-  internal object ThreadCommand(Dictionary<string,object> body) {
-    var thread = Thread(J.S(body, "thread_id") ?? J.S(body, "thread"));
-    if (thread == null || (J.Get(body, "organization_version") != null && J.L(body, "organization_version") != J.L(thread, "organization_version"))) throw Missing();
+  /// <summary>Pin, unpin, archive, restore or delete a thread (the thread list's menu and the archived list).</summary>
+  internal Dictionary<string,object> ThreadCommand(Dictionary<string,object> body) {
+    var thread = Thread(J.S(body, "thread"));
+    if (thread == null) throw Missing();
     string action = J.S(body, "action"), now = J.Now();
-    if (J.S(thread, "archived_at") != null && action != "unarchive" && action != "restore" && action != "archive" && action != "delete") throw HttpError.Code("DOTO_ASSISTANT_ARCHIVED");
+    if (J.S(thread, "archived_at") != null && action != "restore" && action != "archive" && action != "delete") throw HttpError.Code("DOTO_ASSISTANT_ARCHIVED");
     switch (action) {
       case "pin": thread["is_pinned"] = true; thread["pinned_at"] = now; break;
       case "unpin": thread["is_pinned"] = false; thread["pinned_at"] = null; break;
       case "archive": thread["archived_at"] = now; break;
-      case "unarchive": case "restore": thread["archived_at"] = null; break;
-      case "delete": Threads.Remove(thread); Turns.Remove(J.S(thread, "id")); return new Dictionary<string,object> { { "thread", thread } };
-      case "rename": case "title": if (!string.IsNullOrWhiteSpace(J.S(body, "name"))) thread["title"] = J.S(body, "name").Trim(); break;
-      case "move": thread["thread_type"] = J.S(thread, "thread_type") == "project" ? "chat" : "project"; break;
+      case "restore": thread["archived_at"] = null; break;
+      case "delete": Threads.Remove(thread); Turns.Remove(J.S(thread, "id")); return thread;
       default: throw HttpError.Code("DOTO_INVALID_INPUT");
     }
     // The client sends the thread's current pin state with every action; pin and unpin change it.
     if (J.Get(body, "pinned") != null && action != "pin" && action != "unpin") { thread["is_pinned"] = J.B(body, "pinned"); thread["pinned_at"] = J.B(body, "pinned") ? now : null; }
     thread["organization_version"] = J.L(thread, "organization_version") + 1; thread["updated_at"] = now;
-    return new Dictionary<string,object> { { "thread", thread } };
+    return thread;
   }
-  internal object ActionState(Dictionary<string,object> body) {
-    var turn = Turn(J.S(body, "thread_id") ?? J.S(body, "thread"), J.S(body, "turn_id") ?? J.S(body, "turn"));
-    var actions = turn == null ? null : J.Get(J.M(turn, "result"), "actions") as object[];
-    int index = (int)J.L(body, "action_index", J.L(body, "index", -1));
-    if (actions == null || index < 0 || index >= actions.Length) throw HttpError.Code("DOTO_INVALID_INPUT");
-    var action = (Dictionary<string,object>)actions[index]; string next = J.S(body, "next_state") ?? J.S(body, "state");
-    if (next != null && new[] { "pending", "submitted", "done", "dismissed" }.Contains(next)) action["state"] = next;
-    return new Dictionary<string,object> { { "state", J.S(action, "state") ?? "pending" } };
-  }
-  internal object Artifact(Dictionary<string,object> body) {
-    var data = J.M(body, "data") ?? new Dictionary<string,object>(); string action = J.S(body, "action");
-    if (action == "list") return Artifacts.Values.Where(a => J.S(data, "turn_id") == null || J.S(a, "turn_id") == J.S(data, "turn_id")).ToArray();
-    Dictionary<string,object> artifact;
-    if (!Artifacts.TryGetValue(J.S(data, "id") ?? "", out artifact)) throw HttpError.Code("DOTO_REFERENCE_MISSING");
-    return artifact;
-  }
+  /// <summary>The files of a turn, as the reply's artifacts list them.</summary>
+  internal object[] ArtifactsOf(string turn) { return Artifacts.Values.Where(a => turn == null || J.S(a, "turn_id") == turn).Select(J.Copy).ToArray(); }
   /// <summary>Without confirmation a preview (count and hash); with it, the memories go if the hash still matches.</summary>
   internal object ClearMemory(Dictionary<string,object> body) {
     bool confirmed = J.B(body, "confirmed"); string hash = MemoryHash(); int count = Memories.Count;
@@ -102,7 +85,6 @@ sealed class AssistantSpace {
       case "enabled": MemoryEnabled = J.B(data, "enabled"); MemoryVersion++; break;
       // The settings page sends the new name as value.
       case "assistant_name": { string name = J.S(data, "name") ?? J.S(data, "value"); if (!string.IsNullOrWhiteSpace(name)) { AssistantName = name.Trim(); AssistantNameVersion++; } break; }
-      case "user_name": UserName = J.S(data, "name"); UserNameVersion++; break;
       case "memory_delete": if (Memories.RemoveAll(m => J.S(m, "id") == J.S(data, "id")) > 0) MemoryVersion++; break;
     }
     return State();
@@ -119,6 +101,8 @@ sealed class AssistantSpace {
 sealed partial class Workspace {
   readonly List<Dictionary<string,object>> follows = new List<Dictionary<string,object>>();
   readonly List<Dictionary<string,object>> findings = new List<Dictionary<string,object>>();
+  /// <summary>The project of each pending follow proposal, by its turn.</summary>
+  readonly Dictionary<string,string> proposedProjects = new Dictionary<string,string>();
   bool followInApp = true, followSystem = true; long followSettingsVersion = 1;
 
   /// <summary>The reply text: the question answered with the account's open work.</summary>
@@ -130,27 +114,91 @@ sealed partial class Workspace {
     return text.ToString();
   }
 
-  internal Dictionary<string,object> Project(string id) { return Get("project", id); }
   /// <summary>Two ids naming the same GUID, whatever their form (the client sends them hyphenated).</summary>
   internal static bool SameId(string a, string b) { Guid x, y; return Guid.TryParse(a ?? "", out x) && Guid.TryParse(b ?? "", out y) && x == y; }
 
   /// <summary>
-  /// doto_run_command "project.artifact.add": the assistant's ready file becomes a managed asset of
-  /// the library (verified against its stored bytes), linked to the project.
+  /// The result of a send, computed from the request by simple rules (README): a skill named by
+  /// skill_id answers under its id; attached files are named back and cited; "新建待办：标题"
+  /// drafts a task; a message naming an open task and 完成 proposes completing it; a message with
+  /// 文档 gets a Markdown file; in the new-follow composer, or with 关注, a message naming an
+  /// active project proposes following it; a send from a follow's detail belongs to that follow.
   /// </summary>
-  internal object RunCommand(string name, Dictionary<string,object> arguments, string label, CloudServer server) {
-    if (name != "project.artifact.add") throw HttpError.Code("DOTO_INVALID_INPUT");
-    var file = Assistant.Artifacts.Values.FirstOrDefault(a => SameId(J.S(a, "id"), J.S(arguments, "artifact_id")));
-    var project = Of("project").FirstOrDefault(p => SameId(J.S(p, "id"), J.S(arguments, "project_id")));
-    if (file == null || project == null || J.S(file, "state") != "ready") throw HttpError.Code("DOTO_REFERENCE_MISSING");
-    string title = string.IsNullOrWhiteSpace(label) ? J.S(file, "filename") : label;
+  internal Dictionary<string,object> Compose(Dictionary<string,object> body, string message, string turnId, Dictionary<string,object> skill, int history) {
+    string model = J.S(body, "model"), text = (skill == null ? "" : "按技能「" + J.S(skill, "name") + "」整理：\n") + Answer(message);
+    var result = new Dictionary<string,object> { { "status", "done" }, { "interrupted", false }, { "skill_id", J.S(skill, "id") }, { "actions", new object[0] }, { "sources", new object[0] },
+      { "web_sources", new object[0] }, { "artifacts", new object[0] } };
+    var files = ((J.Get(body, "input_files") as object[]) ?? new object[0]).OfType<Dictionary<string,object>>().ToList();
+    if (files.Count > 0) {
+      Func<Dictionary<string,object>,IEnumerable<Dictionary<string,object>>> parts = f => ((J.Get(f, "parts") as object[]) ?? new object[0]).OfType<Dictionary<string,object>>();
+      result["input_files"] = files.Select(f => new Dictionary<string,object> { { "name", J.S(f, "name") }, { "sheets", parts(f).Select(x => J.S(x, "sheet")).Where(x => x != null).Distinct().ToArray() } }).ToArray();
+      result["file_sources"] = files.Select(f => { string read = string.Concat(parts(f).Select(x => J.S(x, "text"))).Trim(); return new Dictionary<string,object> { { "name", J.S(f, "name") }, { "snippet", read.Length > 60 ? read.Substring(0, 60) : read }, { "excerpt", true } }; }).ToArray();
+      text += "\n已读取附件：" + string.Join("、", files.Select((f, i) => "[[file:" + (i + 1) + "]]")) + "。";
+    }
+    var draft = System.Text.RegularExpressions.Regex.Match(message, "(?:新建|创建|添加)待办[：:]\\s*(.+)$");
+    string title = draft.Success ? draft.Groups[1].Value.Trim().TrimEnd('。') : "";
+    if (title.Length > 0) result["draft"] = new Dictionary<string,object> { { "id", Guid.NewGuid().ToString("N") }, { "title", title }, { "owner", "self" } };
+    var task = title.Length > 0 || !message.Contains("完成") ? null : Of("task").Where(Active).FirstOrDefault(t => message.Contains(J.S(t, "title")));
+    if (task != null) {
+      // The command a client sends for the change: the task's own fields with the new status, at its version.
+      var record = Fields["task"].Where(task.ContainsKey).ToDictionary(f => f, f => task[f]); record["id"] = J.S(task, "id"); record["status"] = "completed";
+      result["actions"] = new object[] { new Dictionary<string,object> { { "request_id", Guid.NewGuid().ToString() }, { "kind", "task" }, { "id", J.S(task, "id") }, { "title", J.S(task, "title") }, { "operation", "complete" },
+        { "reason", "按你的消息标记完成。" }, { "changes", new[] { new Dictionary<string,object> { { "field", "status" }, { "before", J.S(task, "status") }, { "after", "completed" } } } }, { "domain", "work" }, { "state", "pending" },
+        { "command", new Dictionary<string,object> { { "kind", "task" }, { "action", "save" }, { "expected_version", J.L(task, "version") }, { "record", record } } } } };
+    }
+    if (message.Contains("文档")) {
+      string id = Guid.NewGuid().ToString(), path = AccountId + "/artifacts/" + id + ".md", now = J.Now();
+      byte[] bytes = Encoding.UTF8.GetBytes("# 助手文档\n\n" + text + "\n");
+      Objects[path] = bytes;
+      Assistant.Artifacts[id] = new Dictionary<string,object> { { "id", id }, { "turn_id", turnId }, { "filename", "助手文档.md" }, { "format", "md" }, { "state", "ready" }, { "object_path", path },
+        { "sha256", CloudServer.Sha256(bytes) }, { "size", bytes.LongLength }, { "latest_revision_id", Guid.NewGuid().ToString() }, { "created_at", now }, { "updated_at", now } };
+      result["artifacts"] = new[] { J.Copy(Assistant.Artifacts[id]) };
+    }
+    var project = J.S(body, "follow_mode") == "compose" || message.Contains("关注") ? Of("project").Where(Active).FirstOrDefault(p => message.Contains(J.S(p, "title"))) : null;
+    if (project != null) {
+      // A new follow has no id yet; project_follow_id is the one it gets when confirmed.
+      result["project_follow"] = new Dictionary<string,object> { { "state", "pending" }, { "project_title", J.S(project, "title") } };
+      result["project_follow_id"] = Guid.NewGuid().ToString(); proposedProjects[turnId] = J.S(project, "id");
+    }
+    // From a follow's detail the client sends that follow's id as project_id.
+    else if (FollowItem(J.S(body, "project_id")) != null) result["project_follow_id"] = J.S(body, "project_id");
+    result["text"] = text;
+    result["usage"] = new Dictionary<string,object> { { "model_id", model }, { "input_tokens", message.Length }, { "output_tokens", text.Length }, { "context_budget", 32000 }, { "history_turns", history }, { "compacted", false } };
+    return result;
+  }
+
+  /// <summary>
+  /// The function's action_state: reads or sets the state of a turn's proposed action. An action
+  /// whose save has arrived under its request id is done.
+  /// </summary>
+  internal string ActionState(Dictionary<string,object> body) {
+    var turn = Assistant.Turn(J.S(body, "thread"), J.S(body, "turn"));
+    var actions = turn == null ? null : J.Get(J.M(turn, "result"), "actions") as object[];
+    int index = (int)J.L(body, "index", -1);
+    if (actions == null || index < 0 || index >= actions.Length) throw HttpError.Code("DOTO_INVALID_INPUT");
+    var action = (Dictionary<string,object>)actions[index]; string state = J.S(action, "state") ?? "pending", next = J.S(body, "state");
+    if (state != "dismissed" && receipts.ContainsKey(J.S(action, "request_id") ?? "")) state = "done";
+    else if (state != "done" && (next == "pending" || next == "submitted" || next == "dismissed")) state = next;
+    action["state"] = state;
+    return state;
+  }
+
+  /// <summary>
+  /// The function's import: the assistant's ready file becomes a managed asset of the library (its
+  /// stored bytes), linked to the project when one is named.
+  /// </summary>
+  internal Dictionary<string,object> Import(Dictionary<string,object> data, CloudServer server) {
+    var file = Assistant.Artifacts.Values.FirstOrDefault(a => SameId(J.S(a, "id"), J.S(data, "id")));
+    string projectId = J.S(data, "project"), title = string.IsNullOrWhiteSpace(J.S(data, "filename")) ? J.S(file, "filename") : J.S(data, "filename");
+    var project = string.IsNullOrEmpty(projectId) ? null : Of("project").FirstOrDefault(p => SameId(J.S(p, "id"), projectId));
+    if (file == null || J.S(file, "state") != "ready" || (projectId ?? "") != "" && project == null) return new Dictionary<string,object> { { "error", "文件或项目已不存在，请刷新后重试。" } };
     Receipt(Guid.NewGuid().ToString(), () => {
-      var result = Ledger(new Dictionary<string,object> { { "kind", "assets" }, { "action", "save" }, { "expected_version", 0L }, { "link_kind", "project" }, { "link_id", J.S(project, "id") },
+      var result = Ledger(new Dictionary<string,object> { { "kind", "assets" }, { "action", "save" }, { "expected_version", 0L }, { "link_kind", project == null ? null : "project" }, { "link_id", J.S(project, "id") },
         { "body", new Dictionary<string,object> { { "Id", Guid.NewGuid().ToString("N") }, { "Title", title }, { "OriginalName", title }, { "Source", "managed" }, { "Location", J.S(file, "object_path") }, { "Hash", J.S(file, "sha256") }, { "Size", J.L(file, "size") }, { "Files", new object[0] } } } }, server);
       file["asset_id"] = J.S(J.M(result, "ledger"), "Id"); file["updated_at"] = J.Now();
       return result;
     });
-    return new Dictionary<string,object> { { "assistant_artifacts", new Dictionary<string,object> { { "items", new[] { J.Copy(file) } } } } };
+    return J.Copy(file);
   }
 
   /// <summary>
@@ -197,7 +245,12 @@ sealed partial class Workspace {
         reply["counts"] = new[] { "active", "paused", "ended" }.ToDictionary(s => s, s => follows.Count(f => J.S(f, "state") == s));
         break;
       }
-      case "detail": reply["item"] = FollowItem(id); reply["findings"] = findings.Where(f => J.S(f, "follow_id") == id).ToArray(); break;
+      case "detail": {
+        var item = FollowItem(id); List<Dictionary<string,object>> turns;
+        reply["item"] = item; reply["findings"] = findings.Where(f => J.S(f, "follow_id") == id).ToArray();
+        reply["turns"] = item != null && Assistant.Turns.TryGetValue(J.S(item, "thread_id") ?? "", out turns) ? turns.Select(J.Copy).ToArray() : new object[0];
+        break;
+      }
       case "feed": {
         var mine = new HashSet<string>(follows.Where(f => J.S(f, "thread_id") == J.S(data, "thread_id")).Select(f => J.S(f, "id")));
         reply["findings"] = findings.Where(f => mine.Contains(J.S(f, "follow_id"))).ToArray(); break;
@@ -250,49 +303,38 @@ sealed partial class Workspace {
 
   /// <summary>Confirms or dismisses the follow proposal of an assistant turn; confirming starts the follow item.</summary>
   Dictionary<string,object> Proposal(string thread, string turnId, string action) {
-    var turn = Assistant.Turn(thread, turnId); var proposal = turn == null ? null : J.M(J.M(turn, "result"), "project_follow");
+    var turn = Assistant.Turn(thread, turnId); var result = J.M(turn, "result"); var proposal = J.M(result, "project_follow");
     if (proposal == null) return new Dictionary<string,object> { { "state", "missing" } };
-    string id = J.S(proposal, "id"); var item = FollowItem(id);
+    string id = J.S(result, "project_follow_id"); var item = FollowItem(id);
     if (J.S(proposal, "state") != "pending") return new Dictionary<string,object> { { "state", J.S(proposal, "state") == "applied" ? "duplicate" : J.S(proposal, "state") }, { "item", item } };
     if (action == "dismiss") { proposal["state"] = "dismissed"; return new Dictionary<string,object> { { "state", "dismissed" } }; }
-    string now = J.Now(), project = J.S(proposal, "project_id");
-    item = new Dictionary<string,object> { { "id", id }, { "state", "active" }, { "goal", J.S(turn, "message") }, { "thread_id", thread }, { "project_title", J.S(proposal, "project_title") }, { "scope", new[] { project } },
+    string now = J.Now(), project = proposedProjects[turnId];
+    item = new Dictionary<string,object> { { "id", id }, { "state", "active" }, { "goal", J.S(turn, "message") }, { "thread_id", thread }, { "project_id", project }, { "project_title", J.S(proposal, "project_title") }, { "scope", new[] { project } },
       { "project_available", true }, { "checking", false }, { "unread", 0 }, { "version", 1L }, { "started_at", now }, { "checked_at", now }, { "last_success_at", now }, { "failure", null },
       { "activity", new object[] { new Dictionary<string,object> { { "event", "started" }, { "at", now }, { "text", "开始关注" } } } } };
-    follows.Add(item); proposal["state"] = "applied";
+    follows.Add(item); proposal["state"] = "applied"; proposal["id"] = id;
     return new Dictionary<string,object> { { "state", "applied" }, { "item", item } };
   }
 
-  /// <summary>doto_assistant_proposal_review: a turn's proposal is checked, confirmed, dismissed or its generation stopped.</summary>
+  /// <summary>
+  /// doto_assistant_proposal_review: check reads a turn's proposal disposition before it is applied
+  /// (a saved draft, a decided follow or a stopped turn is no longer ready); stop records that the
+  /// reply was stopped.
+  /// </summary>
   internal object ProposalReview(Dictionary<string,object> body) {
-    string thread = J.S(body, "thread_id"), turnId = J.S(body, "turn_id"), action = J.S(body, "action");
-    var turn = Assistant.Turn(thread, turnId); if (turn == null) throw HttpError.Code("DOTO_ASSISTANT_THREAD_CONFLICT", 409);
-    if (J.M(J.M(turn, "result"), "project_follow") != null && (action == "confirm" || action == "dismiss"))
-      return new Dictionary<string,object> { { "turn_id", turnId }, { "state", J.S(Proposal(thread, turnId, action), "state") } };
-    // A check reads the proposal's disposition before it is applied and changes nothing.
-    var reviewed = J.M(J.M(turn, "result"), "proposal_review");
-    if (action == "check") return new Dictionary<string,object> { { "turn_id", turnId }, { "state", J.S(turn, "status") == "running" ? "processing" : reviewed == null ? "ready" : J.S(reviewed, "state") } };
-    string state = action == "stop" ? "stopped" : action == "dismiss" ? "dismissed" : "applied";
-    turn["status"] = state; J.M(turn, "result")["proposal_review"] = new Dictionary<string,object> { { "turn_id", turnId }, { "state", state } };
+    string turnId = J.S(body, "turn_id"), action = J.S(body, "action");
+    var turn = Assistant.Turn(J.S(body, "thread_id"), turnId); if (turn == null) throw HttpError.Code("DOTO_ASSISTANT_THREAD_CONFLICT", 409);
+    var result = J.M(turn, "result"); var reviewed = J.M(result, "proposal_review"); var follow = J.M(result, "project_follow");
+    string state;
+    if (action == "stop") { state = "stopped"; result["interrupted"] = true; result["proposal_review"] = new Dictionary<string,object> { { "turn_id", turnId }, { "state", state } }; }
+    else if (action != "check") throw HttpError.Code("DOTO_INVALID_INPUT");
+    else state = reviewed != null ? J.S(reviewed, "state") : follow != null && J.S(follow, "state") != "pending" ? J.S(follow, "state")
+      : J.M(result, "draft") != null && Get("task", J.S(J.M(result, "draft"), "id")) != null ? "applied" : "ready";
     return new Dictionary<string,object> { { "turn_id", turnId }, { "state", state } };
   }
 }
 
 public sealed partial class CloudServer {
-  /// <summary>
-  /// Test hook: a ready file of the assistant of the account of email, as its document generation
-  /// leaves it (the row with its latest revision, and the bytes in storage); returns the file's id.
-  /// </summary>
-  public string AddArtifact(string email, string filename, string format, byte[] content) {
-    lock (gate) {
-      var account = Find(email); var space = Space(account); string id = Guid.NewGuid().ToString(), path = account.Id + "/artifacts/" + id, now = J.Now();
-      space.Objects[path] = content;
-      space.Assistant.Artifacts[id] = new Dictionary<string,object> { { "id", id }, { "turn_id", null }, { "filename", filename }, { "format", format }, { "state", "ready" }, { "object_path", path },
-        { "sha256", Sha256(content) }, { "size", content.LongLength }, { "latest_revision_id", Guid.NewGuid().ToString() }, { "token", J.Token() }, { "created_at", now }, { "updated_at", now } };
-      return id;
-    }
-  }
-
   /// <summary>
   /// The assistant's files: artifacts?select=&account_id=eq.&limit=&offset= (a page of rows with the
   /// selected columns), artifacts/&lt;id&gt; (the row, null when there is none) and
@@ -315,49 +357,18 @@ public sealed partial class CloudServer {
       .Select(a => columns.Contains("*") ? J.Copy(a) : columns.Where(a.ContainsKey).ToDictionary(c => c, c => a[c])).ToArray());
   }
 
-  /// <summary>alert/v1/*: the system notice reserved (reserve) or completed (complete), the test notification, and the notification history (these two come with a null body).</summary>
-  object Alert(Account account, string action, Call call) {
-    var space = Space(account);
-    switch (action) {
-      case "reserve": case "complete": {
-        var body = call.Json; string lease = J.S(body, "leaseToken");
-        if ((action == "complete") != (lease != null)) throw HttpError.Code("DOTO_INVALID_INPUT");
-        var notice = space.SystemNotice(new Dictionary<string,object> { { "p_id", J.S(body, "notificationId") }, { "p_version", J.L(body, "notificationVersion") }, { "p_lease", lease }, { "p_ok", J.B(body, "ok") } });
-        return new Dictionary<string,object> { { "notification_id", J.S(notice, "notification_id") }, { "lease", J.S(notice, "lease") == null ? null : notice } };
-      }
-      case "test": return NotificationTest(account, new Dictionary<string,object> { { "action", "test" } });
-      case "history": return new Dictionary<string,object> { { "notifications", space.Notifications.Select(J.Copy).ToArray() } };
-    }
-    throw new HttpError(404, new Dictionary<string,object> { { "message", "not found: alert/v1/" + action } });
-  }
-
-  object NotificationTest(Account account, Dictionary<string,object> body) {
-    if (J.S(body, "action") != "test") throw HttpError.Code("DOTO_INVALID_INPUT");
-    var notice = Space(account).Notify("test", null, null); notice["state"] = "sent";
-    outbox.Add(new Mail { To = account.Email, Kind = "notification", Code = null, SentAt = J.Now() });
-    return new Dictionary<string,object> { { "state", "sent" } };
-  }
-
   /// <summary>
-  /// functions/v1/doto-assistant: both generations of the client's actions (thread_id/request_id/
-  /// model_id and thread/request/model). A send is answered once per request id; with stream set the
-  /// reply goes out as status and delta events and a final event.
+  /// functions/v1/doto-assistant: the actions the client posts there. A send is answered once per
+  /// request id; with stream set the reply goes out as status and delta events and a final event.
   /// </summary>
   Reply AssistantRoute(Call call) {
     Workspace space; Dictionary<string,object> body, turn = null, thread = null; string action;
     lock (gate) {
       var account = RestAccount(call); space = Space(account);
-      if (call.Method == "GET") {
-        Dictionary<string,object> artifact;
-        if (!space.Assistant.Artifacts.TryGetValue(call.Header("x-doto-artifact-id") ?? "", out artifact) || J.S(artifact, "token") != call.Header("x-doto-artifact-token")) throw new HttpError(404, new Dictionary<string,object> { { "error", "not found" } });
-        byte[] bytes; space.Objects.TryGetValue(J.S(artifact, "object_path") ?? "", out bytes);
-        return new Reply { ContentType = "image/png", Body = bytes ?? new byte[0] };
-      }
       body = call.Json; action = J.S(body, "action"); var a = space.Assistant;
-      string threadId = J.S(body, "thread_id") ?? J.S(body, "thread");
+      string threadId = J.S(body, "thread") ?? J.S(body, "thread_id");
       switch (action) {
-        case "send": case "send_with_attachments": case "send_with_skill": break;
-        case "threads": return Reply.Json(a.Threads.Where(t => J.S(t, "archived_at") == null).ToArray());
+        case "send": break;
         case "history": { List<Dictionary<string,object>> turns; return Reply.Json(a.Turns.TryGetValue(threadId ?? "", out turns) ? turns.ToArray() : new object[0]); }
         case "title": {
           thread = a.Thread(threadId); if (thread == null) return Reply.Json(new Dictionary<string,object> { { "error", "对话不存在。" } });
@@ -370,48 +381,30 @@ public sealed partial class CloudServer {
           string text = source == null ? "今天有哪些待办需要先处理？" : "关于“" + J.S(source.turn, "message") + "”，下一步要安排谁来跟进？";
           return Reply.Json(new Dictionary<string,object> { { "suggestion", text }, { "source_turn_id", source == null ? null : J.S(source.turn, "id") }, { "source_thread_id", source == null ? null : source.thread }, { "pending", false } });
         }
-        case "overview": case "memory_summary":
+        case "memory_summary":
           return Reply.Json(new Dictionary<string,object> { { "text", a.Memories.Count == 0 ? "暂无记忆。" : string.Join("\n", a.Memories.Select(m => "· " + J.S(m, "summary"))) }, { "updated_at", J.Now() }, { "pending", false }, { "stale", false } });
-        case "clear_preview": return Reply.Json(a.ClearMemory(new Dictionary<string,object>()));
-        case "clear": return Reply.Json(J.S(body, "confirmation") == "DELETE_ALL_AI_MEMORY" ? a.ClearMemory(new Dictionary<string,object> { { "confirmed", true }, { "request_hash", J.S(body, "confirmation_hash") } }) : new Dictionary<string,object> { { "error", "请先确认后再清除记忆。" } });
-        case "state": case "enabled": case "memory_delete": case "assistant_name": case "user_name":
-          return Reply.Json(a.Intelligence(new Dictionary<string,object> { { "action", action }, { "data", J.M(body, "data") ?? new Dictionary<string,object>() } }));
         case "model": return Reply.Json(J.M((Dictionary<string,object>)a.Intelligence(new Dictionary<string,object> { { "action", "model" }, { "data", new Dictionary<string,object> { { "thread_id", threadId }, { "model", J.S(body, "model") } } } }), "thread"));
-        case "action_state": return Reply.Json(J.S((Dictionary<string,object>)a.ActionState(body), "state"));
-        case "artifacts": return Reply.Json(a.Artifact(new Dictionary<string,object> { { "action", "list" }, { "data", new Dictionary<string,object> { { "turn_id", J.S(body, "turn") } } } }));
-        case "skills": return Reply.Json(new Dictionary<string,object> { { "skills", a.Skills.ToArray() } });
-        case "pin": case "unpin": case "archive": case "unarchive": case "restore": case "delete": case "move": case "rename":
-          return Reply.Json(J.M((Dictionary<string,object>)a.ThreadCommand(body), "thread"));
-        case "stop": {
-          var stopped = a.Turns.Values.SelectMany(t => t).FirstOrDefault(t => J.S(t, "request_id") == J.S(body, "request"));
-          return Reply.Json(new Dictionary<string,object> { { "turn", stopped } });
-        }
+        case "action_state": return Reply.Json(space.ActionState(body));
+        case "artifacts": return Reply.Json(a.ArtifactsOf(J.S(body, "turn")));
+        case "import": return Reply.Json(space.Import(J.M(body, "data") ?? new Dictionary<string,object>(), this));
+        case "pin": case "unpin": case "archive": case "restore": case "delete": return Reply.Json(a.ThreadCommand(body));
         default: return Reply.Json(new Dictionary<string,object> { { "error", "不支持此操作。" } });
       }
-      if (action == "send_with_skill") return Reply.Json(new Dictionary<string,object> { { "error", "不支持此操作。" } });
       // A send: one turn per request id, so a resend after a lost stream gets the same turn.
-      string request = J.S(body, "request_id") ?? J.S(body, "request") ?? Guid.NewGuid().ToString(), message = J.S(body, "message") ?? "";
+      string request = J.S(body, "request") ?? Guid.NewGuid().ToString(), message = J.S(body, "message") ?? "", skillId = J.S(body, "skill_id");
       if (string.IsNullOrWhiteSpace(message)) return Reply.Json(new Dictionary<string,object> { { "error", "请输入问题。" } });
+      var skill = a.Skills.FirstOrDefault(k => J.S(k, "id") == skillId);
+      if (skillId != null && skill == null) return Reply.Json(new Dictionary<string,object> { { "error", "这个技能已不可用，请重新选择。" } });
       thread = threadId == null ? null : a.Thread(threadId);
       // The page names a new conversation by an id of its own; its first send starts that thread.
       if (threadId != null && thread == null && !Guid.TryParse(threadId, out _)) return Reply.Json(new Dictionary<string,object> { { "error", "对话不存在。" } });
       if (thread != null && J.S(thread, "archived_at") != null) throw HttpError.Code("DOTO_ASSISTANT_ARCHIVED");
-      if (thread == null) thread = a.NewThread(message.Length > 20 ? message.Substring(0, 20) : message, J.S(body, "model_id") ?? J.S(body, "model"), threadId);
+      if (thread == null) thread = a.NewThread(message.Length > 20 ? message.Substring(0, 20) : message, J.S(body, "model"), threadId);
       var list = a.Turns[J.S(thread, "id")];
       turn = list.FirstOrDefault(t => J.S(t, "request_id") == request);
       if (turn == null) {
-        string model = J.S(body, "model_id") ?? J.S(body, "model") ?? J.S(thread, "model_id"), text = space.Answer(message);
-        var result = new Dictionary<string,object> { { "status", "completed" }, { "text", text }, { "interrupted", false }, { "actions", new object[0] }, { "sources", new object[0] },
-          { "usage", new Dictionary<string,object> { { "model_id", model }, { "input_tokens", message.Length }, { "output_tokens", text.Length }, { "context_budget", 32000 }, { "history_turns", list.Count }, { "compacted", false } } },
-          { "web_sources", new object[0] }, { "artifacts", new object[0] } };
-        // Asking to follow a project (project_follow with its id) gives a follow proposal to confirm.
-        string project = J.S(body, "follow_id") ?? J.S(body, "project_id");
-        if ((J.B(body, "project_follow") || J.S(body, "project_id") != null) && space.Project(project) != null && (J.B(body, "follow_compose") || J.S(body, "follow_mode") == "compose" || message.Contains("关注"))) {
-          string follow = Guid.NewGuid().ToString();
-          result["project_follow"] = new Dictionary<string,object> { { "id", follow }, { "state", "pending" }, { "project_title", J.S(space.Project(project), "title") }, { "project_id", project } };
-          result["project_follow_id"] = follow;
-        }
-        turn = new Dictionary<string,object> { { "id", Guid.NewGuid().ToString() }, { "request_id", request }, { "message", message }, { "status", "completed" }, { "created_at", J.Now() }, { "skill_id", null }, { "result", result } };
+        string id = Guid.NewGuid().ToString();
+        turn = new Dictionary<string,object> { { "id", id }, { "request_id", request }, { "message", message }, { "status", "done" }, { "created_at", J.Now() }, { "skill_id", skillId }, { "result", space.Compose(body, message, id, skill, list.Count) } };
         list.Add(turn); thread["updated_at"] = J.Now();
       }
       turn = J.Copy(turn); thread = J.Copy(thread);

@@ -1,8 +1,10 @@
 // Stand-in for the cloud backend of the cloud program (src/Cloud/CloudClient*.cs), which is not in
 // the repository: an HttpListener that serves {url}/auth/v1, {url}/rest/v1/rpc, {url}/storage/v1
-// and {url}/functions/v1 in the shapes the client sends and reads (see /work/shared/PROTOCOL.md),
-// keeping every account, workspace and file in memory. This file holds the HTTP plumbing, the
-// JSON helpers and the routing; Auth.cs, Workspace.cs, Storage.cs and Assistant.cs do the work.
+// and {url}/functions/v1 in the shapes the client sends and reads (its requests are written in
+// src/Cloud/CloudClient*.cs, its reply shapes in src/Cloud/Cloud*.cs and CloudRecords.cs), keeping
+// every account, workspace and file in memory, and only the routes the built client calls. This
+// file holds the HTTP plumbing, the JSON helpers and the routing; Auth.cs, Workspace.cs,
+// Storage.cs and Assistant.cs do the work.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -105,7 +107,8 @@ public sealed partial class CloudServer : IDisposable {
       int chosen = port;
       if (chosen == 0) { var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); chosen = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop(); }
       var next = new HttpListener(); next.Prefixes.Add("http://127.0.0.1:" + chosen + "/");
-      try { next.Start(); } catch (HttpListenerException) { next.Close(); if (port != 0 || attempt > 20) throw; continue; }
+      // A port taken since the probe fails as HttpListenerException, or under Mono as SocketException.
+      try { next.Start(); } catch (Exception error) when (error is HttpListenerException || error is SocketException) { next.Close(); if (port != 0 || attempt > 20) throw; continue; }
       listener = next; Port = chosen; break;
     }
     var running = listener;
@@ -167,9 +170,7 @@ public sealed partial class CloudServer : IDisposable {
     }
     if (path.StartsWith("/storage/v1/", StringComparison.Ordinal)) lock (gate) return StorageRoute(call, path.Substring("/storage/v1/".Length));
     if (path == "/functions/v1/doto-assistant") return AssistantRoute(call);
-    if (path == "/functions/v1/doto-notifications") lock (gate) { var account = RestAccount(call); return Reply.Json(NotificationTest(account, call.Json)); }
-    // The REST-named routes of the notices, the assistant's files and its skills (CloudClient.3.cs).
-    if (path.StartsWith("/alert/v1/", StringComparison.Ordinal)) lock (gate) return Reply.Json(Alert(RestAccount(call), path.Substring("/alert/v1/".Length), call));
+    // The REST-named routes of the assistant's files and its skills (CloudClient.3.cs).
     if (path == "/artifacts" || path.StartsWith("/artifacts/", StringComparison.Ordinal) || path.StartsWith("/rest/v1/artifact-revisions/", StringComparison.Ordinal)) lock (gate) return ArtifactRoute(Space(RestAccount(call)), call);
     if (path == "/assistant/v1/skills") lock (gate) { var account = RestAccount(call); int limit; return Reply.Json(new Dictionary<string,object> { { "items", Space(account).Assistant.Skills.Take(int.TryParse(call.Param("limit"), out limit) ? limit : int.MaxValue).ToArray() } }); }
     throw new HttpError(404, new Dictionary<string,object> { { "message", "not found: " + path } });
@@ -184,21 +185,14 @@ public sealed partial class CloudServer : IDisposable {
       case "doto_task_revision": return new Dictionary<string,object> { { "account_id", account.Id }, { "revision", space.Revision } };
       case "doto_task_snapshot": return space.Snapshot();
       case "doto_work_command": return space.Receipt(J.S(body, "p_request_id"), () => space.Work(J.M(body, "p_command")));
-      case "doto_save_task": return space.Receipt(J.S(body, "p_request_id"), () => space.LegacyTask(J.M(body, "p_task"), J.L(body, "p_base_version")));
       case "doto_ledger_command": return space.Receipt(J.S(body, "p_request_id"), () => space.Ledger(J.M(body, "p_command"), this));
       case "doto_reminder_command_v2": return space.Receipt(J.S(body, "p_request_id"), () => space.ReminderCommand(J.M(body, "p_command")));
-      case "doto_reminder_poll": case "doto_reminder_poll_v2": return space.Poll(body);
+      case "doto_reminder_poll_v2": return space.Poll(body);
       case "doto_ui_language": return space.UiLanguage(body);
       case "doto_file_transfer": return Transfer(account, body);
       case "doto_project_follow": return space.ProjectFollow(J.S(body, "p_action"), J.M(body, "p_data") ?? new Dictionary<string,object>());
-      case "doto_notification_history": return space.Notifications.ToArray();
-      case "doto_system_notice": return space.SystemNotice(body);
-      case "doto_run_command": return space.RunCommand(J.S(body, "p_command"), J.M(body, "p_arguments") ?? new Dictionary<string,object>(), J.S(body, "p_label"), this);
-      case "doto_assistant_session": return space.Assistant.Session(body);
-      case "doto_assistant_thread_command": return space.Assistant.ThreadCommand(body);
+      case "doto_assistant_session": return space.Assistant.Session();
       case "doto_assistant_proposal_review": return space.ProposalReview(body);
-      case "doto_assistant_action_state": return space.Assistant.ActionState(body);
-      case "doto_assistant_artifact": return space.Assistant.Artifact(body);
       case "doto_assistant_clear_memory": return space.Assistant.ClearMemory(body);
       case "doto_assistant_intelligence": return space.Assistant.Intelligence(body);
     }

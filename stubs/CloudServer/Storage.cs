@@ -1,7 +1,7 @@
 // Stand-in for the file storage of the cloud backend: the doto-files bucket under
-// storage/v1/object (upload, download, delete), resumable TUS uploads under
-// storage/v1/upload/resumable (create, HEAD offset, PATCH chunks), and the file-transfer records of
-// doto_file_transfer. Objects live in memory, each account only under "<account id>/".
+// storage/v1/object (upload, download), resumable TUS uploads under storage/v1/upload/resumable
+// (create, HEAD offset, PATCH chunks), and the file-transfer records that doto_file_transfer
+// prepares. Objects live in memory, each account only under "<account id>/".
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -37,11 +37,6 @@ public sealed partial class CloudServer {
     var account = TokenAccount(call.Bearer);
     if (account == null) throw StorageError(401, "Unauthorized", "jwt expired");
     var space = Space(account);
-    if (route == Bucket && call.Method == "DELETE") {
-      var removed = new List<object>();
-      foreach (string path in J.A(call.Json, "prefixes")) { Own(account, path); if (space.Objects.Remove(path)) removed.Add(new Dictionary<string,object> { { "name", path }, { "bucket_id", "doto-files" } }); }
-      return Reply.Json(removed.ToArray());
-    }
     if (route.StartsWith(Bucket + "/", StringComparison.Ordinal)) {
       string path = string.Join("/", route.Substring(Bucket.Length + 1).Split('/').Select(Uri.UnescapeDataString));
       Own(account, path); byte[] bytes;
@@ -90,28 +85,19 @@ public sealed partial class CloudServer {
   }
 
   /// <summary>
-  /// doto_file_transfer: prepare stages a transfer for an upload ticket (one object path per
-  /// ticket and hash), list reports them, abandon and removed walk the clean-up.
+  /// doto_file_transfer prepare: stages a transfer for an upload ticket, one object path per ticket
+  /// and hash, ending in the ticket's extension so that the file keeps its type when it is fetched.
   /// </summary>
   object Transfer(Account account, Dictionary<string,object> body) {
-    var space = Space(account); string action = J.S(body, "action");
-    if (action == "list") return space.Transfers.Values.Select(J.Copy).ToArray();
+    var space = Space(account);
     var transfer = J.M(body, "transfer") ?? new Dictionary<string,object>(); string id = J.S(transfer, "id");
-    Dictionary<string,object> found; space.Transfers.TryGetValue(id ?? "", out found);
-    switch (action) {
-      case "prepare":
-        if (found != null) return J.Copy(found);
-        string sha = J.S(transfer, "sha256"); long size = J.L(transfer, "size", -1);
-        if (id == null || !Regex.IsMatch(id, "^[0-9a-f]{32}$") || sha == null || !Regex.IsMatch(sha, "^[0-9a-f]{64}$") || size < 0 || size > FileLimit) throw HttpError.Code("DOTO_INVALID_INPUT");
-        found = new Dictionary<string,object> { { "id", id }, { "asset_id", J.S(transfer, "asset_id") }, { "object_path", account.Id + "/" + id + "/" + sha }, { "sha256", sha }, { "state", "staged" }, { "created_at", J.Now() }, { "size", size } };
-        space.Transfers[id] = found; return J.Copy(found);
-      case "abandon": case "removed":
-        if (found == null) throw HttpError.Code("DOTO_REFERENCE_MISSING");
-        if (action == "abandon" && J.S(found, "state") == "staged") found["state"] = "delete_pending";
-        if (action == "removed" && J.S(found, "state") == "delete_pending" && !space.Objects.ContainsKey(J.S(found, "object_path"))) found["state"] = "removed";
-        return J.Copy(found);
-    }
-    throw HttpError.Code("DOTO_INVALID_INPUT");
+    if (J.S(body, "action") != "prepare") throw HttpError.Code("DOTO_INVALID_INPUT");
+    Dictionary<string,object> found;
+    if (space.Transfers.TryGetValue(id ?? "", out found)) return J.Copy(found);
+    string sha = J.S(transfer, "sha256"), extension = J.S(transfer, "ext") ?? ""; long size = J.L(transfer, "size", -1);
+    if (id == null || !Regex.IsMatch(id, "^[0-9a-f]{32}$") || sha == null || !Regex.IsMatch(sha, "^[0-9a-f]{64}$") || !Regex.IsMatch(extension, "^(\\.[0-9A-Za-z]{1,15})?$") || size < 0 || size > FileLimit) throw HttpError.Code("DOTO_INVALID_INPUT");
+    found = new Dictionary<string,object> { { "id", id }, { "asset_id", J.S(transfer, "asset_id") }, { "object_path", account.Id + "/" + id + "/" + sha + extension }, { "sha256", sha }, { "state", "staged" }, { "created_at", J.Now() }, { "size", size } };
+    space.Transfers[id] = found; return J.Copy(found);
   }
 }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the workspace functions of the cloud backend (rest/v1/rpc/doto_*): one account's
 // records with versions and history, the account revision, the work, ledger and reminder commands
-// with their stored receipts, reminders derived from tasks, the reminder poll, the UI language and
-// the notification history. The rules mirror the client's own offline rules (src/TaskStore.cs).
+// with their stored receipts, reminders derived from tasks, the reminder poll and the UI language.
+// The rules mirror the client's own offline rules (src/TaskStore.cs).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -19,7 +19,6 @@ sealed partial class Workspace {
   string language = "system"; long languageVersion;
   readonly Dictionary<string,string> receipts = new Dictionary<string,string>();
   readonly Dictionary<string,Tuple<string,DateTime>> leases = new Dictionary<string,Tuple<string,DateTime>>();
-  internal readonly List<Dictionary<string,object>> Notifications = new List<Dictionary<string,object>>();
   internal readonly Dictionary<string,byte[]> Objects = new Dictionary<string,byte[]>();
   internal readonly Dictionary<string,Dictionary<string,object>> Transfers = new Dictionary<string,Dictionary<string,object>>();
   internal readonly AssistantSpace Assistant = new AssistantSpace();
@@ -95,7 +94,6 @@ sealed partial class Workspace {
       { "records", records.Values.Where(r => J.S(r, "kind") != "task").Select(Out).ToArray() },
       { "history", history.Where(h => alive.Contains(J.S(h, "kind") + "|" + J.S(h, "id"))).Select(h => { var c = J.Copy(h); c["snapshot"] = Out(J.M(h, "snapshot")); return c; }).ToArray() },
       { "reminders", reminders.Select(J.Copy).ToArray() },
-      { "notification_history", Notifications.Select(J.Copy).ToArray() },
       { "ledger", ledger.Values.Select(Out).ToArray() }, { "ledger_history", ledgerHistory.Select(Out).ToArray() },
       { "asset_links", links.Select(J.Copy).ToArray() }, { "import_legacy", new Dictionary<string,object>() } };
   }
@@ -319,13 +317,6 @@ sealed partial class Workspace {
     return r;
   }
 
-  /// <summary>The first form of the task save (doto_save_task): a task with its base version.</summary>
-  internal Dictionary<string,object> LegacyTask(Dictionary<string,object> task, long baseVersion) {
-    if (task == null || string.IsNullOrWhiteSpace(J.S(task, "id"))) throw HttpError.Code("DOTO_INVALID_INPUT");
-    var saved = Save("task", task, baseVersion, J.Now());
-    return new Dictionary<string,object> { { "kind", "task" }, { "task", Out(saved) }, { "record", Out(saved) } };
-  }
-
   // ---- doto_ledger_command ----
   internal Dictionary<string,object> Ledger(Dictionary<string,object> command, CloudServer server) {
     string kind = J.S(command, "kind"), action = J.S(command, "action") ?? "save", now = J.Now();
@@ -424,7 +415,6 @@ sealed partial class Workspace {
         Tuple<string,DateTime> lease; string id = J.S(r, "id");
         if (leases.TryGetValue(id, out lease) && lease.Item2 > DateTime.UtcNow && lease.Item1 != owner) continue;
         if (claimed.Count == 50) break;
-        if (lease == null || lease.Item2 <= DateTime.UtcNow) Notify("reminder", id, J.S(r, "task_id"));
         leases[id] = Tuple.Create(owner, DateTime.UtcNow.AddSeconds(90));
         claimed.Add(new Dictionary<string,object> { { "id", id }, { "version", J.L(r, "version") } });
       }
@@ -434,7 +424,7 @@ sealed partial class Workspace {
       { "claimed", claimed.ToArray() }, { "next_due_at", nextDue }, { "NextDueAt", nextDue } };
   }
 
-  // ---- UI language and notifications ----
+  // ---- UI language ----
   internal Dictionary<string,object> UiLanguage(Dictionary<string,object> body) {
     string wanted = J.S(body, "language");
     if (wanted != null) {
@@ -443,28 +433,6 @@ sealed partial class Workspace {
       language = wanted; languageVersion++;
     }
     return new Dictionary<string,object> { { "account_id", AccountId }, { "version", languageVersion }, { "language", language } };
-  }
-
-  internal Dictionary<string,object> Notify(string kind, string source, string task) {
-    var task0 = Get("task", task);
-    var notice = new Dictionary<string,object> { { "id", Guid.NewGuid().ToString() }, { "kind", kind }, { "source_id", source }, { "task_id", task }, { "title", task0 == null ? kind : J.S(task0, "title") },
-      { "created_at", J.Now() }, { "state", "pending" }, { "version", 1L } };
-    Notifications.Add(notice); return notice;
-  }
-
-  /// <summary>Reserves a notification for a system notice (no lease), or completes the reserved one.</summary>
-  internal Dictionary<string,object> SystemNotice(Dictionary<string,object> body) {
-    string id = J.S(body, "p_id"), lease = J.S(body, "p_lease");
-    var notice = Notifications.FirstOrDefault(n => J.S(n, "id") == id);
-    if (notice == null || J.L(notice, "version") != J.L(body, "p_version")) throw HttpError.Conflict();
-    if (lease == null) {
-      if (J.S(notice, "state") != "pending") return new Dictionary<string,object> { { "notification_id", id } };
-      lease = J.Token(12); notice["lease"] = lease; notice["lease_until"] = DateTime.UtcNow.AddSeconds(90).ToString("o");
-      return new Dictionary<string,object> { { "notification_id", id }, { "lease", lease }, { "expires_at", J.S(notice, "lease_until") } };
-    }
-    if (J.S(notice, "lease") != lease) throw HttpError.Conflict();
-    notice["state"] = J.B(body, "p_ok") ? "delivered" : "failed"; notice["version"] = J.L(notice, "version") + 1; notice.Remove("lease");
-    return new Dictionary<string,object> { { "notification_id", id } };
   }
 }
 }

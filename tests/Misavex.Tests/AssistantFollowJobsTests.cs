@@ -97,14 +97,22 @@ namespace Misavex.Tests {
             Assert.False((await client.ReadAssistantIntelligence("enabled", new { enabled = false, expected_version = renamed.memory_version })).memory_enabled);
         }
 
-        [Fact] public async Task AProposalIsCheckedBeforeItIsApplied() {
+        [Fact] public async Task AFollowProposedFromANamedProjectIsCheckedAndConfirmed() {
             var client = await SignedUp();
-            string id = Guid.NewGuid().ToString();
-            var reply = await Send(client, id, "帮我建一条待办");
-            Assert.Equal("ready", await client.ReviewAssistantProposal("check", id, reply.turn.id, null));
-            Assert.Equal("ready", await client.ReviewAssistantProposal("check", id, reply.turn.id, null));
-            Assert.Equal("stopped", await client.ReviewAssistantProposal("stop", id, reply.turn.id, null));
-            Assert.Equal("stopped", await client.ReviewAssistantProposal("check", id, reply.turn.id, null));
+            var project = new WorkRecord { kind = "project", id = Id(), title = "新仓库", status = "active", owner = "self" };
+            await client.ApplyWork(WorkCommand.Make(project, "save", null));
+            string thread = Guid.NewGuid().ToString();
+            // The "＋ 新关注" composer sends with follow_compose and no follow of its own.
+            var reply = await client.AssistantSendStream(thread, Guid.NewGuid().ToString(), "关注新仓库，本周内有变化提醒我", "gpt-6-luna", e => { }, CancellationToken.None, null, null, true, null, true);
+            var proposal = reply.turn.result.project_follow;
+            Assert.Equal("pending", proposal.state);
+            Assert.Equal("ready", await client.ReviewAssistantProposal("check", thread, reply.turn.id, null));
+            var confirmed = await client.ProjectFollow("confirm", new { thread_id = thread, envelope_id = reply.turn.id });
+            Assert.Equal("applied", confirmed.state);
+            // The follow's detail and its composer find the turn by project_follow_id.
+            Assert.Equal(reply.turn.result.project_follow_id, confirmed.item.id);
+            Assert.Equal("新仓库", (await client.ProjectFollow("list", null)).items.Single().project_title);
+            Assert.Equal("duplicate", (await client.ProjectFollow("confirm", new { thread_id = thread, envelope_id = reply.turn.id })).state);
         }
 
         /// <summary>A project followed from the following page's composer and confirmed.</summary>
@@ -112,7 +120,7 @@ namespace Misavex.Tests {
             var project = new WorkRecord { kind = "project", id = Id(), title = "新仓库", status = "active", owner = "self" };
             await client.ApplyWork(WorkCommand.Make(project, "save", null));
             string thread = Guid.NewGuid().ToString();
-            var reply = await client.AssistantSendStream(thread, Guid.NewGuid().ToString(), "请关注这个项目", "gpt-6-luna", e => { }, CancellationToken.None, null, null, true, project.id, true);
+            var reply = await client.AssistantSendStream(thread, Guid.NewGuid().ToString(), "请关注新仓库", "gpt-6-luna", e => { }, CancellationToken.None, null, null, true, null, true);
             Assert.Equal("applied", (await client.ProjectFollow("confirm", new { thread_id = thread, envelope_id = reply.turn.id })).state);
             var task = new WorkRecord { kind = "task", id = Id(), title = "盘点货架", status = "todo", owner = "self", direct_project_id = project.id };
             await client.ApplyWork(WorkCommand.Make(task, "save", null));

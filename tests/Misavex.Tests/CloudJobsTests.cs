@@ -30,7 +30,8 @@ namespace Misavex.Tests {
             server.Dispose(); try { Directory.Delete(dir, true); } catch (IOException) { }
         }
 
-        private protected CloudClient Open() { var client = new CloudClient(config, Path.Combine(dir, "state"), null, true); clients.Add(client); return client; }
+        /// <summary>A client of the cloud program; another device of the account keeps its own storage folder.</summary>
+        private protected CloudClient Open(string device = "state") { var client = new CloudClient(config, Path.Combine(dir, device), null, true); clients.Add(client); return client; }
         private protected void Close(CloudClient client) { clients.Remove(client); client.Dispose(); }
 
         /// <summary>Registers, reads the mailed code and confirms it, as the sign-up form does.</summary>
@@ -272,26 +273,6 @@ namespace Misavex.Tests {
                 await client.CompleteGoogleSignIn(flow, code, true, CancellationToken.None);
             }
             Assert.Equal(server.GoogleEmail, client.Current.email);
-        }
-
-        [Fact] public async Task OpenAnAssistantFileAndAddItToAProject() {
-            var client = await SignedUp();
-            var bytes = Encoding.UTF8.GetBytes("# 会议纪要\n下周一交付。");
-            string id = server.AddArtifact(Mail, "会议纪要", "md", bytes);
-            // Offline the file is found in the cloud's list but has no local copy yet.
-            Assert.Contains("离线副本", (await Assert.ThrowsAsync<CloudFailure>(() => client.EnsureArtifact(id, false))).Message);
-            Assert.Equal(bytes, File.ReadAllBytes(await client.EnsureArtifact(id, true)));
-            var project = new WorkRecord { kind = "project", id = Id(), title = "新办公室", status = "active", owner = "self" };
-            await Save(client, project);
-            var added = await client.AddArtifactToProject(id, "会议纪要.md", project.id);
-            var snapshot = await client.ReadSnapshot(CancellationToken.None);
-            Assert.Equal(added.asset_id, ((Asset)snapshot.ledger.Single(e => e.kind == "assets").Record()).Id);
-            Assert.Equal(project.id, snapshot.asset_links.Single(l => l.Kind == "project").RecordId);
-        }
-
-        [Fact] public async Task ReadTheAssistantSkills() {
-            var client = await SignedUp();
-            Assert.Empty(await client.AssistantSkills());
         }
 
         // ---- the client's branches ----
