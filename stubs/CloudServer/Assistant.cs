@@ -154,14 +154,15 @@ sealed partial class Workspace {
         { "sha256", CloudServer.Sha256(bytes) }, { "size", bytes.LongLength }, { "latest_revision_id", Guid.NewGuid().ToString() }, { "created_at", now }, { "updated_at", now } };
       result["artifacts"] = new[] { J.Copy(Assistant.Artifacts[id]) };
     }
-    var project = J.S(body, "follow_mode") == "compose" || message.Contains("关注") ? Of("project").Where(Active).FirstOrDefault(p => message.Contains(J.S(p, "title"))) : null;
-    if (project != null) {
+    // From a follow's detail the client sends that follow's id as project_id.
+    var followed = FollowItem(J.S(body, "project_id"));
+    var project = followed == null && (J.S(body, "follow_mode") == "compose" || message.Contains("关注")) ? Of("project").Where(Active).FirstOrDefault(p => message.Contains(J.S(p, "title"))) : null;
+    if (followed != null) result["project_follow_id"] = J.S(followed, "id");
+    else if (project != null) {
       // A new follow has no id yet; project_follow_id is the one it gets when confirmed.
       result["project_follow"] = new Dictionary<string,object> { { "state", "pending" }, { "project_title", J.S(project, "title") } };
       result["project_follow_id"] = Guid.NewGuid().ToString(); proposedProjects[turnId] = J.S(project, "id");
     }
-    // From a follow's detail the client sends that follow's id as project_id.
-    else if (FollowItem(J.S(body, "project_id")) != null) result["project_follow_id"] = J.S(body, "project_id");
     result["text"] = text;
     result["usage"] = new Dictionary<string,object> { { "model_id", model }, { "input_tokens", message.Length }, { "output_tokens", text.Length }, { "context_budget", 32000 }, { "history_turns", history }, { "compacted", false } };
     return result;
