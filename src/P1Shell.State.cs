@@ -395,7 +395,7 @@ namespace Misavex
         private Border assistantSkillTag;
         private TextBlock assistantSkillTagName;
         private bool assistantSkillUpdating;
-        private AssistantState assistantState;
+        private AssistantState assistantState = new AssistantState();
         private readonly Dictionary<string, CancellationTokenSource> assistantStops = new Dictionary<string, CancellationTokenSource>();
         private readonly HashSet<string> assistantSuggesting = new HashSet<string>();
         private string AssistantSuggestionScope;
