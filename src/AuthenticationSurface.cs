@@ -562,7 +562,7 @@ namespace Misavex {
         /// </summary>
         private async System.Threading.Tasks.Task<CaptchaProof> VerifyInline(
             AuthenticationPanel page, string action, string email) {
-            CaptchaPanel challenge = new CaptchaPanel(owner, action, email);
+            CaptchaPanel challenge = new CaptchaPanel(owner, action, email, client.VerificationPage);
             using (challenge) {
                 activeVerification = challenge;
                 page.ShowVerification(challenge);

@@ -16,7 +16,7 @@ namespace Misavex
         private CaptchaProof proof;
         private bool closed;
 
-        private CaptchaWindow(Window owner, string action, string email)
+        private CaptchaWindow(Window owner, string action, string email, Uri page)
         {
             Title = UiText.T("安全验证 · FlowySpace");
             Owner = owner;
@@ -34,7 +34,7 @@ namespace Misavex
             Height = Math.Min(570, SystemParameters.WorkArea.Height - 32);
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
-            panel = new CaptchaPanel(owner, action, email);
+            panel = new CaptchaPanel(owner, action, email, page);
 
             var root = new DockPanel { Margin = new Thickness(12) };
             var cancel = new Button
@@ -78,9 +78,9 @@ namespace Misavex
         /// The window never disposes the proof it stores, so the caller owns it. Cancel or a plain
         /// close throws a non-retrying CloudFailure instead of returning null.
         /// </summary>
-        internal static CaptchaProof Verify(Window owner, string action, string email)
+        internal static CaptchaProof Verify(Window owner, string action, string email, Uri page)
         {
-            var window = new CaptchaWindow(owner, action, email);
+            var window = new CaptchaWindow(owner, action, email, page);
             window.ShowDialog();
             if (window.proof == null)
                 throw new CloudFailure(UiText.T("已取消安全验证，输入已保留。"), false, false, false, 0);

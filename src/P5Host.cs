@@ -193,6 +193,9 @@ namespace Misavex {
             if (Snapshot == null && cached != null) Apply(cached);
             await ReloadAsync(true);
             PollCloudReminders(true);
+            // A session remembered from an earlier start has read no language from the cloud yet;
+            // each sign-in reads it as it completes.
+            if (Client.UiPreferences == null) try { await Client.ReadUiLanguage(); } catch (CloudFailure) { } catch (OperationCanceledException) { }
         }
         void AttachBackground(BackgroundSaves saves) {
             Background = saves;

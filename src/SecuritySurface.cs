@@ -12,14 +12,16 @@ namespace Misavex
 {
     internal sealed class CaptchaRequest
     {
-        internal const string Origin = "https://verify.service.example/";
         internal readonly string Id;
         internal readonly string Action;
         internal readonly string Email;
         internal readonly Uri Address;
         private bool completed;
 
-        internal CaptchaRequest(string action, string email)
+        /// <summary>
+        /// page is the client's configured verification page (CloudClient.VerificationPage).
+        /// </summary>
+        internal CaptchaRequest(string action, string email, Uri page)
         {
             Id = Guid.NewGuid().ToString("N");
             if (action != "signup" && action != "resend" && action != "signin" && action != "recovery") throw new ArgumentException(UiText.T("安全验证操作无效。"));
@@ -27,19 +29,19 @@ namespace Misavex
             Email = CloudClient.RegistrationEmail(email);
             // The "N" format gives 32 hex digits with no dashes. The page reads the request id and
             // action from the fragment.
-            Address = new Uri(Origin + "#request=" + Id + "&action=" + Action + "&theme=" + (UiTheme.IsDark ? "dark" : "light"));
+            Address = new Uri(page.GetLeftPart(UriPartial.Query) + "#request=" + Id + "&action=" + Action + "&theme=" + (UiTheme.IsDark ? "dark" : "light"));
         }
 
         internal bool Allows(string address)
         {
             Uri uri;
             return Uri.TryCreate(address, UriKind.Absolute, out uri) &&
-                uri.Scheme == "https" &&
-                uri.Host == "verify.service.example" &&
-                uri.Port == 443 &&
+                uri.Scheme == Address.Scheme &&
+                uri.Host == Address.Host &&
+                uri.Port == Address.Port &&
                 uri.UserInfo == "" &&
-                uri.AbsolutePath == "/" &&
-                uri.Query == "" &&
+                uri.AbsolutePath == Address.AbsolutePath &&
+                uri.Query == Address.Query &&
                 uri.Fragment == Address.Fragment;
         }
 
@@ -81,9 +83,9 @@ namespace Misavex
 
         internal Task<CaptchaProof> Result { get { return result.Task; } }
 
-        internal CaptchaPanel(Window owner, string action, string email)
+        internal CaptchaPanel(Window owner, string action, string email, Uri page)
         {
-            request = new CaptchaRequest(action, email);
+            request = new CaptchaRequest(action, email, page);
             // Shares the owner's resources so theme brushes resolve inside the panel.
             Resources = owner.Resources;
             Margin = new Thickness(0);

@@ -333,9 +333,10 @@ namespace Misavex.Cloud {
                 refresh_token=reply.refresh_token,expires_at=Now+reply.expires_in,
                 remember=remember};
             try{
-                // If loading the snapshot, storing the session or loading the pending save fails,
-                // all session state is rolled back and the instance released before rethrowing.
-                await ReadSnapshot(CancellationToken.None);StoreSession();LoadPending();
+                // If loading the snapshot or the account's language, storing the session or loading
+                // the pending save fails, all session state is rolled back and the instance released
+                // before rethrowing. The language is read as the Google sign-in reads it.
+                RestoreUiLanguage();await ReadWorkspace(true,true,false);StoreSession();LoadPending();
             } catch{Current=null;Connected=false;Pending=null;ReleaseInstance();throw;}
         }
         internal async Task RequestPasswordRecovery(string email,

@@ -18,6 +18,11 @@ internal sealed partial class CloudClient : IDisposable {
  /// Chunk is 6 × 1024 × 1024 bytes.
  /// </summary>
  public const string Project="PROJECT_REF";internal readonly string BaseUrl;const int Chunk=6291456;
+ /// <summary>
+ /// The verification page opened before a password sign-in, a registration and each mailed code
+ /// (CaptchaRequest): verification_url in the config.
+ /// </summary>
+ internal readonly Uri VerificationPage;
  readonly HttpClient http,assistantHttp;readonly SemaphoreSlim sessionGate=new SemaphoreSlim(1,1),commandGate=new SemaphoreSlim(1,1);
  readonly string publishable,root;readonly bool enforceSingleInstance;internal readonly CloudActivity Activity=new CloudActivity();
  FileStream instanceLock;string instanceAccount;RecoveryGrant passwordRecovery;internal string GoogleExpectedAccount;
@@ -43,8 +48,9 @@ internal sealed partial class CloudClient : IDisposable {
   // This setting is process-wide and allows only TLS 1.2.
   ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
   var values=Json.Read<Dictionary<string,string>>(File.ReadAllText(configPath));
-  // Every address derives from the configured url ({url}/auth/v1, /rest/v1, /storage/v1, /functions/v1).
-  Uri url;if(values["project_ref"]!=Project||!Uri.TryCreate(values["url"],UriKind.Absolute,out url)||!Secure(url)||!values["publishable_key"].StartsWith("sb_publishable_"))throw new InvalidOperationException(UiText.T("云端配置不匹配。"));
+  // Every address derives from the configured url ({url}/auth/v1, /rest/v1, /storage/v1, /functions/v1),
+  // except the verification page, which has its own (verification_url) under the same rule.
+  Uri url;if(values["project_ref"]!=Project||!Uri.TryCreate(values["url"],UriKind.Absolute,out url)||!Secure(url)||!Uri.TryCreate(values["verification_url"],UriKind.Absolute,out VerificationPage)||!Secure(VerificationPage)||!values["publishable_key"].StartsWith("sb_publishable_"))throw new InvalidOperationException(UiText.T("云端配置不匹配。"));
   BaseUrl=url.GetLeftPart(UriPartial.Path).TrimEnd('/');
   publishable=values["publishable_key"];root=storageRoot??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Doto",Project);
   var configured=handler??new HttpClientHandler{AllowAutoRedirect=false};

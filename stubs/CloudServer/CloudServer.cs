@@ -152,6 +152,8 @@ public sealed partial class CloudServer : IDisposable {
       string email = call.Param("email");
       lock (gate) return Reply.Json(outbox.Where(m => email == null || string.Equals(m.To, email, StringComparison.OrdinalIgnoreCase)).Select(m => new Dictionary<string,object> { { "to", m.To }, { "kind", m.Kind }, { "code", m.Code }, { "sent_at", m.SentAt } }).ToArray());
     }
+    // The verification page (Verification.cs) is opened by the program's browser, without an apikey.
+    if (path == VerificationPath && call.Method == "GET") return VerificationPage();
     // The update feed (UpdateFeed.cs) is read without an apikey, as DesktopUpdate sends none.
     if (path.StartsWith("/windows/x64/", StringComparison.Ordinal)) lock (gate) return UpdateRoute(call);
     // The browser step of Google sign-in carries no apikey; every other route needs one.

@@ -1,7 +1,7 @@
 // Stand-in for the cloud backend of the cloud program (see CloudServer.cs). Run it before starting
-// the cloud program: `mono CloudServer.exe --port 54321`, then put
-// {"project_ref":"PROJECT_REF","url":"http://127.0.0.1:54321","publishable_key":"sb_publishable_local"}
-// in cloud-config.json beside the program. Everything is kept in memory until it stops; the codes
+// the cloud program: `mono CloudServer.exe --port 54321`, which the shipped src/cloud-config.json
+// beside the program points at (url http://127.0.0.1:54321, verification_url
+// http://127.0.0.1:54321/stand-in/v1/verify). Everything is kept in memory until it stops; the codes
 // that would be mailed are printed here and listed at GET /stand-in/v1/outbox.
 // `--release VERSION PATH` also serves the update feed of FlowySpace.UpdateSettings.json (UpdateFeed.cs):
 // VERSION (four parts, e.g. 1.0.0.1) with the installer at PATH.

@@ -23,7 +23,7 @@ namespace Misavex.Tests {
         protected StandInTests() {
             server.Start(0); Directory.CreateDirectory(dir);
             config = Path.Combine(dir, "cloud-config.json");
-            File.WriteAllText(config, "{\"project_ref\":\"PROJECT_REF\",\"url\":\"" + server.BaseUrl + "\",\"publishable_key\":\"sb_publishable_test\"}", Encoding.UTF8);
+            File.WriteAllText(config, "{\"project_ref\":\"PROJECT_REF\",\"url\":\"" + server.BaseUrl + "\",\"publishable_key\":\"sb_publishable_test\",\"verification_url\":\"" + server.BaseUrl + CloudServer.VerificationPath + "\"}", Encoding.UTF8);
         }
         public void Dispose() {
             foreach (var client in clients) client.Dispose();

@@ -17,7 +17,7 @@ namespace Misavex.Tests {
 
         CloudClient Client(string url, string project = "PROJECT_REF", string key = "sb_publishable_test") {
             string path = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(path, "{\"project_ref\":\"" + project + "\",\"url\":\"" + url + "\",\"publishable_key\":\"" + key + "\"}", Encoding.UTF8);
+            File.WriteAllText(path, "{\"project_ref\":\"" + project + "\",\"url\":\"" + url + "\",\"publishable_key\":\"" + key + "\",\"verification_url\":\"https://verify.example/\"}", Encoding.UTF8);
             return Open(path);
         }
         CloudClient Open(string config) { return new CloudClient(config, Path.Combine(dir, "state")); }
@@ -43,7 +43,7 @@ namespace Misavex.Tests {
             string shipped = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(shipped, "src", "cloud-config.json"))) shipped = Path.GetDirectoryName(shipped.TrimEnd('/', '\\'));
             using (var client = Open(Path.Combine(shipped, "src", "cloud-config.json")))
-                Assert.Equal("https://project-ref.example", client.BaseUrl);
+                Assert.Equal("http://127.0.0.1:54321", client.BaseUrl);
         }
 
         [Fact] public void MismatchedOrPlainHttpConfigIsRefused() {
