@@ -13,9 +13,9 @@ namespace Misavex
     internal enum DesktopUpdatePhase { Idle, Checking, Latest, Available, Downloading, Preparing, Ready, DownloadFailed, CheckFailed }
 
     /// <summary>
-    /// The title-bar update badge. None removes it; Hidden keeps it out of sight.
+    /// The title-bar update badge. None and Hidden are one state: no badge.
     /// </summary>
-    internal enum UpdateBadgeState { None, Hidden, Available, Downloading, Ready }
+    internal enum UpdateBadgeState { None, Hidden = None, Available, Downloading, Ready }
 
     /// <summary>
     /// The part of a week-calendar block being dragged: its top edge, its bottom edge, or the
