@@ -162,7 +162,7 @@ namespace Misavex {
             var envelope = Json.Read<Envelope>(Utf8.GetString(bytes));
             if (envelope == null) throw new InvalidDataException("Missing update manifest");
             var payload = Convert.FromBase64String(envelope.payload ?? ""); var signature = Convert.FromBase64String(envelope.signature ?? "");
-            using (var rsa = new RSACng()) {
+            using (var rsa = RSA.Create()) {
                 rsa.ImportParameters(publicKey);
                 if (!rsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) throw new InvalidDataException("Update manifest signature failed");
             }
