@@ -12,13 +12,6 @@ namespace Misavex.Tests {
         Task<Meeting> NewMeeting(string title) => db.Cmd.SaveMeeting(new Meeting { Id = Db.Id(), Title = title, Start = Db.At(24), End = Db.At(25) });
         Meeting Stored(string id) => db.Store.Meetings().Single(x => x.Id == id);
 
-        // TaskMeetingFields.Automatic (not in the default build yet): the meeting created with a task.
-        static Meeting Automatic(Todo t, string id) {
-            var start = WorkTime.ParseInput(t.Planned + " " + t.PlannedTime);
-            return new Meeting { Id = id, CalendarTaskId = t.Id, Title = t.Title.Trim(), Agenda = t.Notes ?? "", Start = start,
-                End = WorkTime.Stamp(WorkTime.Local(start).AddMinutes(t.PlannedMinutes)), Attendees = { t.Owner }, TaskIds = { t.Id } };
-        }
-
         [Fact] public async Task SaveWithAttendees() {
             var p = await db.NewPerson("钱七");
             var m = await db.NewMatter("年度预算");
@@ -58,7 +51,7 @@ namespace Misavex.Tests {
 
         [Fact] public async Task TaskWithNewMeeting() {
             var t = new Todo { Id = Db.Id(), Title = "方案讨论", Planned = "2030-05-06", PlannedTime = "10:00", PlannedMinutes = 60 };
-            var saved = await db.Cmd.CreateTaskMeeting(t, Automatic(t, Db.Id()));   // SaveTaskForm / SubmitWeekComposer
+            var saved = await db.Cmd.CreateTaskMeeting(t, TaskMeetingFields.Automatic(t, Db.Id()));   // SaveTaskForm / SubmitWeekComposer
             var m = db.Store.Meetings().Single();
             Assert.Equal(saved.Id, m.CalendarTaskId); Assert.True(m.CalendarLinked);
             Assert.Equal(new DateTime(2030, 5, 6, 10, 0, 0), WorkTime.Local(m.Start));
@@ -67,7 +60,7 @@ namespace Misavex.Tests {
 
         [Fact] public async Task RescheduleTaskWithItsMeeting() {
             var t = new Todo { Id = Db.Id(), Title = "评审", Planned = "2030-05-06", PlannedTime = "10:00", PlannedMinutes = 60 };
-            t = await db.Cmd.CreateTaskMeeting(t, Automatic(t, Db.Id()));
+            t = await db.Cmd.CreateTaskMeeting(t, TaskMeetingFields.Automatic(t, Db.Id()));
             // EndWeekPointerDrag: the linked meetings' versions taken at press time, the task moved by WeekSchedule.ForSave.
             var linked = db.Store.Meetings().Where(m => m.CalendarLinked && m.CalendarTaskId == t.Id).ToDictionary(m => m.Id, m => m.Version);
             var moved = t.Copy(); moved.Planned = "2030-05-07"; moved.PlannedTime = "14:00"; moved.PlannedMinutes = 90;

@@ -1,6 +1,6 @@
 // Test-only type shell of WPF's PresentationFramework, for running the program's non-UI code under
-// Mono, which has no WPF. It holds only the types that loading UiText and UiText.Select need, with
-// no behaviour: nothing is rendered, and the program never ships with it.
+// Mono, which has no WPF. It holds only the types that loading UiText, UiText.Select and
+// TaskMeetingFields need, with no behaviour: nothing is rendered, and the program never ships with it.
 using System.Reflection;
 [assembly: AssemblyVersion("4.0.0.0")]
 namespace System.Windows {
@@ -24,4 +24,8 @@ namespace System.Windows {
 }
 namespace System.Windows.Controls {
     public class Calendar : FrameworkElement { }
+    // The base classes and the field type of TaskMeetingFields, whose Automatic the meeting tests call.
+    public abstract class Panel : FrameworkElement { }
+    public class StackPanel : Panel { }
+    public class CheckBox : FrameworkElement { }
 }
