@@ -1,17 +1,18 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
+using Misavex.Cloud;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
 using Xunit;
 namespace Misavex.Tests {
-    // The assistant's attachment reader (AssistantAttachmentReader) as P1Shell.45.cs calls it
-    // (ReadAsync, which reads on a pool thread outside the cloud program). The files are made here.
+    // The assistant's attachment reader (AssistantAttachmentReader) as the cloud program reads
+    // through it (P1Shell.45.cs -> ReadAsync -> the worker process). The files are made here.
     public class AttachmentReaderTests : IDisposable {
         readonly string dir = Path.Combine(Path.GetTempPath(), "misavex-attach-" + Guid.NewGuid().ToString("N"));
         public AttachmentReaderTests() { Directory.CreateDirectory(dir); }
@@ -30,10 +31,27 @@ namespace Misavex.Tests {
             return path;
         }
 
-        [Fact] public void ReadsPdfPages() {
+        /// <summary>
+        /// What ReadAsync does in the cloud program: the cloud executable (P5Program.Main) started
+        /// with the worker argument, the path written to it as one JSON line, and its output read
+        /// back. The test host is not the cloud program, so ReadAsync itself would read in-process.
+        /// </summary>
+        static async Task<AssistantFileRead> Read(string path) {
+            var start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Misavex.Cloud.exe"), AssistantAttachmentReader.WorkerArgument) {
+                UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
+            using (var worker = Process.Start(start)) {
+                using (var input = new StreamWriter(worker.StandardInput.BaseStream, new UTF8Encoding(false))) await input.WriteLineAsync(Json.Write(path));
+                string output = await worker.StandardOutput.ReadToEndAsync();
+                worker.WaitForExit();
+                Assert.Equal(0, worker.ExitCode);
+                return Json.Read<AssistantFileRead>(output);
+            }
+        }
+
+        [Fact] public async Task ReadsPdfPages() {
             string path = Pdf("report.pdf", "Quarterly report", "Revenue grew");
             Assert.True(AssistantAttachmentReader.Supports(path));
-            var read = AssistantAttachmentReader.Read(path);
+            var read = await Read(path);
             Assert.Null(read.error);
             Assert.Equal("page", read.unit);
             var part = Assert.Single(read.parts);
@@ -44,11 +62,11 @@ namespace Misavex.Tests {
             Assert.Matches("^[0-9a-f]{64}$", read.sha256);
         }
 
-        [Fact] public void ReadsTextInPartsAndEncodings() {
+        [Fact] public async Task ReadsTextInPartsAndEncodings() {
             string utf8 = Path.Combine(dir, "notes.txt");
             var lines = Enumerable.Range(1, 500).Select(i => "第 " + i + " 行：会议纪要与后续安排").ToArray();
             File.WriteAllText(utf8, string.Join("\r\n", lines), new UTF8Encoding(true));
-            var read = AssistantAttachmentReader.Read(utf8);
+            var read = await Read(utf8);
             Assert.Null(read.error); Assert.Equal("line", read.unit);
             Assert.True(read.parts.Length > 1);
             // Parts cover every line once, in order, without the carriage returns.
@@ -59,19 +77,19 @@ namespace Misavex.Tests {
             // A file saved in GB18030 reads the same.
             string gb = Path.Combine(dir, "legacy.csv");
             File.WriteAllBytes(gb, Encoding.GetEncoding(54936).GetBytes("姓名,部门\n张三,财务"));
-            Assert.Equal("姓名,部门\n张三,财务", AssistantAttachmentReader.Read(gb).parts.Single().text);
+            Assert.Equal("姓名,部门\n张三,财务", (await Read(gb)).parts.Single().text);
         }
 
         [Fact] public async Task RefusesWhatItCannotRead() {
             string text = Path.Combine(dir, "b.md"); File.WriteAllText(text, "# Beta\nbody");
-            Assert.Equal("# Beta\nbody", (await AssistantAttachmentReader.ReadAsync(text, CancellationToken.None)).parts.Single().text);
+            Assert.Equal("# Beta\nbody", (await Read(text)).parts.Single().text);
             // Unsupported, missing and empty files, a PDF with no text layer and a damaged PDF come
             // back with a message for the user, not an exception.
             string image = Path.Combine(dir, "c.png"); File.WriteAllBytes(image, new byte[] { 1, 2, 3 });
             string empty = Path.Combine(dir, "empty.txt"); File.WriteAllBytes(empty, new byte[0]);
             string broken = Path.Combine(dir, "broken.pdf"); File.WriteAllText(broken, "%PDF-1.7 not really");
             foreach (string path in new[] { image, Path.Combine(dir, "gone.txt"), empty, Pdf("scan.pdf"), broken })
-                Assert.NotNull((await AssistantAttachmentReader.ReadAsync(path, CancellationToken.None)).error);
+                Assert.NotNull((await Read(path)).error);
         }
     }
 }
