@@ -264,14 +264,19 @@ namespace Misavex.Tests {
 
         [Fact] public async Task GoogleSignIn() {
             var client = Open();
+            // As the sign-in screen does it (AuthenticationSurface.SignInGoogle): the browser opens
+            // the authorization address and is sent on to the flow's loopback callback, whose code
+            // completes the sign-in.
             using (var flow = new GoogleOAuth(client.BaseUrl))
-            using (var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false })) {
-                var consent = await browser.GetAsync(flow.Authorization);
-                Assert.Equal(HttpStatusCode.Found, consent.StatusCode);
-                string code = Uri.UnescapeDataString(consent.Headers.Location.Query.Split('&', '?').Single(p => p.StartsWith("code=")).Substring(5));
-                await client.CompleteGoogleSignIn(flow, code, true, CancellationToken.None);
+            using (var browser = new HttpClient()) {
+                var code = flow.Wait(CancellationToken.None);
+                Assert.Equal(HttpStatusCode.OK, (await browser.GetAsync(flow.Authorization)).StatusCode);
+                await client.CompleteGoogleLogin(flow, await code, true, CancellationToken.None);
             }
             Assert.Equal(server.GoogleEmail, client.Current.email);
+            // The session is remembered for the next start.
+            Close(client);
+            Assert.True(Open().RestoreLocalIdentity());
         }
 
         [Fact] public async Task OpenAnAssistantFileAndAddItToAProject() {
