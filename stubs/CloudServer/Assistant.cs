@@ -43,18 +43,17 @@ sealed class AssistantSpace {
   internal object Session() {
     return new Dictionary<string,object> { { "threads", Threads.Where(t => J.S(t, "archived_at") == null).ToArray() }, { "archived", Threads.Where(t => J.S(t, "archived_at") != null).ToArray() } };
   }
-  /// <summary>Pin, unpin, archive, restore or delete a thread (the thread list's menu and the archived list).</summary>
+  /// <summary>Pin, unpin, archive or restore a thread (the thread list's menu and the archived list).</summary>
   internal Dictionary<string,object> ThreadCommand(Dictionary<string,object> body) {
     var thread = Thread(J.S(body, "thread"));
     if (thread == null) throw Missing();
     string action = J.S(body, "action"), now = J.Now();
-    if (J.S(thread, "archived_at") != null && action != "restore" && action != "archive" && action != "delete") throw HttpError.Code("DOTO_ASSISTANT_ARCHIVED");
+    if (J.S(thread, "archived_at") != null && action != "restore" && action != "archive") throw HttpError.Code("DOTO_ASSISTANT_ARCHIVED");
     switch (action) {
       case "pin": thread["is_pinned"] = true; thread["pinned_at"] = now; break;
       case "unpin": thread["is_pinned"] = false; thread["pinned_at"] = null; break;
       case "archive": thread["archived_at"] = now; break;
       case "restore": thread["archived_at"] = null; break;
-      case "delete": Threads.Remove(thread); Turns.Remove(J.S(thread, "id")); return thread;
       default: throw HttpError.Code("DOTO_INVALID_INPUT");
     }
     // The client sends the thread's current pin state with every action; pin and unpin change it.
@@ -388,7 +387,7 @@ public sealed partial class CloudServer {
         case "action_state": return Reply.Json(space.ActionState(body));
         case "artifacts": return Reply.Json(a.ArtifactsOf(J.S(body, "turn")));
         case "import": return Reply.Json(space.Import(J.M(body, "data") ?? new Dictionary<string,object>(), this));
-        case "pin": case "unpin": case "archive": case "restore": case "delete": return Reply.Json(a.ThreadCommand(body));
+        case "pin": case "unpin": case "archive": case "restore": return Reply.Json(a.ThreadCommand(body));
         default: return Reply.Json(new Dictionary<string,object> { { "error", "不支持此操作。" } });
       }
       // A send: one turn per request id, so a resend after a lost stream gets the same turn.

@@ -28,7 +28,7 @@ namespace Misavex.Tests {
             Assert.Single(await client.AssistantHistory(thread));
         }
 
-        [Fact] public async Task ThreadsAreTitledPinnedArchivedRestoredAndDeleted() {
+        [Fact] public async Task ThreadsAreTitledPinnedArchivedAndRestored() {
             var client = await SignedUp();
             string id = Guid.NewGuid().ToString();
             await Send(client, id, "整理本周的会议安排");
@@ -42,9 +42,6 @@ namespace Misavex.Tests {
             Assert.Equal(id, client.ReadAssistantCache().archived.Single().id);
             await client.OrganizeAssistantThread(thread, "restore");
             Assert.Equal(id, (await client.AssistantThreads()).Single().id);
-            Assert.Empty(client.ReadAssistantCache().archived);
-            await client.OrganizeAssistantThread(thread, "delete");
-            Assert.Empty(await client.AssistantThreads());
             Assert.Empty(client.ReadAssistantCache().archived);
         }
 
