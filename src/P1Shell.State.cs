@@ -24,7 +24,7 @@ namespace Misavex
         private ShellCommands commands;
         private Todo current;
         private bool dialogOpen;
-        private string focusKind;
+        private string focusKind = "matter";
         private List<FollowUp> followUps = new List<FollowUp>();
         private bool initialBoundsChecked;
         private DateTime lastDay = WorkTime.Now.Date;
@@ -33,7 +33,7 @@ namespace Misavex
         private List<Matter> matters = new List<Matter>();
         private List<Meeting> meetings = new List<Meeting>();
         private List<Person> people = new List<Person>();
-        private string personState;
+        private string personState = "当前";
         private string problemSource;
         private List<Project> projects = new List<Project>();
         private string quickId;
