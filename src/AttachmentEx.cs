@@ -189,8 +189,6 @@ namespace Misavex {
             else foreach (string id in ids) store.MarkReminder(id, "pending", at ?? WorkTime.Stamp(WorkTime.Now.AddMinutes(minutes)));
             return Task.FromResult(true);
         }
-        /// <summary>Drops the snooze time; the reminder stays pending at its own due time.</summary>
-        public virtual Task CancelSnooze(string id) { store.MarkReminder(id, "pending"); return Task.FromResult(true); }
         public virtual Task SetReminderPopups(bool enabled, long expectedVersion = 0) { store.SetReminderPopups(enabled); return Task.FromResult(true); }
         public virtual Task<Todo> Create(string id, string title, string notes, string planned, string due) { return Task.FromResult(store.Create(id, title, notes, planned, due)); }
         public virtual Task<Person> SavePerson(Person p) { return Task.FromResult(store.SavePerson(p)); }

@@ -1,5 +1,7 @@
-// Not built: Snooze stands in P1Shell.7.cs, CompleteProject and LinkMatter in P1Shell.9.cs; the menus here are called by nothing.
-#if FIRST_COMMIT_COPY
+// Built: MarkSeen, the reminder detail's "取消稍后提醒" (P1Shell.7.cs), and SaveProject, the save
+// of EditProject's fields (P1Shell.8.cs). Kept out: Snooze (built copy in P1Shell.7.cs),
+// CompleteProject and LinkMatter (built copies in P1Shell.9.cs), and the menus ProjectMenu,
+// MatterMenu and PersonMenu, which nothing calls.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -25,6 +27,8 @@ namespace Misavex
             ClearReminderBanner();
             Refresh(); Note(UiText.T("已取消本次稍后提醒，业务安排保持原值。"));
         }
+#if FIRST_COMMIT_COPY
+        // Built copy: Snooze in P1Shell.7.cs.
         void Snooze(Reminder r){
             Form f=new Form(UiText.T("稍后提醒"),UiText.T("立即提醒确认的是业务执行时间不被系统覆盖；这里确认提醒推迟后的最早下一次弹出时间。"));
             // Uses After(r) when it has a value. Otherwise it falls back to now plus 1 hour for
@@ -49,6 +53,7 @@ namespace Misavex
             }
             f.Show(submit,UiText.T("保存提醒"));
         }
+#endif
 		#region 最初提醒
 		async Task SaveProject(Project p,Form f,TextBox title,TextBox desc,ComboBox owner,DatePicker target,CheckBox followed){
             // Compares the trimmed title against every other project. Declining the prompt returns
@@ -61,6 +66,8 @@ namespace Misavex
         }
 		#endregion
 		#region 最初项目重点事项会议
+#if FIRST_COMMIT_COPY
+        // Nothing calls ProjectMenu; built copy of CompleteProject: P1Shell.9.cs.
 		void ProjectMenu(Project p){
             ContextMenu m=new ContextMenu();
             m.Items.Add(new MenuItem{Header=UiText.T("重命名或修改说明"),Command=Command(delegate{EditProject(p);})});
@@ -102,8 +109,11 @@ namespace Misavex
             FormCommand submit=async delegate{await commands.EndProject(p,true);f.Accept();Note(UiText.T("项目已完成。"));};
             f.Show(submit,UiText.T("完成项目"));
         }
+#endif
 		#endregion
 		#region 最初事项任务财务
+#if FIRST_COMMIT_COPY
+        // Built copy of LinkMatter: P1Shell.9.cs; nothing calls MatterMenu or PersonMenu.
 		void LinkMatter(Project p){
             Form f=new Form(UiText.T("归入项目"));
             // Lists only matters not already in this project.
@@ -131,7 +141,7 @@ namespace Misavex
             menu.Items.Add(new MenuItem{Header=UiText.T("关联现有会议"),Command=Command(delegate{LinkPersonMeeting(p);})});
             Open(menu);
         }
+#endif
 		#endregion
     }
 }
-#endif

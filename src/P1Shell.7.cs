@@ -332,7 +332,7 @@ namespace Misavex
                 detail.Children.Add(Btn(UiText.T("标为已查看"), new Func<Task>(() => MarkRecentRemindersRead(new[] { r.Id })), false));
                 detail.Children.Add(Btn(UiText.T("稍后提醒"), new Action(() => Snooze(r)), false));
                 if (r.Snoozed != null)
-                    detail.Children.Add(Btn(UiText.T("取消稍后提醒"), new Func<Task>(async () => { await commands.CancelSnooze(r.Id); Refresh(); }), false));
+                    detail.Children.Add(Btn(UiText.T("取消稍后提醒"), new Func<Task>(() => MarkSeen(r)), false));
             }
         }
 

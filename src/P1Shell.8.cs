@@ -142,13 +142,16 @@ public sealed partial class P1Shell {
         var followed = CheckField(f, UiText.T("关注此项目"), p.Followed);
         f.Info(UiText.T("项目负责人和目标日期只用于本项目，不会覆盖事项或待办的安排。"));
         RunForm(f, async delegate {
+            // Built copy: SaveProject (P1Shell.35.cs), the first commit's save for these fields.
+            await SaveProject(p, f, title, desc, owner, target, followed);
+#if FIRST_COMMIT_COPY
             // When editing, p is the original object, so these assignments change it in place.
-            if (string.IsNullOrWhiteSpace(title.Text)) throw new ArgumentException(UiText.T("请填写项目名称。")); p.Title = title.Text.Trim(); p.Description = desc.Text.Trim(); p.Owner = Value(owner); p.Target = Form.DateValue(target); p.Followed = followed.IsChecked == true;
-            await commands.SaveProject(p);
-            // The page, state and selection are set here; RunForm refreshes after the save, so the
-            // rebuilt list is the project list with this project selected.
-            view.Page = "project"; view.State = "当前"; view.Kind = "project"; view.Id = p.Id;
-            f.Accept();
+            Naming.Required(title.Text, "项目"); p.Title = title.Text.Trim(); p.Description = desc.Text.Trim(); p.Owner = IdOf(owner.SelectedItem); p.Target = Naming.Plan(target.SelectedDate, "目标日期"); p.Followed = followed.IsChecked == true;
+            if (original == null) await store.AddProject(p); else await store.UpdateProject(p);
+            // The page and state are set before the data is refreshed, so the rebuilt list is the
+            // project list that SelectRow searches.
+            view.Page = "project"; view.State = "当前"; await RefreshData(p.Id); SelectRow("project", p.Id);
+#endif
         });
     }
 }
