@@ -134,7 +134,7 @@ async Task RefreshAssistantProjectFiles(ProjectFilePicker picker, bool add) {
 			Misavex.Cloud.Snapshot current;
 			// An incremental read from the known revision is used when a snapshot exists. A null
 			// result keeps the previous snapshot.
-			if (snapshot != null) current = await client.ReadSnapshot(cancel);
+			if (snapshot != null) current = await client.RefreshAsync(snapshot.revision, cancel);
 			else current = await client.ReadSnapshot(cancel);
 			if (current != null) snapshot = current;
 		}
