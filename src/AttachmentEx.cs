@@ -123,11 +123,15 @@ namespace Misavex {
             };
             // One handler serves enter and over, so feedback is refreshed while the pointer moves.
             target.PreviewDragEnter += over; target.PreviewDragOver += over;
-            target.PreviewDragLeave += delegate(object sender, DragEventArgs e) { Current = null; highlight(false, null); };
+            // Leaving or dropping ends the drag over this target; these run before the handlers
+            // below, so the highlight callbacks already see it.
+            target.PreviewDragLeave += delegate { Current = null; };
+            target.PreviewDrop += delegate { Current = null; };
+            target.PreviewDragLeave += delegate(object sender, DragEventArgs e) { highlight(false, null); };
             target.PreviewDrop += delegate(object sender, DragEventArgs e) {
                 if (activePage != null && !activePage() || !HasFileDrop(e.Data)) return;
                 // The highlight is cleared before validation because the drag ends either way.
-                e.Handled = true; e.Effects = DragDropEffects.None; Current = null; highlight(false, null);
+                e.Handled = true; e.Effects = DragDropEffects.None; highlight(false, null);
                 // A disabled target still consumes the drop, but does nothing.
                 if (!enabled()) return;
                 // Copy is set only after select returns. If select throws, the effect stays None

@@ -12,6 +12,10 @@ using System.Windows.Threading;
 using System.Windows;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Misavex.Cloud;
+// Kept out: UiText is the text catalogue class itself (UiText.cs); no LanguageExtensions exists.
+#if FIRST_COMMIT_COPY
+using UiText = Misavex.LanguageExtensions;
+#endif
 
 namespace Misavex {
     internal sealed class DesktopUpdate : IDisposable {

@@ -79,8 +79,14 @@ namespace Misavex {
             Section(string.Concat(UiText.T("关联待办 · "), m.TaskIds.Count));
             WrapPanel Actions = this.Actions();
             // New follow-up tasks cannot be created for a cancelled meeting, but existing tasks
-            // can still be linked. The new task is saved as this meeting's follow-up task.
-            if (m.Status != "cancelled") Actions.Children.Add(Btn(UiText.T("新建会后待办"), delegate { EditTask(null, m.MatterIds.Count == 1 ? m.MatterIds.First() : null, m.MatterIds.Count == 0 ? m.DirectProjectId : null, m, null, null); }, false));
+#if FIRST_COMMIT_COPY
+            // can still be linked. A new task is linked with the meeting owner as the person.
+            if (m.Status != "cancelled") Actions.Children.Add(Btn(UiText.T("新建会后待办"), delegate { NewTask(delegate (Todo t) { store.LinkTask(m, t, person: m.Owner); }); }, false));
+#endif
+            // can still be linked. Built copy: MeetingScope.NewTask (P1Shell.36.cs) opens the task
+            // editor with this meeting as the source, and the task is saved as its follow-up (a
+            // meeting has no owner).
+            if (m.Status != "cancelled") Actions.Children.Add(Btn(UiText.T("新建会后待办"), delegate { new MeetingScope { shell = this, m = m }.NewTask(); }, false));
             Actions.Children.Add(Btn(UiText.T("关联已有待办"), delegate { LinkTask(m); }, false));
             if (m.TaskIds.Count == 0) detail.Children.Add(Txt(UiText.T("暂无关联待办。新增会创建一条记录；关联已有仅添加引用。"), 12));
             foreach (Todo linked in tasks.Where(delegate (Todo x) { return m.TaskIds.Contains(x.Id); })) {

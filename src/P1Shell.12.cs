@@ -212,7 +212,7 @@ public sealed partial class P1Shell {
                     var saved = view;
                     DataRefreshed();
                     if (view.Page != saved.Page || view.Kind != saved.Kind || view.Id != saved.Id) {
-                        Note(ex.Code == "version_conflict" ? UiText.T("资料刚被更新，请先处理后再保存。") : ApiErrors.Explain(ex));
+                        Frame(ex.Code == "version_conflict" ? UiText.T("资料刚被更新，请先处理后再保存。") : ApiErrors.Explain(ex));
                         CancelForm(true);
                         return;
                     }
@@ -347,7 +347,7 @@ public sealed partial class P1Shell {
 #if FIRST_COMMIT_COPY
     private async void RequestCloudSearch() {
         view.Query = view.Query.Trim();
-        Note(UiText.T("正在查找云端记录…"));
+        Frame(UiText.T("正在查找云端记录…"));
         try {
             var rows = await cloudHost.Client.Search(view.Query);
             // A response that arrives after the user left search or changed the query is dropped.
@@ -358,11 +358,11 @@ public sealed partial class P1Shell {
             view.CloudResultCount = rows.results.Length;
             Refresh();
         } catch (ApiException ex) {
-            Note(string.IsNullOrEmpty(ex.Message) ? UiText.T("云端搜索失败。") : ex.Message);
+            Frame(string.IsNullOrEmpty(ex.Message) ? UiText.T("云端搜索失败。") : ex.Message);
         } catch (Exception) {
             // Network failure falls back to rendering cached results. Without a snapshot, only
             // editable work data is checked.
-            Note(cloudHost.Snapshot == null
+            Frame(cloudHost.Snapshot == null
                 ? UiText.T("网络不可用。缓存搜索只检查可编辑的工作数据。")
                 : UiText.T("网络不可用。显示缓存搜索结果。"));
             RenderList(); RenderDetail();

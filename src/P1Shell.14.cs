@@ -153,8 +153,8 @@ public sealed partial class P1Shell {
   /// the overlay.
   /// </summary>
   private void CloseWeekComposer(){if(weekSaving)return;weekDragTimer.Stop();var owner=weekDragDay;weekDragDay=null;if(owner!=null)owner.ReleaseMouseCapture();weekOverlay.Children.Clear();weekComposer=null;weekComposerShadow=null;weekDraft=null;weekMeeting=null;weekLeaveAction=null;weekDraftDirty=false;RemoveWeekSelection();}
-#if FIRST_COMMIT_COPY
   // Built copy: SubmitWeekComposer (P1Shell.37.cs).
+#if FIRST_COMMIT_COPY
   private async void SaveWeekDraft(){
     // Every early return below deactivates the button again.
     if(weekSaving)return;var save=Activate(Window.FindName("saveButton") as Button);weekError.Visibility=Visibility.Collapsed;if(string.IsNullOrWhiteSpace(weekTitle.Text)){weekError.Text=UiText.T("请先填写待办标题");weekError.Visibility=Visibility.Visible;save.Deactivate();return;}

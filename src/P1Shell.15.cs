@@ -287,8 +287,8 @@ namespace Misavex
             if (change.Button.IsMouseCaptured) change.Button.ReleaseMouseCapture();
         }
 
-#if FIRST_COMMIT_COPY
         // Built copy: EndWeekPointerDrag (P1Shell.37.cs).
+#if FIRST_COMMIT_COPY
         private async void FinishWeekChange(Point point, Point viewport)
         {
             WeekChange change = weekChange;

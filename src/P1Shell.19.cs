@@ -82,7 +82,7 @@ namespace Misavex
         {
             // Only ExternalException is turned into false. Other exceptions from the clipboard
             // writer propagate.
-            try { System.Windows.Clipboard.SetText(value); return true; }
+            try { aboutWriteClipboard(value); return true; }
             catch (System.Runtime.InteropServices.ExternalException) { return false; }
         }
         FrameworkElement BuildAboutUpdate()
@@ -263,7 +263,7 @@ namespace Misavex
         {
             // Win32Exception and InvalidOperationException report failure. Any other exception
             // propagates to the caller.
-            try { OpenAboutExternal(target); return true; }
+            try { aboutOpenExternal(target); return true; }
             catch (System.ComponentModel.Win32Exception) { return false; }
             catch (InvalidOperationException) { return false; }
         }

@@ -100,6 +100,13 @@ namespace Misavex
                 // "C:\docs/report.v2.pdf" becomes "report.v2".
                 string suggested = Path.GetFileNameWithoutExtension(path.Split(new[] { '\\', '/' }).Last()); if (title.Text == "" || title.Text == suggestedTitle) title.Text = suggested; suggestedTitle = suggested;
                 location.Text = path;
+                // Built copy: updateCard (below) shows the dropped file on the form's drop card;
+                // this window holds no web page to post to.
+#if FIRST_COMMIT_COPY
+                // This is fire-and-forget. The empty continuation observes the task so a failed
+                // script call is not left unobserved.
+                if (fromDrop) commands.CallAsync("window.top.postMessage({type:'file-drop-processing', name:" + Js(path) + "},'*')").ContinueWith(_ => { });
+#endif
                 f.SetSubmitLabel(UiText.T("保存资料")); updateCard();
             };
             updateCard = delegate {

@@ -24,8 +24,16 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
+// Kept out: PdfPig has no Content.TextStyle, no Misavex.PdfLayout namespace exists, and nothing
+// in this file names either.
+#if FIRST_COMMIT_COPY
+using PdfTextStyle = global::UglyToad.PdfPig.Content.TextStyle;
+#endif
 
 using Microsoft.Win32;
+#if FIRST_COMMIT_COPY
+using Misavex.PdfLayout;
+#endif
 using Misavex.Cloud;
 
 namespace Misavex {
@@ -114,7 +122,7 @@ public sealed partial class P1Shell {
             }
             var panel=new StackPanel{Margin=new Thickness(16)};
             panel.Children.Add(button);
-            string opened=UiText.F("已打开生成手册：{0}",file.filename);
+            string opened=UiText.TFormat("已打开生成手册：{0}",file.filename);
             ShowAssistantArtifactOverlay(UiText.T("附件预览"),AssistantMarkdown(file.content,"#182033",14.5,opened),panel);
         }catch(Exception ex){
             // Failures show their message in the same overlay unless the shell is gone.
@@ -188,9 +196,17 @@ public sealed partial class P1Shell {
                 // pre-fills the box next time.
                 if(task.Status==TaskStatus.RanToCompletion){assistantArtifactImports.Add(artifact.id);assistantArtifactImportNames[artifact.id]=name;CloseAssistantArtifactOverlay();return;}
                 save.IsEnabled=true;
+                // Built: AssistantFailureMessage gives the message, as for the assistant's other
+                // failures; Ops and Diag exist nowhere.
                 string detail=task.Exception==null?null:AssistantFailureMessage(task.Exception.GetBaseException());
+#if FIRST_COMMIT_COPY
+                string detail=Ops.Localize(Diag.Message(task.Exception));
+#endif
                 // An empty localized message falls back to the generic import failure text.
                 error.Text=string.IsNullOrEmpty(detail)?UiText.T("添加未完成，请稍后重试"):detail;
+#if FIRST_COMMIT_COPY
+                error.Text=string.IsNullOrEmpty(detail)?Ops.OfficeImportFailure("AssistantArtifact.Import",detail):detail;
+#endif
             });},TaskScheduler.Default);
         };
     }

@@ -290,7 +290,7 @@ namespace Misavex
             var shot = new RenderTargetBitmap((int)Math.Ceiling(size.Width), (int)Math.Ceiling(size.Height), 96, 96, PixelFormats.Pbgra32);
             shot.Render(assistantAttachmentRegion);
             shot.Freeze();
-            assistantAttachmentPhoto = new Image { Source = shot, Stretch = Stretch.Fill };
+            assistantAttachmentPhoto = new AttachmentPhoto { Source = shot, Stretch = Stretch.Fill };
             assistantAttachmentPhoto.Measure(size);
             assistantAttachmentPhoto.Arrange(new Rect(size));
             return assistantAttachmentComposer.TranslatePoint(new Point(assistantAttachmentComposer.ActualWidth * .65, 12), assistantMain);
@@ -322,7 +322,7 @@ namespace Misavex
                 TimeSpan cleanupAt = TimeSpan.FromMilliseconds(1240);
                 // Clone the photo so later changes to the composer image do not alter the ghost
                 // mid-flight.
-                var photo = new ImageBrush(CloneFrozenImageSource(assistantAttachmentPhoto.Source));
+                var photo = new ImageBrush(CloneFrozenImageSource(assistantAttachmentPhoto.ImageSource));
                 photo.Stretch = Stretch.UniformToFill; photo.AlignmentX = AlignmentX.Left; photo.AlignmentY = AlignmentY.Top;
                 var ghost = new Border
                 {

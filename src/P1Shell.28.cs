@@ -254,20 +254,33 @@ namespace Misavex {
             MountAccountForm(f, async delegate {
                 bool appChanged = app.IsChecked != savedApp;
                 bool mailChanged = mail.IsChecked != savedMail;
-                // E-mail goes with a settings_v2 command that carries both flags, so a popup
-                // change made at the same time rides along instead of racing it on one version.
+                // Built: e-mail goes with the settings_v2 command of the first commit's other
+                // notification dialog (user_Click, P1Shell.46.cs), which carries both flags, so a
+                // popup change made at the same time rides along instead of racing it on one version.
                 Task settings = mailChanged
                     ? cloudHost.CommitReminder(new Misavex.Cloud.ReminderCommand { action = "settings_v2",
                         enabled = app.IsChecked == true, email_enabled = mail.IsChecked == true, settings_version = version })
                     : Task.CompletedTask;
+#if FIRST_COMMIT_COPY
+                Task settings = mailChanged
+                    ? commands.SaveReminderSettingsAsync(new ReminderSettings(
+                        mail.IsChecked == true, version))
+                    : Task.CompletedTask;
+#endif
                 // The prompt appears only when switching system notifications on from off. If it
                 // is declined, the box is unchecked and the setting is stored as off.
                 if (native.IsChecked == true && !cloudHost.Client.SystemNotificationsEnabled && !await PromptAnyKeyAsync())
                     native.IsChecked = false;
                 cloudHost.Client.SetSystemNotifications(native.IsChecked == true);
+                // Built: the popup setting alone goes through SetReminderPopups on the same version.
                 Task popups = appChanged && !mailChanged
                     ? commands.SetReminderPopups(app.IsChecked == true, version)
                     : Task.CompletedTask;
+#if FIRST_COMMIT_COPY
+                Task popups = appChanged
+                    ? commands.SetReminderPopupsAsync(app.IsChecked == true)
+                    : Task.CompletedTask;
+#endif
                 // The reminder and popup saves run concurrently. Follow settings are saved only
                 // after both finish.
                 await Task.WhenAll(settings, popups);

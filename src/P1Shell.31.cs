@@ -188,21 +188,34 @@ namespace Misavex
         }
         async Task Contract(Contract c)
         {
-            var f = Form.OpenWG(Note, UiText.T("合同"), UiText.T("先添加合同版本文件。"));
+            var f = Form.OpenWG(Body, UiText.T("合同"), UiText.T("先添加合同版本文件。"));
+            // Built: the fields are filled from this window's lists with Fill (above), and Evidence
+            // picks the contract's files; CL, MP, V, We and File.Names exist nowhere.
             f.AddField(UiText.T("支出项目"), out ComboBox parent, Fill(matters.Select(item => K(item.Id, item.Title)), c.MatterId));
             f.AddField(UiText.T("名称"), out TextBox title, Form.Box(c.Title)); f.AddField(UiText.T("交易方"), out ComboBox party, Fill(people.Select(x => K(x.Id, x.Display)), c.Counterparty));
             f.AddField(UiText.T("序号"), out TextBox number, Form.Box(c.Number)); f.AddField(UiText.T("状态"), out ComboBox status, Fill(new[] { "draft", "negotiating", "approved", "signed", "completed", "suspended", "ended", "terminated", "archived" }.Select(v => K(v, ContractStatus(v))), c.Status));
+#if FIRST_COMMIT_COPY
+            f.AddField(UiText.T("支出项目"), out ComboBox parent, matterCombo => Matters([c.MatterId, c.MatterId]).ForEach(item => { var row = new ComboBoxItem(); row.Content = CL.MatterCode(item) + " · " + CL.Title(item, "matter"); row.Tag = item.Id; matterCombo.Items.Add(row); }));
+            f.AddField(UiText.T("名称"), out TextBox title, Form.Box(c.Title)); f.AddField(UiText.T("交易方"), out ComboBox party, MP.Combo(store.Counterparties(true).ToArray(), x => x, c.Counterparty));
+            f.AddField(UiText.T("序号"), out TextBox number, Form.Box(c.Number)); f.AddField(UiText.T("状态"), out ComboBox status, MP.Combo(new[] { "draft", "negotiating", "approved", "signed", "completed", "suspended", "ended", "terminated", "archived" }, v => V.Load(v, "status.contract"), c.Status));
+#endif
             f.AddField(UiText.T("金额"), out TextBox amount, Form.Box(Money.Input(c.Amount))); f.AddField(UiText.T("签署日"), out DatePicker signed, Form.Date(c.Signed)); f.AddField(UiText.T("生效日"), out DatePicker effective, Form.Date(c.Effective));
             f.AddField(UiText.T("依据报价"), out ComboBox quote, Fill(new[] { K("", UiText.T("不依据报价")) }.Concat(store.Records<Quote>().Where(q => InMatter(q, c.MatterId)).Select(q => K(q.Id, q.Title + " · " + P(q.Supplier)))), c.QuoteId ?? ""));
             f.AddField(UiText.T("备注"), out TextBox notes, Form.Box(c.Notes)); var files = Evidence(f, c); f.AddField(UiText.T("修改原因"), out TextBox reason, Form.Box(UiText.T("合同修改"), false));
+#if FIRST_COMMIT_COPY
+            f.AddField(UiText.T("依据报价"), out ComboBox quote, MP.Combo(We.Show(Quotes(view.Cache.Result, true), We.Row).ToArray(), We.Pick, c.QuoteId));
+            f.AddField(UiText.T("备注"), out TextBox notes, Form.Box(c.Notes)); var files = File.Names(f, Files(c.Files)); f.AddField(UiText.T("修改原因"), out TextBox reason, Form.Box(UiText.T("合同修改"), false));
+#endif
             await f.ShowAsync(); c.MatterId = RequireMatterChoice(parent); c.Title = title.Text; c.Counterparty = Value(party); c.Number = number.Text; c.Status = Value(status); c.Amount = Money.Parse(amount.Text); c.Signed = Form.DateValue(signed); c.Effective = Form.DateValue(effective); c.QuoteId = Null(Value(quote)); c.Notes = notes.Text; c.Files = Selected(files).ToList(); c.Reason = reason.Text;
-            LedgerRecord r = await commands.SaveLedger(c); view.Kind = "contract"; view.Id = r.Id; f.Accept(); Refresh(); Note(UiText.T("合同版本已保存。"));
+            LedgerRecord r = await commands.SaveLedger(c); view.Kind = "contract"; view.Id = r.Id; f.Accept(); Note(UiText.T("合同版本已保存。"));
+            Refresh();
         }
         async Task Budget(Budget b)
         {
-            var f = Form.OpenWG(Note, UiText.T("预算"), UiText.T("保存项目版预算基线。"));
+            var f = Form.OpenWG(Body, UiText.T("预算"), UiText.T("保存项目版预算基线。"));
             f.AddField(UiText.T("金额"), out TextBox amount, Form.Box(Money.Input(b.Amount))); f.AddField(UiText.T("备注"), out TextBox notes, Form.Box(b.Notes));
-            await f.ShowAsync(); b.Amount = Money.Parse(amount.Text); b.Notes = notes.Text; await commands.SaveLedger(b); f.Accept(); Refresh(); Note(UiText.T("预算已保存。"));
+            await f.ShowAsync(); b.Amount = Money.Parse(amount.Text); b.Notes = notes.Text; await commands.SaveLedger(b); f.Accept(); Note(UiText.T("预算已保存。"));
+            Refresh();
         }
         // Built copy: EditQuote in P1Shell.32.cs (its save is SaveQuote there).
 #if FIRST_COMMIT_COPY

@@ -27,8 +27,8 @@ namespace Misavex
             ClearReminderBanner();
             Refresh(); Note(UiText.T("已取消本次稍后提醒，业务安排保持原值。"));
         }
-#if FIRST_COMMIT_COPY
         // Built copy: Snooze in P1Shell.7.cs.
+#if FIRST_COMMIT_COPY
         void Snooze(Reminder r){
             Form f=new Form(UiText.T("稍后提醒"),UiText.T("立即提醒确认的是业务执行时间不被系统覆盖；这里确认提醒推迟后的最早下一次弹出时间。"));
             // Uses After(r) when it has a value. Otherwise it falls back to now plus 1 hour for
@@ -66,8 +66,8 @@ namespace Misavex
         }
 		#endregion
 		#region 最初项目重点事项会议
-#if FIRST_COMMIT_COPY
         // Nothing calls ProjectMenu; built copy of CompleteProject: P1Shell.9.cs.
+#if FIRST_COMMIT_COPY
 		void ProjectMenu(Project p){
             ContextMenu m=new ContextMenu();
             m.Items.Add(new MenuItem{Header=UiText.T("重命名或修改说明"),Command=Command(delegate{EditProject(p);})});
@@ -112,8 +112,8 @@ namespace Misavex
 #endif
 		#endregion
 		#region 最初事项任务财务
-#if FIRST_COMMIT_COPY
         // Built copy of LinkMatter: P1Shell.9.cs; nothing calls MatterMenu or PersonMenu.
+#if FIRST_COMMIT_COPY
 		void LinkMatter(Project p){
             Form f=new Form(UiText.T("归入项目"));
             // Lists only matters not already in this project.

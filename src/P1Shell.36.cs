@@ -12,11 +12,11 @@ namespace Misavex {
             public async Task RemoveAttendee() {
                 // Cancelling the prompt returns before any change is sent. The list is refreshed
                 // only after SetAttendee finishes.
-                if (!shell.Confirm(UiText.T("从「") + m.Title + UiText.T("」参会名单中移除「") + p.Name + UiText.T("」？会议与待办保留，会议名单也会同步更新。"), "请确认")) {
+                if (!dmu.dmn.Confirm(UiText.T("从「") + m.Title + UiText.T("」参会名单中移除「") + dmu.p.Name + UiText.T("」？会议与待办保留，会议名单也会同步更新。"), "请确认")) {
                     return;
                 }
-                await shell.commands.SetAttendee(m, p.Id, false);
-                shell.Refresh();
+                await dmu.dmn.commands.SetAttendee(m, dmu.p.Id, false);
+                dmu.dmn.Refresh();
             }
         }
         private sealed class AttendeeAddScope {

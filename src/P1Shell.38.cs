@@ -55,7 +55,9 @@ async Task<AssistantTurn> SendAssistantMessage(string thread, string draftText, 
         if (fromComposer && thread == assistantThreadId) { assistantInput.Clear(); assistantNotice.Text = ""; }
         if (attached) RenderAssistantAttachments();
         RenderAssistantMessages();
-        if (sendOrigin.HasValue) { assistantDraftThreadId = thread; assistantPendingAttachmentAnimations++; AnimateAssistantAttachmentSend(thread, turn.id, sendOrigin.Value); }
+        // The fly-in runs only for the thread and the pending count that are set here.
+        if (sendOrigin.HasValue) { assistantDraftThreadId = thread; assistantPendingAttachmentAnimations++; }
+        if (sendOrigin.HasValue) AnimateAssistantAttachmentSend(thread, turn.id, sendOrigin.Value);
         UpdateAssistantInput();
         var reply = await cloudHost.Client.AssistantSendStream(thread, turn.id, question, ModelForAssistantThread(thread), e => {
             // Only content events count as a reply. The finally block uses this flag to decide

@@ -55,7 +55,7 @@ public sealed partial class P1Shell {
         BackgroundFormNotice(f);
         RestoreFocus(priorName);
     }
-    void Safe(Action action){ try{action();}catch(Exception ex){ErrorBox(ex);}}
+    void Safe(Action action){ try{action();}catch(Exception ex){Note(ex.Message);DotoDialog.Show(Window,ex.Message,UiText.T("操作未完成"));}}
     void ErrorBox(Exception ex){Note(ex.Message);DotoDialog.Show(Window,ex.Message,UiText.T("操作未完成"));}
     bool Confirm(string message,string title="请确认") { return DotoDialog.Show(Window,message,title,MessageBoxButton.OKCancel,MessageBoxImage.Question)==MessageBoxResult.OK; }
     /// <summary>

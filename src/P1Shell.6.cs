@@ -374,8 +374,14 @@ namespace Misavex
                         return;
                     }
                     // The box is cleared only after the add succeeds, so the text survives a
-                    // failure.
+                    // failure. Built copy: SaveQuickUnscheduled (P1Shell.33.cs), the quick add
+                    // that saves the text, clears the box and refreshes.
                     await SaveQuickUnscheduled();
+#if FIRST_COMMIT_COPY
+                    await commands.QuickAddAsync(text);
+                    ((TextBox)quick.Content).Text = "";
+                    Refresh();
+#endif
                     return;
                 }
                 // Empty text defers to NewCurrent, which runs its own guards again.
@@ -383,6 +389,10 @@ namespace Misavex
                 // Asset and finance pages ignore the typed text, and it is not cleared.
                 if (view.Page == "asset" || view.Page == "finance") { NewP3(); return; }
                 await SaveQuickUnscheduled();
+#if FIRST_COMMIT_COPY
+                await commands.QuickAddAsync(text);
+                ((TextBox)quick.Content).Text = ""; Refresh();
+#endif
             }
             catch (Exception e) { Note(e is UnauthorizedAccessException ? UiText.T("只读审查副本禁止新建或修改") : e.Message); }
         }

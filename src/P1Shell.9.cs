@@ -160,9 +160,12 @@ namespace Misavex
                 // Stamp rejects an incomplete date. A ticked start box with no usable value is
                 // rejected here rather than saved as "no start time".
                 if (dateWasSet && m.Start is null) throw new Exception(UiText.T("请填写完整的日期、24 小时制小时和两位数分钟"));
-                // The order check is an ordinal string comparison of the two UTC stamps. It runs
-                // only when a start time was set, so an end time alone is accepted unchecked.
+                // The order check is an ordinal string comparison, made before both values pass
+                // through Stamp below. It runs only when a start time was set, so an end time
+                // alone is accepted unchecked.
                 if (m.End is not null && dateWasSet && string.CompareOrdinal(m.End, m.Start) < 0) throw new Exception(UiText.T("结束时间不能早于开始时间"));
+                // Both times are normalised by Stamp only after validation passes.
+                if (m.Start is not null) m.Start = WorkTime.Stamp(m.Start); if (m.End is not null) m.End = WorkTime.Stamp(m.End);
                 // The reason is required only for cancelled meetings. Other statuses save whatever
                 // text is left.
                 if (m.Status == "cancelled" && m.CancelReason.Length == 0) throw new Exception(UiText.T("取消会议时请填写取消原因"));

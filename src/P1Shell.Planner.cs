@@ -50,9 +50,13 @@ public sealed partial class P1Shell {
             open.Content = body;
             AutomationProperties.SetName(open, UiText.T("打开提醒：") + taskTitle + "，" + when);
             AutomationProperties.SetAutomationId(open, "recent-reminder-" + r.Id);
-            // "follow" and "planned" are no pages of this window; the row opens its to-do through
-            // ReminderTaskLink (P1Shell.Part57.cs), marking an unread reminder read.
+            // Built copy: the row of the first commit's other bell, ReminderTaskLink.Open
+            // (P1Shell.Part57.cs), opens its to-do and marks an unread reminder read; "follow" and
+            // "planned" are no pages of this window.
             open.Click += new ReminderTaskLink { item = new ReminderItem { state = new ReminderPopoverState { shell = this, seen = seen }, r = r }, task = task }.Open;
+#if FIRST_COMMIT_COPY
+            open.Click += delegate { view.Id = null; Page(r.Kind == "follow" ? "follow" : (r.Due.Date == ReminderNow.Date ? "today" : "planned")); };
+#endif
             row.Children.Add(open);
             if (!seen) {
                 Button done = Btn(UiText.T("标为已读"), async delegate { await MarkRecentRemindersRead(new[] { r.Id }); });

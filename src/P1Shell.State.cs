@@ -196,6 +196,9 @@ namespace Misavex
         private DesktopUpdatePhase? aboutRenderedPhase;
         private TextBlock aboutRestartNotice;
         private Button aboutUpdateAction;
+        // The About page's clipboard writer and link opener (TryAboutCopy, TryOpenAboutExternal).
+        private readonly Action<string> aboutWriteClipboard = Clipboard.SetText;
+        private readonly Action<string> aboutOpenExternal = OpenAboutExternal;
         private TextBlock aboutUpdateDetail;
         private Border aboutUpdateIcon;
         private TextBlock aboutUpdateTitle;
@@ -301,7 +304,7 @@ namespace Misavex
         private UniformGrid assistantAttachmentCards;
         private Border assistantAttachmentComposer;
         private TextBlock assistantAttachmentIssue;
-        private Image assistantAttachmentPhoto;
+        private AttachmentPhoto assistantAttachmentPhoto;
         private StackPanel assistantAttachmentRegion;
         private readonly Dictionary<string, AttachmentRetry> assistantAttachmentRetries = new Dictionary<string, AttachmentRetry>();
         private readonly Dictionary<string, List<LocalAttachment>> assistantAttachments = new Dictionary<string, List<LocalAttachment>>();
@@ -499,12 +502,23 @@ namespace Misavex
             public P1Shell cmn;
             public bool completed;
         }
-        // Captured state of the attendee-removal handler (P1Shell.36.cs).
+        // Captured state of the attendee-removal handler (P1Shell.36.cs): the meeting, and through
+        // dmu the window and the person.
         private sealed partial class jx
         {
-            public P1Shell shell;
-            public Person p;
+            public PersonAttendanceScope dmu;
             public Meeting m;
+        }
+        private sealed class PersonAttendanceScope
+        {
+            public P1Shell dmn;
+            public Person p;
+        }
+        // The photo of the composer's attachment cards that flies into the sent message
+        // (P1Shell.26.cs), laid out at the cards' size; the flight reads its ImageSource.
+        private sealed class AttachmentPhoto : Image
+        {
+            public ImageSource ImageSource { get { return Source; } }
         }
     }
 }

@@ -286,7 +286,12 @@ namespace Misavex
         private void ReminderFilters(WrapPanel row)
         {
             row.Children.Add(Choice(UiText.T("提醒状态"), new[] { K("all", UiText.T("全部提醒")), K("pending", UiText.T("未查看")), K("seen", UiText.T("已查看")), K("snoozed", UiText.T("稍后提醒")), K("invalid", UiText.T("已失效")) }, view.ReminderState, s => { view.ReminderState = s; RenderList(); }, false));
-            // Every due pending reminder is marked seen through the commands.
+#if FIRST_COMMIT_COPY
+            // A sync runs only when the store reports that something changed.
+            row.Children.Add(Btn(UiText.T("全部标为已查看"), async delegate { try { if (store.MarkAllRemindersSeen()) { await commands.Sync(); } Refresh(); RestoreFocus(UiText.T("全部标为已查看")); } catch (Exception error) { ErrorBox(error); } }, false));
+#endif
+            // Built: every due pending reminder is marked seen through MarkReminders, which saves
+            // the change itself (in the cloud program, on the server), so no sync follows.
             row.Children.Add(Btn(UiText.T("全部标为已查看"), async delegate { try { await commands.MarkReminders(store.DueReminders(WorkTime.Now).Select(r => r.Id).ToList(), "seen"); Refresh(); RestoreFocus(UiText.T("全部标为已查看")); } catch (Exception error) { ErrorBox(error); } }, false));
             row.Children.Add(Btn(UiText.T("提醒设置"), ReminderSettings, false));
         }
@@ -313,11 +318,17 @@ namespace Misavex
             form.Track(delegate { return enabled.IsChecked == true ? "1" : "0"; });
             RunForm(form, async delegate
             {
-                // The save itself is the settings form's handler, dd.cnb (P1Shell.30.cs).
+                // Built copy: the settings form's own save, dd.cnb (P1Shell.30.cs), which saves the
+                // popup setting and closes the form.
                 await new dd { f = form, enabled = enabled, cmz = this, expectedVersion = expected }.cnb();
-                Refresh();
-                Poll();
-                RestoreFocus(UiText.T("提醒设置"));
+#if FIRST_COMMIT_COPY
+                if (await commands.ReminderSettings(enabled.IsChecked == true, expected))
+#endif
+                {
+                    Refresh();
+                    Poll();
+                    RestoreFocus(UiText.T("提醒设置"));
+                }
             });
             Poll();
         }
@@ -431,7 +442,12 @@ namespace Misavex
                 row.Children.Add(Btn(UiText.T("查看提醒"), delegate { ClearReminderBanner(); ShowRecentReminders(); }, false));
                 row.Children.Add(Btn(UiText.T("关闭这批提示"), async delegate
                 {
+                    // Built: MarkReminders saves the reminders' state itself (in the cloud program,
+                    // on the server), so no store write and sync follow; the same below.
                     try { await commands.MarkReminders(ids, "seen"); ClearReminderBanner(); Refresh(); Poll(); RestoreFocus(UiText.T("查看提醒")); } catch (Exception error) { ErrorBox(error); }
+#if FIRST_COMMIT_COPY
+                    try { store.MarkRemindersShown(ids, now); await commands.Sync(); ClearReminderBanner(); Refresh(); Poll(); RestoreFocus(UiText.T("查看提醒")); } catch (Exception error) { ErrorBox(error); }
+#endif
                 }, false));
                 return;
             }
@@ -453,6 +469,11 @@ namespace Misavex
                 {
                     ClearReminderBanner(); await commands.MarkReminders(new[] { r2.Id }, "seen");
                     Refresh(); Open("task", item.Id); RestoreFocus(UiText.T("返回"));
+#if FIRST_COMMIT_COPY
+                    ClearReminderBanner(); store.Seen(r2, now);
+                    bool sync = await commands.Sync(); Refresh(); ShowReminderTask(item);
+                    if (sync) { RestoreFocus(UiText.T("返回")); } else { RestoreFocus(UiText.T("云端同步失败，待办已显示。")); }
+#endif
                 }
                 catch (Exception error) { ErrorBox(error); }
             }, false));
@@ -460,11 +481,17 @@ namespace Misavex
             {
                 // The snooze ends 15 minutes from the click, not from the poll time held in now.
                 try { ClearReminderBanner(); await commands.MarkReminders(new[] { r2.Id }, "snooze", 15); Refresh(); Poll(); RestoreFocus(UiText.T("稍后提醒")); }
+#if FIRST_COMMIT_COPY
+                try { ClearReminderBanner(); store.Snooze(r2, now, WorkTime.Now.AddMinutes(15)); bool sync = await commands.Sync(); Refresh(); Poll(); if (sync) { RestoreFocus(UiText.T("稍后提醒")); } else { RestoreFocus(UiText.T("云端同步失败，提醒已保存。")); } }
+#endif
                 catch (Exception error) { ErrorBox(error); }
             }), false));
             actions.Children.Add(Btn(UiText.T("关闭提醒"), async delegate
             {
                 try { ClearReminderBanner(); await commands.MarkReminders(new[] { r2.Id }, "seen"); Refresh(); Poll(); RestoreFocus(UiText.T("关闭提醒")); }
+#if FIRST_COMMIT_COPY
+                try { ClearReminderBanner(); store.Dismiss(r2, now); bool sync = await commands.Sync(); Refresh(); Poll(); if (sync) { RestoreFocus(UiText.T("关闭提醒")); } else { RestoreFocus(UiText.T("云端同步失败，提醒已保存。")); } }
+#endif
                 catch (Exception error) { ErrorBox(error); }
             }, false));
         }

@@ -358,17 +358,37 @@ namespace Misavex
             followingCurrentDetail = null; followingLinkedFinding = linkedFinding;
             followingList.Visibility = Visibility.Collapsed; followingDetail.Visibility = Visibility.Visible;
             followingDetail.Children.Clear(); followingDetail.Children.Add(FollowingDetailLoadingSkeleton());
+            // Built copy: LoadFollowingDetail (ShellWindow.P1.cs) reads and renders the detail
+            // through the window's cloudHost.
             var detailHost = cloudHost;
+#if FIRST_COMMIT_COPY
+            // The host is refreshed and kept locally so the response can be checked against the
+            // host that served it.
+            var detailHost = cloudHost = CloudHost(); ApplyCloudState();
+#endif
             try
             {
                 // Having no host or client is reported through the same catch path as binding
                 // failures.
                 if (detailHost == null || detailHost.Client == null) throw new AccountBindingException(AccountBindingKind.Offline);
+#if FIRST_COMMIT_COPY
+                var response = await detailHost.Client.ReadProjectFollowAsync(id, findingId);
+                if (!IsCurrentCloudHost(detailHost, response.Context)) return;
+#endif
                 if (generation != followingDetailGeneration || followingSelection != id) return;
                 await LoadFollowingDetail(id);
+#if FIRST_COMMIT_COPY
+                RenderFollowingDetail(response);
+#endif
             }
             catch (AccountBindingException ex)
             {
+#if FIRST_COMMIT_COPY
+                // Cloud state is reset before the generation check, so it happens even when this
+                // request is stale.
+                cloudHost = BackgroundCloudHost();
+                ApplyCloudState();
+#endif
                 if (generation != followingDetailGeneration || followingSelection != id) return;
                 followingDetail.Children.Clear();
                 followingDetail.Children.Add(FollowingLabel(UiText.T("关注详情暂时无法打开。") + " " + ex.Message, 15, true));

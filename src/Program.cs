@@ -11,6 +11,8 @@ namespace Misavex
         /// <summary>将北京时间换算为 UTC 的 ISO 8601 字符串。调用方必须传入本地北京时间。</summary>
         public static string Stamp(DateTime local) => new DateTimeOffset(
             DateTime.SpecifyKind(local, DateTimeKind.Unspecified), TimeSpan.FromHours(8)).UtcDateTime.ToString("o");
+        /// <summary>Writes a stored stamp again in the UTC form of Stamp(DateTime).</summary>
+        public static string Stamp(string stamp) => Stamp(Local(stamp));
         /// <summary>读取两种格式：日期=北京时间，带时区时间=UTC。</summary>
         public static DateTime Local(string stamp)
         {

@@ -22,6 +22,10 @@ using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.WordExtractor;
 using WinForms = System.Windows.Forms;
 using Misavex.Cloud;
+// Kept out: no Misavex.P2 exists, and nothing in this file names P2.
+#if FIRST_COMMIT_COPY
+using P2 = Misavex.P2;
+#endif
 
 namespace Misavex {
     public sealed partial class P1Shell {

@@ -518,8 +518,12 @@ namespace Misavex.Cloud
 
         internal async Task<AssistantThread[]> AssistantThreads()
         {
-            // The session list also keeps the archived threads that the pages read from the cache.
+            // Built copy: ListAssistantThreads (CloudClient.9.cs), the session list, which also
+            // keeps the archived threads that the pages read from the cache after this call.
             return await ListAssistantThreads();
+#if FIRST_COMMIT_COPY
+            return await Invoke<AssistantThread[]>(new { action = "threads" });
+#endif
         }
 
         internal async Task<AssistantThread> OrganizeAssistantThread(AssistantThread thread, string action)

@@ -12,6 +12,10 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+// Kept out: no Misavex.Localization namespace exists; UiText stands in Misavex.
+#if FIRST_COMMIT_COPY
+using Misavex.Localization;
+#endif
 
 namespace Misavex.Cloud
 {
