@@ -338,8 +338,8 @@ namespace Misavex
         void RenderAssistantMessages() { RenderAssistantMessagesCore(false); }
         void RenderAssistantMessagesCore(bool keepScroll, bool reopen = false)
         {
-            if (assistantMessages == null) return; double oldOffset = assistantScroll.VerticalOffset; bool selected = assistantMessageViews.Values.Any(view => !view.Selection.IsEmpty);
-            AssistantMessageText focusedView = assistantMessageViews.Values.FirstOrDefault(view => view.IsKeyboardFocusWithin);
+            if (assistantMessages == null) return; double oldOffset = assistantScroll.VerticalOffset; bool selected = assistantMessageViews.Values.Any(HasSelection);
+            AssistantMessageText focusedView = assistantMessageViews.Values.FirstOrDefault(HasKeyboardFocus);
             // A thread switch or forced reopen drops cached views, the history window, selection
             // and focus. It also bumps the generation so pending loads are ignored.
             if (reopen || assistantRenderedThread != assistantThreadId)

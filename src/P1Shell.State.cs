@@ -362,7 +362,6 @@ namespace Misavex
         private string assistantPreferenceError;
         private bool assistantPreferenceSaving;
         private bool assistantProjectAccessRejected;
-        private readonly List<AssistantProjectFile> assistantProjectFiles = new List<AssistantProjectFile>();
         private P1Shell.ProjectFilePicker assistantProjectPicker;
         private readonly Dictionary<string, string> assistantProjectScopes = new Dictionary<string, string>();
         private int assistantReadGeneration;
@@ -371,7 +370,6 @@ namespace Misavex
         private UIElement assistantRenderSentinel;
         private readonly HashSet<string> assistantSaving = new HashSet<string>();
         private ScrollViewer assistantScroll;
-        private readonly HashSet<string> assistantSelectedAttachments = new HashSet<string>();
         private Button assistantSend;
         private readonly HashSet<string> assistantSending = new HashSet<string>();
         private int assistantSkillAnimation;

@@ -45,10 +45,10 @@ namespace Misavex
         public string Description = "", Owner = "self", Status = "active";
         public bool Followed;
         /// <summary>
-        /// The project's documents as the last follow detail listed them (cloud only, not stored).
+        /// The follow detail hands over the project's documents; no page of this window lists
+        /// them, so they are not kept.
         /// </summary>
-        internal Cloud.CloudDocument[] CloudDocuments = new Cloud.CloudDocument[0];
-        internal void SetCloudDocuments(Cloud.CloudDocument[] documents) { CloudDocuments = documents; }
+        internal void SetCloudDocuments(Cloud.CloudDocument[] documents) { }
     }
     public sealed class Meeting
     {

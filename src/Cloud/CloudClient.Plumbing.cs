@@ -247,10 +247,10 @@ internal sealed partial class CloudClient : IDisposable {
   }
 }
 /// <summary>
-/// Tells listeners that the signed-in access token changed; an empty token means none.
+/// Told when the signed-in access token changes (an empty token means none); nothing in this
+/// program listens for it.
 /// </summary>
 internal static class DE {
-  internal static event Action<string> TokenChanged;
-  internal static void OnTokenChanged(string token) { Action<string> changed = TokenChanged; if (changed != null) changed(token); }
+  internal static void OnTokenChanged(string token) { }
 }
 }
