@@ -123,11 +123,15 @@ namespace Misavex {
             };
             // One handler serves enter and over, so feedback is refreshed while the pointer moves.
             target.PreviewDragEnter += over; target.PreviewDragOver += over;
-            target.PreviewDragLeave += delegate(object sender, DragEventArgs e) { Current = null; highlight(false, null); };
+            // Leaving or dropping ends the drag over this target; these run before the handlers
+            // below, so the highlight callbacks already see it.
+            target.PreviewDragLeave += delegate { Current = null; };
+            target.PreviewDrop += delegate { Current = null; };
+            target.PreviewDragLeave += delegate(object sender, DragEventArgs e) { highlight(false, null); };
             target.PreviewDrop += delegate(object sender, DragEventArgs e) {
                 if (activePage != null && !activePage() || !HasFileDrop(e.Data)) return;
                 // The highlight is cleared before validation because the drag ends either way.
-                e.Handled = true; e.Effects = DragDropEffects.None; Current = null; highlight(false, null);
+                e.Handled = true; e.Effects = DragDropEffects.None; highlight(false, null);
                 // A disabled target still consumes the drop, but does nothing.
                 if (!enabled()) return;
                 // Copy is set only after select returns. If select throws, the effect stays None
@@ -189,8 +193,6 @@ namespace Misavex {
             else foreach (string id in ids) store.MarkReminder(id, "pending", at ?? WorkTime.Stamp(WorkTime.Now.AddMinutes(minutes)));
             return Task.FromResult(true);
         }
-        /// <summary>Drops the snooze time; the reminder stays pending at its own due time.</summary>
-        public virtual Task CancelSnooze(string id) { store.MarkReminder(id, "pending"); return Task.FromResult(true); }
         public virtual Task SetReminderPopups(bool enabled, long expectedVersion = 0) { store.SetReminderPopups(enabled); return Task.FromResult(true); }
         public virtual Task<Todo> Create(string id, string title, string notes, string planned, string due) { return Task.FromResult(store.Create(id, title, notes, planned, due)); }
         public virtual Task<Person> SavePerson(Person p) { return Task.FromResult(store.SavePerson(p)); }

@@ -24,7 +24,7 @@ namespace Misavex
         private ShellCommands commands;
         private Todo current;
         private bool dialogOpen;
-        private string focusKind;
+        private string focusKind = "matter";
         private List<FollowUp> followUps = new List<FollowUp>();
         private bool initialBoundsChecked;
         private DateTime lastDay = WorkTime.Now.Date;
@@ -33,7 +33,7 @@ namespace Misavex
         private List<Matter> matters = new List<Matter>();
         private List<Meeting> meetings = new List<Meeting>();
         private List<Person> people = new List<Person>();
-        private string personState;
+        private string personState = "当前";
         private string problemSource;
         private List<Project> projects = new List<Project>();
         private string quickId;
@@ -196,6 +196,9 @@ namespace Misavex
         private DesktopUpdatePhase? aboutRenderedPhase;
         private TextBlock aboutRestartNotice;
         private Button aboutUpdateAction;
+        // The About page's clipboard writer and link opener (TryAboutCopy, TryOpenAboutExternal).
+        private readonly Action<string> aboutWriteClipboard = Clipboard.SetText;
+        private readonly Action<string> aboutOpenExternal = OpenAboutExternal;
         private TextBlock aboutUpdateDetail;
         private Border aboutUpdateIcon;
         private TextBlock aboutUpdateTitle;
@@ -301,7 +304,7 @@ namespace Misavex
         private UniformGrid assistantAttachmentCards;
         private Border assistantAttachmentComposer;
         private TextBlock assistantAttachmentIssue;
-        private Image assistantAttachmentPhoto;
+        private AttachmentPhoto assistantAttachmentPhoto;
         private StackPanel assistantAttachmentRegion;
         private readonly Dictionary<string, AttachmentRetry> assistantAttachmentRetries = new Dictionary<string, AttachmentRetry>();
         private readonly Dictionary<string, List<LocalAttachment>> assistantAttachments = new Dictionary<string, List<LocalAttachment>>();
@@ -359,7 +362,6 @@ namespace Misavex
         private string assistantPreferenceError;
         private bool assistantPreferenceSaving;
         private bool assistantProjectAccessRejected;
-        private readonly List<AssistantProjectFile> assistantProjectFiles = new List<AssistantProjectFile>();
         private P1Shell.ProjectFilePicker assistantProjectPicker;
         private readonly Dictionary<string, string> assistantProjectScopes = new Dictionary<string, string>();
         private int assistantReadGeneration;
@@ -368,7 +370,6 @@ namespace Misavex
         private UIElement assistantRenderSentinel;
         private readonly HashSet<string> assistantSaving = new HashSet<string>();
         private ScrollViewer assistantScroll;
-        private readonly HashSet<string> assistantSelectedAttachments = new HashSet<string>();
         private Button assistantSend;
         private readonly HashSet<string> assistantSending = new HashSet<string>();
         private int assistantSkillAnimation;
@@ -499,12 +500,23 @@ namespace Misavex
             public P1Shell cmn;
             public bool completed;
         }
-        // Captured state of the attendee-removal handler (P1Shell.36.cs).
+        // Captured state of the attendee-removal handler (P1Shell.36.cs): the meeting, and through
+        // dmu the window and the person.
         private sealed partial class jx
         {
-            public P1Shell shell;
-            public Person p;
+            public PersonAttendanceScope dmu;
             public Meeting m;
+        }
+        private sealed class PersonAttendanceScope
+        {
+            public P1Shell dmn;
+            public Person p;
+        }
+        // The photo of the composer's attachment cards that flies into the sent message
+        // (P1Shell.26.cs), laid out at the cards' size; the flight reads its ImageSource.
+        private sealed class AttachmentPhoto : Image
+        {
+            public ImageSource ImageSource { get { return Source; } }
         }
     }
 }
