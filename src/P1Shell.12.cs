@@ -483,7 +483,7 @@ public sealed partial class P1Shell {
         content.Children.Add(panel);
         UpdateLanguageSettings();
 
-        languageChoice.SelectionChanged += async (s, e) => await SaveLanguageSetting();
+        languageChoice.SelectionChanged += LanguageChoiceChanged;
     }
 
     private void UpdateLanguageSettings() {

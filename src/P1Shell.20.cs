@@ -502,6 +502,9 @@ namespace Misavex
                 }
                 if (turn.result != null && (turn.result.artifacts ?? new Misavex.Cloud.AssistantArtifact[0]).Length > 0)
                     AddAssistantArtifacts(reply, turn);
+                StackPanel actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(14, 0, 0, 10) };
+                AddAssistantSourceAction(actions, turn); AddAssistantChangedRecordAction(actions, turn); AddAssistantArtifactAction(actions, turn);
+                if (actions.Children.Count > 0) reply.Children.Add(actions);
                 AddAssistantMemoryButton(reply, turn, "assistant", false);
                 rows.Add(reply);
             }
