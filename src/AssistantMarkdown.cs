@@ -347,7 +347,11 @@ internal static class AssistantMarkdown
             // "![" (image syntax) is not treated as a link.
             if (c == '[' && (i == 0 || text[i - 1] != '!'))
             {
-                int split = text.IndexOf("](", i + 1, StringComparison.Ordinal);
+                int split = Closing(text, "]", i + 1);
+                if (split < 0 || split + 1 >= text.Length || text[split + 1] != '(')
+                {
+                    split = -1;
+                }
                 int close = split < 0 ? -1 : text.IndexOf(')', split + 2);
                 // Needs a non-empty label and URL, and only absolute http or https targets become
                 // links. The first ")" ends the URL, so URLs with nested parentheses are cut
