@@ -62,7 +62,7 @@ namespace Misavex.Cloud
             if (result.cleared)
             {
                 AssistantCache cache = ReadAssistantCache();
-                cache.state.memories = new AssistantMemory[0];
+                if (cache.state != null) cache.state.memories = new AssistantMemory[0];
                 cache.overview = new AssistantMemoryOverview();
                 CacheAssistant();
             }
