@@ -308,6 +308,9 @@ public sealed partial class P1Shell {
         MountAccountForm(c.f, c.SaveAsync);
     }
 
+    // Set once a banner has been shown for the current cloudBannerStamp.
+    private bool cloudBannerShown;
+
     internal void CloudClearReminderDisplay() {
         cloudBannerStamp = null;
         hiddenCloudReminders.Clear();
@@ -320,10 +323,10 @@ public sealed partial class P1Shell {
         // means the user already closed the banner for these claims, so they are hidden. Because
         // the key includes the version, a claim with a newer version shows again.
         string stamp = string.Join("|", claims.Select(c => c.id + "/" + c.version));
-        if (cloudBannerStamp == stamp && activeReminderIds.Count == 0)
+        if (cloudBannerStamp == stamp && cloudBannerShown && activeReminderIds.Count == 0)
             foreach (var claim in claims)
                 hiddenCloudReminders.Add(claim.id + "/" + claim.version);
-        if (cloudBannerStamp != stamp) { ClearReminderBanner(); cloudBannerStamp = stamp; }
+        if (cloudBannerStamp != stamp) { ClearReminderBanner(); cloudBannerStamp = stamp; cloudBannerShown = false; }
         // The banner appears only when popups are enabled, the window is active (or there is no
         // desktop host), no form or picker is open and no banner is already showing.
         if (store.ReminderPopupsEnabled && (cloudHost.Desktop == null || Window.IsActive)
@@ -332,8 +335,10 @@ public sealed partial class P1Shell {
                 .Where(c => !hiddenCloudReminders.Contains(c.id + "/" + c.version))
                 .Select(c => c.id).ToArray();
             var reminders = store.Reminders().Where(r => ids.Contains(r.Id)).ToList();
-            if (reminders.Count > 0)
+            if (reminders.Count > 0) {
                 ShowReminderBanner(reminders, recoveryCheck, now);
+                cloudBannerShown = true;
+            }
         }
         // recoveryCheck applies to only one result call.
         recoveryCheck = false;
