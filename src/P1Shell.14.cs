@@ -165,7 +165,7 @@ public sealed partial class P1Shell {
     weekSaving=true;
     // The matter may have been removed while the form was open.
     if(item.Matter.Length>0&&!matters.Any(m=>m.Id==item.Matter)){weekError.Text=UiText.T("所选事项已不存在");weekError.Visibility=Visibility.Visible;weekSaving=false;save.Deactivate();return;}
-    CloseWeekComposer();
+    weekSaving=false;CloseWeekComposer();
     // The catch keeps exceptions from escaping this async void handler onto the dispatcher.
     try{await commands.Apply(Store.AddTodo(commands.main,item));}catch(Exception exception){commands.Notice(Errors.Message(exception,UiText.T("保存失败，草稿仍在本机")));}
   }
