@@ -304,7 +304,7 @@ namespace Misavex
             // This holds the end instant, not a length; the length passed to PlanAsync is duration
             // - dropStart. Both ends are rounded to ten minutes in the user's time zone and then
             // converted back to UTC.
-            var duration = proposal.AllDay ? WeekCalendar.WholeDayOnDate(dropStart.Date, userTimeZone).End :
+            var duration = proposal.AllDay ? WeekCalendar.WholeDayOnDate(proposal.End.AddTicks(-1).Date, userTimeZone).End :
                 userTimeZone.ToUtc(WeekCalendar.RoundTenMinute(userTimeZone.ToUser(proposal.End)));
             // A click without a drag on the task whose clock is current opens the timing panel and
             // saves nothing.
@@ -319,6 +319,8 @@ namespace Misavex
                 ShowTimingPanel(change.Task.Title, IsRunning(change.Task), finish);
                 return;
             }
+            // A click without a drag saves nothing.
+            if (!change.Dragged) return;
             // When the rounded range equals the stored one, no save is sent.
             if ((change.Task != null ? change.Task.Start : change.Meeting.Start) == dropStart &&
                 (change.Task != null ? change.Task.Finish : change.Meeting.End) == duration) return;
