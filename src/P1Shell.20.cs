@@ -197,7 +197,7 @@ namespace Misavex
                         // the session was not left, the reply is dropped and a fixed apology is
                         // shown instead. The finally still runs, but the memory archive and timing
                         // steps below are skipped.
-                        if (!left && (assistantState != state || assistantState.threads[thread] != state))
+                        if (!left && assistantState != state)
                         {
                             string toolReply = "我忘了刚才想回答什么，可以再问一次吗？";
                             if (MiloFeature.Enabled && assistantMessageViews.TryGetValue("assistant|" + followId, out AssistantMessageText view)) view.WriteAttachedReply(toolReply);
@@ -277,7 +277,7 @@ namespace Misavex
             catch (Exception exception)
             {
                 AssistantMiloFailure(exception);
-                if (draftText == null && assistantMessages != null)
+                if (draftText == null && assistantMessages != null && assistantMessages.Children.Count == 0)
                 {
                     StackPanel panel = new StackPanel();
                     foreach (UIElement child in assistantMessages.Children.OfType<UIElement>().ToArray())
