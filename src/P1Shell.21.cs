@@ -184,7 +184,7 @@ namespace Misavex
      if(cleanedThreads!=null){int removed=turn.result.attachments.RemoveAll(item=>cleanedThreads.Contains(item.source_thread_id));if(removed>0){ForgetAssistantAttachment(thread,turn);render=true;}}
      // Each open proposal is re-verified in turn, one awaited call at a time, with the draft flag
      // set.
-     if(turn.result.actions.Length>0)await VerifyAssistantProposal(assistantAccount,thread,turn,true);
+     if(turn.result.actions.Length>0){await VerifyAssistantProposal(assistantAccount,thread,turn,true);if(thread!=assistantThreadId)return;}
      continue;}
     // Open actions take the disposition: superseded becomes the action state dismissed, and
     // dismissed stays dismissed. Actions already done or dismissed are left as they are.
