@@ -308,10 +308,10 @@ namespace Misavex
             // real positions for the new bubble.
             Window.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(delegate
             {
-                if (!IsAssistantPage || !IsDescendantOf(bubble, assistantMain)) return;
+                if (!IsAssistantPage || !IsDescendantOf(bubble, assistantMain)) { bubble.Opacity = 1; return; }
                 // Animate only for the draft thread while sends are pending. A thread's key is
                 // removed once, so the counter drops once per send and never below zero.
-                if (assistantDraftThreadId != thread || assistantPendingAttachmentAnimations == 0) return;
+                if (assistantDraftThreadId != thread || assistantPendingAttachmentAnimations == 0) { bubble.Opacity = 1; return; }
                 if (assistantAttachmentSends.Remove(thread)) assistantPendingAttachmentAnimations = Math.Max(0, assistantPendingAttachmentAnimations - 1);
                 bubble.Opacity = 1;
                 Point destination = bubble.TranslatePoint(new Point(0, 0), assistantMain);
@@ -478,7 +478,11 @@ namespace Misavex
             // from this batch is still in it.
             if (!assistantAttachments.TryGetValue(thread, out latest) || !ReferenceEquals(latest, files) || !files.Exists(file => batch.Contains(file))) return;
             if (firstContent) { assistantDraftThreadId = thread; RenderAssistantMessages(); }
-            await queued;
+            try { await queued; }
+            catch
+            {
+                foreach (LocalAttachment file in batch) if (IsCurrentAssistantAttachment(thread, files, file)) file.Fail(UiText.T("该附件暂时无法读取，请重新选择。"));
+            }
             if (assistantAttachments.TryGetValue(thread, out latest) && ReferenceEquals(latest, files)) RenderAssistantAttachments();
         }
 
