@@ -250,8 +250,8 @@ namespace Misavex
             var files = File.Names(f, Files(q.Files));
             var advantages = f.AddTextArea(UiText.T("报价亮点"), q.Advantages, 72);
             var notes = f.AddTextArea(UiText.T("与最低报价的差异说明"), q.Notes, 96);
-            // The form starts with one empty cost line.
-            addLine(new QuoteLine());
+            // The form starts with the quote's existing cost lines, or one empty cost line if it has none.
+            if (q.Lines != null && q.Lines.Count > 0) { foreach (var existing in q.Lines) addLine(existing); } else addLine(new QuoteLine());
             panel.Children.Add(Btn(UiText.T("添加费用项"), () => addLine(new QuoteLine()), false, 720, 38));
             var foot = new StackPanel(); foot.Orientation = Orientation.Horizontal; foot.HorizontalAlignment = HorizontalAlignment.Right; f.Foot().Children.Add(foot); foot.Children.Add(Btn(UiText.T("取消"), f.Then(null), false)); foot.Children.Add(Btn(UiText.T("保存"), async () =>
             {
