@@ -35,7 +35,7 @@ namespace Misavex
             // "immediate" reminders and 12 hours for any other kind: 09:00 gives 10:00 or 21:00.
             var nextTime=After(r)??DateTime.Now.AddHours(r.Kind=="immediate"?1:12);
             ComboBox choice=f.Add(UiText.T("推迟到"),f.PickCode(new[]{"future_time","time"},new (string,string)[]{("future_time",UiText.T("按业务时间使用时间选择器")),("time",UiText.T("今天指定时间"))},"future_time"));
-            MomentPicker custom=f.Moment(UiText.T("时间"),nextTime);choice.SelectionChanged+=delegate{((UIElement)custom).IsEnabled=Value(choice)=="custom";};custom.IsEnabled=false;
+            MomentPicker custom=f.Moment(UiText.T("时间"),nextTime);choice.SelectionChanged+=delegate{((UIElement)custom).IsEnabled=Value(choice)=="future_time"||Value(choice)=="time";};custom.IsEnabled=Value(choice)=="future_time"||Value(choice)=="time";
             var expected=new Dictionary<string,long>();
             // Only a target or lead with non-blank text is recorded. It is keyed by its first
             // item, with the text length as the value: "abcd" gives 4. If both share a key, the
@@ -43,7 +43,7 @@ namespace Misavex
             if(r.Target!=null&&!string.IsNullOrWhiteSpace(r.Target.Item2))expected[r.Target.Item1]=r.Target.Item2.Length;
             if(r.Lead!=null&&!string.IsNullOrWhiteSpace(r.Lead.Item2))expected[r.Lead.Item1]=r.Lead.Item2.Length;
             async Task submit(){
-                bool useCustom=Value(choice)=="custom"; string snoozed=useCustom?custom.Stamp:null;
+                bool useCustom=Value(choice)=="future_time"||Value(choice)=="time"; string snoozed=useCustom?custom.Stamp:null;
                 // A custom choice with no stamp is rejected before any command is sent.
                 if(useCustom&&snoozed==null)throw new ArgumentException(UiText.T("请填写稍后提醒时间。"));
                 await commands.MarkReminders(new[]{r.Id},"snooze",useCustom?0:int.Parse(Value(choice)),snoozed,expected);
