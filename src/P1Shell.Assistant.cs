@@ -45,9 +45,9 @@ namespace Misavex
         private async Task ConfirmAssistantActions(AssistantTurn turn)
         {
             if (!cloudHost.Online || !(await ConfirmDialog(UiText.T("确认执行"), UiText.T("将按照 Milo 的方案直接执行。如需修改，请先说明要求再决定。"), UiText.T("执行"), false))) return;
-            // Unlike dismiss, any status is accepted here as long as the turn still exists.
+            // As with dismiss, only a turn still waiting for confirmation can be executed.
             var current = assistantState.turns.FirstOrDefault(item => item.id == turn.id);
-            if (current == null) return;
+            if (current == null || current.status != "need_confirm") return;
             assistantInput.IsEnabled = false;
             assistantNotice.Text = UiText.T("正在直接执行…");
             try
