@@ -115,8 +115,7 @@ namespace Misavex {
 					if(retry && file.state != "content_ready" && file.state != "generating")
 						file.state = "generating";
 					// At most 45 lookups one second apart, roughly 45 seconds per file. If the
-					// file is still not ready after that, the loop ends without an error and the
-					// next file is processed.
+					// file is still not ready after that, a timeout is recorded against it.
 					for(int attempt = 0; attempt < 45; attempt++) {
 						AssistantArtifactLooks look = await cloudHost.Client.LookArtifactAsync(account, file.id);
 						if(look.error != null) throw new HttpRequestException(look.error);
@@ -127,6 +126,7 @@ namespace Misavex {
 							throw new HttpRequestException(string.IsNullOrWhiteSpace(wanted.error) ?
 								UiText.T("成果文件无法使用。") : FriendlyCloudMessage(wanted.error));
 						if(wanted.state == "ready" && !string.IsNullOrWhiteSpace(wanted.filename)) break;
+						if(attempt == 44) throw new TaskCanceledException();
 						await Task.Delay(1000);
 					}
 				}
