@@ -394,6 +394,13 @@ namespace Misavex
                 followingDetail.Children.Add(FollowingLabel(UiText.T("关注详情暂时无法打开。") + " " + ex.Message, 15, true));
                 followingDetail.Children.Add(FollowingButton(UiText.T("返回列表"), () => { ReturnToFollowingList(); return Task.FromResult(0); }));
             }
+            catch (Exception ex)
+            {
+                if (generation != followingDetailGeneration || followingSelection != id) return;
+                followingDetail.Children.Clear();
+                followingDetail.Children.Add(FollowingLabel(UiText.T("关注详情暂时无法打开。") + " " + ex.Message, 15, true));
+                followingDetail.Children.Add(FollowingButton(UiText.T("返回列表"), () => { ReturnToFollowingList(); return Task.FromResult(0); }));
+            }
         }
 
         private void ReturnToFollowingList()
