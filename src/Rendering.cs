@@ -214,7 +214,8 @@ sealed class AssistantCitationText {
       for (int i = 0; i < spans.Length; i += 2) spans[i] = Link.Replace(spans[i], match => {
         string raw = match.Groups["url"].Success ? match.Groups["url"].Value : match.Value;
         string suffix = "";
-        if (!match.Groups["url"].Success) while (raw.Length > 0 && ".,;，。；）".Contains(raw[raw.Length - 1])) {
+        if (!match.Groups["url"].Success) while (raw.Length > 0 && (".,;，。；）".Contains(raw[raw.Length - 1])
+            || (raw[raw.Length - 1] == ')' && raw.Count(c => c == ')') > raw.Count(c => c == '(')))) {
           suffix = raw[raw.Length - 1] + suffix; raw = raw.Substring(0, raw.Length - 1);
         }
         string url = SafeUrl(raw);
