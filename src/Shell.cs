@@ -38,6 +38,7 @@ namespace Misavex
         private bool filling;
         private bool refreshing;
         private bool saving;
+        private bool refreshFailed;
         private readonly Brush blue = UiTheme.Brush("#3467E8");
         private readonly Brush ink = UiTheme.Brush("#35435A");
 
@@ -207,10 +208,13 @@ namespace Misavex
         }
         private void TryRefresh(string selectId)
         {
-            try { Refresh(selectId); }
+            try { Refresh(selectId); refreshFailed = false; }
             catch (Exception ex)
             {
                 T("StorageStatus").Text = "数据暂时未刷新";
+                // The dialog is shown once per run of failures; closing it reactivates the window.
+                if (refreshFailed) return;
+                refreshFailed = true;
                 DotoDialog.Show(Window, ex.Message, "读取失败", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
