@@ -207,6 +207,7 @@ namespace Misavex {
             projectFollowBusy.Add(id);
             try {
                 var result = await cloudHost.Client.ReadProjectFollowFindingAsync(finding.id);
+                finding.read_at = DateTime.UtcNow.ToString("o");
                 // A failure is ignored; the finding stays unread, so a later check retries it.
                 if (id == followingSelection) RenderFollowingDetail(false);
             } catch { }
