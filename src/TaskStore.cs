@@ -427,7 +427,7 @@ public sealed class TaskStore : IDisposable {
         // An invalid reminder cannot be revived; no changed row means the reminder is gone or
         // already invalid. Marking a reminder also drops any display claim on it.
         if(Execute("UPDATE reminders SET state=?,snoozed=?,claim_owner=NULL,claim_until=NULL WHERE id=? AND state<>'invalid'",action,snooze,id)!=1)throw new InvalidOperationException("这条提醒已失效，请查看待办的最新安排。");}
-    public void MarkAllSeen(){Execute("UPDATE reminders SET state='seen',snoozed=NULL,claim_owner=NULL,claim_until=NULL WHERE state='pending' AND due<=?",DateTime.UtcNow.ToString("o"));}
+    public void MarkAllSeen(){MarkReminderBatchSeen(DueReminders(WorkTime.Now).Select(r=>r.Id).ToList());}
     public static List<Todo> TodayTasks(IEnumerable<Todo> tasks,DateTime day,bool follow,DateTime actual){
         var date=WorkTime.Date(day);bool isToday=day.Date==actual.Date;
         // On the actual current day, the lists include overdue items, meaning dates on or before
@@ -1265,7 +1265,7 @@ public sealed class TaskStore : IDisposable {
     /// </summary>
     static string HistoryPerson(Snapshot s,string id,string at){
         if(id==null)return null;var time=DateTimeOffset.Parse(at,CultureInfo.InvariantCulture);
-        var h=(s.history??new WorkHistory[0]).Where(x=>x.kind=="person"&&x.id==id&&DateTimeOffset.Parse(x.recorded_at,CultureInfo.InvariantCulture)<=time).OrderByDescending(x=>x.version).FirstOrDefault();
+        var h=(s.history??new WorkHistory[0]).Where(x=>x.kind=="person"&&x.id==id&&x.recorded_at!=null&&DateTimeOffset.Parse(x.recorded_at,CultureInfo.InvariantCulture)<=time).OrderByDescending(x=>x.version).FirstOrDefault();
         var row=h==null?WorkData.Find(s,"person",id):Json.Read<WorkRecord>(Json.Write(h.snapshot));
         return row==null?id:row.title;
     }

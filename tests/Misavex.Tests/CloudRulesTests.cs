@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -95,6 +96,19 @@ namespace Misavex.Tests {
             Assert.NotNull(ReminderData.Invalid(s));
             reminder.state = "invalid";
             Assert.Null(ReminderData.Invalid(s));
+        }
+
+        [Fact] public void APersonHistoryEntryWithoutATimeLeavesTheProjectionWhole() {
+            // t1 starts waiting on p2; p2's earlier name came without a recorded time.
+            var s = Work(Rec("person", "p2"));
+            s.history = new[] {
+                new WorkHistory { kind = "task", id = "t1", version = 1, recorded_at = "2025-01-01T01:00:00Z", snapshot = new Dictionary<string, object> { { "status", "todo" } } },
+                new WorkHistory { kind = "task", id = "t1", version = 2, recorded_at = "2025-01-01T02:00:00Z", snapshot = new Dictionary<string, object> { { "status", "waiting" }, { "waiting_person", "p2" } } },
+                new WorkHistory { kind = "person", id = "p2", version = 1, snapshot = new Dictionary<string, object> { { "title", "旧名" } } } };
+            using (var store = new TaskStore(":memory:")) {
+                store.ProjectCloud(s);
+                Assert.Contains("新等待：p2", store.Changes("t1").Single());
+            }
         }
 
         static SaveResult Receipt(string kind, string id, long version, bool deleted = false) => new SaveResult { kind = kind, record = new WorkRecord { kind = kind, id = id, version = version, deleted = deleted } };
