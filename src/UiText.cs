@@ -314,6 +314,7 @@ namespace Misavex {
             if (target is FrameworkElement element) element.Unloaded += (_, __) => {
                 watch.Descriptor.RemoveValueChanged(target, watch.Handler);
                 watches.Remove(watch);
+                watch.Key = null;
             };
         }
 
