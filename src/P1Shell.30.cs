@@ -26,66 +26,66 @@ namespace Misavex
 {
     public sealed partial class P1Shell
     {
-        sealed partial class cy
+        sealed partial class SearchFilterScope
         {
-            public void cmp(object s, RoutedEventArgs e)
+            public void OnUnchecked(object s, RoutedEventArgs e)
             {
                 // Clicks that arrive during a refresh are ignored.
-                if (cmn.refreshing) return;
-                if (completed) cmn.view.SearchCompleted = false;
-                else cmn.view.SearchCancelled = false;
-                cmn.ResetSearch();
+                if (shell.refreshing) return;
+                if (completed) shell.view.SearchCompleted = false;
+                else shell.view.SearchCancelled = false;
+                shell.ResetSearch();
             }
         }
-        sealed class dd
+        sealed class ReminderPopupSettingScope
         {
             public Form f;
             public CheckBox enabled;
-            public P1Shell cmz;
+            public P1Shell shell;
             public long expectedVersion;
             /// <summary>
             /// A null IsChecked yields an empty string rather than "True" or "False".
             /// </summary>
-            public string cna() { return ((ToggleButton)enabled).IsChecked.ToString(); }
-            public async Task cnb()
+            public string EnabledValue() { return ((ToggleButton)enabled).IsChecked.ToString(); }
+            public async Task Save()
             {
-                await cmz.commands.SetReminderPopups((enabled.IsChecked == true), expectedVersion);
+                await shell.commands.SetReminderPopups((enabled.IsChecked == true), expectedVersion);
                 // Only local workspaces release the claims held by this reminder owner.
-                if (!cmz.commands.IsCloud) cmz.store.ReleaseReminderClaims(cmz.reminderOwner);
-                cmz.displayed.Clear();
-                cmz.ClearReminderBanner();
-                cmz.recoveryCheck = true;
+                if (!shell.commands.IsCloud) shell.store.ReleaseReminderClaims(shell.reminderOwner);
+                shell.displayed.Clear();
+                shell.ClearReminderBanner();
+                shell.recoveryCheck = true;
                 f.Accept();
-                cmz.Note(cmz.commands.IsCloud ? UiText.T("提醒设置已保存到当前账号。") : UiText.T("提醒设置已保存到当前工作空间。"));
+                shell.Note(shell.commands.IsCloud ? UiText.T("提醒设置已保存到当前账号。") : UiText.T("提醒设置已保存到当前工作空间。"));
             }
         }
-        sealed class dh
+        sealed class ReminderBannerScope
         {
-            public P1Shell cnk;
+            public P1Shell shell;
             public DateTime now;
             /// <summary>
             /// A reminder counts only when its snooze time, or its due time if not snoozed, is more
             /// than 30 seconds past. Due 10:00:00 with now 10:00:20 is not counted.
             /// </summary>
-            public bool cnl(Reminder r) { return WorkTime.Local(r.Snoozed ?? r.Due) < now.AddSeconds(-30); }
+            public bool IsPastDue(Reminder r) { return WorkTime.Local(r.Snoozed ?? r.Due) < now.AddSeconds(-30); }
         }
-        sealed class di
+        sealed class ReminderBatchScope
         {
-            public dh cnm;
+            public ReminderBannerScope owner;
             public List<string> ids;
-            public async Task cnn() { await cnm.cnk.commands.MarkReminders(ids, "seen", 0); cnm.cnk.ClearReminderBanner(); cnm.cnk.Refresh(); }
+            public async Task CloseBatch() { await owner.shell.commands.MarkReminders(ids, "seen", 0); owner.shell.ClearReminderBanner(); owner.shell.Refresh(); }
         }
-        sealed class dj
+        sealed class ReminderScope
         {
-            public dh cno;
+            public ReminderBannerScope owner;
             public Reminder r;
             /// <summary>
             /// The reminder is marked seen before the task opens, so the refresh does not raise it
             /// again.
             /// </summary>
-            public async Task cnp() { await cno.cnk.commands.MarkReminders(new[] { r.Id }, "seen", 0); cno.cnk.ClearReminderBanner(); cno.cnk.Open("task", r.TaskId); cno.cnk.Refresh(); }
-            public void cnq() { cno.cnk.Snooze(r); }
-            public async Task cnr() { await cno.cnk.commands.MarkReminders(new[] { r.Id }, "seen", 0); cno.cnk.ClearReminderBanner(); cno.cnk.Refresh(); cno.cnk.Note(UiText.T("提醒已查看，待办状态保持原值。")); }
+            public async Task OpenTask() { await owner.shell.commands.MarkReminders(new[] { r.Id }, "seen", 0); owner.shell.ClearReminderBanner(); owner.shell.Open("task", r.TaskId); owner.shell.Refresh(); }
+            public void Snooze() { owner.shell.Snooze(r); }
+            public async Task Close() { await owner.shell.commands.MarkReminders(new[] { r.Id }, "seen", 0); owner.shell.ClearReminderBanner(); owner.shell.Refresh(); owner.shell.Note(UiText.T("提醒已查看，待办状态保持原值。")); }
         }
         sealed class ds
         {

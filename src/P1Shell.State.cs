@@ -495,9 +495,9 @@ namespace Misavex
         private bool assetDropQueued;
 
         // Captured state of the search-filter reset handler (P1Shell.30.cs).
-        sealed partial class cy
+        sealed partial class SearchFilterScope
         {
-            public P1Shell cmn;
+            public P1Shell shell;
             public bool completed;
         }
         // Captured state of the attendee-removal handler (P1Shell.36.cs): the meeting, and through

@@ -56,7 +56,7 @@ namespace Misavex.Tests {
         [Fact] public async Task PopupSetting() {
             var r = await DueReminder();
             Assert.True(db.Store.ReminderPopupsEnabled);
-            await db.Cmd.SetReminderPopups(false, 0);   // dd.cnb
+            await db.Cmd.SetReminderPopups(false, 0);   // ReminderPopupSettingScope.Save
             Assert.False(db.Store.ReminderPopupsEnabled);
             Assert.Empty(db.Store.ClaimReminders(new[] { r }, "A", WorkTime.Now));
             Assert.Single(db.Store.DueReminders(WorkTime.Now));   // still listed, only not popped up
