@@ -67,7 +67,7 @@ namespace Misavex
             // two assets share an Id.
             var choice = f.Select(UiText.T("选择资料 *"), items.Select(a => K(a.Id, a.Title + " · " + SourceName(a))), null, false, UiText.T("搜索资料名称、文件名或说明"), items.ToDictionary(a => a.Id, a => a.Title + " " + a.OriginalName + " " + a.Notes));
             var purpose = f.Input(UiText.T("本次用途"));
-            RunForm(f, new dz { f = f, choice = choice, purpose = purpose, cqa = this, kind = kind, record = record }.cqb);
+            RunForm(f, new LinkExistingAssetScope { f = f, choice = choice, purpose = purpose, shell = this, kind = kind, record = record }.Link);
         }
         void AddAsset(string kind, string record, string droppedFile = null) {
             var f = new Form(Window, UiText.T("添加资料"));

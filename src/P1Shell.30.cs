@@ -87,71 +87,71 @@ namespace Misavex
             public void Snooze() { owner.shell.Snooze(r); }
             public async Task Close() { await owner.shell.commands.MarkReminders(new[] { r.Id }, "seen", 0); owner.shell.ClearReminderBanner(); owner.shell.Refresh(); owner.shell.Note(UiText.T("提醒已查看，待办状态保持原值。")); }
         }
-        sealed class ds
+        sealed class FinanceMatterScope
         {
             public Form f;
             public ComboBox choice;
-            public P1Shell coz;
-            public async Task cpa()
+            public P1Shell shell;
+            public async Task OpenFinance()
             {
                 // This only makes the method awaitable. The ArgumentException below reaches the
                 // caller before the form is accepted.
                 await System.Threading.Tasks.Task.FromResult(true);
                 if (P1Shell.Value(choice) == null) throw new ArgumentException(UiText.T("请选择事项。"));
-                coz.view.Kind = "finance";
-                coz.view.Id = P1Shell.Value(choice);
+                shell.view.Kind = "finance";
+                shell.view.Id = P1Shell.Value(choice);
                 f.Accept();
             }
         }
-        sealed class du
+        sealed class LinkedFilesScope
         {
-            public P1Shell cpg;
+            public P1Shell shell;
             public string kind;
             public string record;
-            public void cph() { cpg.AddAsset(kind, record, null); }
-            public void cpi() { cpg.LinkExistingAsset(kind, record); }
+            public void AddAsset() { shell.AddAsset(kind, record, null); }
+            public void LinkExistingAsset() { shell.LinkExistingAsset(kind, record); }
         }
-        sealed class dv
+        sealed class AssetLinkScope
         {
             public AssetLink link;
-            public du cpj;
-            public async Task cpk()
+            public LinkedFilesScope owner;
+            public async Task Unlink()
             {
-                if (!cpj.cpg.Confirm(UiText.T("仅解除当前关联，保留资料实体及其他记录的引用。"), "请确认")) return;
-                await cpj.cpg.commands.UnlinkAsset(link);
-                cpj.cpg.Refresh();
+                if (!owner.shell.Confirm(UiText.T("仅解除当前关联，保留资料实体及其他记录的引用。"), "请确认")) return;
+                await owner.shell.commands.UnlinkAsset(link);
+                owner.shell.Refresh();
                 // The undo button is added after Refresh, and it re-links using the asset, kind,
                 // record and purpose captured in link.
-                var undo = cpj.cpg.Btn(UiText.T("撤销解除资料关联"), cpl, false);
-                cpj.cpg.detail.Children.Add(undo);
-                cpj.cpg.Note(UiText.T("关联已解除，可在当前详情撤销。"));
+                var undo = owner.shell.Btn(UiText.T("撤销解除资料关联"), Relink, false);
+                owner.shell.detail.Children.Add(undo);
+                owner.shell.Note(UiText.T("关联已解除，可在当前详情撤销。"));
             }
-            public async Task cpl()
+            public async Task Relink()
             {
-                await cpj.cpg.commands.LinkAsset(link.AssetId,link.Kind,link.RecordId,link.Purpose);
-                cpj.cpg.Refresh();cpj.cpg.Note(UiText.T("资料关联已恢复。"));
+                await owner.shell.commands.LinkAsset(link.AssetId,link.Kind,link.RecordId,link.Purpose);
+                owner.shell.Refresh();owner.shell.Note(UiText.T("资料关联已恢复。"));
             }
         }
-        sealed class dw
+        sealed class LinkedAssetScope
         {
             public Asset a;
-            public dv cpm;
-            public du cpn;
-            public void cpo() { cpn.cpg.Open("asset", a.Id); }
+            public AssetLinkScope linkScope;
+            public LinkedFilesScope owner;
+            public void OpenAsset() { owner.shell.Open("asset", a.Id); }
         }
-        sealed class dz
+        sealed class LinkExistingAssetScope
         {
             public Form f;
             public ComboBox choice;
             public TextBox purpose;
-            public P1Shell cqa;
+            public P1Shell shell;
             public string kind;
             public string record;
-            public async Task cqb() { await cqa.commands.LinkAsset(Value(choice), kind, record, purpose.Text); f.Accept(); cqa.Note(UiText.T("已关联同一份资料。")); }
+            public async Task Link() { await shell.commands.LinkAsset(Value(choice), kind, record, purpose.Text); f.Accept(); shell.Note(UiText.T("已关联同一份资料。")); }
         }
-        // Built copy: the add-asset save in AddAsset (P1Shell.2.cs) -> SaveAssetAsync (P1Shell.AssetJobs.cs); nothing creates eb.
+        // Built copy: the add-asset save in AddAsset (P1Shell.2.cs) -> SaveAssetAsync (P1Shell.AssetJobs.cs); nothing creates AddAssetScope.
 #if FIRST_COMMIT_COPY
-        sealed partial class eb
+        sealed partial class AddAssetScope
         {
             public Form f;
             public TextBlock dropText;
@@ -168,10 +168,10 @@ namespace Misavex
             public CheckBox separate;
             public CancellationTokenSource uploadCancel;
             public Button pause;
-            public P1Shell cqh;
+            public P1Shell shell;
             public string kind;
             public string record;
-            public void cqi(string path, bool fromDrop)
+            public void SelectFile(string path, bool fromDrop)
             {
                 // A file pick or drop moves the source off "url", so a local path is not saved as
                 // a link.
@@ -184,7 +184,7 @@ namespace Misavex
                 location.Text = path;
                 f.SetError(null);
             }
-            public void cqj()
+            public void UpdateCard()
             {
                 string path = location.Text.Trim();
                 location.ToolTip = path;
@@ -194,9 +194,9 @@ namespace Misavex
                 dropText.ToolTip = chosen ? path : null;
                 dropHint.Text = chosen ? UiText.T("已选择 · 可拖入其他文件替换，已填写的信息保留。") : UiText.T("也可选择文件，填写信息后保存。");
             }
-            public void cqk(object s, TextChangedEventArgs e) { updateCard(); }
-            public void cql(object s, SelectionChangedEventArgs e) { updateCard(); }
-            public void cqm(object s, RoutedEventArgs e)
+            public void OnTextChanged(object s, TextChangedEventArgs e) { updateCard(); }
+            public void OnSelectionChanged(object s, SelectionChangedEventArgs e) { updateCard(); }
+            public void PickFile(object s, RoutedEventArgs e)
             {
                 var dialog = new OpenFileDialog { Title = UiText.T("选择资料文件"), CheckFileExists = true, Multiselect = false };
                 if (dialog.ShowDialog(f.Window) == true) selectFile(dialog.FileName, false);
@@ -205,9 +205,9 @@ namespace Misavex
             /// Drops are accepted only while input is unlocked and Save is enabled, that is, not
             /// during an upload.
             /// </summary>
-            public bool cqn() { return !f.InputLocked && f.Save.IsEnabled; }
-            public void cqo(string path) { selectFile(path, true); }
-            public void cqp(bool active, string error)
+            public bool CanDrop() { return !f.InputLocked && f.Save.IsEnabled; }
+            public void DropFile(string path) { selectFile(path, true); }
+            public void ShowDragState(bool active, string error)
             {
                 dropCard.BorderBrush = active ? P1Shell.Blue : UiTheme.Brush("#DCE4F1");
                 dropCard.Background = UiTheme.Brush(active ? "#E8EFFF" : "#F7F9FD");
@@ -218,13 +218,13 @@ namespace Misavex
             /// <summary>
             /// The separate option applies only to the managed source.
             /// </summary>
-            public void cqq(object s, SelectionChangedEventArgs e) { separate.IsEnabled = Value(source) == "managed"; }
-            public void cqr() { if (uploadCancel != null) uploadCancel.Cancel(); }
-            public async Task cqs()
+            public void OnSourceChanged(object s, SelectionChangedEventArgs e) { separate.IsEnabled = Value(source) == "managed"; }
+            public void PauseUpload() { if (uploadCancel != null) uploadCancel.Cancel(); }
+            public async Task Save()
             {
                 bool url = Value(source) == "url";
                 if (!url && !File.Exists((location.Text ?? "").Trim())) throw new UiInputException("location", UiText.T("文件不存在"));
-                // Each save gets its own token source, which cqr cancels.
+                // Each save gets its own token source, which PauseUpload cancels.
                 uploadCancel = new CancellationTokenSource();
                 f.InputLocked = true;
                 pause.Visibility = url ? Visibility.Collapsed : Visibility.Visible;
@@ -238,13 +238,13 @@ namespace Misavex
                     // A file already inside this workspace's assets folder is sent as "managed"
                     // even when "linked" is picked. The paths are compared case-insensitively with
                     // trailing backslashes trimmed, so C:\A\ and c:\a are equal.
-                    bool assetFile = !url && Path.GetFullPath(Paths.Assets(cqh.commands.Store.Path)).TrimEnd('\\').Equals(Path.GetFullPath(Path.GetDirectoryName(file)).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+                    bool assetFile = !url && Path.GetFullPath(Paths.Assets(shell.commands.Store.Path)).TrimEnd('\\').Equals(Path.GetFullPath(Path.GetDirectoryName(file)).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
                     int progress = -1;
                     // Progress arrives off the UI thread and is marshalled back. It is capped at
                     // 99 so 100% never shows before the save finishes, and an unknown total shows
                     // 5. A lower value arriving late is dropped. For example, 512 of 2048 bytes
                     // shows 25%.
-                    var assetTask = cqh.commands.AddAsset(
+                    var assetTask = shell.commands.AddAsset(
                         url ? "url" : (Value(source) == "linked" && assetFile ? "managed" : Value(source)),
                         title.Text, file, notes.Text, kind, record, url ? (location.Text ?? "").Trim() : null, purpose.Text, uploadCancel.Token,
                         url || Value(source) == "linked" || separate.IsChecked != true,
@@ -254,8 +254,8 @@ namespace Misavex
                     f.Status.Visibility = url ? Visibility.Collapsed : Visibility.Visible;
                     f.Status.Text = UiText.T("保存中 0%");
                     var created = await assetTask;
-                    if (url) { cqh.view.Kind = "asset"; cqh.view.Id = created.Id; cqh.Note(UiText.T("链接已保存。")); }
-                    else cqh.Note(Value(source) == "linked" ? UiText.T("资料地址已关联。") : UiText.T("资料已保存；记录关联不会被覆盖。"));
+                    if (url) { shell.view.Kind = "asset"; shell.view.Id = created.Id; shell.Note(UiText.T("链接已保存。")); }
+                    else shell.Note(Value(source) == "linked" ? UiText.T("资料地址已关联。") : UiText.T("资料已保存；记录关联不会被覆盖。"));
                     f.Accept();
                 } catch (OperationCanceledException) {
                     foreach (var button in f.Foot.Children.OfType<Button>()) button.IsEnabled = true;

@@ -27,10 +27,10 @@ namespace Misavex
             Note(UiText.T("资料已保存；相同内容默认复用。"));
         }
 
-        // The unlink is the detail button's handler dv.cpk (P1Shell.30.cs): confirm, unlink, offer undo.
+        // The unlink is the detail button's handler AssetLinkScope.Unlink (P1Shell.30.cs): confirm, unlink, offer undo.
         Task UnlinkAssetAsync(string kind, string record, AssetLink link)
         {
-            return new dv { link = link, cpj = new du { cpg = this, kind = kind, record = record } }.cpk();
+            return new AssetLinkScope { link = link, owner = new LinkedFilesScope { shell = this, kind = kind, record = record } }.Unlink();
         }
 
         /// <summary>

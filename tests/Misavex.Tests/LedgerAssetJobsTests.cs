@@ -110,12 +110,12 @@ namespace Misavex.Tests {
             var (m, _) = await Setup();
             var p = await db.Cmd.SaveProject(new Project { Id = Db.Id(), Title = "项目", Owner = "self" });
             var a = await db.Cmd.AddReference(new Asset { Title = "规范", Location = "https://example.com/s", Source = "url" }, "matter", m.Id, "");
-            await db.Cmd.LinkAsset(a.Id, "project", p.Id, "共用");   // dz.cqb
+            await db.Cmd.LinkAsset(a.Id, "project", p.Id, "共用");   // LinkExistingAssetScope.Link
             Assert.Equal(2, db.Store.AssetReferenceCount(a.Id));
             var link = db.Store.Links("matter", m.Id).Single();
-            await db.Cmd.UnlinkAsset(link);   // dv.cpk
+            await db.Cmd.UnlinkAsset(link);   // AssetLinkScope.Unlink
             Assert.Equal("project", db.Store.AssetLinks(a.Id).Single().Kind);
-            await db.Cmd.LinkAsset(link.AssetId, link.Kind, link.RecordId, link.Purpose);   // dv.cpl, undo
+            await db.Cmd.LinkAsset(link.AssetId, link.Kind, link.RecordId, link.Purpose);   // AssetLinkScope.Relink, undo
             Assert.Equal(2, db.Store.AssetLinks(a.Id).Count);
         }
     }
