@@ -20,7 +20,7 @@ using Misavex.Cloud;
 
 namespace Misavex {
 public sealed partial class P1Shell {
-    // Built copy of the profile editor: EditMyProfile below, with the la class (P1Shell.36.cs, P1Shell.Part57.cs).
+    // Built copy of the profile editor: EditMyProfile below, with the ProfileEditScope class (P1Shell.36.cs, P1Shell.Part57.cs).
 #if FIRST_COMMIT_COPY
     internal void EditMyProfile(WorkRecord recovered = null) {
         var row = recovered ?? WorkData.Find(cloudHost.Snapshot, "person", "self");
@@ -232,15 +232,15 @@ public sealed partial class P1Shell {
 
     /// <summary>
     /// The profile page of the settings: the signed-in user's own person record ("self"), its
-    /// picture and fields. The state and handlers live in la; the save goes through
-    /// cloudHost.Commit (la.SaveAsync).
+    /// picture and fields. The state and handlers live in ProfileEditScope; the save goes through
+    /// cloudHost.Commit (ProfileEditScope.SaveAsync).
     /// </summary>
     internal void EditMyProfile(WorkRecord recovered = null) {
         var row = recovered ?? WorkData.Find(cloudHost.Snapshot, "person", "self");
         if (row == null)
             return;
         // The draft is a copy, so picture changes and field writes do not touch row until a save.
-        var c = new la { shell = this, recovered = recovered, draft = row.Copy() };
+        var c = new ProfileEditScope { shell = this, recovered = recovered, draft = row.Copy() };
         if (!BeginAccountPage("profile", c.ReopenRecovered, recovered != null))
             return;
         c.f = new Form(Window, UiText.T("个人资料"), true);
@@ -272,7 +272,7 @@ public sealed partial class P1Shell {
         basic.Margin = new Thickness(0, 0, 0, 12);
         c.f.Add(basic);
 
-        // la.Arrange pairs the first six cells in the wide layout; column 1 is its gutter.
+        // ProfileEditScope.Arrange pairs the first six cells in the wide layout; column 1 is its gutter.
         c.layout = new Grid();
         c.layout.ColumnDefinitions.Add(new ColumnDefinition());
         c.layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(24) });

@@ -8,15 +8,15 @@ using Misavex.Cloud;
 
 namespace Misavex {
     public sealed partial class P1Shell {
-        private sealed partial class jx {
+        private sealed partial class AttendeeRemovalScope {
             public async Task RemoveAttendee() {
                 // Cancelling the prompt returns before any change is sent. The list is refreshed
                 // only after SetAttendee finishes.
-                if (!dmu.dmn.Confirm(UiText.T("从「") + m.Title + UiText.T("」参会名单中移除「") + dmu.p.Name + UiText.T("」？会议与待办保留，会议名单也会同步更新。"), "请确认")) {
+                if (!owner.shell.Confirm(UiText.T("从「") + m.Title + UiText.T("」参会名单中移除「") + owner.p.Name + UiText.T("」？会议与待办保留，会议名单也会同步更新。"), "请确认")) {
                     return;
                 }
-                await dmu.dmn.commands.SetAttendee(m, dmu.p.Id, false);
-                dmu.dmn.Refresh();
+                await owner.shell.commands.SetAttendee(m, owner.p.Id, false);
+                owner.shell.Refresh();
             }
         }
         private sealed class AttendeeAddScope {
@@ -254,7 +254,7 @@ namespace Misavex {
         private async void ResolvePending() {
             await cloudHost.Resolve();
         }
-        private sealed partial class la {
+        private sealed partial class ProfileEditScope {
             public WorkRecord draft;
             public Form f;
             public Border portrait;

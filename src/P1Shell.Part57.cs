@@ -12,7 +12,7 @@ namespace Misavex
 {
     public sealed partial class P1Shell
     {
-        private sealed partial class la
+        private sealed partial class ProfileEditScope
         {
             public void RenderPreview()
             {

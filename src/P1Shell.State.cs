@@ -501,15 +501,15 @@ namespace Misavex
             public bool completed;
         }
         // Captured state of the attendee-removal handler (P1Shell.36.cs): the meeting, and through
-        // dmu the window and the person.
-        private sealed partial class jx
+        // owner the window and the person.
+        private sealed partial class AttendeeRemovalScope
         {
-            public PersonAttendanceScope dmu;
+            public PersonAttendanceScope owner;
             public Meeting m;
         }
         private sealed class PersonAttendanceScope
         {
-            public P1Shell dmn;
+            public P1Shell shell;
             public Person p;
         }
         // The photo of the composer's attachment cards that flies into the sent message

@@ -20,7 +20,7 @@ namespace Misavex.Tests {
             Assert.Equal(new[] { "self", p.Id }.OrderBy(x => x), saved.Attendees.OrderBy(x => x));
             Assert.Equal((1L, "3楼"), (saved.Version, saved.Location));
             Assert.Contains(db.Store.MatterMeetings(m.Id), x => x.Id == saved.Id);
-            await db.Cmd.SetAttendee(saved, p.Id, false);   // jx.RemoveAttendee
+            await db.Cmd.SetAttendee(saved, p.Id, false);   // AttendeeRemovalScope.RemoveAttendee
             var s = Stored(saved.Id);
             Assert.Equal(new[] { "self" }, s.Attendees); Assert.Equal(2L, s.Version);
             await db.Cmd.SetAttendee(s, p.Id, true);   // AttendeeAddScope.Save
