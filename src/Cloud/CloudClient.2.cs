@@ -473,7 +473,7 @@ namespace Misavex.Cloud
             await GoogleOAuth.WithTimeout(CompleteGoogleSignIn(flow, code, remember, cancellation), CloudHttp.RequestTimeout, cancellation);
             // The previous session and runtime token are cleared before anything of the signed-in
             // account is read.
-            CurrentSession = null; RuntimeToken = null; DE.OnTokenChanged("");
+            CurrentSession = null; RuntimeToken = null; AccessTokenEvents.OnTokenChanged("");
             RestoreUiLanguage();
             using (Cancellation.Linked(cancellation, CloudHttp.Cancel)) await ReadWorkspace(true, true, false);
             // The session is remembered only after the workspace read succeeded and an account is

@@ -250,7 +250,7 @@ internal sealed partial class CloudClient : IDisposable {
 /// Told when the signed-in access token changes (an empty token means none); nothing in this
 /// program listens for it.
 /// </summary>
-internal static class DE {
+internal static class AccessTokenEvents {
   internal static void OnTokenChanged(string token) { }
 }
 }
