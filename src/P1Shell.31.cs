@@ -23,7 +23,7 @@ namespace Misavex
         /// </summary>
         async Task AssetFile(Asset a, string kind, string record)
         {
-            var f = Form.OpenWG(Body, UiText.T("资料"), UiText.T("管理本机资料和副本。"));
+            var f = Form.OpenEditor(Body, UiText.T("资料"), UiText.T("管理本机资料和副本。"));
             f.AddField(UiText.T("名称"), out TextBox title, Form.Box(a.Title));
             f.AddField(UiText.T("备注"), out TextBox notes, Form.Box(a.Notes));
             f.AddField(UiText.T("资料类型"), out ComboBox source, MP.Combo(new[] { "managed", "external" }, v => V.Load(v, "source"), a.Source));
@@ -116,7 +116,7 @@ namespace Misavex
 #if FIRST_COMMIT_COPY
         async Task EditAsset(Asset a)
         {
-            var f = Form.OpenWG(Body, UiText.T("编辑资料"), UiText.T("只更改名称和备注，不移动项目关系。"));
+            var f = Form.OpenEditor(Body, UiText.T("编辑资料"), UiText.T("只更改名称和备注，不移动项目关系。"));
             f.AddField(UiText.T("名称"), out TextBox title, Form.Box(Misavex.Assets.Name(a), false));
             f.AddField(UiText.T("备注"), out TextBox notes, Form.Box(a.Notes, false));
             TextBox path = null;
@@ -182,7 +182,7 @@ namespace Misavex
         }
         async Task Contract(Contract c)
         {
-            var f = Form.OpenWG(Body, UiText.T("合同"), UiText.T("先添加合同版本文件。"));
+            var f = Form.OpenEditor(Body, UiText.T("合同"), UiText.T("先添加合同版本文件。"));
             // Built: the fields are filled from this window's lists with Fill (above), and Evidence
             // picks the contract's files; CL, MP, V, We and File.Names exist nowhere.
             f.AddField(UiText.T("支出项目"), out ComboBox parent, Fill(matters.Select(item => K(item.Id, item.Title)), c.MatterId));
@@ -206,7 +206,7 @@ namespace Misavex
         }
         async Task Budget(Budget b)
         {
-            var f = Form.OpenWG(Body, UiText.T("预算"), UiText.T("保存项目版预算基线。"));
+            var f = Form.OpenEditor(Body, UiText.T("预算"), UiText.T("保存项目版预算基线。"));
             f.AddField(UiText.T("金额"), out TextBox amount, Form.Box(Money.Input(b.Amount))); f.AddField(UiText.T("备注"), out TextBox notes, Form.Box(b.Notes));
             await f.ShowAsync(); b.Amount = Money.Parse(amount.Text); b.Notes = notes.Text; await commands.SaveLedger(b); f.Accept(); Note(UiText.T("预算已保存。"));
             Refresh();
@@ -219,7 +219,7 @@ namespace Misavex
         /// </summary>
         void Quote(Quote q)
         {
-            var f = Form.OpenWG(Body, UiText.T("报价"), UiText.T("填写报价并添加文件。金额留空表示待确认。"));
+            var f = Form.OpenEditor(Body, UiText.T("报价"), UiText.T("填写报价并添加文件。金额留空表示待确认。"));
             f.AddField(UiText.T("标题"), out TextBox title, Form.Box(q.Title));
             f.AddField(UiText.T("供应商"), out ComboBox supplier, MP.Combo(store.Counterparties().ToArray(), x => x, q.Supplier));
             f.AddField(UiText.T("日期"), out DatePicker date, Form.Date(q.Date)); f.AddField(UiText.T("有效期"), out DatePicker valid, Form.Date(q.ValidUntil));
