@@ -21,28 +21,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Xml.Linq;
 using Misavex.Cloud;
-using BarColor = System.Windows.Media.Color;
-using BarDrawingColor = System.Drawing.Color;
-using BarBrushes = System.Windows.Media.Brushes;
-using MessageBoxCtl = System.Windows.MessageBox;
-using MessageBoxBtn = System.Windows.MessageBoxButton;
-using MessageBoxRes = System.Windows.MessageBoxResult;
-using ScrollBarVisibilityCtl = System.Windows.Controls.ScrollBarVisibility;
 using Clipboard = System.Windows.Clipboard;
-using ClipboardDataFormats = System.Windows.DataFormats;
-using WfRectangle = System.Windows.Shapes.Rectangle;
-using UriCtl = System.Windows.Media.Imaging.BitmapImage;
-using MessageBoxClip = System.Windows.MessageBox;
-using TextBoxClip = System.Windows.Controls.TextBox;
-using ToggleButtonClip = System.Windows.Controls.Primitives.ButtonBase;
-using ButtonClip = System.Windows.Controls.Primitives.ButtonBase;
-using CheckBoxCtl = System.Windows.Controls.Primitives.ToggleButton;
-using ComboBoxCtl = System.Windows.Controls.ComboBox;
-using ListBoxCtl = System.Windows.Controls.ListBox;
-using RtbCtl = System.Windows.Controls.RichTextBox;
-using CanvasCtl = System.Windows.Controls.Canvas;
-using WebView2Ctl = Microsoft.Web.WebView2.Wpf.WebView2;
-using WebView2EvArgs = Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs;
 
 namespace Misavex
 {
