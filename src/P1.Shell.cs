@@ -404,7 +404,7 @@ namespace Misavex
             if (t.MatterId != null) return matters.Where(m => m.Id == t.MatterId).Select(m => m.ProjectId).FirstOrDefault();
             return t.DirectProjectId;
         }
-        void LoadP2() { projects = store.Projects(); meetings = store.Meetings(); }
+        void LoadProjectsMeetings() { projects = store.Projects(); meetings = store.Meetings(); }
         IEnumerable<KeyValuePair<string,string>> ProjectChoices(string empty)
         {
             // The first choice has an empty id and the caller's label. Completed projects get a

@@ -12,16 +12,16 @@ namespace Misavex
 {
     public sealed partial class P1Shell
     {
-        void P3Filters(WrapPanel row) {
+        void AssetFinanceFilters(WrapPanel row) {
             heading.Text = view.Page == "asset" ? UiText.T("资料与合同") : UiText.T("事项费用");
             newButton.Content = view.Page == "asset" ? (view.State == "合同" ? UiText.T("新建合同") : UiText.T("添加资料")) : UiText.T("记录费用");
             // Switching the view calls Refresh rather than RenderList, because the heading, the
             // new-button label and this filter row all depend on view.State.
             if (view.Page == "asset") row.Children.Add(Choice(UiText.T("资料视图"), new[] { K(UiText.T("资料"), UiText.T("资料")), K("合同", "合同") }, view.State == "合同" ? "合同" : UiText.T("资料"), s => { view.State = s; Refresh(); }, false));
-            // Null turns the "all matters" key "" into null. P3Rows reads a null view.Matter as
+            // Null turns the "all matters" key "" into null. AssetFinanceRows reads a null view.Matter as
             // "no filter".
             row.Children.Add(Choice(UiText.T("事项筛选"), new[] { K("", UiText.T("全部事项")) }.Concat(matters.Select(m => K(m.Id, m.Title))), view.Matter ?? "", s => { view.Matter = Null(s); RenderList(); }, false));
-            // "contract" is not an asset Source value. P3Rows treats it specially and matches any
+            // "contract" is not an asset Source value. AssetFinanceRows treats it specially and matches any
             // asset a contract references, including past references.
             if (view.Page == "asset" && view.State != "合同") row.Children.Add(Choice(UiText.T("来源筛选"), new[] { K("", UiText.T("全部来源")), K("managed", "托管副本"), K("local", "本机路径"), K("url", "网页链接"), K("contract", UiText.T("合同附件（含历史）")) }, view.Owner ?? "", s => { view.Owner = Null(s); RenderList(); }, false));
         }
@@ -38,13 +38,13 @@ namespace Misavex
         /// The finance page lists one row per matter, not one per expense. Completed matters stay
         /// listed so expenses can still be added to them.
         /// </summary>
-        void P3Rows() {
+        void AssetFinanceRows() {
             if (view.Page == "finance") foreach (var m in matters.Where(m => (view.Matter == null || m.Id == view.Matter) && Match(m.Title + " " + m.Description))) AddRow(new Row { Kind = "finance", Id = m.Id, Title = m.Title, Meta = FinanceSummary(m.Id), Note = m.Status == "completed" ? UiText.T("事项已完成 · 仍可补录费用") : UiText.T("进行中") });
             else if (view.State == "合同") foreach (var c in store.Records<Contract>().Where(c => (view.Matter == null || c.MatterId == view.Matter) && Match(c.Title + " " + c.Number + " " + P(c.Counterparty) + " " + c.Notes))) AddRow(new Row { Kind = "contract", Id = c.Id, Title = c.Title, Meta = ContractStatus(c.Status) + " · " + Money.Format(c.Amount) + " · v" + c.Version, Note = M(c.MatterId) + " · " + P(c.Counterparty) + (c.Files.Count == 0 ? UiText.T(" · 资料待补") : "") });
             else foreach (var a in store.Records<Asset>().Where(a => (view.Owner == null || a.Source == view.Owner || (view.Owner == "contract" && store.AssetContractReferenced(a.Id))) && (view.Matter == null || AssetInMatter(a, view.Matter)) && Match(a.Title + " " + a.OriginalName + " " + a.Notes))) AddRow(new Row { Kind = "asset", Id = a.Id, Title = a.Title, Meta = SourceName(a) + (a.Source == "managed" ? " · " + a.Size.ToString("N0") + UiText.T(" 字节") : ""), Note = UiText.T("添加 ") + WorkTime.Show(store.Revision<Asset>(a.Id, 1).Updated) + " · " + store.AssetReferenceCount(a.Id) + UiText.T(" 处引用") + (store.AssetContractReferenced(a.Id) ? UiText.T(" · 合同附件") : "") + (string.IsNullOrWhiteSpace(a.Notes) ? "" : "\n" + a.Notes) });
         }
-        void P3Detail() { if (view.Kind == "asset") { var a = store.Record<Asset>(view.Id); if (a != null) AssetDetail(a); } else if (view.Kind == "contract") { var c = store.Record<Contract>(view.Id); if (c != null) ContractDetail(c); } else if (view.Kind == "finance") FinanceDetail(view.Id); }
-        void NewP3() { if (view.Page == "asset") { if (view.State == "合同") SafeAsync(() => Contract(new Contract { MatterId = view.Matter })); else AddAsset(null, null); return; } if (view.Matter != null) Open("finance", view.Matter); else { var f = new Form(Window, UiText.T("选择费用所属事项")); var choice = f.Select(UiText.T("所属事项 *"), matters.Select(m => K(m.Id, m.Title))); f.Info(UiText.T("费用围绕事项记录。若没有事项，请先新建事项。")); RunForm(f, delegate { Open("finance", RequireMatterChoice(choice)); f.Accept(); return Task.FromResult(true); }); } }
+        void AssetFinanceDetail() { if (view.Kind == "asset") { var a = store.Record<Asset>(view.Id); if (a != null) AssetDetail(a); } else if (view.Kind == "contract") { var c = store.Record<Contract>(view.Id); if (c != null) ContractDetail(c); } else if (view.Kind == "finance") FinanceDetail(view.Id); }
+        void NewAssetFinance() { if (view.Page == "asset") { if (view.State == "合同") SafeAsync(() => Contract(new Contract { MatterId = view.Matter })); else AddAsset(null, null); return; } if (view.Matter != null) Open("finance", view.Matter); else { var f = new Form(Window, UiText.T("选择费用所属事项")); var choice = f.Select(UiText.T("所属事项 *"), matters.Select(m => K(m.Id, m.Title))); f.Info(UiText.T("费用围绕事项记录。若没有事项，请先新建事项。")); RunForm(f, delegate { Open("finance", RequireMatterChoice(choice)); f.Accept(); return Task.FromResult(true); }); } }
         void LinkedFiles(string kind, string record) {
             var links = store.Links(kind, record);
             Section(UiText.T("关联资料 · ") + links.Count);

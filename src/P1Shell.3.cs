@@ -293,7 +293,7 @@ namespace Misavex {
             // Stopping on close keeps the tick from touching a closed window.
             Window.Closed += (_, __) => timer.Stop();
             SetupAssetDrop(content);
-            SetupP4();
+            SetupSearchAndReminders();
             Refresh();
             // Poll runs once the window has loaded and then on every tick.
             Window.Loaded += (_, __) => Poll();

@@ -62,12 +62,12 @@ namespace Misavex {
             // These pages build their own filters after the shared search box is placed.
             if (view.Page == "search") { SearchFilters(line); return; }
             if (view.Page == "project" || view.Page == "meeting") {
-                P2Filters(line);
+                ProjectMeetingFilters(line);
                 return;
             }
 
             if (view.Page == "asset" || view.Page == "finance") {
-                P3Filters(line);
+                AssetFinanceFilters(line);
                 return;
             }
 
@@ -231,11 +231,11 @@ namespace Misavex {
                 }
 
                 else if (view.Page == "project" || view.Page == "meeting") {
-                    P2Rows();
+                    ProjectMeetingRows();
                 }
 
                 else if (view.Page == "asset" || view.Page == "finance") {
-                    P3Rows();
+                    AssetFinanceRows();
                 }
 
                 else if (view.Page == "person") foreach (var p in people.Where(p => Match(p.Name + " " + p.Organization + " " + p.Description))) AddRow(new Row { Kind = "person", Id = p.Id, Title = p.Display, Meta = p.Department + " · " + p.Role, Note = p.Description });

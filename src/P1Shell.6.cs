@@ -156,7 +156,7 @@ namespace Misavex
             }
             else if (view.Kind == "asset" || view.Kind == "contract" || view.Kind == "finance")
             {
-                P3Detail();
+                AssetFinanceDetail();
             }
             else if (view.Kind == "reminder")
             {
@@ -242,7 +242,7 @@ namespace Misavex
                     detail.Children.Add(Txt(msg, 12));
             }
             LinkedFiles("task", t.Id);
-            TaskP2(t);
+            TaskProjectMeetings(t);
             Section(UiText.T("状态 / 安排变更（不计联系次数）"));
             foreach (var item in store.Changes(t.Id)) detail.Children.Add(Txt(item, 12));
         }
@@ -281,8 +281,8 @@ namespace Misavex
             Links(tasks.Where(t => t.Owner != p.Id && t.Participants.ContainsKey(p.Id) && taskVisible(t)), "暂无关联待办");
             // This list ignores the status filter.
             Section(UiText.T("等此人回复")); Links(tasks.Where(t => t.Status == "waiting" && t.WaitingPerson == p.Id), "暂无关联待办");
-            PersonP3(p);
-            PersonP2(p);
+            PersonContractsFinance(p);
+            PersonProjectsMeetings(p);
             Section(UiText.T("已结束 / 历史联系"));
             // History covers every task and ignores the status filter. It makes one follow-up
             // lookup per task.
@@ -312,7 +312,7 @@ namespace Misavex
             detail.Children.Add(RecordLink(UiText.T("事项负责人：") + P(m.Owner), () => Open("person", m.Owner)));
             if (m.Participants.Count > 0) Section(UiText.T("参与人员 · ") + m.Participants.Count);
             foreach (var p in m.Participants) detail.Children.Add(RecordLink(UiText.T("参与：") + P(p.Key) + " · " + p.Value, () => Open("person", p.Key)));
-            MatterP3(m);
+            MatterFinance(m);
             var linked = tasks.Where(t => t.MatterId == m.Id).ToList();
             // Cancelled tasks are not valid. With 5 linked, 1 cancelled and 2 completed, the
             // heading reads completed 2 / valid 4, plus cancelled 1.
@@ -321,7 +321,7 @@ namespace Misavex
                 : UiText.T("待办进展 · 完成 ") + linked.Count(t => t.Status == "completed") + UiText.T(" / 有效 ") + valid + UiText.T(" · 另有取消 ") + linked.Count(t => t.Status == "cancelled"));
             // The list still includes cancelled tasks.
             Links(linked, "暂无关联待办");
-            MatterP2(m);
+            MatterProjectMeetings(m);
             Section(UiText.T("等待对象与独立安排"));
             foreach (var t in linked.Where(t => t.Status == "waiting").OrderBy(t => t.FollowAt))
                 detail.Children.Add(RecordLink(t.Title + "\n" + FollowLabel(t), () => Open("task", t.Id)));
@@ -346,7 +346,7 @@ namespace Misavex
                     NewCalendarRecord();
                     return;
                 }
-                if (view.Page == "asset" || view.Page == "finance") { NewP3(); return; }
+                if (view.Page == "asset" || view.Page == "finance") { NewAssetFinance(); return; }
                 if (view.Page == "project") { EditProject(null); return; }
                 if (view.Page == "meeting") { EditMeeting(null, null, null, null); return; }
                 if (view.Page == "person") { EditPerson(null, null); return; }
@@ -387,7 +387,7 @@ namespace Misavex
                 // Empty text defers to NewCurrent, which runs its own guards again.
                 if (string.IsNullOrWhiteSpace(text)) { NewCurrent(); return; }
                 // Asset and finance pages ignore the typed text, and it is not cleared.
-                if (view.Page == "asset" || view.Page == "finance") { NewP3(); return; }
+                if (view.Page == "asset" || view.Page == "finance") { NewAssetFinance(); return; }
                 await SaveQuickUnscheduled();
 #if FIRST_COMMIT_COPY
                 await commands.QuickAddAsync(text);

@@ -303,7 +303,7 @@ namespace Misavex
             // set.
             if (!commands.IsCloud)
             {
-                PollP4();
+                PollDueReminders();
                 return;
             }
             if (RemoteReminderPoll != null)

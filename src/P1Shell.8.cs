@@ -8,7 +8,7 @@ using System.Windows.Media;
 
 namespace Misavex {
 public sealed partial class P1Shell {
-    private void P2Filters(System.Windows.Controls.WrapPanel row) {
+    private void ProjectMeetingFilters(System.Windows.Controls.WrapPanel row) {
         if (view.Page == "project") {
             heading.Text = UiText.T("项目"); newButton.Content = UiText.T("新建项目");
             row.Children.Add(Choice(UiText.T("项目状态"), new[] { "当前", "已完成", "全部历史" }.Select(x => K(x, x)), view.State, s => { view.State = s; RenderList(); }, false));
@@ -41,7 +41,7 @@ public sealed partial class P1Shell {
         AddRow(new Row { Kind = "project", Id = p.Id, Title = p.Title + (p.Followed ? UiText.T(" · 已关注") : ""), Meta = UiText.T(p.Status == "active" ? "进行中" : "已完成") + " · " + P(p.Owner) + " · " + (related.Count == 0 ? UiText.T("尚未关联事项") : UiText.T("未完 ") + related.Count(m => m.Status == "active") + UiText.T(" / 全部 ") + related.Count + UiText.T(" 件事项")), Note = p.Description + UiText.T("\n更新 ") + WorkTime.Show(p.Updated) });
     }
 
-    private void P2Rows() {
+    private void ProjectMeetingRows() {
         if (view.Page == "project") {
             // "全部历史" skips the status check. "已完成" matches "completed" and every other value
             // matches "active".

@@ -72,7 +72,7 @@ namespace Misavex
         /// </summary>
         void CompleteProject(Project p) { var f = new Form(Window, UiText.T("完成项目检查"), false); var active = matters.Where(x => x.ProjectId == p.Id && x.Status == "active").ToList(); var pending = tasks.Where(t => t.DirectProjectId == p.Id && t.MatterId == null && t.Status != "completed" && t.Status != "cancelled").ToList(); f.Info(UiText.T("未结束事项 ") + active.Count + UiText.T(" 件，未结束直属待办 ") + pending.Count + UiText.T(" 条。需先处理完这些记录。")); foreach (var m in active) f.Button(UiText.T("查看事项：") + m.Title, () => Open("matter", m.Id)); foreach (var t in pending) f.Button(UiText.T("查看待办：") + t.Title, () => Open("task", t.Id)); f.Info(UiText.T("项目完成不会删除历史，也不表示合同与费用已结清。")); f.Save.Content = UiText.T("完成项目"); f.Save.IsEnabled = active.Count + pending.Count == 0; RunForm(f, async () => { var done = await commands.EndProject(p, true); done.Followed = false; await commands.SaveProject(done); f.Accept(); }); }
 
-        void MatterP2(Matter m)
+        void MatterProjectMeetings(Matter m)
         {
             Section(UiText.T("项目与关注")); if (m.ProjectId != null) detail.Children.Add(RecordLink(UiText.T("项目：") + ProjectName(m.ProjectId), () => Open("project", m.ProjectId))); else Line(UiText.T("项目"), UiText.T("独立事项"));
             detail.Children.Add(Btn(m.Followed ? UiText.T("取消关注") : UiText.T("关注事项"), () => { m.Followed = !m.Followed; return RunEvent(() => commands.FollowMatter(m, m.Followed)); }, false));
@@ -84,7 +84,7 @@ namespace Misavex
             foreach (var mt in related) detail.Children.Add(RecordLink(mt.Title + " · " + UiText.T(mt.StatusLabel) + " · " + (mt.MatterIds.Contains(m.Id) ? UiText.T("直接关联事项") : UiText.T("经事项待办")), () => Open("meeting", mt.Id)));
         }
 
-        void TaskP2(Todo t)
+        void TaskProjectMeetings(Todo t)
         {
             Section(UiText.T("项目与会议")); var pid = EffectiveProjectId(t);
             if (pid != null) detail.Children.Add(RecordLink((t.MatterId == null ? UiText.T("直属项目：") : UiText.T("经事项归属项目：")) + ProjectName(pid), () => Open("project", pid)));
@@ -96,7 +96,7 @@ namespace Misavex
             foreach (var m in related) detail.Children.Add(RecordLink(m.Title + " · " + UiText.T(m.StatusLabel), () => Open("meeting", m.Id)));
         }
 
-        void MatterP3(Matter m)
+        void MatterFinance(Matter m)
         {
             Section(UiText.T("费用")); detail.Children.Add(RecordLink(FinanceSummary(m.Id), () => Open("finance", m.Id)));
         }
@@ -105,7 +105,7 @@ namespace Misavex
         /// Contracts where the person is the counterparty, and the matters whose quotes, decisions
         /// or payments name them.
         /// </summary>
-        void PersonP3(Person p)
+        void PersonContractsFinance(Person p)
         {
             var contracts = store.Records<Contract>().Where(c => c.Counterparty == p.Id).ToList();
             var ids = store.Records<Quote>().Where(q => q.Supplier == p.Id).Select(q => q.MatterId).Concat(store.Records<Decision>().Where(d => d.Person == p.Id).Select(d => d.MatterId)).Concat(store.Records<Payment>().Where(x => x.Payee == p.Id).Select(x => x.MatterId)).Distinct().ToList();
@@ -121,7 +121,7 @@ namespace Misavex
         /// </summary>
         System.Threading.Tasks.Task RunEvent(Func<System.Threading.Tasks.Task> save) => SafeAsync(async () => { await save(); Refresh(); });
 
-        void PersonP2(Person p)
+        void PersonProjectsMeetings(Person p)
         {
             Section(UiText.T("负责项目")); foreach (var pr in projects.Where(x => x.Owner == p.Id)) detail.Children.Add(RecordLink(pr.Title, () => Open("project", pr.Id)));
             Section(UiText.T("参会记录")); var newMeeting = Actions(); newMeeting.Children.Add(Btn(UiText.T("为此人新建会议"), () => EditMeeting(null, null, null, p.Id), false)); newMeeting.Children.Add(Btn(UiText.T("关联已参加的会议"), () => LinkPersonMeeting(p), false));

@@ -13,7 +13,7 @@ namespace Misavex
 {
     public sealed partial class P1Shell
     {
-        private void SetupP4()
+        private void SetupSearchAndReminders()
         {
             searchTimer.Interval = TimeSpan.FromMilliseconds(250);
             searchTimer.Tick += delegate
@@ -336,7 +336,7 @@ namespace Misavex
         {
             banner.Children.Clear(); bannerId = null; activeReminderIds.Clear();
         }
-        private void PollP4()
+        private void PollDueReminders()
         {
             // This skips re-entrant polls and polls while a dialog or picker is open, because the
             // banner would compete with it for focus.

@@ -107,15 +107,17 @@ public sealed class TaskStore : IDisposable {
                         notes TEXT NOT NULL DEFAULT '' CHECK(length(notes)<=20000), planned TEXT, due TEXT,
                         done INTEGER NOT NULL DEFAULT 0 CHECK(done IN (0,1)), version INTEGER NOT NULL DEFAULT 1,
                         created TEXT NOT NULL, updated TEXT NOT NULL, completed TEXT)");
-            // The upgrades must run in this order because each builds on the one before. P2 calls
-            // People(), which needs the updated column added in P1, and it backfills from
-            // task_changes, which P1 creates. P4 alters the reminders table that P1 creates. Each
+            // The upgrades must run in this order because each builds on the one before.
+            // UpgradeProjectsMeetings calls People(), which needs the updated column added in
+            // UpgradeTaskTracking, and it backfills from task_changes, which UpgradeTaskTracking
+            // creates. UpgradeReminderSettings alters the reminders table that UpgradeTaskTracking
+            // creates. Each
             // upgrade only adds what is missing, so running all of them on every writable open
             // leaves an up-to-date file unchanged.
-            UpgradeP1();
-            UpgradeP2();
-            UpgradeP3();
-            UpgradeP4();
+            UpgradeTaskTracking();
+            UpgradeProjectsMeetings();
+            UpgradeLedger();
+            UpgradeReminderSettings();
         }
         }catch{Dispose();throw;}
     }
@@ -180,7 +182,7 @@ public sealed class TaskStore : IDisposable {
     /// the original exception.
     /// </summary>
     T Atomic<T>(Func<T> fn){Execute("BEGIN IMMEDIATE");try{var value=fn();Execute("COMMIT");return value;}catch{try{Execute("ROLLBACK");}catch{}throw;}}
-    void UpgradeP1(){Atomic(()=>{
+    void UpgradeTaskTracking(){Atomic(()=>{
         var cols=new HashSet<string>(Rows("PRAGMA table_info(tasks)").Select(r=>r[1]));
         foreach(var column in new Dictionary<string,string>{
             {"status","TEXT NOT NULL DEFAULT 'todo'"},{"owner","TEXT NOT NULL DEFAULT 'self'"},{"matter_id","TEXT"},
@@ -218,7 +220,7 @@ public sealed class TaskStore : IDisposable {
             Execute("INSERT INTO participants(kind,record_id,person_id,note) VALUES(?,?,?,?)",kind,id,p.Key,p.Value);}
     }
     void Enrich(List<Todo> items){
-        EnrichP2(items);
+        EnrichProjectMeetingLinks(items);
         // Task ids are primary keys, so ToDictionary cannot meet a duplicate. The extra columns
         // are read in a second pass over all task rows and matched by id.
         var by=items.ToDictionary(t=>t.Id);
@@ -438,7 +440,7 @@ public sealed class TaskStore : IDisposable {
             :t.Owner=="self"&&(t.Status=="todo"||t.Status=="doing")&&new[]{t.Planned,t.Due}.Any(d=>d!=null&&(isToday?string.CompareOrdinal(d,date)<=0:d==date)))
                 .OrderByDescending(t=>t.IsOverdue(actual)).ThenBy(t=>follow?t.FollowAt:t.Planned??t.Due).ToList();
     }
-    void UpgradeP2(){Atomic(()=>{
+    void UpgradeProjectsMeetings(){Atomic(()=>{
         foreach(var table in new[]{"tasks","matters"}){var cols=new HashSet<string>(Rows("PRAGMA table_info("+table+")").Select(r=>r[1]));
             foreach(var c in table=="tasks"?new Dictionary<string,string>{{"direct_project_id","TEXT"},{"origin_meeting_id","TEXT"}}
                 :new Dictionary<string,string>{{"project_id","TEXT"},{"followed","INTEGER NOT NULL DEFAULT 0"}})
@@ -457,7 +459,7 @@ public sealed class TaskStore : IDisposable {
         Execute("CREATE TABLE IF NOT EXISTS meeting_changes(id TEXT PRIMARY KEY,meeting_id TEXT NOT NULL,changed TEXT NOT NULL,from_status TEXT,to_status TEXT,reason TEXT)");
         return true;});
     }
-    void EnrichP2(List<Todo> items){
+    void EnrichProjectMeetingLinks(List<Todo> items){
         var by=items.ToDictionary(t=>t.Id);
         foreach(var r in Rows("SELECT id,direct_project_id,origin_meeting_id FROM tasks"))if(by.TryGetValue(r[0],out Todo t)){t.DirectProjectId=r[1];t.OriginMeetingId=r[2];}
     }
@@ -652,7 +654,7 @@ public sealed class TaskStore : IDisposable {
     }
     public void DeleteMatter(Matter m){
         Atomic(()=>{var old=Matters().Find(x=>x.Id==m.Id);if(old==null)return true;if(old.Version!=m.Version)throw Conflict();
-            if(P3MatterReferenced(m.Id)||All().Any(t=>t.MatterId==m.Id)||Meetings().Any(x=>x.MatterIds.Contains(m.Id))||Rows("SELECT id FROM matter_changes WHERE matter_id=?",m.Id).Any())throw new InvalidOperationException("事项已有待办、会议或状态历史，或资料、费用记录，不能删除。请使用完成事项保留记录。");
+            if(LedgerMatterReferenced(m.Id)||All().Any(t=>t.MatterId==m.Id)||Meetings().Any(x=>x.MatterIds.Contains(m.Id))||Rows("SELECT id FROM matter_changes WHERE matter_id=?",m.Id).Any())throw new InvalidOperationException("事项已有待办、会议或状态历史，或资料、费用记录，不能删除。请使用完成事项保留记录。");
             Execute("DELETE FROM participants WHERE kind='matter' AND record_id=?",m.Id);Execute("DELETE FROM matters WHERE id=?",m.Id);return true;});
     }
     public string PersonReferenceSummary(string id){
@@ -662,11 +664,11 @@ public sealed class TaskStore : IDisposable {
             +"；等待引用 "+tasks.Count(t=>t.WaitingPerson==id||t.PreviousWaiting==id)+"；参会 "+Meetings().Count(m=>m.Attendees.Contains(id))
             +"；联系记录 "+Rows("SELECT id FROM followups WHERE person_id=?",id).Count
             +"，状态历史引用 "+Rows("SELECT task_id FROM task_history_people WHERE person_id=?",id).Count
-            +"；合同与费用历史引用 "+(P3PersonReferenced(id)?"有":"无")+"。";
+            +"；合同与费用历史引用 "+(LedgerPersonReferenced(id)?"有":"无")+"。";
     }
     public void DeletePerson(Person p){
         Atomic(()=>{var old=People().Find(x=>x.Id==p.Id);if(old==null)return true;if(old.Version!=p.Version)throw Conflict();if(old.IsSelf)throw new InvalidOperationException("不能删除自己。");
-            if(P3PersonReferenced(p.Id)||All().Any(t=>t.Owner==p.Id||t.WaitingPerson==p.Id||t.PreviousWaiting==p.Id||t.Participants.ContainsKey(p.Id))
+            if(LedgerPersonReferenced(p.Id)||All().Any(t=>t.Owner==p.Id||t.WaitingPerson==p.Id||t.PreviousWaiting==p.Id||t.Participants.ContainsKey(p.Id))
             ||Matters().Any(m=>m.Owner==p.Id||m.Participants.ContainsKey(p.Id))||Projects().Any(pr=>pr.Owner==p.Id)||Meetings().Any(m=>m.Attendees.Contains(p.Id))||Rows("SELECT id FROM followups WHERE person_id=?",p.Id).Any()||Rows("SELECT task_id FROM task_history_people WHERE person_id=?",p.Id).Any())
                 throw new InvalidOperationException("此人已有负责、参与、等待、参会或历史联系记录，不能删除。");
             Execute("DELETE FROM people WHERE id=?",p.Id);return true;});
@@ -676,17 +678,17 @@ public sealed class TaskStore : IDisposable {
         // Only a planned meeting can be deleted, and only if it has no discussion, minutes,
         // decisions text, linked or origin tasks, status history, asset links or decisions citing
         // it.
-        Atomic(()=>{var old=CurrentMeeting(m);if(P3MeetingReferenced(m.Id)||old.Status!="planned"||!string.IsNullOrWhiteSpace(old.Discussion+old.Minutes+old.Decisions)||old.TaskIds.Any()||All().Any(t=>t.OriginMeetingId==m.Id)||Rows("SELECT id FROM meeting_changes WHERE meeting_id=?",m.Id).Any())throw new InvalidOperationException("会议已有纪要、结论、待办来源或状态历史，不能删除。可取消会议并保留记录。");
+        Atomic(()=>{var old=CurrentMeeting(m);if(LedgerMeetingReferenced(m.Id)||old.Status!="planned"||!string.IsNullOrWhiteSpace(old.Discussion+old.Minutes+old.Decisions)||old.TaskIds.Any()||All().Any(t=>t.OriginMeetingId==m.Id)||Rows("SELECT id FROM meeting_changes WHERE meeting_id=?",m.Id).Any())throw new InvalidOperationException("会议已有纪要、结论、待办来源或状态历史，不能删除。可取消会议并保留记录。");
             Execute("DELETE FROM meeting_people WHERE meeting_id=?",m.Id);Execute("DELETE FROM meeting_matters WHERE meeting_id=?",m.Id);Execute("DELETE FROM meetings WHERE id=?",m.Id);return true;});
     }
 
-    // ---- P3：事项资料、预算报价、合同付款退款 ----
+    // ---- 事项资料、预算报价、合同付款退款 ----
     public string AssetDirectory {get{return Path.Combine(Path.GetDirectoryName(DatabasePath),"files");}}
     /// <summary>
     /// All ledger kinds share one layout: the record as JSON in body, plus copies of id, matter,
     /// version and updated for querying. ledger_versions keeps the body of every saved revision.
     /// </summary>
-    void UpgradeP3(){Atomic(()=>{
+    void UpgradeLedger(){Atomic(()=>{
         foreach(var t in new[]{"assets","contracts","budgets","quotes","decisions","payments","refunds"})
             Execute("CREATE TABLE IF NOT EXISTS "+t+"(id TEXT PRIMARY KEY,matter_id TEXT,version INTEGER NOT NULL,body TEXT NOT NULL,updated TEXT NOT NULL)");
         Execute("CREATE TABLE IF NOT EXISTS ledger_versions(kind TEXT NOT NULL,record_id TEXT NOT NULL,revision INTEGER NOT NULL,body TEXT NOT NULL,reason TEXT,recorded TEXT NOT NULL,PRIMARY KEY(kind,record_id,revision))");
@@ -860,9 +862,9 @@ public sealed class TaskStore : IDisposable {
     /// Contracts, quotes and payments are checked across all revisions, so a person named only in
     /// an earlier version still counts as referenced.
     /// </summary>
-    public bool P3PersonReferenced(string id){return History<Contract>().Any(c=>c.Counterparty==id)||History<Quote>().Any(q=>q.Supplier==id)||Records<Decision>().Any(d=>d.Person==id)||History<Payment>().Any(p=>p.Payee==id);}
-    public bool P3MatterReferenced(string id){return Records<Budget>().Any(r=>r.MatterId==id)||Records<Contract>().Any(r=>r.MatterId==id)||Records<Quote>().Any(r=>r.MatterId==id)||Records<Decision>().Any(r=>r.MatterId==id)||Records<Payment>().Any(r=>r.MatterId==id)||Links("matter",id).Any();}
-    public bool P3MeetingReferenced(string id){return Links("meeting",id).Any()||Records<Decision>().Any(d=>d.MeetingId==id);}
+    public bool LedgerPersonReferenced(string id){return History<Contract>().Any(c=>c.Counterparty==id)||History<Quote>().Any(q=>q.Supplier==id)||Records<Decision>().Any(d=>d.Person==id)||History<Payment>().Any(p=>p.Payee==id);}
+    public bool LedgerMatterReferenced(string id){return Records<Budget>().Any(r=>r.MatterId==id)||Records<Contract>().Any(r=>r.MatterId==id)||Records<Quote>().Any(r=>r.MatterId==id)||Records<Decision>().Any(r=>r.MatterId==id)||Records<Payment>().Any(r=>r.MatterId==id)||Links("matter",id).Any();}
+    public bool LedgerMeetingReferenced(string id){return Links("meeting",id).Any()||Records<Decision>().Any(d=>d.MeetingId==id);}
     void RequireLinkTarget(string kind,string id){
         if(kind==null&&id==null)return;
         if(kind=="project"&&Projects().Any(p=>p.Id==id)||kind=="task"&&Find(id)!=null||kind=="matter"&&Matters().Any(m=>m.Id==id)||kind=="meeting"&&Meetings().Any(m=>m.Id==id))return;
@@ -1007,13 +1009,13 @@ public sealed class TaskStore : IDisposable {
         if(moved!=null)File.Delete(moved);
     }
 
-    // ---- P4：跨模块搜索与提醒管理。
+    // ---- 跨模块搜索与提醒管理。
     public static readonly string[] SearchKinds={"matter","task","person","meeting","project","asset","contract"};
     public static string SearchKindName(string kind){
         switch(kind){case "matter":return "事项";case "task":return "待办";case "person":return "人员";
             case "meeting":return "会议";case "project":return "项目";case "asset":return "资料";default:return "合同";}
     }
-    void UpgradeP4(){Atomic(()=>{
+    void UpgradeReminderSettings(){Atomic(()=>{
         Execute("CREATE TABLE IF NOT EXISTS workspace_settings(key TEXT PRIMARY KEY,value TEXT NOT NULL)");
         var cols=new HashSet<string>(Rows("PRAGMA table_info(reminders)").Select(r=>r[1]));
         foreach(var c in new[]{"claim_owner","claim_until"})if(!cols.Contains(c))Execute("ALTER TABLE reminders ADD COLUMN "+c+" TEXT");

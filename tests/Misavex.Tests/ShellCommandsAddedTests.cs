@@ -30,7 +30,7 @@ namespace Misavex.Tests {
             Assert.Equal(5000L, db.Store.RefundTotal(pay.Id, first.Id));
         }
 
-        // Asset list source filter "合同附件（含历史）" (P1Shell.2.cs P3Rows) -> TaskStore.AssetContractReferenced.
+        // Asset list source filter "合同附件（含历史）" (P1Shell.2.cs AssetFinanceRows) -> TaskStore.AssetContractReferenced.
         [Fact]
         public async Task AContractFileCountsAsAContractAttachment() {
             var m = await db.NewMatter("采购"); var p = await db.NewPerson("供应商");
