@@ -61,7 +61,6 @@ using DataGrid = System.Windows.Controls.DataGrid;
 using Label = System.Windows.Controls.Label;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using Orientation = System.Windows.Controls.Orientation;
-using PointCursor = System.Windows.Input.Cursors;
 using Clipboard = System.Windows.Clipboard;
 using MessageBox = System.Windows.MessageBox;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;

@@ -42,7 +42,6 @@ using Label = System.Windows.Controls.Label;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using ListBox = System.Windows.Controls.ListBox;
 using Orientation = System.Windows.Controls.Orientation;
-using PointCursor = System.Windows.Input.Cursors;
 using Path = System.IO.Path;
 using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;
