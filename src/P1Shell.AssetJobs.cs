@@ -7,7 +7,7 @@ using System.Windows.Controls;
 
 namespace Misavex
 {
-    // The asset page's saves and helpers that P1Shell.2.cs calls (add, unlink, edit, copy the
+    // The asset page's saves and helpers that P1Shell.AssetPage.cs calls (add, unlink, edit, copy the
     // location).
     public sealed partial class P1Shell
     {
@@ -27,7 +27,7 @@ namespace Misavex
             Note(UiText.T("资料已保存；相同内容默认复用。"));
         }
 
-        // The unlink is the detail button's handler dv.cpk (P1Shell.30.cs): confirm, unlink, offer undo.
+        // The unlink is the detail button's handler dv.cpk (P1Shell.ReminderAndAssetScopes.cs): confirm, unlink, offer undo.
         Task UnlinkAssetAsync(string kind, string record, AssetLink link)
         {
             return new dv { link = link, cpj = new du { cpg = this, kind = kind, record = record } }.cpk();

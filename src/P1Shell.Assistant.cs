@@ -17,7 +17,7 @@ namespace Misavex
 {
     public sealed partial class P1Shell
     {
-        // Built copy: AssistantConfirmActions and ReconcileSubmittedAssistantAction (the dismissal) in P1Shell.41.cs.
+        // Built copy: AssistantConfirmActions and ReconcileSubmittedAssistantAction (the dismissal) in P1Shell.AssistantActions.cs.
 #if FIRST_COMMIT_COPY
         private async Task DismissAssistantActions(AssistantTurn turn)
         {
@@ -64,7 +64,7 @@ namespace Misavex
         }
 #endif
 
-        // Built copy: ApplyAssistantActions in P1Shell.41.cs.
+        // Built copy: ApplyAssistantActions in P1Shell.AssistantActions.cs.
 #if FIRST_COMMIT_COPY
         private async Task ApplyAssistantActions(string thread, AssistantTurn turn)
         {

@@ -240,7 +240,7 @@ namespace Misavex
         private string desktopUpdateHint;
         private DesktopUpdatePhase desktopUpdatePhase;
         private Version desktopUpdateTarget;
-        // Set through AccountPageVisible by the settings pages (P1Shell.17.cs); false without them.
+        // Set through AccountPageVisible by the settings pages (P1Shell.AgendaAndSettingsPages.cs); false without them.
         private bool HasAccountPage { get { return AccountPageVisible != null && AccountPageVisible(); } }
         private ComboBox languageChoice;
         private TextBlock languageError;
@@ -494,13 +494,13 @@ namespace Misavex
         // Other
         private bool assetDropQueued;
 
-        // Captured state of the search-filter reset handler (P1Shell.30.cs).
+        // Captured state of the search-filter reset handler (P1Shell.ReminderAndAssetScopes.cs).
         sealed partial class cy
         {
             public P1Shell cmn;
             public bool completed;
         }
-        // Captured state of the attendee-removal handler (P1Shell.36.cs): the meeting, and through
+        // Captured state of the attendee-removal handler (P1Shell.MeetingScopes.cs): the meeting, and through
         // dmu the window and the person.
         private sealed partial class jx
         {
@@ -513,7 +513,7 @@ namespace Misavex
             public Person p;
         }
         // The photo of the composer's attachment cards that flies into the sent message
-        // (P1Shell.26.cs), laid out at the cards' size; the flight reads its ImageSource.
+        // (P1Shell.AssistantAttachments.cs), laid out at the cards' size; the flight reads its ImageSource.
         private sealed class AttachmentPhoto : Image
         {
             public ImageSource ImageSource { get { return Source; } }

@@ -318,7 +318,7 @@ namespace Misavex
             form.Track(delegate { return enabled.IsChecked == true ? "1" : "0"; });
             RunForm(form, async delegate
             {
-                // Built copy: the settings form's own save, dd.cnb (P1Shell.30.cs), which saves the
+                // Built copy: the settings form's own save, dd.cnb (P1Shell.ReminderAndAssetScopes.cs), which saves the
                 // popup setting and closes the form.
                 await new dd { f = form, enabled = enabled, cmz = this, expectedVersion = expected }.cnb();
 #if FIRST_COMMIT_COPY

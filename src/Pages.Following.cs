@@ -358,7 +358,7 @@ namespace Misavex
             followingCurrentDetail = null; followingLinkedFinding = linkedFinding;
             followingList.Visibility = Visibility.Collapsed; followingDetail.Visibility = Visibility.Visible;
             followingDetail.Children.Clear(); followingDetail.Children.Add(FollowingDetailLoadingSkeleton());
-            // Built copy: LoadFollowingDetail (ShellWindow.P1.cs) reads and renders the detail
+            // Built copy: LoadFollowingDetail (P1Shell.FollowingDetail.cs) reads and renders the detail
             // through the window's cloudHost.
             var detailHost = cloudHost;
 #if FIRST_COMMIT_COPY

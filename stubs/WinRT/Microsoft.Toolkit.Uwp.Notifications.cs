@@ -1,5 +1,5 @@
 // Stand-in for the part of Microsoft.Toolkit.Uwp.Notifications (7.1.3) that DesktopNotifications
-// (P1-Shell.cs) calls. The package does not restore for .NET Framework here (its dependency
+// (DesktopNotifications.cs) calls. The package does not restore for .NET Framework here (its dependency
 // Microsoft.Windows.SDK.Contracts is not served). The builder and the argument parser do their real
 // work (the launch string "key=value;key=value" with %25 / %3B / %3D escapes, and the toast XML),
 // but there is no Windows notification center: Show displays nothing and no activation arrives.

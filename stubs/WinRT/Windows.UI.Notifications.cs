@@ -1,5 +1,5 @@
 // Stand-in for the WinRT toast types in Windows.UI.Notifications, as DesktopNotifications
-// (P1-Shell.cs) uses them. There is no Windows notification center here: a toast built with these
+// (DesktopNotifications.cs) uses them. There is no Windows notification center here: a toast built with these
 // types is shown nowhere. Only the members the code calls.
 using System;
 using Windows.Foundation;

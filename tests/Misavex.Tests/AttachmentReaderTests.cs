@@ -12,7 +12,7 @@ using UglyToad.PdfPig.Writer;
 using Xunit;
 namespace Misavex.Tests {
     // The assistant's attachment reader (AssistantAttachmentReader) as the cloud program reads
-    // through it (P1Shell.45.cs -> ReadAsync -> the worker process). The files are made here.
+    // through it (P1Shell.AssistantAttachmentQueue.cs -> ReadAsync -> the worker process). The files are made here.
     public class AttachmentReaderTests : IDisposable {
         readonly string dir = Path.Combine(Path.GetTempPath(), "misavex-attach-" + Guid.NewGuid().ToString("N"));
         public AttachmentReaderTests() { Directory.CreateDirectory(dir); }

@@ -6,8 +6,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 namespace Misavex.Tests {
-    // Ledger records go through ShellCommands.SaveLedger (P1Shell.31/32.cs); assets through
-    // ImportAsset, AddReference, LinkAsset and UnlinkAsset (P1Shell.30/31.cs).
+    // Ledger records go through ShellCommands.SaveLedger (P1Shell.AssetAndContractForms.cs,
+    // P1Shell.FinanceForms.cs); assets through ImportAsset, AddReference, LinkAsset and UnlinkAsset
+    // (P1Shell.ReminderAndAssetScopes.cs, P1Shell.AssetAndContractForms.cs).
     public class LedgerAssetJobsTests : IDisposable {
         readonly Db db = new Db();
         public void Dispose() => db.Dispose();

@@ -4,7 +4,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
 namespace Misavex.Tests {
-    // Meeting jobs through ShellCommands as P1Shell.36/37.cs call them.
+    // Meeting jobs through ShellCommands as P1Shell.MeetingScopes.cs and
+    // P1Shell.WeekSavesAndAssistantInput.cs call them.
     public class MeetingJobsTests : IDisposable {
         readonly Db db = new Db();
         public void Dispose() => db.Dispose();

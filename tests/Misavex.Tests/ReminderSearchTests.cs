@@ -4,8 +4,9 @@ using System.Threading.Tasks;
 using Xunit;
 namespace Misavex.Tests {
     // Reminders as PollP4 (P1Shell.cs) reads and claims them and the banner and settings mark them
-    // (P1Shell.30/35.cs); search as RenderSearch calls TaskStore.Search; today's list as
-    // P1Shell.5.cs calls TaskStore.TodayTasks. Times are Beijing time (WorkTime.Now).
+    // (P1Shell.ReminderAndAssetScopes.cs, P1Shell.ReminderAndProjectActions.cs); search as
+    // RenderSearch calls TaskStore.Search; today's list as P1Shell.FiltersAndList.cs calls
+    // TaskStore.TodayTasks. Times are Beijing time (WorkTime.Now).
     public class ReminderSearchTests : IDisposable {
         readonly Db db = new Db();
         public void Dispose() => db.Dispose();

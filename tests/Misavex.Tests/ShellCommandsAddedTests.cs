@@ -8,7 +8,7 @@ namespace Misavex.Tests {
         readonly Db db = new Db();
         public void Dispose() => db.Dispose();
 
-        // Asset detail "打开资料" (P1Shell.2.cs OpenAsset) -> TaskStore.ResolveAssetOpenPath.
+        // Asset detail "打开资料" (P1Shell.AssetPage.cs OpenAsset) -> TaskStore.ResolveAssetOpenPath.
         [Fact]
         public async Task OpenAssetResolvesAStoredFileAWebLinkAndRefusesAnUnknownFormat() {
             var copy = await db.Cmd.ImportAsset(db.File("说明.pdf", 10), "说明", "", null, null, "", false, null, System.Threading.CancellationToken.None);
@@ -19,7 +19,7 @@ namespace Misavex.Tests {
             Assert.Throws<InvalidOperationException>(() => db.Store.ResolveAssetOpenPath(odd.Id));
         }
 
-        // Refund editor "其他退款合计" (P1Shell.32.cs EditRefund) -> TaskStore.RefundTotal.
+        // Refund editor "其他退款合计" (P1Shell.FinanceForms.cs EditRefund) -> TaskStore.RefundTotal.
         [Fact]
         public async Task RefundTotalLeavesOutTheRefundBeingEdited() {
             var m = await db.NewMatter("采购"); var p = await db.NewPerson("供应商");
@@ -30,7 +30,7 @@ namespace Misavex.Tests {
             Assert.Equal(5000L, db.Store.RefundTotal(pay.Id, first.Id));
         }
 
-        // Asset list source filter "合同附件（含历史）" (P1Shell.2.cs P3Rows) -> TaskStore.AssetContractReferenced.
+        // Asset list source filter "合同附件（含历史）" (P1Shell.AssetPage.cs P3Rows) -> TaskStore.AssetContractReferenced.
         [Fact]
         public async Task AContractFileCountsAsAContractAttachment() {
             var m = await db.NewMatter("采购"); var p = await db.NewPerson("供应商");

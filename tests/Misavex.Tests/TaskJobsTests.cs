@@ -3,7 +3,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
 namespace Misavex.Tests {
-    // Task jobs through ShellCommands as P1Shell calls them (P1Shell.32-34.cs).
+    // Task jobs through ShellCommands as P1Shell calls them (P1Shell.FinanceForms.cs,
+    // P1Shell.RecordFormSaves.cs, P1Shell.TaskActions.cs).
     public class TaskJobsTests : IDisposable {
         readonly Db db = new Db();
         public void Dispose() => db.Dispose();

@@ -125,7 +125,7 @@ namespace Misavex {
             public UInt32 Flags;
         }
 
-        // Built copy: the notification settings dialog is OpenNotificationSettings in P1Shell.28.cs.
+        // Built copy: the notification settings dialog is OpenNotificationSettings in P1Shell.ProjectAttachmentsAndNotifications.cs.
 #if FIRST_COMMIT_COPY
         /// <summary>
         /// Opens the notification settings dialog from a fresh snapshot. Auth failures go to the

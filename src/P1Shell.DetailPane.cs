@@ -374,7 +374,7 @@ namespace Misavex
                         return;
                     }
                     // The box is cleared only after the add succeeds, so the text survives a
-                    // failure. Built copy: SaveQuickUnscheduled (P1Shell.33.cs), the quick add
+                    // failure. Built copy: SaveQuickUnscheduled (P1Shell.RecordFormSaves.cs), the quick add
                     // that saves the text, clears the box and refreshes.
                     await SaveQuickUnscheduled();
 #if FIRST_COMMIT_COPY

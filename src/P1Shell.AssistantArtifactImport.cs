@@ -89,7 +89,7 @@ public sealed partial class P1Shell {
         return dialog;
     }
 
-    // Built copy: the artifact preview is PreviewGeneratedArtifact in P1Shell.42.cs.
+    // Built copy: the artifact preview is PreviewGeneratedArtifact in P1Shell.GeneratedArtifacts.cs.
 #if FIRST_COMMIT_COPY
     private async Task PreviewAssistantArtifact(string id){
         // Reads off the UI thread with a deadline of AssistantStartupSyncTimeoutMs plus 2000 ms.

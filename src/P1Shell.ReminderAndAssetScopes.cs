@@ -149,7 +149,7 @@ namespace Misavex
             public string record;
             public async Task cqb() { await cqa.commands.LinkAsset(Value(choice), kind, record, purpose.Text); f.Accept(); cqa.Note(UiText.T("已关联同一份资料。")); }
         }
-        // Built copy: the add-asset save in AddAsset (P1Shell.2.cs) -> SaveAssetAsync (P1Shell.AssetJobs.cs); nothing creates eb.
+        // Built copy: the add-asset save in AddAsset (P1Shell.AssetPage.cs) -> SaveAssetAsync (P1Shell.AssetJobs.cs); nothing creates eb.
 #if FIRST_COMMIT_COPY
         sealed partial class eb
         {

@@ -21,7 +21,7 @@ using Microsoft.Toolkit.Uwp.Notifications;
 
 namespace Misavex {
 public sealed partial class P1Shell {
-// Built copy of the sent-message fly-in: AnimateAssistantAttachmentSend (P1Shell.26.cs), called by SendAssistantMessage.
+// Built copy of the sent-message fly-in: AnimateAssistantAttachmentSend (P1Shell.AssistantAttachments.cs), called by SendAssistantMessage.
 #if FIRST_COMMIT_COPY
 private void FlyAssistantSend(string thread, Border bubble, int version) {
 	BeginAssistantRun(thread, version);

@@ -51,8 +51,8 @@ namespace Misavex {
             foreach (string id in m.MatterIds) {
                 string matter = id;
                 detail.Children.Add(Btn(UiText.T("记录正式费用决策：") + M(matter), delegate {
-                    // Built copy: the decision editor EditDecision in P1Shell.32.cs, as DecisionScope
-                    // (P1Shell.36.cs) opens it for a meeting.
+                    // Built copy: the decision editor EditDecision in P1Shell.FinanceForms.cs, as DecisionScope
+                    // (P1Shell.MeetingScopes.cs) opens it for a meeting.
                     EditDecision(matter, m.Id, null);
 #if FIRST_COMMIT_COPY
                     var f = new Form(Window, UiText.T("记录正式费用决策"), false);
@@ -83,7 +83,7 @@ namespace Misavex {
             // can still be linked. A new task is linked with the meeting owner as the person.
             if (m.Status != "cancelled") Actions.Children.Add(Btn(UiText.T("新建会后待办"), delegate { NewTask(delegate (Todo t) { store.LinkTask(m, t, person: m.Owner); }); }, false));
 #endif
-            // can still be linked. Built copy: MeetingScope.NewTask (P1Shell.36.cs) opens the task
+            // can still be linked. Built copy: MeetingScope.NewTask (P1Shell.MeetingScopes.cs) opens the task
             // editor with this meeting as the source, and the task is saved as its follow-up (a
             // meeting has no owner).
             if (m.Status != "cancelled") Actions.Children.Add(Btn(UiText.T("新建会后待办"), delegate { new MeetingScope { shell = this, m = m }.NewTask(); }, false));
@@ -98,7 +98,7 @@ namespace Misavex {
             Line(UiText.T("最后保存"), WorkTime.Show(m.Updated));
         }
         void LinkTask(Meeting m) {
-            // Built through LinkTaskScope (P1Shell.36.cs): every task is listed, linked ones are
+            // Built through LinkTaskScope (P1Shell.MeetingScopes.cs): every task is listed, linked ones are
             // marked and disabled, and the link is saved through LinkMeetingTask.
             var form = new Form(Window, UiText.T("关联已有待办"), false);
             form.Info(UiText.T("只建立会议引用，负责人、归属、日期和完成状态保持原值。"));

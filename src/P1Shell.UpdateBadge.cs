@@ -51,7 +51,7 @@ public sealed partial class P1Shell {
             AutomationProperties.SetName(open, UiText.T("打开提醒：") + taskTitle + "，" + when);
             AutomationProperties.SetAutomationId(open, "recent-reminder-" + r.Id);
             // Built copy: the row of the first commit's other bell, ReminderTaskLink.Open
-            // (P1Shell.Part57.cs), opens its to-do and marks an unread reminder read; "follow" and
+            // (P1Shell.ProfileAndReminderHandlers.cs), opens its to-do and marks an unread reminder read; "follow" and
             // "planned" are no pages of this window.
             open.Click += new ReminderTaskLink { item = new ReminderItem { state = new ReminderPopoverState { shell = this, seen = seen }, r = r }, task = task }.Open;
 #if FIRST_COMMIT_COPY
@@ -70,7 +70,7 @@ public sealed partial class P1Shell {
         }
     }
 
-    // Built copy: MarkRecentRemindersRead in P1Shell.Part57.cs.
+    // Built copy: MarkRecentRemindersRead in P1Shell.ProfileAndReminderHandlers.cs.
 #if FIRST_COMMIT_COPY
     async Task MarkRecentRemindersRead(string[] ids) {
         List<string> marked = new List<string>();

@@ -15,7 +15,7 @@ namespace Misavex
 {
     public sealed partial class P1Shell
     {
-        // Built copy: LoadAssistantState and RefreshAssistantThreads in P1Shell.39.cs / P1Shell.37.cs.
+        // Built copy: LoadAssistantState and RefreshAssistantThreads in P1Shell.AssistantThreads.cs / P1Shell.WeekSavesAndAssistantInput.cs.
 #if FIRST_COMMIT_COPY
         /// <summary>
         /// Load failures are swallowed and the existing state is kept.
@@ -68,7 +68,7 @@ namespace Misavex
         }
 #endif
 
-        // Built copy: ReadAssistantThread in P1Shell.37.cs.
+        // Built copy: ReadAssistantThread in P1Shell.WeekSavesAndAssistantInput.cs.
 #if FIRST_COMMIT_COPY
         async System.Threading.Tasks.Task ReadAssistantThread(string thread)
         {
@@ -99,7 +99,7 @@ namespace Misavex
         }
 #endif
 
-        // Built copy: SubmitAssistantInput in P1Shell.37.cs.
+        // Built copy: SubmitAssistantInput in P1Shell.WeekSavesAndAssistantInput.cs.
 #if FIRST_COMMIT_COPY
         async System.Threading.Tasks.Task SendAssistant()
         {
@@ -292,7 +292,7 @@ namespace Misavex
         }
 #endif
 
-        // Built copy: SendAssistantMessage in P1Shell.38.cs.
+        // Built copy: SendAssistantMessage in P1Shell.AssistantSend.cs.
 #if FIRST_COMMIT_COPY
         async System.Threading.Tasks.Task<Misavex.Cloud.AssistantTurn> SendAssistantMessage(string thread, string draftText, string followId, bool fromComposer)
         {
@@ -590,7 +590,7 @@ namespace Misavex
             assistantNotice.Text = UiText.T("说明要调整的内容，我会重新整理草稿，请确认最新一条。");
         }
 
-        // Built copy: ApproveAssistantProposal in P1Shell.39.cs.
+        // Built copy: ApproveAssistantProposal in P1Shell.AssistantThreads.cs.
 #if FIRST_COMMIT_COPY
         async System.Threading.Tasks.Task ConfirmAssistantDraft(Misavex.Cloud.AssistantDraft draft)
         {

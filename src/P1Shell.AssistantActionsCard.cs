@@ -113,7 +113,7 @@ namespace Misavex
   /// the old one but keeps the earlier replacement_id, and it returns true only if the same account
   /// and thread are still shown and the render succeeds.
   /// </summary>
-  // Built copy: VerifyAssistantProposal in P1Shell.41.cs.
+  // Built copy: VerifyAssistantProposal in P1Shell.AssistantActions.cs.
 #if FIRST_COMMIT_COPY
   async Task<bool> VerifyAssistantProposal(string account,string thread,AssistantTurn proposal,bool draft)
   {var result=await Task.Run(()=>commands.ConfirmAssistantProposal(proposal.id));
@@ -165,7 +165,7 @@ namespace Misavex
     panel.Children.Add(row);}
    var border=new Border{Background=UiTheme.Brush("#FFFFFF"),BorderBrush=UiTheme.Brush("#DCE3EE"),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(8),Padding=new Thickness(16),Margin=new Thickness(18,4,0,8),Child=panel};
    return border;}
-  // Built copy: ReconcileAssistantActions in P1Shell.41.cs.
+  // Built copy: ReconcileAssistantActions in P1Shell.AssistantActions.cs.
 #if FIRST_COMMIT_COPY
   async Task ReconcileAssistantActions(string thread,AssistantTurn[] turns)
   {await Task.Run(()=>commands.ReconcileAssistantActions(turns));

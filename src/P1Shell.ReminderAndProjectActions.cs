@@ -1,6 +1,6 @@
-// Built: MarkSeen, the reminder detail's "取消稍后提醒" (P1Shell.7.cs), and SaveProject, the save
-// of EditProject's fields (P1Shell.8.cs). Kept out: Snooze (built copy in P1Shell.7.cs),
-// CompleteProject and LinkMatter (built copies in P1Shell.9.cs), and the menus ProjectMenu,
+// Built: MarkSeen, the reminder detail's "取消稍后提醒" (P1Shell.RecordForms.cs), and SaveProject, the save
+// of EditProject's fields (P1Shell.ProjectAndMeetingList.cs). Kept out: Snooze (built copy in P1Shell.RecordForms.cs),
+// CompleteProject and LinkMatter (built copies in P1Shell.ProjectDetail.cs), and the menus ProjectMenu,
 // MatterMenu and PersonMenu, which nothing calls.
 using System;
 using System.Collections.Generic;
@@ -27,7 +27,7 @@ namespace Misavex
             ClearReminderBanner();
             Refresh(); Note(UiText.T("已取消本次稍后提醒，业务安排保持原值。"));
         }
-        // Built copy: Snooze in P1Shell.7.cs.
+        // Built copy: Snooze in P1Shell.RecordForms.cs.
 #if FIRST_COMMIT_COPY
         void Snooze(Reminder r){
             Form f=new Form(UiText.T("稍后提醒"),UiText.T("立即提醒确认的是业务执行时间不被系统覆盖；这里确认提醒推迟后的最早下一次弹出时间。"));
@@ -66,7 +66,7 @@ namespace Misavex
         }
 		#endregion
 		#region 最初项目重点事项会议
-        // Nothing calls ProjectMenu; built copy of CompleteProject: P1Shell.9.cs.
+        // Nothing calls ProjectMenu; built copy of CompleteProject: P1Shell.ProjectDetail.cs.
 #if FIRST_COMMIT_COPY
 		void ProjectMenu(Project p){
             ContextMenu m=new ContextMenu();
@@ -112,7 +112,7 @@ namespace Misavex
 #endif
 		#endregion
 		#region 最初事项任务财务
-        // Built copy of LinkMatter: P1Shell.9.cs; nothing calls MatterMenu or PersonMenu.
+        // Built copy of LinkMatter: P1Shell.ProjectDetail.cs; nothing calls MatterMenu or PersonMenu.
 #if FIRST_COMMIT_COPY
 		void LinkMatter(Project p){
             Form f=new Form(UiText.T("归入项目"));

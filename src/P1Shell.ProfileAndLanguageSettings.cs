@@ -20,7 +20,7 @@ using Misavex.Cloud;
 
 namespace Misavex {
 public sealed partial class P1Shell {
-    // Built copy of the profile editor: EditMyProfile below, with the la class (P1Shell.36.cs, P1Shell.Part57.cs).
+    // Built copy of the profile editor: EditMyProfile below, with the la class (P1Shell.MeetingScopes.cs, P1Shell.ProfileAndReminderHandlers.cs).
 #if FIRST_COMMIT_COPY
     internal void EditMyProfile(WorkRecord recovered = null) {
         var row = recovered ?? WorkData.Find(cloudHost.Snapshot, "person", "self");
@@ -348,7 +348,7 @@ public sealed partial class P1Shell {
         CloudState();
     }
 
-    // Built copy of the cloud search: RefreshCloudSearch (P1Shell.Part57.cs), which searches the refreshed snapshot.
+    // Built copy of the cloud search: RefreshCloudSearch (P1Shell.ProfileAndReminderHandlers.cs), which searches the refreshed snapshot.
 #if FIRST_COMMIT_COPY
     private async void RequestCloudSearch() {
         view.Query = view.Query.Trim();
@@ -507,7 +507,7 @@ public sealed partial class P1Shell {
         } finally { updatingLanguage = false; }
     }
 
-    // Built copy: SaveLanguageSetting in P1Shell.Part57.cs.
+    // Built copy: SaveLanguageSetting in P1Shell.ProfileAndReminderHandlers.cs.
 #if FIRST_COMMIT_COPY
     private async Task SaveLanguageSetting() {
         if (updatingLanguage || cloudHost == null || cloudHost.Closed || languageSaving)

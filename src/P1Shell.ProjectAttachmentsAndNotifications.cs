@@ -255,7 +255,7 @@ namespace Misavex {
                 bool appChanged = app.IsChecked != savedApp;
                 bool mailChanged = mail.IsChecked != savedMail;
                 // Built: e-mail goes with the settings_v2 command of the first commit's other
-                // notification dialog (user_Click, P1Shell.46.cs), which carries both flags, so a
+                // notification dialog (user_Click, P1Shell.AssistantAttachmentFile.cs), which carries both flags, so a
                 // popup change made at the same time rides along instead of racing it on one version.
                 Task settings = mailChanged
                     ? cloudHost.CommitReminder(new Misavex.Cloud.ReminderCommand { action = "settings_v2",

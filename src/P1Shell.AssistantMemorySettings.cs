@@ -142,7 +142,7 @@ namespace Misavex {
             }
         }
 
-        // Built copy: UpdateAssistantMemoryPreferenceAsync in P1Shell.40.cs.
+        // Built copy: UpdateAssistantMemoryPreferenceAsync in P1Shell.AssistantMemoryActions.cs.
 #if FIRST_COMMIT_COPY
         /// <summary>
         /// Skips the call while another save, removal or clear is in flight, and when the requested
@@ -178,7 +178,7 @@ namespace Misavex {
         }
 #endif
 
-        // Built copy: DeleteAssistantMemoryAsync in P1Shell.40.cs.
+        // Built copy: DeleteAssistantMemoryAsync in P1Shell.AssistantMemoryActions.cs.
 #if FIRST_COMMIT_COPY
         /// <summary>
         /// Optimistic removal. The overview is first drawn as if the item were gone. The finally
@@ -463,7 +463,7 @@ namespace Misavex {
             return new Canvas { Width = 16, Height = 16, IsHitTestVisible = false, Children = { path } };
         }
 
-        // Built copy: OpenAssistantMemoryClearAsync and ConfirmAssistantMemoryClearAsync in P1Shell.40.cs.
+        // Built copy: OpenAssistantMemoryClearAsync and ConfirmAssistantMemoryClearAsync in P1Shell.AssistantMemoryActions.cs.
 #if FIRST_COMMIT_COPY
         /// <summary>
         /// Clears all memories on the server as soon as it is invoked. A projected overview is

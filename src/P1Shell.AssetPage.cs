@@ -184,7 +184,7 @@ namespace Misavex
             if (store.AssetHistoricallyReferenced(a.Id)) detail.Children.Add(Txt(UiText.T("此资料有合同或费用历史引用，实体受保护。"), 12, false));
         }
         Button ReadAssetButton(string label, Func<Task> action, bool primary = false) { return Btn(label, delegate { SafeAsync(action); }, primary); }
-        // Built copies: OpenAsset and SaveAssetCopy in P1Shell.31.cs.
+        // Built copies: OpenAsset and SaveAssetCopy in P1Shell.AssetAndContractForms.cs.
 #if FIRST_COMMIT_COPY
         /// <summary>
         /// The original extension is enforced and an existing file is overwritten. Cleanup runs

@@ -14,7 +14,7 @@ namespace Misavex
 {
     public sealed partial class P1Shell
     {
-        // Built copy: AddAsset (P1Shell.2.cs) -> SaveAssetAsync (P1Shell.AssetJobs.cs); nothing calls AssetFile.
+        // Built copy: AddAsset (P1Shell.AssetPage.cs) -> SaveAssetAsync (P1Shell.AssetJobs.cs); nothing calls AssetFile.
 #if FIRST_COMMIT_COPY
         /// <summary>
         /// Shows the asset form, then either imports a managed file or records an external
@@ -112,7 +112,7 @@ namespace Misavex
         }
 #endif
 
-        // Built copy: EditAsset in P1Shell.2.cs.
+        // Built copy: EditAsset in P1Shell.AssetPage.cs.
 #if FIRST_COMMIT_COPY
         async Task EditAsset(Asset a)
         {
@@ -211,7 +211,7 @@ namespace Misavex
             await f.ShowAsync(); b.Amount = Money.Parse(amount.Text); b.Notes = notes.Text; await commands.SaveLedger(b); f.Accept(); Note(UiText.T("预算已保存。"));
             Refresh();
         }
-        // Built copy: EditQuote in P1Shell.32.cs (its save is SaveQuote there).
+        // Built copy: EditQuote in P1Shell.FinanceForms.cs (its save is SaveQuote there).
 #if FIRST_COMMIT_COPY
         /// <summary>
         /// Not awaited. Saving happens in the Save button handler below, and Cancel goes through

@@ -407,7 +407,7 @@ namespace Misavex
             if (result == true) StageAssistantAttachments(dialog.FileNames);
         }
 
-        // Built copy: StageAssistantAttachments and QueueAssistantAttachments in P1Shell.45.cs.
+        // Built copy: StageAssistantAttachments and QueueAssistantAttachments in P1Shell.AssistantAttachmentQueue.cs.
 #if FIRST_COMMIT_COPY
         private async Task AddAssistantAttachments(string[] paths)
         {
@@ -520,7 +520,7 @@ namespace Misavex
             return assistantAttachments.TryGetValue(thread, out current) && ReferenceEquals(current, files) && files.Contains(file);
         }
 
-        // Built copy: ReadAssistantAttachment in P1Shell.45.cs.
+        // Built copy: ReadAssistantAttachment in P1Shell.AssistantAttachmentQueue.cs.
 #if FIRST_COMMIT_COPY
         private async Task ReadAssistantAttachment(string thread, List<LocalAttachment> files, LocalAttachment file, bool retry = false)
         {

@@ -142,7 +142,7 @@ public sealed partial class P1Shell {
         var followed = CheckField(f, UiText.T("关注此项目"), p.Followed);
         f.Info(UiText.T("项目负责人和目标日期只用于本项目，不会覆盖事项或待办的安排。"));
         RunForm(f, async delegate {
-            // Built copy: SaveProject (P1Shell.35.cs), the first commit's save for these fields.
+            // Built copy: SaveProject (P1Shell.ReminderAndProjectActions.cs), the first commit's save for these fields.
             await SaveProject(p, f, title, desc, owner, target, followed);
 #if FIRST_COMMIT_COPY
             // When editing, p is the original object, so these assignments change it in place.

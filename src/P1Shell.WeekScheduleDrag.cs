@@ -287,7 +287,7 @@ namespace Misavex
             if (change.Button.IsMouseCaptured) change.Button.ReleaseMouseCapture();
         }
 
-        // Built copy: EndWeekPointerDrag (P1Shell.37.cs).
+        // Built copy: EndWeekPointerDrag (P1Shell.WeekSavesAndAssistantInput.cs).
 #if FIRST_COMMIT_COPY
         private async void FinishWeekChange(Point point, Point viewport)
         {

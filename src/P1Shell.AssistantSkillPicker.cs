@@ -126,7 +126,7 @@ namespace Misavex
         /// Fetches the skill list off the UI thread; the await resumes on the dispatcher. The
         /// loading flag rejects overlapping calls, and the first render shows the loading text.
         /// </summary>
-        // Built copy: LoadAssistantSkills in P1Shell.42.cs.
+        // Built copy: LoadAssistantSkills in P1Shell.GeneratedArtifacts.cs.
 #if FIRST_COMMIT_COPY
         async System.Threading.Tasks.Task LoadAssistantSkills()
         {

@@ -153,7 +153,7 @@ public sealed partial class P1Shell {
   /// the overlay.
   /// </summary>
   private void CloseWeekComposer(){if(weekSaving)return;weekDragTimer.Stop();var owner=weekDragDay;weekDragDay=null;if(owner!=null)owner.ReleaseMouseCapture();weekOverlay.Children.Clear();weekComposer=null;weekComposerShadow=null;weekDraft=null;weekMeeting=null;weekLeaveAction=null;weekDraftDirty=false;RemoveWeekSelection();}
-  // Built copy: SubmitWeekComposer (P1Shell.37.cs).
+  // Built copy: SubmitWeekComposer (P1Shell.WeekSavesAndAssistantInput.cs).
 #if FIRST_COMMIT_COPY
   private async void SaveWeekDraft(){
     // Every early return below deactivates the button again.
