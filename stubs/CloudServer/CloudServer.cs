@@ -1,10 +1,10 @@
 // Stand-in for the cloud backend of the cloud program (src/Cloud/CloudClient*.cs), which is not in
 // the repository: an HttpListener that serves {url}/auth/v1, {url}/rest/v1/rpc, {url}/storage/v1
 // and {url}/functions/v1 in the shapes the client sends and reads (its requests are written in
-// src/Cloud/CloudClient*.cs, its reply shapes in src/Cloud/Cloud*.cs and CloudRecords.cs), keeping
-// every account, workspace and file in memory, and only the routes the built client calls. This
-// file holds the HTTP plumbing, the JSON helpers and the routing; Auth.cs, Workspace.cs,
-// Storage.cs and Assistant.cs do the work.
+// src/Cloud/CloudClient*.cs, its reply shapes in src/Cloud/Cloud*.cs, CloudRecords.cs and
+// AssistantRecords.cs), keeping every account, workspace and file in memory, and only the routes
+// the built client calls. This file holds the HTTP plumbing, the JSON helpers and the routing;
+// Auth.cs, Workspace.cs, Storage.cs and Assistant.cs do the work.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -172,7 +172,7 @@ public sealed partial class CloudServer : IDisposable {
     }
     if (path.StartsWith("/storage/v1/", StringComparison.Ordinal)) lock (gate) return StorageRoute(call, path.Substring("/storage/v1/".Length));
     if (path == "/functions/v1/doto-assistant") return AssistantRoute(call);
-    // The REST-named routes of the assistant's files and its skills (CloudClient.3.cs).
+    // The REST-named routes of the assistant's files and its skills (CloudClient.ArtifactsAndSignIn.cs).
     if (path == "/artifacts" || path.StartsWith("/artifacts/", StringComparison.Ordinal) || path.StartsWith("/rest/v1/artifact-revisions/", StringComparison.Ordinal)) lock (gate) return ArtifactRoute(Space(RestAccount(call)), call);
     if (path == "/assistant/v1/skills") lock (gate) { var account = RestAccount(call); int limit; return Reply.Json(new Dictionary<string,object> { { "items", Space(account).Assistant.Skills.Take(int.TryParse(call.Param("limit"), out limit) ? limit : int.MaxValue).ToArray() } }); }
     throw new HttpError(404, new Dictionary<string,object> { { "message", "not found: " + path } });

@@ -51,7 +51,7 @@ namespace Misavex.Cloud
                 return BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "").ToLowerInvariant();
         }
 
-        // Built copies: Transfer and Storage in CloudClient.7.cs.
+        // Built copies: Transfer and Storage in CloudClient.RemindersAndStorage.cs.
 #if FIRST_COMMIT_COPY
         private async Task<FileTransfer> Transfer(string action, object transfer)
         {
@@ -148,7 +148,7 @@ namespace Misavex.Cloud
             }
         }
 
-        // Built copies: UploadAsset in CloudClient.7.cs; its core is AddFile in CloudClient.8.cs.
+        // Built copies: UploadAsset in CloudClient.RemindersAndStorage.cs; its core is AddFile in CloudClient.AssetUpload.cs.
 #if FIRST_COMMIT_COPY
         // Exact 50 MiB cap and full-file checksum before any asset is persisted or returned.
         public async Task<Asset> UploadAsset(string path, string title, string notes, bool separate, IProgress<string> progress, CancellationToken cancel)
@@ -227,7 +227,7 @@ namespace Misavex.Cloud
             return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(s));
         }
 
-        // Built copy: Tus in CloudClient.8.cs.
+        // Built copy: Tus in CloudClient.AssetUpload.cs.
 #if FIRST_COMMIT_COPY
         // Resume only an unchanged local file; each chunk carries an offset precondition.
         private async Task Tus(UploadTicket ticket, FileTransfer transfer, byte[] bytes, IProgress<string> progress, CancellationToken cancel, CloudActivity.Operation operation)
@@ -433,7 +433,7 @@ namespace Misavex.Cloud
             return value != null && value.account_id == account && value.version >= 0 && (value.language == "system" || value.language == "zh-CN" || value.language == "en-US");
         }
 
-        // Built copies: ReadUiLanguage and SaveUiLanguage in CloudClient.9.cs.
+        // Built copies: ReadUiLanguage and SaveUiLanguage in CloudClient.LanguageAndAssistantThreads.cs.
 #if FIRST_COMMIT_COPY
         // Online-only: callers should retain local preferences when this boundary fails.
         internal async Task<UiPreferences> ReadUiLanguage(CancellationToken cancellation)
@@ -518,7 +518,7 @@ namespace Misavex.Cloud
 
         internal async Task<AssistantThread[]> AssistantThreads()
         {
-            // Built copy: ListAssistantThreads (CloudClient.9.cs), the session list, which also
+            // Built copy: ListAssistantThreads (CloudClient.LanguageAndAssistantThreads.cs), the session list, which also
             // keeps the archived threads that the pages read from the cache after this call.
             return await ListAssistantThreads();
 #if FIRST_COMMIT_COPY
@@ -546,7 +546,7 @@ namespace Misavex.Cloud
             return AssistantInvoke(new { action = "send", thread = thread, request = request, message = message, model = model, output_language = UiText.IsEnglish ? "en-US" : "zh-CN", timezone_offset_minutes = (int)DateTimeOffset.Now.Offset.TotalMinutes }, UiText.T("助手回复"));
         }
 
-        // Built copy: ReviewAssistantProposal in CloudClient.9.cs.
+        // Built copy: ReviewAssistantProposal in CloudClient.LanguageAndAssistantThreads.cs.
 #if FIRST_COMMIT_COPY
         internal async Task<string> ReviewAssistantProposal(string action, string thread, string turn, string skillId = null)
         {
@@ -623,7 +623,7 @@ namespace Misavex.Cloud
             return await Invoke<AssistantThread>(new { action = "model", thread = thread.id, model = model });
         }
 
-        // Built copy: AssistantInvoke in CloudClient.10.cs.
+        // Built copy: AssistantInvoke in CloudClient.AssistantMemory.cs.
 #if FIRST_COMMIT_COPY
         private async Task<AssistantReply> AssistantInvoke(object body, string title)
         {

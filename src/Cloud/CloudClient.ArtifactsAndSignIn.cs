@@ -240,7 +240,7 @@ namespace Misavex.Cloud {
                 commandGate.Release();
             }
         }
-        // Built copy: ProjectFollow in CloudClient.12.cs.
+        // Built copy: ProjectFollow in CloudClient.ArtifactContent.cs.
 #if FIRST_COMMIT_COPY
         internal async Task<ProjectFollowReply> ProjectFollow(
             string action,object data=null) {

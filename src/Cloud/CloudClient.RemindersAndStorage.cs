@@ -116,7 +116,7 @@ internal sealed partial class CloudClient : IDisposable
             catch(Exception ex) { operation.Fail(ex); CloudFailure f=ex as CloudFailure; if(f!=null&&f.Transient) Connected=false; throw; }
         }
     }
-    // Built copy: AddFile in CloudClient.8.cs (UploadAsset above calls it).
+    // Built copy: AddFile in CloudClient.AssetUpload.cs (UploadAsset above calls it).
 #if FIRST_COMMIT_COPY
     async Task<Asset> UploadAssetCore(string path,string title,string notes,bool separate,IProgress<string> progress,CancellationToken cancel,CloudActivity.Operation operation)
     {
