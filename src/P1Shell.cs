@@ -318,7 +318,7 @@ namespace Misavex
             form.Track(delegate { return enabled.IsChecked == true ? "1" : "0"; });
             RunForm(form, async delegate
             {
-                // Built copy: the settings form's own save, ReminderPopupSettingScope.Save (P1Shell.30.cs), which saves the
+                // Built copy: the settings form's own save, ReminderPopupSettingScope.Save (P1Shell.ReminderAndAssetScopes.cs), which saves the
                 // popup setting and closes the form.
                 await new ReminderPopupSettingScope { f = form, enabled = enabled, shell = this, expectedVersion = expected }.Save();
 #if FIRST_COMMIT_COPY
