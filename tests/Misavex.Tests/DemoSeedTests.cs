@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Misavex.Tests {
     public class DemoSeedTests {
-        // --demo seeds a fresh database through Program.SeedDemo (Program.Main.cs), as the start does.
+        // --demo seeds a fresh database through Program.SeedDemo (Program.cs), as the start does.
         [Fact] public void DemoDataIsSeededWithItsLinks() {
             using (var db = new Db()) {
                 typeof(Program).GetMethod("SeedDemo", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { db.Store });

@@ -87,7 +87,7 @@ namespace Misavex.Tests {
         }
 
         [Fact] public async Task UploadLimit() {
-            db.Store.UploadLimitBytes = 64;   // Program.Main.cs sets it from App.config's UploadLimitMiB
+            db.Store.UploadLimitBytes = 64;   // Program.cs sets it from App.config's UploadLimitMiB
             var ex = await Assert.ThrowsAsync<ArgumentException>(() => db.Cmd.ImportAsset(db.File("big.pdf", 65), "大文件", "", null, null, "", false, null, CancellationToken.None));
             Assert.Contains("上传大小限制", ex.Message);
             Assert.Empty(db.Store.Records<Asset>());
