@@ -22,9 +22,9 @@ public sealed partial class P1Shell {
     if (column == null) return;
     weekSelection = new Border();
     weekSelection.Width = Math.Max(1, column.ActualWidth - 8);
-    // A range of FollowingBatchSize minutes is 64 px tall. The 16 px floor keeps very short ranges
+    // A range of MinutesPerHour minutes is 64 px tall. The 16 px floor keeps very short ranges
     // tall enough for the time label.
-    weekSelection.Height = Math.Max(16, (weekDragEnd - weekDragStart) * 64.0 / FollowingBatchSize);
+    weekSelection.Height = Math.Max(16, (weekDragEnd - weekDragStart) * 64.0 / MinutesPerHour);
     weekSelection.CornerRadius=new CornerRadius(4);
     weekSelection.Background=UiTheme.Brush("#E8EFFF");
     weekSelection.BorderBrush=Blue;
@@ -32,7 +32,7 @@ public sealed partial class P1Shell {
     weekSelection.IsHitTestVisible=false;
     weekSelection.Padding = new Thickness(4,2,2,2);
     weekSelection.Child = new TextBlock {Text = WeekCalendar.Clock(weekDragStart)+"—"+WeekCalendar.Clock(weekDragEnd),FontSize=12,Foreground=UiTheme.AccentInk,TextTrimming=TextTrimming.CharacterEllipsis};
-    Canvas.SetLeft(weekSelection, 4); Canvas.SetTop(weekSelection, weekDragStart*64.0/FollowingBatchSize);Panel.SetZIndex(weekSelection,10);
+    Canvas.SetLeft(weekSelection, 4); Canvas.SetTop(weekSelection, weekDragStart*64.0/MinutesPerHour);Panel.SetZIndex(weekSelection,10);
     column.Children.Add(weekSelection);
   }
 
@@ -125,10 +125,10 @@ public sealed partial class P1Shell {
   /// </summary>
   private void UpdateWeekDraftTime(bool startChanged){weekDraftDirty=true;var s=int.Parse(Value(weekStartChoice));var e=int.Parse(Value(weekEndChoice));if(startChanged&&e<=s){e=Math.Min(1440,s+30);weekEndChoice.SelectedItem=((ComboBox)weekEndChoice).Items.Cast<ComboBoxItem>().First(i=>(string)i.Tag==e.ToString());}weekDragStart=s;weekDragEnd=e;UpdateWeekDuration();if(e>s)DrawWeekSelection();else RemoveWeekSelection();PositionWeekComposer();}
   /// <summary>
-  /// The hours part appears only when minutes reach FollowingBatchSize, and the minutes part only
+  /// The hours part appears only when minutes reach MinutesPerHour, and the minutes part only
   /// when there is a remainder.
   /// </summary>
-  private void UpdateWeekDuration(){var minutes=weekDragEnd-weekDragStart;weekDuration.Text=minutes>0?UiText.T("计划用时 ")+(minutes>=FollowingBatchSize?minutes/FollowingBatchSize+UiText.T(" 小时 "):"")+(minutes%FollowingBatchSize>0?minutes%FollowingBatchSize+UiText.T(" 分钟"):"")+UiText.T(" · 不改变截止时间"): UiText.T("结束时间须晚于开始时间");}
+  private void UpdateWeekDuration(){var minutes=weekDragEnd-weekDragStart;weekDuration.Text=minutes>0?UiText.T("计划用时 ")+(minutes>=MinutesPerHour?minutes/MinutesPerHour+UiText.T(" 小时 "):"")+(minutes%MinutesPerHour>0?minutes%MinutesPerHour+UiText.T(" 分钟"):"")+UiText.T(" · 不改变截止时间"): UiText.T("结束时间须晚于开始时间");}
   private void PositionWeekComposer(){
     if(weekComposer==null||weekDraft==null||calendarSurface.ActualWidth<1)return;
     // The width stays between 250 and 360 px within the surface, and the height is never capped
@@ -138,7 +138,7 @@ public sealed partial class P1Shell {
     // It prefers the right of the day column and flips left if it would overflow. It sits 30 px
     // above the range start. TranslatePoint needs a valid arrange, otherwise it falls back to the
     // top-right corner.
-    double left=calendarSurface.ActualWidth-weekComposer.Width-12,top=12;if(column!=null&&column.IsArrangeValid){var p=column.TranslatePoint(new Point(0,weekDragStart*64.0/FollowingBatchSize),weekOverlay);left=p.X+column.ActualWidth+10;if(left+weekComposer.Width>calendarSurface.ActualWidth-12)left=p.X-weekComposer.Width-10;top=p.Y-30;}
+    double left=calendarSurface.ActualWidth-weekComposer.Width-12,top=12;if(column!=null&&column.IsArrangeValid){var p=column.TranslatePoint(new Point(0,weekDragStart*64.0/MinutesPerHour),weekOverlay);left=p.X+column.ActualWidth+10;if(left+weekComposer.Width>calendarSurface.ActualWidth-12)left=p.X-weekComposer.Width-10;top=p.Y-30;}
     // On a surface too narrow for the composer, the outer Max wins and the left edge stays 12 px
     // in.
     Canvas.SetLeft(weekComposer,Math.Max(12,Math.Min(left,calendarSurface.ActualWidth-weekComposer.Width-12)));Canvas.SetTop(weekComposer,Math.Max(10,Math.Min(top,calendarMonthCard.ActualHeight-weekComposer.ActualHeight-10)));

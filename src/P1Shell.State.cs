@@ -415,6 +415,7 @@ namespace Misavex
 
         // Following
         private const int FollowingBatchSize = 60;
+        private const int MinutesPerHour = 60;
         private Thickness followingBorderBefore;
         private Brush followingBorderBrushBefore;
         private ProjectFollowItem[] followingCatalog = new ProjectFollowItem[0];
