@@ -123,7 +123,7 @@ public sealed partial class P1Shell {
   /// is a grid value, so First finds it. An end at or before the start is left for the user, and
   /// the highlight is removed.
   /// </summary>
-  private void UpdateWeekDraftTime(bool startChanged){weekDraftDirty=true;var s=int.Parse(Value(weekStartChoice));var e=int.Parse(Value(weekEndChoice));if(startChanged&&e<=s){e=Math.Min(1440,s+30);weekEndChoice.SelectedItem=((ComboBox)weekEndChoice).Items.Cast<ComboBoxItem>().First(i=>(string)i.Tag==e.ToString());}weekDragStart=s;weekDragEnd=e;UpdateWeekDuration();if(e>s)DrawWeekSelection();else RemoveWeekSelection();PositionWeekComposer();}
+  private void UpdateWeekDraftTime(bool startChanged){weekDraftDirty=true;var s=int.Parse(Value(weekStartChoice));var e=int.Parse(Value(weekEndChoice));if(startChanged&&e<=s){e=Math.Min(1440,s+30);weekEndChoice.SelectedItem=weekEndChoice.Items.Cast<ComboBoxItem>().First(i=>(string)i.Tag==e.ToString());}weekDragStart=s;weekDragEnd=e;UpdateWeekDuration();if(e>s)DrawWeekSelection();else RemoveWeekSelection();PositionWeekComposer();}
   /// <summary>
   /// The hours part appears only when minutes reach MinutesPerHour, and the minutes part only
   /// when there is a remainder.

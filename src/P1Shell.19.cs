@@ -172,7 +172,7 @@ namespace Misavex
                 // With no badge it stays null and the icon paint step is skipped.
                 aboutRenderedPhase = desktopUpdatePhase; aboutIconProgress = null;
                 aboutUpdateIcon.Child = updateBadgeState == UpdateBadgeState.None
-                    ? (FrameworkElement)WindowIcon("refresh", new Button { Foreground = UiTheme.Brush("#53627A") })
+                    ? WindowIcon("refresh", new Button { Foreground = UiTheme.Brush("#53627A") })
                     : BuildUpdateBadge(updateBadgeState, out aboutIconProgress);
             }
             // The Preparing phase keeps the bar visible at the last fraction.

@@ -154,9 +154,9 @@ namespace Misavex
                 CloseAssistantProjectFiles(false, false);
                 assistantAttachPlus.ToolTip = UiText.T("添加附件");
                 AutomationProperties.SetName(assistantAttachPlus, UiText.T("添加附件"));
-                ((TextBlock)((StackPanel)((ContentControl)assistantAttachUpload).Content).Children[1]).Text = UiText.T("上传文件");
+                ((TextBlock)((StackPanel)assistantAttachUpload.Content).Children[1]).Text = UiText.T("上传文件");
                 AutomationProperties.SetName(assistantAttachUpload, UiText.T("上传文件"));
-                ((TextBlock)((StackPanel)((ContentControl)assistantAttachProjects).Content).Children[1]).Text = UiText.T("选择项目资料");
+                ((TextBlock)((StackPanel)assistantAttachProjects.Content).Children[1]).Text = UiText.T("选择项目资料");
                 AutomationProperties.SetName(assistantAttachProjects, UiText.T("选择项目资料"));
                 assistantDropHint.Text = UiText.T("松开以添加文件");
                 RenderAssistantAttachments();

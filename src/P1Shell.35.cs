@@ -35,7 +35,7 @@ namespace Misavex
             // "immediate" reminders and 12 hours for any other kind: 09:00 gives 10:00 or 21:00.
             var nextTime=After(r)??DateTime.Now.AddHours(r.Kind=="immediate"?1:12);
             ComboBox choice=f.Add(UiText.T("推迟到"),f.PickCode(new[]{"future_time","time"},new (string,string)[]{("future_time",UiText.T("按业务时间使用时间选择器")),("time",UiText.T("今天指定时间"))},"future_time"));
-            MomentPicker custom=f.Moment(UiText.T("时间"),nextTime);choice.SelectionChanged+=delegate{((UIElement)custom).IsEnabled=Value(choice)=="future_time"||Value(choice)=="time";};custom.IsEnabled=Value(choice)=="future_time"||Value(choice)=="time";
+            MomentPicker custom=f.Moment(UiText.T("时间"),nextTime);choice.SelectionChanged+=delegate{custom.IsEnabled=Value(choice)=="future_time"||Value(choice)=="time";};custom.IsEnabled=Value(choice)=="future_time"||Value(choice)=="time";
             var expected=new Dictionary<string,long>();
             // Only a target or lead with non-blank text is recorded. It is keyed by its first
             // item, with the text length as the value: "abcd" gives 4. If both share a key, the

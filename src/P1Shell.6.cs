@@ -402,7 +402,7 @@ namespace Misavex
         /// </summary>
         void RunForm(Form f, Action save)
         {
-            if (commands.IsCloud && ((ContentControl)f.Save).Content as string != "关闭")
+            if (commands.IsCloud && f.Save.Content as string != "关闭")
             {
                 Note(UiText.T("此操作尚未接入云端，请继续在本机正式版使用。"));
                 return;

@@ -165,7 +165,7 @@ namespace Misavex {
                 assistantState.memory_enabled = state.memory_enabled;
                 dirty = true;
                 // The overview is redrawn only while the overlay is open.
-                if ((object)assistantMemoryOverlay != null) RenderAssistantMemoryOverview(assistantState.overview ?? new AssistantMemoryOverview());
+                if (assistantMemoryOverlay != null) RenderAssistantMemoryOverview(assistantState.overview ?? new AssistantMemoryOverview());
             } catch (Exception ex) {
                 assistantPreferenceError = AssistantErrorText(ex);
             } finally {
@@ -333,7 +333,7 @@ namespace Misavex {
         /// 436) = 436. A 300 wide frame gives 236, raised to the 280 floor.
         /// </summary>
         private void SizeAssistantMemoryOverview() {
-            if ((object)assistantMemoryDocument != null) {
+            if (assistantMemoryDocument != null) {
                 var parent = assistantMemoryOverlay.ActualWidth > 0
                     ? assistantMemoryOverlay.ActualWidth : windowFrame.ActualWidth;
                 var height = assistantMemoryOverlay.ActualHeight > 0
@@ -348,7 +348,7 @@ namespace Misavex {
         /// matters for awaits that finish after close.
         /// </summary>
         private void CloseAssistantMemoryOverview() {
-            if ((object)assistantMemoryOverlay == null) return;
+            if (assistantMemoryOverlay == null) return;
             Window.SizeChanged -= AssistantMemoryWindowSize;
             windowFrame.Children.Remove(assistantMemoryOverlay);
             assistantMemoryOverlay = null;
@@ -359,7 +359,7 @@ namespace Misavex {
         }
 
         private void RenderAssistantMemoryOverview(AssistantMemoryOverview overview) {
-            if ((object)assistantMemoryBody == null) return;
+            if (assistantMemoryBody == null) return;
             assistantMemoryBody.Children.Clear();
             DateTime updated;
             // Header text priority: loading, then pending, then a parsed update time. An
@@ -409,19 +409,19 @@ namespace Misavex {
         /// await checks the overlay again because it may have been closed meanwhile.
         /// </summary>
         private async Task LoadAssistantMemoryOverview() {
-            if (assistantOverviewLoading || (object)assistantMemoryOverlay == null) return;
+            if (assistantOverviewLoading || assistantMemoryOverlay == null) return;
             assistantOverviewLoading = true;
             RenderAssistantMemoryOverview(cloudHost.Client.ReadAssistantCache().overview ?? new AssistantMemoryOverview());
             try {
                 var overview = await Task.Run(() => cloudHost.Client.LoadAssistantMemory());
-                if ((object)assistantMemoryOverlay != null) RenderAssistantMemoryOverview(overview);
+                if (assistantMemoryOverlay != null) RenderAssistantMemoryOverview(overview);
             } catch {
-                if ((object)assistantMemoryOverlay != null) RenderAssistantMemoryOverview(cloudHost.Client.ReadAssistantCache().overview ?? new AssistantMemoryOverview());
+                if (assistantMemoryOverlay != null) RenderAssistantMemoryOverview(cloudHost.Client.ReadAssistantCache().overview ?? new AssistantMemoryOverview());
             } finally {
                 // The flag is cleared before the final redraw so the header leaves its loading
                 // text.
                 assistantOverviewLoading = false;
-                if ((object)assistantMemoryOverlay != null) RenderAssistantMemoryOverview(cloudHost.Client.ReadAssistantCache().overview ?? new AssistantMemoryOverview());
+                if (assistantMemoryOverlay != null) RenderAssistantMemoryOverview(cloudHost.Client.ReadAssistantCache().overview ?? new AssistantMemoryOverview());
             }
         }
 

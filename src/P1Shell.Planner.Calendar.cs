@@ -128,7 +128,7 @@ public sealed partial class P1Shell {
             DateTime day = first.AddDays(i);
             bool today = day == WorkTime.Now.Date;
             var head = new TextBlock { Text = headers[i] + " " + day.Day, FontSize = 12, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
-                Foreground = today ? UiTheme.AccentInk : (Brush)Muted, FontWeight = today ? FontWeights.SemiBold : FontWeights.Normal };
+                Foreground = today ? UiTheme.AccentInk : Muted, FontWeight = today ? FontWeights.SemiBold : FontWeights.Normal };
             var headBorder = new Border { Height = 32, BorderBrush = line, BorderThickness = new Thickness(1, 0, 0, 1), Child = head };
             Grid.SetColumn(headBorder, i + 1); header.Children.Add(headBorder);
             var allDay = new StackPanel { Margin = new Thickness(3, 2, 3, 2) };

@@ -94,7 +94,7 @@ namespace Misavex
             var dark = day == WorkTime.Now.Date;
             // 今天的日期数字使用蓝底反色显示。
             var dayMark = new TextBlock { Text = dark ? day.Day.ToString() : day.Month != view.CalendarMonth.Month ? day.ToString("M/d") : day.Day == 1 ? day.ToString(UiText.DatePattern("M月d日"), UiText.Culture) : day.Day.ToString(), FontSize = 12, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center,
-                Foreground = dark ? UiTheme.OnAccent : day.Month == view.CalendarMonth.Month ? UiTheme.Brush("#35435A") : (Brush)Muted };
+                Foreground = dark ? UiTheme.OnAccent : day.Month == view.CalendarMonth.Month ? UiTheme.Brush("#35435A") : Muted };
             // A fixed 24 width with radius 12 makes today's mark a circle; other days size to
             // their text.
             var mark = new Border { Child = dayMark, Height = 24, Width = dark ? 24 : double.NaN, MinWidth = 24, CornerRadius = new CornerRadius(12), Padding = new Thickness(4,0,4,0),
@@ -126,13 +126,13 @@ namespace Misavex
                 // Subtract the 26-pixel date row plus the 2-pixel bottom margin of the item list.
                 // If this ran before layout, ActualHeight would be 0 and every entry would be
                 // hidden.
-                var available = ((FrameworkElement)cell.Outer).ActualHeight - 28;
+                var available = cell.Outer.ActualHeight - 28;
                 var whole = Math.Max(0, (int)Math.Floor(available / 21.0));
                 // 条目放不下时，为 +N 预留末段空间。
                 int shown = cell.Events.Count <= whole ? cell.Events.Count : Math.Max(0, (int)Math.Floor((available - 18.0) / 21.0));
                 for (int i = 0; i < cell.Events.Count; i++) cell.Events[i].Visibility = i < shown ? Visibility.Visible : Visibility.Collapsed;
                 var hidden = cell.Events.Count - shown; var solo = hidden > 0 && shown == 0;
-                var outerGrid = (Grid)((Border)cell.Outer).Child;
+                var outerGrid = (Grid)cell.Outer.Child;
                 // 一个条目都显示不下时，把计数胶囊移到日期行右侧；否则放回条目列表末尾。
                 if (solo && ReferenceEquals(cell.More.Parent, cell.Items))
                 {
@@ -151,7 +151,7 @@ namespace Misavex
                 cell.More.Height = 18;
                 cell.More.Content = "+" + hidden + (solo ? "" : UiText.T(" 更多"));
                 // 辅助名称由日期与隐藏数量生成。
-                AutomationProperties.SetName(cell.More, WorkTime.Date((DateTime)((FrameworkElement)cell.Outer).Tag) + UiText.T(" 另有 ") + hidden + UiText.T(" 条安排"));
+                AutomationProperties.SetName(cell.More, WorkTime.Date((DateTime)cell.Outer.Tag) + UiText.T(" 另有 ") + hidden + UiText.T(" 条安排"));
                 cell.More.Visibility = hidden > 0 ? Visibility.Visible : Visibility.Collapsed;
             }
         }

@@ -73,7 +73,7 @@ sealed class AssistantMessageText : RichTextBox {
     bool cellFocused = cell >= 0;
     // Cell selections are only looked for when the reply's own selection is empty.
     if (!cellFocused && Selection.IsEmpty) cell = cells.FindIndex(cellBox => !cellBox.Selection.IsEmpty);
-    var target = cell < 0 ? (RichTextBox)this : cells[cell];
+    var target = cell < 0 ? this : cells[cell];
     // A snapshot is only taken when there is a focused cell or a selection to keep.
     var snapshot = cellFocused || !target.Selection.IsEmpty ? new SelectionSnapshot(target) : null;
     var document = new FlowDocument {PagePadding = new Thickness(0), FontSize = 14, LineHeight = 20, FontFamily = FontFamily,
@@ -84,7 +84,7 @@ sealed class AssistantMessageText : RichTextBox {
     if (snapshot == null) return;
     // Cells are matched by index in the new document. If the table now has fewer cells, the
     // selection is dropped.
-    var restored = cell < 0 ? (RichTextBox)this : TableCells(document).ElementAtOrDefault(cell);
+    var restored = cell < 0 ? this : TableCells(document).ElementAtOrDefault(cell);
     if (restored == null) return;
     if (cellFocused) restored.Focus();
     snapshot.Restore(restored);

@@ -29,7 +29,7 @@ namespace Misavex.Cloud
                     extra[key] = value.Trim();
                 }
             }
-            string raw = await Send("auth/v1/signup", new { email = email, password = password, data = extra, gotrue_meta_security = (object)CaptchaSecurity(proof, "signup", email) }, null, CancellationToken.None);
+            string raw = await Send("auth/v1/signup", new { email = email, password = password, data = extra, gotrue_meta_security = CaptchaSecurity(proof, "signup", email) }, null, CancellationToken.None);
             Dictionary<string, object> map = Json.Read<Dictionary<string,object>>(raw);
             if (map == null || (!map.ContainsKey("id") && !map.ContainsKey("user"))) throw new CloudFailure(UiText.T("注册响应不完整。请先检查邮箱，或返回登录页继续验证。"), false, false);
             // A token here means the account skipped e-mail verification. It is refused, so this
