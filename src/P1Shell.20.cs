@@ -355,7 +355,7 @@ namespace Misavex
             if (turns.Count == 0)
             {
                 assistantMessages.Children.Clear();
-                StackPanel blank = new StackPanel { Margin = new Thickness(20, 48, 20, 0) }; StackPanel panel = blank;
+                StackPanel panel = new StackPanel { Margin = new Thickness(20, 48, 20, 0) };
                 if (MiloFeature.Enabled) assistantMiloWelcomePanel = panel;
                 panel.Children.Add(MiloFeature.Enabled ? AssistantMiloWelcome() : AssistantBrandLead());
                 panel.Children.Add(AssistantText(UiText.T("有什么需要我帮你整理？"), 18, true));

@@ -55,15 +55,13 @@ public sealed partial class P1Shell {
 		return block;
 	}
 	UIElement AssistantAttachmentCard(LocalAttachment file){
-		var card=new Grid{MinHeight=48};
-		var grid=card;
+		var grid=new Grid{MinHeight=48};
 		grid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(30)});
 		grid.ColumnDefinitions.Add(new ColumnDefinition());
 		grid.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
 		grid.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
 		grid.Children.Add(AssistantAttachmentFileIcon(file.name,22));
-		var text=new StackPanel{VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(0,4,4,4)};
-		var body=text;
+		var body=new StackPanel{VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(0,4,4,4)};
 		var name=AttachmentLabel(file.name,14,false);name.TextWrapping=TextWrapping.NoWrap;name.TextTrimming=TextTrimming.CharacterEllipsis;name.ToolTip=file.name;
 		body.Children.Add(name);
 		var status=AttachmentStatus(file);
@@ -84,7 +82,7 @@ public sealed partial class P1Shell {
 			// include it.
 			body.Children.Add(syncText);status=status+"\n"+syncText.Text;
 		}
-		Grid.SetColumn(text,1);grid.Children.Add(text);
+		Grid.SetColumn(body,1);grid.Children.Add(body);
 		// Retry and preview share column 2 and never appear together. Retry is offered only for
 		// project files with a read error.
 		if(!rejected&&file.projectFile!=null&&file.data!=null&&file.data.error!=null){
@@ -134,8 +132,7 @@ public sealed partial class P1Shell {
 		var selection=new StackPanel{Margin=new Thickness(0,0,14,0)};
 		selection.Children.Add(AttachmentLabel(UiText.T("工作表"),12,true));
 		body.Children.Add(new ScrollViewer{Content=selection,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled});
-		var viewer=new DockPanel{Margin=new Thickness(16,0,0,0)};
-		var preview=viewer;
+		var preview=new DockPanel{Margin=new Thickness(16,0,0,0)};
 		var divider=new Border{Child=preview,BorderBrush=UiTheme.Brush("#DCE3EE"),BorderThickness=new Thickness(1,0,0,0)};
 		Grid.SetColumn(divider,1);body.Children.Add(divider);
 		var panel=AttachmentFooter();

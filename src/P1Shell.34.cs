@@ -15,8 +15,7 @@ namespace Misavex
         async Task CompleteTask(Todo t)
         {
             var before = t.Copy();
-            var saved = await commands.ChangeStatus(t, "completed", null, null, null);
-            var after = saved;
+            var after = await commands.ChangeStatus(t, "completed", null, null, null);
             // No undo is offered unless the save is confirmed; the undo fields keep their previous
             // values.
             if (!await commands.WaitForSave("task", t.Id)) return;

@@ -106,15 +106,14 @@ namespace Misavex
             try
             {
                 AssistantThread[] threads = await cloudHost.Client.AssistantThreads();
-                AssistantThread[] visible = threads;
                 // If the account switched while threads were loading, the result belongs to the
                 // old account and is dropped.
                 if (loading != assistantAccount) return;
-                assistantThreadList = visible;
+                assistantThreadList = threads;
                 assistantArchivedThreads = cloudHost.Client.ReadAssistantCache().archived ?? new AssistantThread[0];
                 RenderAssistantThreads();
                 if ((assistantTurns.ContainsKey(assistantThreadId) && assistantTurns[assistantThreadId].Count > 0) ||
-                    visible.Any(thread => thread.id == assistantThreadId && thread.command_running))
+                    threads.Any(thread => thread.id == assistantThreadId && thread.command_running))
                     await ReadAssistantThread(assistantThreadId);
                 assistantNotice.Text = "";
                 RenderArchivedConversations();

@@ -80,8 +80,7 @@ namespace Misavex
             // belong to this follow item. Anything else returns null and the text goes to the
             // conversation.
             if (latest == null || latest.result.project_follow == null || latest.result.project_follow.state != "pending" || latest.result.draft != null || (latest.result.actions ?? new AssistantAction[0]).Length > 0 || (followId != null && (latest.result.project_follow_id != followId || latest.result.project_follow.id != followId))) return null;
-            var ok = await FinishProjectFollowProposal(latest, "confirm", thread);
-            bool accepted = ok;
+            var accepted = await FinishProjectFollowProposal(latest, "confirm", thread);
             if (followId != null && followingSelection == followId && accepted) await LoadFollowingDetail(followId);
             return accepted;
         }

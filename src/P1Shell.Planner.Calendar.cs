@@ -141,16 +141,15 @@ public sealed partial class P1Shell {
             var canvas = new Canvas { Tag = day, Background = Brushes.Transparent, ClipToBounds = true };
             Grid.SetColumn(canvas, i + 1); weekTimeGrid.Children.Add(canvas); weekDays.Add(canvas);
             foreach (var entry in weekEntries.Where(e => e.Timed && e.Record.Day == day)) {
-                var shownEntry = entry;
                 var button = CalendarEventButton(entry.Record, false);
                 button.VerticalContentAlignment = VerticalAlignment.Top; button.Margin = new Thickness(0);
                 // A dragged entry's own segments stay in place, dimmed under the preview; entries
                 // it displaces take their preview lanes.
                 Action place = () => {
                     WeekEntry preview;
-                    bool moved = weekPreviewPositions.TryGetValue(shownEntry, out preview);
+                    bool moved = weekPreviewPositions.TryGetValue(entry, out preview);
                     button.Opacity = moved && preview == null ? 0.35 : 1;
-                    PlaceWeekEvent(canvas, button, moved && preview != null ? preview : shownEntry);
+                    PlaceWeekEvent(canvas, button, moved && preview != null ? preview : entry);
                 };
                 weekEventPositions[entry] = place;
                 canvas.SizeChanged += (s, e) => place();

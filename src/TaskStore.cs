@@ -300,8 +300,7 @@ public sealed class TaskStore : IDisposable {
         // Tasks that originate from a meeting must be created through CreateMeetingTask, which
         // links them inside the same transaction.
         if(draft.Version==0 && draft.OriginMeetingId!=null)throw new ArgumentException("来源会议待办请从已保存的会议创建。");
-        var d=draft;
-        return Atomic(()=>SaveTaskCore(d,null));
+        return Atomic(()=>SaveTaskCore(draft,null));
     }
     Todo SaveTaskCore(Todo d,string followId){
         Validate(d.Title,d.Notes,d.Planned,d.Due);RequirePerson(d.Owner);TimePart(d.Planned,d.PlannedTime);TimePart(d.Due,d.DueTime);d.ValidatePlanDuration();
@@ -917,7 +916,7 @@ public sealed class TaskStore : IDisposable {
             var created=Atomic(()=>{
                 // Identical content already stored as managed is reused unless separate is set. In
                 // that case the fresh copy is deleted and only the link is added.
-                var same=Records<Asset>().Find(a=>a.Source=="managed"&&a.Hash==hash);var result=same;
+                var result=Records<Asset>().Find(a=>a.Source=="managed"&&a.Hash==hash);
                 if(result!=null&&!separate){
                     if(!File.Exists(AssetPath(result)))throw new IOException("已有相同内容的资料，但托管副本丢失；请明确选择另存副本重新上传。");
                     if(kind!=null)LinkAssetCore(result.Id,kind,record,purpose);File.Delete(path);return result;

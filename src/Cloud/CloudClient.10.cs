@@ -17,18 +17,17 @@ namespace Misavex.Cloud
             suggestion.source_turn_id = reply.source_turn_id;
             suggestion.source_thread_id = reply.source_thread_id;
             suggestion.pending = reply.pending;
-            AssistantSuggestion value = suggestion;
             // Pending suggestions are returned but never cached, so a later call fetches the
             // finished one.
-            if (!value.pending)
+            if (!suggestion.pending)
             {
                 AssistantCache cache = ReadAssistantCache();
                 if (cache.suggestions == null) cache.suggestions = new Dictionary<string, AssistantSuggestion>();
                 // A null thread is cached under the "recent" key.
-                cache.suggestions[thread ?? "recent"] = value;
+                cache.suggestions[thread ?? "recent"] = suggestion;
                 CacheAssistant();
             }
-            return value;
+            return suggestion;
         }
 
         public async Task<AssistantMemoryOverview> LoadAssistantMemory()
@@ -39,11 +38,10 @@ namespace Misavex.Cloud
             overview.updated_at = reply.updated_at;
             overview.pending = reply.pending;
             overview.stale = reply.stale;
-            AssistantMemoryOverview value = overview;
             AssistantCache cache = ReadAssistantCache();
-            cache.overview = value;
+            cache.overview = overview;
             CacheAssistant();
-            return value;
+            return overview;
         }
 
         public async Task<AssistantClearPreview> ClearAssistantMemory(bool confirmed, string hash)

@@ -39,14 +39,13 @@ namespace Misavex.Cloud
                 "rest/v1/rpc/doto_task_snapshot",
                 new EmptyRequest(),
                 cancellation);
-            string raw = body;
             // Checked after the download but before validation and caching, so a cancelled read
             // never replaces the local cache.
             cancellation.ThrowIfCancellationRequested();
             Snapshot snapshot;
             try
             {
-                snapshot = Json.Read<Snapshot>(raw);
+                snapshot = Json.Read<Snapshot>(body);
             }
             catch (Exception)
             {
