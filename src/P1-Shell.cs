@@ -96,8 +96,8 @@ namespace Misavex {
                 } else if (Directory.Exists(info.DirectoryName) && (File.GetAttributes(info.DirectoryName) & FileAttributes.ReparsePoint) != 0) reason = Invalid;
                 if (reason == null && info.Exists && (info.Attributes & FileAttributes.ReparsePoint) != 0) reason = Invalid;
                 if (reason == null && !AssistantAttachmentReader.Supports(path)) reason = "暂不支持此格式";
-                // 20971520 is 20 × 1024 × 1024, matching the 20 MB limit in TooLarge.
-                if (reason == null && size > 20971520L) reason = TooLarge;
+                // MaximumBytes is 20 × 1024 × 1024, matching the 20 MB limit in TooLarge.
+                if (reason == null && size > AssistantAttachmentReader.MaximumBytes) reason = TooLarge;
                 // Offline, a managed file counts as available only if the cached copy exists and
                 // has exactly the recorded size.
                 if (reason == null && Asset.Source == "managed" && !online) {

@@ -72,8 +72,8 @@ public sealed partial class P1Shell {
     var timeChoices=new Grid();timeChoices.ColumnDefinitions.Add(new ColumnDefinition());timeChoices.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(18)});timeChoices.ColumnDefinitions.Add(new ColumnDefinition());
     // Start times run from 0 to 1425 in 15-minute steps and end times from 15 to 1440. Tags hold
     // minutes as strings, so a start or end off the 15-minute grid finds no item.
-    weekStartChoice=WeekChoice(UiText.T("周历开始时间"),Enumerable.Range(0,96).Select(n=>K((n*15).ToString(),WeekCalendar.Clock(n*15))),start.ToString());
-    weekEndChoice=WeekChoice(UiText.T("周历结束时间"),Enumerable.Range(1,96).Select(n=>K((n*15).ToString(),WeekCalendar.Clock(n*15))),end.ToString());
+    weekStartChoice=WeekChoice(UiText.T("周历开始时间"),Enumerable.Range(0,96).Select(n=>K((n*WeekCalendar.SlotMinutes).ToString(),WeekCalendar.Clock(n*WeekCalendar.SlotMinutes))),start.ToString());
+    weekEndChoice=WeekChoice(UiText.T("周历结束时间"),Enumerable.Range(1,96).Select(n=>K((n*WeekCalendar.SlotMinutes).ToString(),WeekCalendar.Clock(n*WeekCalendar.SlotMinutes))),end.ToString());
     timeChoices.Children.Add(weekStartChoice);Grid.SetColumn(weekEndChoice,2);timeChoices.Children.Add(weekEndChoice);form.Children.Add(timeChoices);
     weekDuration=new TextBlock{FontSize=12,Foreground=Muted,Margin=new Thickness(0,8,0,0)};form.Children.Add(weekDuration);
     // The empty key stands for a standalone to-do. Completed and cancelled matters are not

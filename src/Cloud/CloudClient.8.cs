@@ -56,7 +56,7 @@ namespace Misavex.Cloud
                 cancel.ThrowIfCancellationRequested();
                 // Chunks are at most 6 MiB (6291456 bytes), so a 15 MiB file goes up as 6, 6 and 3
                 // MiB.
-                var length = (int)Math.Min(6291456L, bytes.LongLength - uploaded);
+                var length = (int)Math.Min(Chunk, bytes.LongLength - uploaded);
                 var part = new byte[length];
                 // AddFile caps files at 50 MiB, so the offset fits the int cast.
                 Buffer.BlockCopy(bytes, (int)uploaded, part, 0, length);
