@@ -128,7 +128,7 @@ public sealed partial class P1Shell {
             DateTime day = first.AddDays(i);
             bool today = day == WorkTime.Now.Date;
             var head = new TextBlock { Text = headers[i] + " " + day.Day, FontSize = 12, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
-                Foreground = today ? UiTheme.AccentInk : (Brush)Muted, FontWeight = today ? FontWeights.SemiBold : FontWeights.Normal };
+                Foreground = today ? UiTheme.AccentInk : Muted, FontWeight = today ? FontWeights.SemiBold : FontWeights.Normal };
             var headBorder = new Border { Height = 32, BorderBrush = line, BorderThickness = new Thickness(1, 0, 0, 1), Child = head };
             Grid.SetColumn(headBorder, i + 1); header.Children.Add(headBorder);
             var allDay = new StackPanel { Margin = new Thickness(3, 2, 3, 2) };
@@ -141,16 +141,15 @@ public sealed partial class P1Shell {
             var canvas = new Canvas { Tag = day, Background = Brushes.Transparent, ClipToBounds = true };
             Grid.SetColumn(canvas, i + 1); weekTimeGrid.Children.Add(canvas); weekDays.Add(canvas);
             foreach (var entry in weekEntries.Where(e => e.Timed && e.Record.Day == day)) {
-                var shownEntry = entry;
                 var button = CalendarEventButton(entry.Record, false);
                 button.VerticalContentAlignment = VerticalAlignment.Top; button.Margin = new Thickness(0);
                 // A dragged entry's own segments stay in place, dimmed under the preview; entries
                 // it displaces take their preview lanes.
                 Action place = () => {
                     WeekEntry preview;
-                    bool moved = weekPreviewPositions.TryGetValue(shownEntry, out preview);
+                    bool moved = weekPreviewPositions.TryGetValue(entry, out preview);
                     button.Opacity = moved && preview == null ? 0.35 : 1;
-                    PlaceWeekEvent(canvas, button, moved && preview != null ? preview : shownEntry);
+                    PlaceWeekEvent(canvas, button, moved && preview != null ? preview : entry);
                 };
                 weekEventPositions[entry] = place;
                 canvas.SizeChanged += (s, e) => place();
