@@ -140,7 +140,7 @@ namespace Misavex {
                 // UTC+8 wall clock.
                 var local = new DateTime(date.SelectedDate.Value.Year,
                     date.SelectedDate.Value.Month, date.SelectedDate.Value.Day,
-                    parsed / 60, parsed % 60, 0);
+                    parsed / MinutesPerHour, parsed % MinutesPerHour, 0);
                 var when = new DateTimeOffset(local, TimeSpan.FromHours(8));
                 // These are the same bounds the menu uses: at least one minute from now, and
                 // strictly before the follow's end time.

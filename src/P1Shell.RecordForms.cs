@@ -198,8 +198,8 @@ namespace Misavex
             var minutes = Enumerable.Range(1, 96).Select(n => n * 15).Concat(new[] { t.PlannedMinutes });
             var durationChoices = new[] { K("0", UiText.T("只记录开始时间")) }
                 .Concat(minutes.Where(n => n > 0).Distinct().OrderBy(n => n)
-                    .Select(n => K(n.ToString(), n >= 60
-                        ? (n / 60) + UiText.T("小时") + (n % 60 > 0 ? (n % 60) + UiText.T("分钟") : "")
+                    .Select(n => K(n.ToString(), n >= MinutesPerHour
+                        ? (n / MinutesPerHour) + UiText.T("小时") + (n % MinutesPerHour > 0 ? (n % MinutesPerHour) + UiText.T("分钟") : "")
                         : n + UiText.T("分钟"))));
             var duration = f.Select(UiText.T("计划用时（不影响截止时间）"), durationChoices, t.PlannedMinutes.ToString(), false, null, null);
             var due = f.Schedule(UiText.T("截止安排"), t.Due, t.DueTime);

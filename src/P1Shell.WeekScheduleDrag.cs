@@ -161,7 +161,7 @@ namespace Misavex
             int daysOffset = change.Mode == WeekDragMode.Move ? column - segmentColumn : 0;
             // Vertical travel is scaled by 60/64, so 32 px of pointer movement gives 30. Only Move
             // shifts days; resizing keeps the column of the pressed segment.
-            var proposed = change.Original.Adjust(change.Mode, segment, daysOffset, yDiff * 60 / 64, change.Task != null);
+            var proposed = change.Original.Adjust(change.Mode, segment, daysOffset, yDiff * MinutesPerHour / 64, change.Task != null);
             // Redraws happen only when the proposed range changes, not on every mouse move.
             if (change.Proposed == null || proposed.Start != change.Proposed.Start || proposed.End != change.Proposed.End)
             { change.Proposed = proposed; DrawWeekChange(change); }
@@ -297,7 +297,7 @@ namespace Misavex
             // Proposed is still null when the threshold was never passed, so the range is rebuilt
             // from the release point with no day shift.
             var proposal = change.Proposed ?? change.Original.Adjust(change.Mode, change.Entry.Record.Day,
-                0, (point.Y - change.Down.Y) * 60 / 64, change.Task != null);
+                0, (point.Y - change.Down.Y) * MinutesPerHour / 64, change.Task != null);
             DateTime dropStart = proposal.Start;
             dropStart = proposal.AllDay ? WeekCalendar.WholeDayOnDate(dropStart.Date, userTimeZone).Start
                 : userTimeZone.ToUtc(WeekCalendar.RoundTenMinute(userTimeZone.ToUser(dropStart)));

@@ -87,7 +87,7 @@ public sealed partial class P1Shell {
         if (entry == null) return;
         const double cell = 64;
         // At 64 px per hour, a Start of 540 gives an offset of 576.
-        double offset = entry.Start * cell / 60;
+        double offset = entry.Start * cell / MinutesPerHour;
         // The view scrolls only when the entry's first 24 px are out of view, leaving 32 px above
         // it and never going below 0.
         if (offset < weekScroll.VerticalOffset || offset + 24 > weekScroll.VerticalOffset + weekScroll.ViewportHeight)
@@ -118,7 +118,7 @@ public sealed partial class P1Shell {
         weekTimeGrid = WeekColumns(); weekTimeGrid.Height = 24 * 64;
         var hours = new Canvas();
         for (int h = 1; h < 24; h++) {
-            var hour = new TextBlock { Text = WeekCalendar.Clock(h * 60), FontSize = 11, Foreground = Muted };
+            var hour = new TextBlock { Text = WeekCalendar.Clock(h * MinutesPerHour), FontSize = 11, Foreground = Muted };
             Canvas.SetLeft(hour, 8); Canvas.SetTop(hour, h * 64 - 8); hours.Children.Add(hour);
             var rule = new Border { Height = 1, Background = line, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, h * 64, 0, 0), IsHitTestVisible = false };
             Grid.SetColumn(rule, 1); Grid.SetColumnSpan(rule, 7); weekTimeGrid.Children.Add(rule);
@@ -161,7 +161,7 @@ public sealed partial class P1Shell {
             if (today) {
                 var now = new Border { Height = 2, Background = UiTheme.Brush("#E5484D"), IsHitTestVisible = false };
                 Panel.SetZIndex(now, 11); canvas.Children.Add(now);
-                Action placeNow = () => { now.Width = canvas.ActualWidth; Canvas.SetTop(now, WorkTime.Now.TimeOfDay.TotalMinutes * 64 / 60 - 1); };
+                Action placeNow = () => { now.Width = canvas.ActualWidth; Canvas.SetTop(now, WorkTime.Now.TimeOfDay.TotalMinutes * 64 / MinutesPerHour - 1); };
                 weekPositions.Add(placeNow); canvas.SizeChanged += (s, e) => placeNow(); placeNow();
             }
             canvas.MouseLeftButtonDown += (s, e) => {
@@ -170,7 +170,7 @@ public sealed partial class P1Shell {
                 if (LeaveWeekDraft(() => { })) { e.Handled = true; return; }
                 if (!canvas.CaptureMouse()) return;
                 weekDragDay = canvas; weekDraftDate = day; weekDragMoved = false;
-                weekDragAnchor = WeekCalendar.Snap(e.GetPosition(canvas).Y * 60 / 64);
+                weekDragAnchor = WeekCalendar.Snap(e.GetPosition(canvas).Y * MinutesPerHour / 64);
                 UpdateWeekDrag(e.GetPosition(canvas)); weekDragTimer.Start(); e.Handled = true;
             };
             canvas.MouseMove += (s, e) => { if (weekDragDay == canvas) UpdateWeekDrag(e.GetPosition(canvas)); };
@@ -207,8 +207,8 @@ public sealed partial class P1Shell {
     /// </summary>
     static void PlaceWeekEvent(Canvas canvas, FrameworkElement element, WeekEntry entry) {
         double lane = Math.Max(0, canvas.ActualWidth - 6) / Math.Max(1, entry.Slots);
-        Canvas.SetLeft(element, 2 + entry.Slot * lane); Canvas.SetTop(element, entry.Start * 64.0 / 60);
-        element.Width = Math.Max(1, lane - 2); element.Height = Math.Max(16, (entry.VisualEnd - entry.Start) * 64.0 / 60 - 1);
+        Canvas.SetLeft(element, 2 + entry.Slot * lane); Canvas.SetTop(element, entry.Start * 64.0 / MinutesPerHour);
+        element.Width = Math.Max(1, lane - 2); element.Height = Math.Max(16, (entry.VisualEnd - entry.Start) * 64.0 / MinutesPerHour - 1);
     }
 
     /// <summary>
@@ -216,7 +216,7 @@ public sealed partial class P1Shell {
     /// leaves that slot, the press counts as a click of thirty minutes.
     /// </summary>
     void UpdateWeekDrag(Point point) {
-        double minute = Math.Max(0, Math.Min(1439, point.Y * 60 / 64));
+        double minute = Math.Max(0, Math.Min(1439, point.Y * MinutesPerHour / 64));
         if (WeekCalendar.Snap(minute) != weekDragAnchor) weekDragMoved = true;
         var range = WeekCalendar.Selection(weekDragAnchor, minute, weekDragMoved);
         weekDragStart = range[0]; weekDragEnd = range[1];
