@@ -46,7 +46,7 @@ namespace Misavex
             /// <summary>
             /// A null IsChecked yields an empty string rather than "True" or "False".
             /// </summary>
-            public string EnabledValue() { return ((ToggleButton)enabled).IsChecked.ToString(); }
+            public string EnabledValue() { return enabled.IsChecked.ToString(); }
             public async Task Save()
             {
                 await shell.commands.SetReminderPopups((enabled.IsChecked == true), expectedVersion);
