@@ -308,12 +308,13 @@ namespace Misavex
             // real positions for the new bubble.
             Window.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(delegate
             {
-                if (!IsAssistantPage || !IsDescendantOf(bubble, assistantMain)) { bubble.Opacity = 1; return; }
+                // The bubble shows again whether or not the flight runs.
+                bubble.Opacity = 1;
+                if (!IsAssistantPage || !IsDescendantOf(bubble, assistantMain)) return;
                 // Animate only for the draft thread while sends are pending. A thread's key is
                 // removed once, so the counter drops once per send and never below zero.
-                if (assistantDraftThreadId != thread || assistantPendingAttachmentAnimations == 0) { bubble.Opacity = 1; return; }
+                if (assistantDraftThreadId != thread || assistantPendingAttachmentAnimations == 0) return;
                 if (assistantAttachmentSends.Remove(thread)) assistantPendingAttachmentAnimations = Math.Max(0, assistantPendingAttachmentAnimations - 1);
-                bubble.Opacity = 1;
                 Point destination = bubble.TranslatePoint(new Point(0, 0), assistantMain);
                 // The ghost lands at 1120 ms. The timer removes it 120 ms later at 1240 ms, after
                 // the last keyframe.
