@@ -53,7 +53,8 @@ public sealed partial class P1Shell {
             // Built copy: the row of the first commit's other bell, ReminderTaskLink.Open
             // (P1Shell.ProfileAndReminderHandlers.cs), opens its to-do and marks an unread reminder read; "follow" and
             // "planned" are no pages of this window.
-            open.Click += new ReminderTaskLink { item = new ReminderItem { state = new ReminderPopoverState { shell = this, seen = seen }, r = r }, task = task }.Open;
+            var state = new ReminderPopoverState { shell = this, seen = seen };
+            open.Click += new ReminderTaskLink { item = new ReminderItem { state = state, r = r }, state = state, task = task }.Open;
 #if FIRST_COMMIT_COPY
             open.Click += delegate { view.Id = null; Page(r.Kind == "follow" ? "follow" : (r.Due.Date == ReminderNow.Date ? "today" : "planned")); };
 #endif
