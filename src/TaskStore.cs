@@ -780,7 +780,7 @@ public sealed class TaskStore : IDisposable {
         return ds.SingleOrDefault(d=>!replaced.Contains(d.Id));
     }
     public Decision SaveDecision(Decision draft){
-        var d=Clone(draft);RequirePerson(d.Person);ValidDate(d.Date,true);Text(d.Notes,20000,"决策说明",true);
+        var d=Clone(draft);d.Title="决策记录";RequirePerson(d.Person);ValidDate(d.Date,true);Text(d.Notes,20000,"决策说明",true);
         if(!(new[]{"pending","deferred","selected","withdrawn"}).Contains(d.Outcome))throw new ArgumentException("决策结果无效。");
         return Atomic(()=>{
             // Decisions are append-only. A repeated create returns the stored decision; any other
@@ -815,7 +815,7 @@ public sealed class TaskStore : IDisposable {
     /// new one.
     /// </summary>
     public long RefundTotal(string payment,string except=null){return Records<Refund>().Where(r=>r.PaymentId==payment&&r.Id!=except&&!r.Voided).Sum(r=>r.Amount);}
-    public Payment SavePayment(Payment d){
+    public Payment SavePayment(Payment d){d.Title="付款记录";
         RequirePerson(d.Payee);ValidDate(d.Date,true);Money.Check(d.Amount,true);
         return Atomic(()=>WriteRecord(d,old=>{
             if(old!=null)Text(d.Reason,2000,"付款更正、作废或恢复原因",true);
@@ -829,7 +829,7 @@ public sealed class TaskStore : IDisposable {
             if(!d.Voided && Records<Payment>().Any(p=>p.Id!=d.Id&&p.MatterId==d.MatterId&&!p.Voided&&p.Date==d.Date&&p.Amount==d.Amount))Text(d.DuplicateReason,2000,"存在同日同金额付款，请填写重复记录说明",true);
         }));
     }
-    public Refund SaveRefund(Refund d){
+    public Refund SaveRefund(Refund d){d.Title="退款记录";
         Money.Check(d.Amount,true);ValidDate(d.Date,true);Text(d.Notes,20000,"退款原因",true);
         return Atomic(()=>WriteRecord(d,old=>{
             var p=Record<Payment>(d.PaymentId);if(p==null||p.MatterId!=d.MatterId)throw new ArgumentException("退款必须关联本事项原付款。");

@@ -81,6 +81,14 @@ namespace Misavex.Tests {
             Assert.Equal((50000L, 20000L, 30000L), (totals.Paid, totals.Refunded, totals.Net));
         }
 
+        [Fact] public async Task PaymentRefundAndDecisionWithoutATitle() {
+            var (m, p) = await Setup();   // EditPayment, EditRefund and EditDecision offer no title field
+            var pay = await db.Cmd.SaveLedger(new Payment { MatterId = m.Id, Payee = p.Id, Date = "2030-01-05", Amount = 50000 });
+            var r = await db.Cmd.SaveLedger(new Refund { MatterId = m.Id, PaymentId = pay.Id, Date = "2030-01-06", Amount = 20000, Notes = "退一台" });
+            var d = await db.Cmd.SaveLedger(new Decision { MatterId = m.Id, Outcome = "pending", Person = "self", Date = "2030-01-03", Notes = "待比价" });
+            Assert.Equal(("付款记录", "退款记录", "决策记录"), (pay.Title, r.Title, d.Title));
+        }
+
         [Fact] public async Task ImportAFile() {
             var (m, _) = await Setup();
             var file = db.File("报价单.pdf", 100);
