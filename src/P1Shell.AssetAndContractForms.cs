@@ -187,7 +187,7 @@ namespace Misavex
             // picks the contract's files; CL, MP, V, We and File.Names exist nowhere.
             f.AddField(UiText.T("支出项目"), out ComboBox parent, Fill(matters.Select(item => K(item.Id, item.Title)), c.MatterId));
             f.AddField(UiText.T("名称"), out TextBox title, Form.Box(c.Title)); f.AddField(UiText.T("交易方"), out ComboBox party, Fill(people.Select(x => K(x.Id, x.Display)), c.Counterparty));
-            f.AddField(UiText.T("序号"), out TextBox number, Form.Box(c.Number)); f.AddField(UiText.T("状态"), out ComboBox status, Fill(new[] { "draft", "negotiating", "approved", "signed", "completed", "suspended", "ended", "terminated", "archived" }.Select(v => K(v, ContractStatus(v))), c.Status));
+            f.AddField(UiText.T("序号"), out TextBox number, Form.Box(c.Number)); f.AddField(UiText.T("状态"), out ComboBox status, Fill(new[] { "draft", "signed", "terminated", "other" }.Select(v => K(v, ContractStatus(v))), c.Status));
 #if FIRST_COMMIT_COPY
             f.AddField(UiText.T("支出项目"), out ComboBox parent, matterCombo => Matters([c.MatterId, c.MatterId]).ForEach(item => { var row = new ComboBoxItem(); row.Content = CL.MatterCode(item) + " · " + CL.Title(item, "matter"); row.Tag = item.Id; matterCombo.Items.Add(row); }));
             f.AddField(UiText.T("名称"), out TextBox title, Form.Box(c.Title)); f.AddField(UiText.T("交易方"), out ComboBox party, MP.Combo(store.Counterparties(true).ToArray(), x => x, c.Counterparty));
