@@ -285,6 +285,8 @@ namespace Misavex {
                 // after both finish.
                 await Task.WhenAll(settings, popups);
                 await SaveProjectFollowSettings(follow);
+                f.Accept();
+                Note(UiText.T("通知设置已保存。"));
             });
             AddProjectFollowSettings(f, follow);
         }
