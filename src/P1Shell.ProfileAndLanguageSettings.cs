@@ -405,9 +405,11 @@ public sealed partial class P1Shell {
     }
     internal void AdoptLedger(LedgerRecord r) {
         // The form is marked clean before Accept, so closing it does not prompt about unsaved
-        // changes. The ledger editor reopens through cloudAfterForm once the form has closed.
+        // changes. The ledger editor reopens through cloudAfterForm once the form has closed, or
+        // at once when no form is open, as AdoptCloud does.
         if (cloudForms.Count > 0) { cloudForms.Peek().MarkClean(); cloudForms.Peek().Accept(); }
         cloudAfterForm = delegate { EditLedger(r); };
+        if (!CloudFormOpen) { cloudAfterForm = null; EditLedger(r); }
     }
     internal void RecoverLedger(LedgerCommand c) {
         // If a form is still open, the recovered command does not open a new editor. The open form
