@@ -121,9 +121,10 @@ namespace Misavex {
                     date.SelectedDateChanged += (sender, args) => { if (refreshing) return; view.Plan = date.SelectedDate.HasValue ? WorkTime.Date(date.SelectedDate.Value) : null; RenderList(); };
                     line.Children.Add(date);
                 }
-                // The state is reset to the page's own default: "已完成" on completed, "已取消" on
-                // cancelled, otherwise "当前". A full Refresh follows rather than only RenderList.
-                line.Children.Add(Btn(UiText.T("清空筛选"), () => { view.State = view.Page == "completed" ? "已完成" : view.Page == "cancelled" ? "已取消" : "当前"; view.Owner = view.Waiting = view.Matter = view.Project = view.Plan = null; view.Query = ""; Refresh(); }, false));
+                // The state is reset to the page's own default, as Navigate sets it: "已完成" on
+                // completed, "已取消" on cancelled, "全部历史" on task, otherwise "当前". A full
+                // Refresh follows rather than only RenderList.
+                line.Children.Add(Btn(UiText.T("清空筛选"), () => { view.State = view.Page == "completed" ? "已完成" : view.Page == "cancelled" ? "已取消" : view.Page == "task" ? "全部历史" : "当前"; view.Owner = view.Waiting = view.Matter = view.Project = view.Plan = null; view.Query = ""; Refresh(); }, false));
             }
         }
         /// <summary>
