@@ -91,7 +91,9 @@ namespace Misavex
         {
             path = (path ?? "").Trim();
             if (path != "" && Directory.Exists(path)) return UiText.T("文件夹");
-            string extension = Path.GetExtension(OriginalFileName(path, ""));
+            // Path.GetExtension throws on characters a path can't hold (a quoted "Copy as path"),
+            // so such a path gets the fallback, as an empty one does.
+            string extension = path.IndexOfAny(Path.GetInvalidPathChars()) < 0 ? Path.GetExtension(OriginalFileName(path, "")) : "";
             return extension.Length > 1 ? extension.Substring(1).ToUpperInvariant() : fallback ?? UiText.T("未知");
         }
 
