@@ -41,7 +41,7 @@ namespace Misavex {
         readonly DispatcherTimer updateTimer = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
         readonly CancellationTokenSource stopping = new CancellationTokenSource();
         /// <summary>
-        /// Versions of the records that open forms committed against, by kind|id.
+        /// Versions that open forms' commits left on their records, by kind|id.
         /// </summary>
         readonly Dictionary<string, long> formVersions = new Dictionary<string, long>();
         readonly HashSet<string> toasted = new HashSet<string>();
@@ -419,8 +419,8 @@ namespace Misavex {
             if (Shell.CloudFormOpen && kind != null && id != null) formVersions[kind + "|" + id] = version;
         }
         internal async Task Commit(WorkCommand command) {
-            RememberFormVersion(command.kind, command.record == null ? null : command.record["id"] as string, command.expected_version);
             SaveResult result = await Run(() => Client.ApplyWork(command));
+            RememberFormVersion(command.kind, result.record.id, result.record.version);
             await AfterCommit(result.revision);
         }
         internal async Task<LedgerRecord> CommitLedger(LedgerCommand command) {
