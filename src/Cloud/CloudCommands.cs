@@ -305,7 +305,8 @@ namespace Misavex.Cloud {
                     throw new System.InvalidOperationException(UiText.T("资料或费用已更新，请重新查询并核对变更。"));
                 // Only saves are rebuilt through local validation. Delete, link and unlink are
                 // queued exactly as proposed.
-                if (command.action == "save") command = LedgerCommand.Make(Validate(record), "save");
+                if (command.action == "save") { LedgerCommand proposed = command; command = LedgerCommand.Make(Validate(record), "save");
+                    command.link_kind=proposed.link_kind; command.link_id=proposed.link_id; command.purpose=proposed.purpose; command.separate=proposed.separate; }
                 return host.QueueLedger(command, action.request_id);
             }
             throw new System.ArgumentException(UiText.T("不支持的业务操作。"));
