@@ -285,9 +285,9 @@ namespace Misavex.Cloud
         public async Task<string> EnsureAsset(Asset asset, string cachePath, bool online, CancellationToken cancel = default)
         {
             if (asset == null || string.IsNullOrWhiteSpace(asset.Location)) throw new CloudFailure(UiText.T("此资产没有云端文件。"), false, false, false, 0);
-            await EnsureSession(false, null);
             // A cached copy that still verifies is returned without network, even offline.
             if (VerifiedAssetCache(asset, cachePath)) return cachePath;
+            await EnsureSession(false, null);
             if (!online) throw new CloudFailure(UiText.T("当前离线 — 此文件尚未缓存。"), false, false, true, 0);
             // The default name is the content hash plus extension, the form ClearFileCache
             // recognises.

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using Misavex.Cloud;
@@ -45,6 +46,14 @@ namespace Misavex.Tests {
             while (!File.Exists(Path.Combine(shipped, "src", "cloud-config.json"))) shipped = Path.GetDirectoryName(shipped.TrimEnd('/', '\\'));
             using (var client = Open(Path.Combine(shipped, "src", "cloud-config.json")))
                 Assert.Equal("http://127.0.0.1:54321", client.BaseUrl);
+        }
+
+        [Fact] public async Task AVerifiedCachedFileOpensOfflineWithoutTheSession() {
+            // OpenAsset offline (EnsureAsset): the local copy is checked before any session is needed.
+            string path = Path.Combine(dir, "报价单.pdf"); var bytes = new byte[] { 1, 2, 3 }; File.WriteAllBytes(path, bytes);
+            string hash; using (var sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "");
+            using (var client = Client("https://project-ref.example"))
+                Assert.Equal(path, await client.EnsureAsset(new Asset { Location = "assets/a.pdf", Size = bytes.Length, Hash = hash }, path, false));
         }
 
         [Fact] public void MismatchedOrPlainHttpConfigIsRefused() {
