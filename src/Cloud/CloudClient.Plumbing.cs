@@ -177,7 +177,7 @@ internal sealed partial class CloudClient : IDisposable {
   async Task ReadWorkspace(bool snapshot, bool language, bool quiet) {
     try {
       if (snapshot) await ReadSnapshot(Cancellation.Current);
-      if (language) await ReadUiLanguage(Cancellation.Current);
+      if (language) UiText.Select((await ReadUiLanguage(Cancellation.Current)).language);
     } catch (CloudFailure) { if (!quiet) throw; }
   }
 
