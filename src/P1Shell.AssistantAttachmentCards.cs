@@ -49,8 +49,8 @@ public sealed partial class P1Shell {
 		// The input is read-only while an attachment send for the current thread is in progress.
 		assistantAttachmentCards.IsEnabled=CanAttachAssistantFiles;assistantInput.IsReadOnly=assistantThreadId!=null&&assistantAttachmentSends.Contains(assistantThreadId);
 		var block=AssistantAttachmentBlock();
-		// The message stays hidden while any attachment is still loading, but the block is still
-		// returned, so sending stays blocked.
+		// The message stays hidden while any attachment is still loading, but sending stays
+		// blocked: UpdateAssistantInput reads the same block.
 		assistantAttachmentIssue.Text=block??"";assistantAttachmentIssue.Visibility=block!=null&&!CurrentAssistantAttachments().Any(f=>f.data==null)?Visibility.Visible:Visibility.Collapsed;
 		return block;
 	}
