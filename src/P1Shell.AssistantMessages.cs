@@ -708,7 +708,7 @@ namespace Misavex
             assistantThreadId = id;
             assistantInput.Text = assistantInputs.ContainsKey(id) ? assistantInputs[id] : "";
             assistantNotice.Text = "";
-            RenderAssistantSkillTag(); RenderAssistantAttachments(); RenderAssistantThreads();
+            RenderAssistantSkillTag(); RenderAssistantAttachments(); RenderAssistantThreads(); UpdateAssistantTitle(); UpdateAssistantModelButton();
             RenderAssistantMessagesCore(false, true); UpdateAssistantInput();
             // This is not awaited; failures are reported inside ReadAssistantThread.
             ReadAssistantThread(id);
