@@ -339,6 +339,8 @@ namespace Misavex
             var account = assistantAccount;
             try
             {
+                // A file made on another device, or not fetched yet, is asked of the cloud.
+                if (cloudHost.Client.CachedArtifact(id) == null) await cloudHost.Client.AssistantArtifacts(null);
                 var cached = cloudHost.Client.CachedArtifact(id);
                 // Re-checked after each await so nothing opens for an account that is no longer
                 // current.
