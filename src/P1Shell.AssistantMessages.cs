@@ -382,11 +382,14 @@ namespace Misavex
             // the window does not steal focus.
             if (focusedView != null && focusedView.IsDescendantOf(assistantMessages) && Window.IsActive) focusedView.Focus();
             int generation = assistantHistoryGeneration;
-            // Scrolling is deferred to the dispatcher so it runs after the new rows are laid out.
+            // Scrolling is deferred to the dispatcher so it runs after the new rows are laid out. A
+            // render asked to keep the place, or with text selected, keeps the old offset; a render
+            // of an earlier generation leaves the scroll to the newer one.
             Window.Dispatcher.BeginInvoke(new Action(() =>
             {
-                if (assistantScroll == null) return;
-                if (assistantMessages.Children.Count > 0) ((FrameworkElement)assistantMessages.Children[assistantMessages.Children.Count - 1]).BringIntoView();
+                if (assistantScroll == null || generation != assistantHistoryGeneration) return;
+                if (keepScroll || selected) assistantScroll.ScrollToVerticalOffset(oldOffset);
+                else if (assistantMessages.Children.Count > 0) ((FrameworkElement)assistantMessages.Children[assistantMessages.Children.Count - 1]).BringIntoView();
                 else assistantScroll.ScrollToEnd();
                 if (assistantMessages.Children.Count > 0) UpdateAssistantMilo();
             }));
