@@ -494,7 +494,8 @@ namespace Misavex
                 replyText.Margin = new Thickness(14, 0, 16, 10);
                 reply.Children.Add(replyText);
                 // Running turns are registered for live deltas. They pulse only while no text has
-                // arrived yet.
+                // arrived yet, so a reused view's earlier pulse is stopped first.
+                replyText.BeginAnimation(UIElement.OpacityProperty, null);
                 if (turn.status == "running") { assistantLiveAnswers[turn.id] = replyText; if (string.IsNullOrEmpty(turn.result == null ? null : turn.result.text))
                     replyText.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0.3, 1, new Duration(TimeSpan.FromMilliseconds(650))) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever }); }
                 AddAssistantFileSources(reply, fileSources);
