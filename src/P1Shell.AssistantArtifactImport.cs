@@ -167,19 +167,17 @@ public sealed partial class P1Shell {
         save.Click+=delegate{
             // The error is written only while the panel is still in the visual tree.
             if(assistantArtifactOverlay!=expected || cloudHost==null || !cloudHost.Online){if(overlay.Parent!=null)error.Text=UiText.T("需要先连接云端");return;}
-            // Only the first checked artifact is imported per click.
-            var selected=selections.FirstOrDefault(x=>x.Item1.IsChecked==true);
-            if(selected==null){error.Text=UiText.T("请选择一份文件");return;}
-            string name=selected.Item2.Text.Trim();
-            if(name.Length==0){error.Text=UiText.T("请输入文件名");return;}
-            var artifact=selected.Item3;
+            // Every checked artifact is imported.
+            var selected=selections.Where(x=>x.Item1.IsChecked==true).ToArray();
+            if(selected.Length==0){error.Text=UiText.T("请选择一份文件");return;}
+            if(selected.Any(x=>x.Item2.Text.Trim().Length==0)){error.Text=UiText.T("请输入文件名");return;}
             // Re-reads the state at click time because generation may have finished or changed
             // since the list was built.
-            artifact=CurrentArtifact(artifact);
-            if(artifact.state!="ready"){error.Text=UiText.T("文件仍在生成，请稍后");return;}
-            // An artifact already imported in this session is not sent again; the panel just
-            // closes.
-            if(assistantArtifactImports.Contains(artifact.id)){CloseAssistantArtifactOverlay();return;}
+            if(selected.Any(x=>CurrentArtifact(x.Item3).state!="ready")){error.Text=UiText.T("文件仍在生成，请稍后");return;}
+            // An artifact already imported in this session is not sent again; when none is left,
+            // the panel just closes.
+            selected=selected.Where(x=>!assistantArtifactImports.Contains(x.Item3.id)).ToArray();
+            if(selected.Length==0){CloseAssistantArtifactOverlay();return;}
             string projectId=string.Concat(projectsChoice.SelectedItem is ComboBoxItem item?item.Tag:"");
             // The thread id is captured now so the background import uses the thread active at
             // click time.
@@ -187,6 +185,9 @@ public sealed partial class P1Shell {
             // Stays disabled until the import finishes, so a second click cannot start a
             // duplicate.
             save.IsEnabled=false;
+            // The files are imported one after another, each recorded once it is added.
+            Action<int> import=null;
+            import=delegate(int index){var artifact=CurrentArtifact(selected[index].Item3);string name=selected[index].Item2.Text.Trim();
             Task.Run(delegate{return cloudHost.Client.ImportAssistantArtifact(artifact.id,name,projectId);}).ContinueWith(delegate(Task<Misavex.Cloud.AssistantArtifact> task){RunOnUi(delegate{
                 if(IsDisposed())return;
                 // The overlay changed while the import ran, so no import is recorded here; the
@@ -194,7 +195,7 @@ public sealed partial class P1Shell {
                 if(assistantArtifactOverlay!=expected){save.IsEnabled=true;return;}
                 // Recording the id disables the add button for this artifact, and the saved name
                 // pre-fills the box next time.
-                if(task.Status==TaskStatus.RanToCompletion){assistantArtifactImports.Add(artifact.id);assistantArtifactImportNames[artifact.id]=name;CloseAssistantArtifactOverlay();return;}
+                if(task.Status==TaskStatus.RanToCompletion){assistantArtifactImports.Add(artifact.id);assistantArtifactImportNames[artifact.id]=name;if(index+1<selected.Length)import(index+1);else CloseAssistantArtifactOverlay();return;}
                 save.IsEnabled=true;
                 // Built: AssistantFailureMessage gives the message, as for the assistant's other
                 // failures; Ops and Diag exist nowhere.
@@ -207,7 +208,8 @@ public sealed partial class P1Shell {
 #if FIRST_COMMIT_COPY
                 error.Text=string.IsNullOrEmpty(detail)?Ops.OfficeImportFailure("AssistantArtifact.Import",detail):detail;
 #endif
-            });},TaskScheduler.Default);
+            });},TaskScheduler.Default);};
+            import(0);
         };
     }
 
