@@ -163,8 +163,9 @@ private async Task ConfirmAssistantMemoryClearAsync()
         await cloudHost.Client.ClearAssistantMemory(true, hash);
         if (account != assistantAccount) return;
         // The state is taken from the local cache after clearing, because the clear call's result
-        // is not used.
-        assistantState = cloudHost.Client.ReadAssistantCache().state;
+        // is not used. With no cached state, the current one is kept with its memories emptied.
+        assistantState = cloudHost.Client.ReadAssistantCache().state ?? assistantState;
+        assistantState.memories = new Misavex.Cloud.AssistantMemory[0];
         CloseAssistantMemoryClear();
         assistantPreferenceError = null;
         assistantNotice.Text = UiText.T("已清除记忆。对话和待办已保留。");
