@@ -36,7 +36,6 @@ namespace Misavex {
                     AssistantState latest = await cloudHost.Client.ReadAssistantIntelligence("state", null);
                     if (account != assistantAccount) return;
                     assistantState = latest;
-                    AssistantAvailableModels = latest.available_models ?? new string[0];
                     if (latest.assistant_name_version != originalVersion) {
                         // Adopting the newer cloud version lets the next save succeed, while the
                         // typed name stays in the input for the user to compare.

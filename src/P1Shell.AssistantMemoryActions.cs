@@ -40,7 +40,6 @@ private async Task RememberCurrentTurnAsync(string thread, string turn, string r
         {
             assistantState = await cloudHost.Client.ReadAssistantIntelligence("state", null);
             if (account != assistantAccount) return;
-            AssistantAvailableModels = assistantState.available_models ?? new string[0];
             assistantNotice.Text = UiText.T("已提炼并保存到记忆，可在设置 → 通用中查看记忆摘要。");
         }
     }
@@ -68,7 +67,6 @@ private async Task UpdateAssistantMemoryPreferenceAsync(bool enabled)
         var next = await cloudHost.Client.ReadAssistantIntelligence("enabled", new { enabled, expected_version = assistantState.memory_version });
         if (account != assistantAccount) return;
         assistantState = next;
-        AssistantAvailableModels = next.available_models ?? new string[0];
     }
     catch (Exception error) { if (account == assistantAccount) assistantPreferenceError = error.Message; }
     finally
@@ -87,7 +85,6 @@ private async Task DeleteAssistantMemoryAsync(Misavex.Cloud.AssistantMemory item
         var next = await cloudHost.Client.ReadAssistantIntelligence("memory_delete", new { id = item.id, expected_version = item.version });
         if (account != assistantAccount) return;
         assistantState = next; assistantMemoryDelete = null;
-        AssistantAvailableModels = next.available_models ?? new string[0];
     }
     catch (Exception error) { if (account == assistantAccount) assistantPreferenceError = error.Message; }
     finally

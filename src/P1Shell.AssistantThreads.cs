@@ -142,7 +142,6 @@ public sealed partial class P1Shell
             var state = await cloudHost.Client.ReadAssistantIntelligence("state", null);
             if (account != assistantAccount) return;
             assistantState = state;
-            AssistantAvailableModels = state.available_models ?? new string[0];
             UpdateAssistantModelButton();
             SynchronizeAssistantIdentity();
             UpdateAssistantIdentitySettings();

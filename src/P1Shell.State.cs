@@ -314,7 +314,7 @@ namespace Misavex
         private Button assistantAttachPlus;
         private Button assistantAttachProjects;
         private Button assistantAttachUpload;
-        private string[] AssistantAvailableModels = new string[0];
+        private string[] AssistantAvailableModels => assistantState?.available_models ?? new string[0];
         private AssistantClearPreview assistantClearPreview;
         private bool assistantClearSubmitting;
         private string assistantDraftThreadId;
