@@ -340,8 +340,7 @@ namespace Misavex
             try
             {
                 // A file made on another device, or not fetched yet, is asked of the cloud.
-                if (cloudHost.Client.CachedArtifact(id) == null) await cloudHost.Client.AssistantArtifacts(null);
-                var cached = cloudHost.Client.CachedArtifact(id);
+                var cached = cloudHost.Client.CachedArtifact(id) ?? (await cloudHost.Client.AssistantArtifacts(null))?.FirstOrDefault(a => a.id == id);
                 // Re-checked after each await so nothing opens for an account that is no longer
                 // current.
                 if (account != assistantAccount) return;
