@@ -327,7 +327,7 @@ namespace Misavex {
 
 		private Button FollowingButton(string label, Func<Task> action, bool primary = false) {
 			// Async actions go through SafeAsync, so a faulting task is not left unobserved.
-			return FollowingButton(label, () => SafeAsync(action), primary);
+			return FollowingButton(label, new Action(() => SafeAsync(action)), primary);
 		}
 		private Button FollowingButton(string label, Action action, bool primary = false) {
 			Button button = Btn(label, action, primary);
