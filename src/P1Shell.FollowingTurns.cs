@@ -200,6 +200,8 @@ namespace Misavex {
 			hint.Visibility = input.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
 			drawn.Children.Add(hint);
 			reply.Children.Add(drawn);
+			// The button and Enter send the draft of the follow shown.
+			SendFollowingMessageAsync = () => SendFollowingInstruction(item);
 			followingSend = FollowingButton(UiText.T("发送"), () => SendFollowingMessageAsync(), true);
 			followingSend.Height = 35;
 			followingSend.MinWidth = 62;
