@@ -356,12 +356,12 @@ namespace Misavex
                     ShowAssistantImagePreview(file, File.ReadAllBytes(path));
                     return;
                 }
-                assistantNotice.Text = file.state == "failed" ? (file.error ?? UiText.T("图片未能生成")) : (ready ? (UiText.T("正在打开：") + file.filename) : (UiText.T("正在生成：") + file.filename));
+                if (assistantNotice != null) assistantNotice.Text = file.state == "failed" ? (file.error ?? UiText.T("图片未能生成")) : (ready ? (UiText.T("正在打开：") + file.filename) : (UiText.T("正在生成：") + file.filename));
                 var localPath = ready ? await cloudHost.Client.EnsureArtifact(file.id, cloudHost.Online) : null;
                 if (account != assistantAccount) return;
                 if (ready) Process.Start(new ProcessStartInfo(localPath) { UseShellExecute = true });
             }
-            catch (Exception exception) { if (account == assistantAccount) { if (onError != null) onError(AssistantFailureMessage(exception)); else assistantNotice.Text = AssistantFailureMessage(exception); } }
+            catch (Exception exception) { if (account == assistantAccount) { if (onError != null) onError(AssistantFailureMessage(exception)); else if (assistantNotice != null) assistantNotice.Text = AssistantFailureMessage(exception); } }
         }
 
         private void CloseAssistantArtifactOverlay()
@@ -376,7 +376,7 @@ namespace Misavex
             windowFrame.Children.Remove(overlay);
             // Restore whatever dialog state existed before the overlay opened.
             dialogOpen = assistantArtifactPriorDialog;
-            assistantInput.Focus();
+            if (assistantInput != null) assistantInput.Focus();
         }
     }
 }

@@ -181,9 +181,6 @@ public sealed partial class P1Shell {
             // closes.
             if(assistantArtifactImports.Contains(artifact.id)){CloseAssistantArtifactOverlay();return;}
             string projectId=string.Concat(projectsChoice.SelectedItem is ComboBoxItem item?item.Tag:"");
-            // The thread id is captured now so the background import uses the thread active at
-            // click time.
-            string threadId=assistantThreadId; if(string.IsNullOrEmpty(threadId)){error.Text=UiText.T("消息正在发送或回复尚未完成");return;}
             // Stays disabled until the import finishes, so a second click cannot start a
             // duplicate.
             save.IsEnabled=false;

@@ -167,7 +167,7 @@ private async Task ConfirmAssistantMemoryClearAsync()
         assistantState = cloudHost.Client.ReadAssistantCache().state;
         CloseAssistantMemoryClear();
         assistantPreferenceError = null;
-        assistantNotice.Text = UiText.T("已清除记忆。对话和待办已保留。");
+        if (assistantNotice != null) assistantNotice.Text = UiText.T("已清除记忆。对话和待办已保留。");
         RenderAssistantMessagesKeepingScroll(); RenderAssistantMemorySettings();
     }
     catch (Exception error) { if (account == assistantAccount && assistantMemoryClearError != null) assistantMemoryClearError.Text = error.Message; }
