@@ -103,11 +103,11 @@ namespace Misavex {
             ProjectFinding finding, TextBlock feedback, Button trigger
         ) {
             // Captured before this layer is shown, so done returns to whatever was open before the
-            // picker. With no back action it just hides the layer.
+            // picker. With no back action it closes the layer.
             var back = projectFollowBack;
             Action done = () => {
                 if (back != null) back();
-                else projectFollowLayer.Visibility = Visibility.Collapsed;
+                else CloseProjectFollowLayer();
             };
             var page = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
             ProjectFollowField(page, UiText.T("结束时间"),
