@@ -209,9 +209,10 @@ namespace Misavex {
                 var result = await cloudHost.Client.ReadProjectFollowFindingAsync(finding.id);
                 finding.read_at = DateTime.UtcNow.ToString("o");
                 // A failure is ignored; the finding stays unread, so a later check retries it.
-                if (id == followingSelection) RenderFollowingDetail(false);
-            } catch { }
+            } catch { return; }
             finally { projectFollowBusy.Remove(id); }
+            // Rendered once the follow is released, so the pause switch is built enabled.
+            if (id == followingSelection) RenderFollowingDetail(false);
         }
     }
 }
