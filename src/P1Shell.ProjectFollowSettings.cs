@@ -37,6 +37,13 @@ namespace Misavex {
       }
 
       CloseProjectFollowLayer(false);
+      // The finding opens on the following page, so the window goes there first. If navigation
+      // did not reach it, stop here.
+      Navigate("following");
+      if (!IsFollowingPage) {
+        return;
+      }
+
       await OpenFollowingDetail(finding.follow_id, finding.id, finding);
     }
 
