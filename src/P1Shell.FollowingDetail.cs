@@ -36,7 +36,8 @@ namespace Misavex {
             try {
                 var result = await cloudHost.Client.GetProjectFollowAsync(id);
                 // The selection may have changed during the await, so a stale result is discarded.
-                if (id != followingSelection) return; followingCurrentDetail = result; followingFindingId = result.finding_id;
+                // A reply that names no finding keeps the one the detail was opened with.
+                if (id != followingSelection) return; followingCurrentDetail = result; followingFindingId = result.finding_id ?? followingFindingId;
                 followingErrors.Remove(id);
                 var local = projects.FirstOrDefault(p => p.Id == result.item.project_id);
                 if (local != null) local.SetCloudDocuments(result.documents ?? new CloudDocument[0]);
