@@ -30,7 +30,7 @@ using P2 = Misavex.P2;
 namespace Misavex {
     public sealed partial class P1Shell {
         private async Task LoadFollowingDetail(string id) {
-            if (id == null || id != followingSelection) return; if (id != followingDetailSignature) followingHistoryExpanded = false;
+            if (id == null || id != followingSelection) return;
             // Shows cached data or the loading text at once, before the request completes.
             followingSelection = id; RenderFollowingDetail(false);
             try {

@@ -353,6 +353,8 @@ namespace Misavex
             // Each open bumps the generation. A response whose generation is no longer current is
             // dropped, so a slow earlier request cannot overwrite a later selection.
             var generation = ++followingDetailGeneration;
+            // 历史进展 collapses when another follow is opened; reloads of the same one keep it.
+            if (id != followingSelection) followingHistoryExpanded = false;
             // Clearing the signature forces a full list rebuild on return.
             followingSelection = id; followingFindingId = findingId; followingComposerThread = null; followingListSignature = null;
             followingCurrentDetail = null; followingLinkedFinding = linkedFinding;
