@@ -358,6 +358,8 @@ namespace Misavex
             // Clearing the signature forces a full list rebuild on return.
             followingSelection = id; followingFindingId = findingId; followingComposerThread = null; followingListSignature = null;
             followingCurrentDetail = null; followingLinkedFinding = linkedFinding;
+            // Saved before the list is hidden; ReturnToFollowingList scrolls back to it.
+            followingListOffset = followingListScroll.VerticalOffset;
             followingList.Visibility = Visibility.Collapsed; followingDetail.Visibility = Visibility.Visible;
             followingDetail.Children.Clear(); followingDetail.Children.Add(FollowingDetailLoadingSkeleton());
             // Built copy: LoadFollowingDetail (P1Shell.FollowingDetail.cs) reads and renders the detail
