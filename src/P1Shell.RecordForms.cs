@@ -308,6 +308,11 @@ namespace Misavex
             }
             if (RemoteReminderPoll != null)
                 RemoteReminderPoll();
+            // Follows are polled for the signed-in account, which CheckAssistantAccount takes up;
+            // RefreshProjectFollows keeps its own interval (1 minute, 15 seconds on the following
+            // page), so this 10-second tick only offers it the chance.
+            CheckAssistantAccount();
+            RefreshProjectFollows(false);
         }
 
         private void ReminderDetail(Reminder r)
