@@ -57,10 +57,10 @@ namespace Misavex {
 				bool failed = files.Any(f => assistantArtifactErrors.ContainsKey(f.id));
 				block.Children.Add(ProjectFollowText(UiText.T(failed ? "成果文件暂不可用。" : "正在准备成果文件…"), 13, false, Muted));
 				if(failed) block.Children.Add(FollowingButton(UiText.T("重试获取附件"),
-					() => LoadAssistantArtifacts(turn)));
+					() => PrepareFollowingArtifacts(turn, item.id, true)));
 				else if(!assistantArtifactLoaded.Contains(turn.id) && !assistantArtifactLoading.Contains(turn.id) && cloudHost.Online)
 					Window.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
-						new Action(() => LoadAssistantArtifacts(turn)));
+						new Action(() => PrepareFollowingArtifacts(turn, item.id, false)));
 			}
 			// Sources that resolve to no target are dropped. Duplicates by kind and id keep only
 			// the first occurrence.
@@ -88,8 +88,10 @@ namespace Misavex {
 			}
 			panel.Children.Add(block);
 		}
-		// Built copies: LoadAssistantArtifacts in P1Shell.AssistantArtifacts.cs and OpenAssistantArtifact in P1Shell.Assistant.cs.
-#if FIRST_COMMIT_COPY
+		// Built: LookArtifactAsync, FriendlyCloudMessage, ResolveAndShowFollowingAsync and Support
+		// exist nowhere; their lines are kept out beside the built ones, which read the turn's files
+		// through AssistantArtifacts (caching them for CurrentArtifact) and redraw the detail through
+		// LoadFollowingDetail.
 		/// <summary>
 		/// Polls the cloud until each pending file of the turn is ready. Any failure is recorded
 		/// against the file being processed.
@@ -117,14 +119,23 @@ namespace Misavex {
 					// At most 45 lookups one second apart, roughly 45 seconds per file. If the
 					// file is still not ready after that, a timeout is recorded against it.
 					for(int attempt = 0; attempt < 45; attempt++) {
+						AssistantArtifact wanted = (await cloudHost.Client.AssistantArtifacts(turn.id) ?? new AssistantArtifact[0])
+							.FirstOrDefault(f => f != null && f.id == file.id);
+#if FIRST_COMMIT_COPY
 						AssistantArtifactLooks look = await cloudHost.Client.LookArtifactAsync(account, file.id);
 						if(look.error != null) throw new HttpRequestException(look.error);
 						AssistantArtifact wanted = look.artifacts.FirstOrDefault(f => f != null && f.id == file.id);
+#endif
 						if(wanted == null)
 							throw new HttpRequestException(UiText.T("成果文件未出现在云端回复中。"));
 						if(wanted.state == "blocked" || wanted.state == "failed")
 							throw new HttpRequestException(string.IsNullOrWhiteSpace(wanted.error) ?
+								UiText.T("成果文件无法使用。") : wanted.error);
+#if FIRST_COMMIT_COPY
+						if(wanted.state == "blocked" || wanted.state == "failed")
+							throw new HttpRequestException(string.IsNullOrWhiteSpace(wanted.error) ?
 								UiText.T("成果文件无法使用。") : FriendlyCloudMessage(wanted.error));
+#endif
 						if(wanted.state == "ready" && !string.IsNullOrWhiteSpace(wanted.filename)) break;
 						if(attempt == 44) throw new TaskCanceledException();
 						await Task.Delay(1000);
@@ -133,26 +144,42 @@ namespace Misavex {
 				// Marking the turn loaded stops AddFollowingTurn from scheduling another automatic
 				// fetch.
 				assistantArtifactLoaded.Add(turn.id);
+#if FIRST_COMMIT_COPY
 				// The page is redrawn only if the detail still shows the same follow after the
 				// awaits.
 				if(followingCurrentDetail != null && followingCurrentDetail.item != null && followingCurrentDetail.item.id == followId)
 					await ResolveAndShowFollowingAsync(followingCurrentDetail.item);
+#endif
 			} catch(HttpRequestException ex) {
 				// After an account switch the error is discarded, so it never appears under the
 				// new account.
 				if(ReferenceEquals(account, assistantAccount))
+					assistantArtifactErrors[failing] = ex.Message;
+#if FIRST_COMMIT_COPY
 					assistantArtifactErrors[failing] = FriendlyCloudMessage(ex.Message);
+#endif
 			} catch(TaskCanceledException) {
 				if(ReferenceEquals(account, assistantAccount))
 					assistantArtifactErrors[failing] = UiText.T("成果文件获取超时。");
+			} catch(Exception ex) {
+				if(ReferenceEquals(account, assistantAccount))
+					assistantArtifactErrors[failing] = AssistantFailureMessage(ex);
+#if FIRST_COMMIT_COPY
 			} catch(Exception ex) when(!Support.IsFatal(ex)) {
 				if(ReferenceEquals(account, assistantAccount))
 					assistantArtifactErrors[failing] = FriendlyCloudMessage(ex.ToString());
+#endif
 			} finally {
 				// Always released, so a later retry is not blocked by a finished or failed run.
 				assistantArtifactLoading.Remove(turn.id);
 			}
+			// The page is redrawn, ready files or the retry, only if the detail still shows the
+			// same follow after the awaits.
+			if(followingCurrentDetail != null && followingCurrentDetail.item != null && followingCurrentDetail.item.id == followId)
+				await LoadFollowingDetail(followId);
 		}
+		// Built copy: OpenAssistantArtifact in P1Shell.Assistant.cs.
+#if FIRST_COMMIT_COPY
 		private async Task OpenFollowingArtifact(string id) {
 			if(!MadeSelection()) return;
 			// The stream is handed on inside the using block, so it must be fully consumed before
