@@ -30,13 +30,14 @@ using P2 = Misavex.P2;
 namespace Misavex {
     public sealed partial class P1Shell {
         private async Task LoadFollowingDetail(string id) {
-            if (id == null || id != followingSelection) return; if (id != followingDetailSignature) followingHistoryExpanded = false;
+            if (id == null || id != followingSelection) return;
             // Shows cached data or the loading text at once, before the request completes.
             followingSelection = id; RenderFollowingDetail(false);
             try {
                 var result = await cloudHost.Client.GetProjectFollowAsync(id);
                 // The selection may have changed during the await, so a stale result is discarded.
-                if (id != followingSelection) return; followingCurrentDetail = result; followingFindingId = result.finding_id;
+                // A reply that names no finding keeps the one the detail was opened with.
+                if (id != followingSelection) return; followingCurrentDetail = result; followingFindingId = result.finding_id ?? followingFindingId;
                 followingErrors.Remove(id);
                 var local = projects.FirstOrDefault(p => p.Id == result.item.project_id);
                 if (local != null) local.SetCloudDocuments(result.documents ?? new CloudDocument[0]);
@@ -209,9 +210,10 @@ namespace Misavex {
                 var result = await cloudHost.Client.ReadProjectFollowFindingAsync(finding.id);
                 finding.read_at = DateTime.UtcNow.ToString("o");
                 // A failure is ignored; the finding stays unread, so a later check retries it.
-                if (id == followingSelection) RenderFollowingDetail(false);
-            } catch { }
+            } catch { return; }
             finally { projectFollowBusy.Remove(id); }
+            // Rendered once the follow is released, so the pause switch is built enabled.
+            if (id == followingSelection) RenderFollowingDetail(false);
         }
     }
 }
