@@ -38,25 +38,16 @@ namespace Misavex.Tests {
             Assert.Throws<InvalidOperationException>(() => new CloudClient(config, Path.Combine(dir, "other")));
         }
 
-        [Fact] public async Task PasswordSignInReadsTheAccountsLanguage() {
+        [Fact] public async Task PasswordSignInReadsTheAccountsLanguageAndPutsItInUse() {
             UiText.Initialize(); string previous = UiText.Preference;
             try {
                 var first = await SignedUp(false);
                 await first.SaveUiLanguage("en-US", (await first.ReadUiLanguage()).version);
                 await first.SignOutAsync(false); Close(first);
-                var client = Open();
+                // Another device, whose cache holds no language yet.
+                var client = Open("laptop");
                 await client.SignIn(Mail, Password, false);
                 Assert.Equal("en-US", client.UiPreferences?.language);
-            } finally { UiText.Select(previous); }
-        }
-
-        [Fact] public async Task ASignInOnANewDevicePutsTheAccountsLanguageInUse() {
-            UiText.Initialize(); string previous = UiText.Preference;
-            try {
-                var first = await SignedUp(false);
-                await first.SaveUiLanguage("en-US", (await first.ReadUiLanguage()).version);
-                await first.SignOutAsync(false); Close(first);
-                await Open("laptop").SignIn(Mail, Password, false);
                 Assert.Equal("en-US", UiText.Preference);
             } finally { UiText.Select(previous); }
         }
