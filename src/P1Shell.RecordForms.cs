@@ -308,11 +308,13 @@ namespace Misavex
             }
             if (RemoteReminderPoll != null)
                 RemoteReminderPoll();
-            // Follows are polled for the signed-in account, which CheckAssistantAccount takes up;
-            // RefreshProjectFollows keeps its own interval (1 minute, 15 seconds on the following
+            // Follows are polled for the signed-in account, which CheckAssistantAccount takes up.
+            // The account's first poll is a requested one, which learns whether it has follows
+            // (unsupported accounts are polled only on the assistant and following pages); later
+            // ones keep RefreshProjectFollows' own interval (1 minute, 15 seconds on the following
             // page), so this 10-second tick only offers it the chance.
             CheckAssistantAccount();
-            RefreshProjectFollows(false);
+            RefreshProjectFollows(projectFollowPolledAt == DateTime.MinValue);
         }
 
         private void ReminderDetail(Reminder r)
