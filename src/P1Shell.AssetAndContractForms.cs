@@ -200,18 +200,11 @@ namespace Misavex
             f.AddField(UiText.T("依据报价"), out ComboBox quote, MP.Combo(We.Show(Quotes(view.Cache.Result, true), We.Row).ToArray(), We.Pick, c.QuoteId));
             f.AddField(UiText.T("备注"), out TextBox notes, Form.Box(c.Notes)); var files = File.Names(f, Files(c.Files)); f.AddField(UiText.T("修改原因"), out TextBox reason, Form.Box(UiText.T("合同修改"), false));
 #endif
-            // A refused save leaves the form as the user left it, with the message in its error
-            // line, and the next 保存 tries again.
-            while (true)
+            await f.SaveAsync(async () =>
             {
-                await f.ShowAsync();
-                try
-                {
-                    c.MatterId = RequireMatterChoice(parent); c.Title = title.Text; c.Counterparty = Value(party); c.Number = number.Text; c.Status = Value(status); c.Amount = Money.Parse(amount.Text); c.Signed = Form.DateValue(signed); c.Effective = Form.DateValue(effective); c.QuoteId = Null(Value(quote)); c.Notes = notes.Text; c.Files = Selected(files).ToList(); c.Reason = reason.Text;
-                    LedgerRecord r = await commands.SaveLedger(c); view.Kind = "contract"; view.Id = r.Id; break;
-                }
-                catch (Exception ex) { f.SetError(ex.Message); }
-            }
+                c.MatterId = RequireMatterChoice(parent); c.Title = title.Text; c.Counterparty = Value(party); c.Number = number.Text; c.Status = Value(status); c.Amount = Money.Parse(amount.Text); c.Signed = Form.DateValue(signed); c.Effective = Form.DateValue(effective); c.QuoteId = Null(Value(quote)); c.Notes = notes.Text; c.Files = Selected(files).ToList(); c.Reason = reason.Text;
+                LedgerRecord r = await commands.SaveLedger(c); view.Kind = "contract"; view.Id = r.Id;
+            });
             f.Accept(); Note(UiText.T("合同版本已保存。"));
             Refresh();
         }
@@ -219,13 +212,7 @@ namespace Misavex
         {
             var f = Form.OpenEditor(Body, UiText.T("预算"), UiText.T("保存项目版预算基线。"));
             f.AddField(UiText.T("金额"), out TextBox amount, Form.Box(Money.Input(b.Amount))); f.AddField(UiText.T("备注"), out TextBox notes, Form.Box(b.Notes));
-            // A refused save stays in the error line, as in Contract, and the next 保存 tries again.
-            while (true)
-            {
-                await f.ShowAsync();
-                try { b.Amount = Money.Parse(amount.Text); b.Notes = notes.Text; await commands.SaveLedger(b); break; }
-                catch (Exception ex) { f.SetError(ex.Message); }
-            }
+            await f.SaveAsync(async () => { b.Amount = Money.Parse(amount.Text); b.Notes = notes.Text; await commands.SaveLedger(b); });
             f.Accept(); Note(UiText.T("预算已保存。"));
             Refresh();
         }
