@@ -288,7 +288,7 @@ namespace Misavex {
                 f.SetCloudInputLocked(true);
                 f.SetError(UiText.T("当前为只读模式，请重新连接后操作。"));
             }
-            var recover = f.FooterButton(UiText.T("重新连接"), delegate { SyncCloud(); }, false);
+            var recover = f.FooterButton(UiText.T("重新连接"), delegate { return SyncCloud(); }, false);
             var check = f.FooterButton(UiText.T("核对保存结果"), async delegate {
                 try {
                     await SyncCloud();
